@@ -1,0 +1,37 @@
+using UnityEngine;
+
+public struct FloatRingBuffer
+{
+	int		m_nCurIndex;
+	float[]	m_History;
+
+
+	/// <summary>
+	/// Must be called before Update or GetAverageRate, or m_History is null.
+	/// </summary>
+	public void Initialize(int nHistorySize = 10)
+	{
+		m_History = new float[nHistorySize];
+		m_nCurIndex = 0;
+	}
+
+
+	public float GetAverageRate()
+	{
+		float sum = 0f;
+		for (int i = 0; i < m_History.Length; i++)
+			sum += m_History[i];
+
+		// Returns frames per second from stored frame times; until the buffer fills, zeros lower
+		// the sum and inflate the rate, and all zeros give infinity.
+		return m_History.Length / sum;
+	}
+
+
+	public void Update(float fDeltaTime)
+	{
+		m_History[m_nCurIndex++] = fDeltaTime;
+		if (m_nCurIndex >= m_History.Length)
+			m_nCurIndex = 0;
+	}
+}
