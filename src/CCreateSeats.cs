@@ -188,9 +188,9 @@ public class CCreateSeats : MonoBehaviour {
                     if ( first) {
                         first = false;
                         minUv = maxUv = y;
-                    } else if ( minUv < y) {
+                    } else if ( minUv > y) {
                         minUv = y;
-                    } else if ( maxUv > y) {
+                    } else if ( maxUv < y) {
                         maxUv = y;
                     }
                 }

@@ -3,10 +3,9 @@ using UnityEngine;
 public class CDontDestroyOnLoad : MonoBehaviour
 {
 	/// <summary>
-	/// Called from the constructor, which Unity may run off the main thread where this call is not
-	/// allowed.
+	/// Keeps the object across scene loads from the moment it wakes.
 	/// </summary>
-	CDontDestroyOnLoad()
+	void Awake()
 	{
 		DontDestroyOnLoad(this);
 	}

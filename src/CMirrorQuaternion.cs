@@ -8,6 +8,11 @@ public partial class CMirrorQuaternion : MonoBehaviour
 	private Quaternion mLocalRotation;
 	private Quaternion mMyRotation;
 
+	public enum MirrorAxis { X, Y, Z, RX, RY, RZ }
+
+	public MirrorAxis m_Axis;
+	private MirrorAxis mOldAxis;
+
 	void Start()
 	{
 		if (m_NewParent != null){

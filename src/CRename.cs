@@ -8,6 +8,7 @@ public class CRename : MonoBehaviour
 	public string	m_Find;
 	public string	m_Replace;
 
+	[ContextMenu("Rename All")]
 	void RenameAll()
 	{
 		// An empty find string is skipped because string.Replace throws on it.

@@ -22,7 +22,7 @@ public class MeshCombiner
 				cis[p].mesh = ni.Mesh;
 				cis[p].subMeshIndex = ni.SubMeshIndex;
 				cis[p].transform = ni.LocalMatrix;
-				ni = ni.ghd as MeshSource;
+				ni = ni.Next as MeshSource;
 				p ++;
 			}
 			if (indexcount >= 65536){
@@ -42,7 +42,7 @@ public class MeshCombiner
 				if (ni.Mesh != null && ni.SubMeshIndex==0){
 					vertexcount += ni.Mesh.vertexCount;
 				}
-				ni = ni.ghd as MeshSource;
+				ni = ni.Next as MeshSource;
 			}
 			Vector3[] m_vertices = new Vector3[vertexcount];
 			Vector3[] m_normals = new Vector3[vertexcount];
@@ -59,7 +59,7 @@ public class MeshCombiner
 						PutVertices( ni.Mesh.vertexCount, ni.Mesh.vertices, m_vertices, ref p, ni.LocalMatrix );
 					}
 				}
-				ni = ni.ghd as MeshSource;
+				ni = ni.Next as MeshSource;
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
@@ -74,7 +74,7 @@ public class MeshCombiner
 						PutNormals( ni.Mesh.vertexCount, ni.Mesh.normals, m_normals, ref p, transf );
 					}
 				}
-				ni = ni.ghd as MeshSource;
+				ni = ni.Next as MeshSource;
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
@@ -87,11 +87,11 @@ public class MeshCombiner
 						PutTangents( ni.Mesh.vertexCount, ni.Mesh.tangents, m_tangents, ref p, transf );
 					}
 				}
-				ni = ni.ghd as MeshSource;
+				ni = ni.Next as MeshSource;
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
-			// Enumerating the list must visit sources in the same order as the ghe/ghd walk, or
+			// Enumerating the list must visit sources in the same order as the ghe/Next walk, or
 			// the UVs would land on the wrong vertices.
 			foreach( MeshSource nie in sources) {
 				if (nie.Mesh){
@@ -108,7 +108,7 @@ public class MeshCombiner
 						PutUVs( ni.Mesh.vertexCount, ni.Mesh.uv2, m_uv2, ref p );
 					}
 				}
-				ni = ni.ghd as MeshSource;
+				ni = ni.Next as MeshSource;
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
@@ -119,7 +119,7 @@ public class MeshCombiner
 						PutColors( ni.Mesh.vertexCount, ni.Mesh.colors, m_colors, ref p );
 					}
 				}
-				ni = ni.ghd as MeshSource;
+				ni = ni.Next as MeshSource;
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 
@@ -152,7 +152,7 @@ public class MeshCombiner
 									if (pass==0) Debug.LogWarningFormat("Mesh {0} doesn't have a material list ?!",ni.Mesh.name);
 								}else{
 									for (int si=0;si<ni.Mesh.subMeshCount;si++){
-										if (ni.Materials[si] == mat){
+										if (si < ni.Materials.Length && ni.Materials[si] == mat){
 											int[] tris = ni.Mesh.GetTriangles(si);
 											if (pass==0){
 												tc += tris.Length;
@@ -169,13 +169,13 @@ public class MeshCombiner
 											}
 										}
 									}
-									// The vertex offset must advance exactly as the vertex copy
-									// did, adding the mesh's full vertexCount once per
-									// SubMeshIndex 0 source.
-									vc += ni.Mesh.vertexCount;
 								}
+								// The vertex offset must advance exactly as the vertex copy
+								// did, adding the mesh's full vertexCount once per
+								// SubMeshIndex 0 source.
+								vc += ni.Mesh.vertexCount;
 							}
-							ni = ni.ghd as MeshSource;
+							ni = ni.Next as MeshSource;
 						}
 						DebugAssert.Assert( p==vertexcount, "" );
 						if (pass==0){
@@ -195,7 +195,7 @@ public class MeshCombiner
 					if (ni.Mesh){
 						indexcount += ni.Mesh.GetTriangles(ni.SubMeshIndex).Length;
 					}
-					ni = ni.ghd as MeshSource;
+					ni = ni.Next as MeshSource;
 				}
 				int[] triangles = new int[indexcount];
 				int ti=0;
@@ -218,7 +218,7 @@ public class MeshCombiner
 						ti+=tris.Length;
 						vo+=ni.Mesh.vertexCount;
 					}
-					ni = ni.ghd as MeshSource;
+					ni = ni.Next as MeshSource;
 				}
 
 				m_mesh.SetTriangles( triangles, 0 );

@@ -46,6 +46,8 @@ public class PlantHeels : MonoBehaviour {
 			enabled = false;
 			return;
 		}
+
+		StartCoroutine(SetupLegsCoroutine());
 	}
 
 	void OnDestroy() {

@@ -1,0 +1,30 @@
+// Stand-in for the Unity engine: Rect.
+using System;
+
+namespace UnityEngine
+{
+    public struct Rect : IEquatable<Rect>
+    {
+        public float x;
+        public float y;
+        public float width;
+        public float height;
+
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+
+        public float xMin { get { return x; } set { width += x - value; x = value; } }
+        public float yMin { get { return y; } set { height += y - value; y = value; } }
+        public float xMax { get { return x + width; } set { width = value - x; } }
+        public float yMax { get { return y + height; } set { height = value - y; } }
+
+        public bool Contains(Vector2 point) { return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax; }
+
+        public static bool operator ==(Rect a, Rect b) { return a.Equals(b); }
+        public static bool operator !=(Rect a, Rect b) { return !a.Equals(b); }
+
+        public bool Equals(Rect other) { return x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height); }
+        public override bool Equals(object other) { return other is Rect r && Equals(r); }
+        public override int GetHashCode() { return HashCode.Combine(x, y, width, height); }
+        public override string ToString() { return string.Format(System.Globalization.CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height); }
+    }
+}
