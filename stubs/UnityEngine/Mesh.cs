@@ -23,7 +23,23 @@ namespace UnityEngine
 
         public Bounds bounds;
 
-        public Vector3[] vertices { get { return (Vector3[])m_Vertices.Clone(); } set { m_Vertices = (Vector3[])value.Clone(); } }
+        /// <summary>A new vertex count resizes the other streams that hold data, as the engine's vertex buffer does.</summary>
+        public Vector3[] vertices
+        {
+            get { return (Vector3[])m_Vertices.Clone(); }
+            set
+            {
+                m_Vertices = (Vector3[])value.Clone();
+                Fit(ref m_Normals); Fit(ref m_Tangents); Fit(ref m_Uv); Fit(ref m_Uv2); Fit(ref m_Colors);
+            }
+        }
+
+        void Fit<T>(ref T[] stream)
+        {
+            if (stream.Length != 0)
+                System.Array.Resize(ref stream, m_Vertices.Length);
+        }
+
         public Vector3[] normals { get { return (Vector3[])m_Normals.Clone(); } set { m_Normals = (Vector3[])value.Clone(); } }
         public Vector4[] tangents { get { return (Vector4[])m_Tangents.Clone(); } set { m_Tangents = (Vector4[])value.Clone(); } }
         public Vector2[] uv { get { return (Vector2[])m_Uv.Clone(); } set { m_Uv = (Vector2[])value.Clone(); } }

@@ -75,4 +75,178 @@ public class ComponentTests : EngineTest
 		EngineHost.Frame();
 		Assert.Equal(new[] { new Vector3(-0.5f, 0f, 3f), new Vector3(-1f, 0f, 4f), new Vector3(0f, 0f, 4f), new Vector3(-1.5f, 0f, 5f) }, SpawnProbe.Spawned);
 	}
+
+	[Fact]
+	public void MirrorQuaternionMirrorsTheLocalRotationOnce()
+	{
+		GameObject bone = new GameObject("Bone");
+		Quaternion q = Quaternion.Euler(10f, 20f, 30f);
+		bone.transform.localRotation = q;
+		bone.AddComponent<CMirrorQuaternion>().m_Axis = CMirrorQuaternion.MirrorAxis.X;
+		EngineHost.Frames(2);
+		Assert.Equal(new Quaternion(q.x, -q.y, -q.z, q.w), bone.transform.localRotation);
+	}
+
+	[Fact]
+	public void MirrorQuaternionSwapsWithItsPartner()
+	{
+		Quaternion left = Quaternion.Euler(10f, 0f, 0f), right = Quaternion.Euler(0f, 40f, 0f);
+		GameObject partner = new GameObject("Right");
+		partner.transform.localRotation = right;
+		GameObject bone = new GameObject("Left");
+		bone.transform.localRotation = left;
+		CMirrorQuaternion mirror = bone.AddComponent<CMirrorQuaternion>();
+		mirror.m_SwapWith = partner.transform;
+		mirror.m_Axis = CMirrorQuaternion.MirrorAxis.RY;
+		EngineHost.Frame();
+		Assert.True(Quaternion.Euler(0f, 180f, 0f) * right == bone.transform.localRotation);
+		Assert.True(Quaternion.Euler(0f, 180f, 0f) * left == partner.transform.localRotation);
+	}
+
+	[Fact]
+	public void LoopAnimationReplaysItsStateAtTheEnd()
+	{
+		GameObject go = new GameObject();
+		Animator animator = go.AddComponent<Animator>();
+		go.AddComponent<CLoopAnimation>().m_State = "Waiting";
+		EngineHost.Frames(90);
+		AnimatorStateInfo state = animator.GetCurrentAnimatorStateInfo(0);
+		Assert.True(state.IsName("Waiting"));
+		Assert.InRange(state.normalizedTime, 0.4f, 0.6f);
+		Assert.Equal(1f, animator.GetFloat("SpeedWaiting"));
+	}
+
+	[Fact]
+	public void LoopAnimationAutoStopHaltsAtTheStopTime()
+	{
+		GameObject go = new GameObject();
+		go.SetActive(false);
+		Animator animator = go.AddComponent<Animator>();
+		CLoopAnimation loop = go.AddComponent<CLoopAnimation>();
+		loop.m_AutoStop = true;
+		loop.m_StopTime = 0.5f;
+		animator.SetFloat("SpeedWaiting", 1f);
+		go.SetActive(true);
+		EngineHost.Frames(20);
+		Assert.Equal(1f, animator.GetFloat("SpeedWaiting"));
+		EngineHost.Frames(20);
+		Assert.Equal(0f, animator.GetFloat("SpeedWaiting"));
+	}
+
+	[Fact]
+	public void RenameRenamesTheSubtreeFromItsMenu()
+	{
+		GameObject root = new GameObject("Seat_Root");
+		new GameObject("Seat_Left").transform.SetParent(root.transform);
+		new GameObject("Other").transform.SetParent(root.transform);
+		CRename rename = root.AddComponent<CRename>();
+		rename.m_Find = "Seat";
+		rename.m_Replace = "Chair";
+		string log = CaptureLog(() => EngineHost.InvokeContextMenu(rename, "Rename All"));
+		Assert.Equal(new[] { "Chair_Root", "Chair_Left", "Other" }, new[] { root.name, root.transform.GetChild(0).name, root.transform.GetChild(1).name });
+		Assert.Equal("Renamed 2 GameObjects", log.Trim());
+	}
+
+	[Fact]
+	public void StereoUpmixFillsCentreAndRearChannels()
+	{
+		GameObject listener = new GameObject();
+		listener.AddComponent<AudioListener>();
+		listener.AddComponent<CDspStereoUpmix>();
+		float[] surround = { 1f, 1f, 0f, 0f, 0f, 0f }, quad = { 1f, 0.5f, 0f, 0f };
+		EngineHost.MixAudio(surround, 6);
+		EngineHost.MixAudio(quad, 4);
+		Assert.Equal(new[] { 0.9f, 0.9f, 0.9f, 0f, 0.81f, 0.81f }, surround, new FloatComparer());
+		Assert.Equal(new[] { 0.9f, 0.45f, 0.81f, 0.405f }, quad, new FloatComparer());
+	}
+
+	class FloatComparer : IEqualityComparer<float>
+	{
+		public bool Equals(float a, float b) { return System.Math.Abs(a - b) < 1e-5f; }
+		public int GetHashCode(float f) { return 0; }
+	}
+
+	[Fact]
+	public void MenuCameraSetsRenderSettingsAndRestoresThem()
+	{
+		Material scene = new Material((Shader)null), sky = new Material((Shader)null);
+		RenderSettings.skybox = scene;
+		RenderSettings.ambientIntensity = 1f;
+		RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Flat;
+		GameObject go = new GameObject();
+		go.SetActive(false);
+		CMenuCamera menuCamera = go.AddComponent<CMenuCamera>();
+		menuCamera.m_SkyboxMaterial = sky;
+		menuCamera.m_AmbientIntensity = 0.25f;
+		go.SetActive(true);
+		Assert.Same(sky, RenderSettings.skybox);
+		Assert.Equal(0.25f, RenderSettings.ambientIntensity);
+		Assert.Equal(UnityEngine.Rendering.AmbientMode.Skybox, RenderSettings.ambientMode);
+		menuCamera.enabled = false;
+		Assert.Same(scene, RenderSettings.skybox);
+		Assert.Equal(1f, RenderSettings.ambientIntensity);
+		Assert.Equal(UnityEngine.Rendering.AmbientMode.Flat, RenderSettings.ambientMode);
+	}
+
+	[Fact]
+	public void MenuObject3dHidesTheFrameAfterTheLastEnableVisible()
+	{
+		GameObject go = new GameObject();
+		CMenuObject3d menuObject = go.AddComponent<CMenuObject3d>();
+		EngineHost.Frame();
+		Assert.False(go.activeSelf);
+		Assert.True(menuObject.EnableVisible());
+		EngineHost.Frame();
+		Assert.True(go.activeSelf);
+		Assert.False(menuObject.EnableVisible());
+		EngineHost.Frame();
+		Assert.True(go.activeSelf);
+		EngineHost.Frame();
+		Assert.False(go.activeSelf);
+	}
+
+	[Fact]
+	public void GammaCorrectionPassesItsGammaToItsMaterial()
+	{
+		GameObject go = new GameObject();
+		go.SetActive(false);
+		go.AddComponent<Camera>();
+		go.AddComponent<CGammaCorrection>().m_Gamma = 2.2f;
+		go.SetActive(true);
+		EngineHost.Frame();
+		Material material = (Material)Resources.Load("Materials/GammaCorrection");
+		Assert.Equal(2.2f, material.GetFloat("_Gamma"));
+		Assert.Equal("Hidden/GammaCorrection", material.shader.name);
+	}
+
+	[Fact]
+	public void IsVisibleFollowsTheRenderer()
+	{
+		new GameObject("Camera").AddComponent<Camera>();
+		GameObject go = new GameObject();
+		MeshRenderer renderer = go.AddComponent<MeshRenderer>();
+		CIsVisible isVisible = go.AddComponent<CIsVisible>();
+		EngineHost.Frame();
+		Assert.True(isVisible.m_Visible);
+		renderer.enabled = false;
+		EngineHost.Frame();
+		Assert.False(isVisible.m_Visible);
+	}
+
+	[Fact]
+	public void ShowClosestPointFindsThePointOnBoxOrSphere()
+	{
+		GameObject box = new GameObject();
+		box.transform.position = new Vector3(0f, 1f, 0f);
+		box.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
+		CShowClosestPoint onBox = box.AddComponent<CShowClosestPoint>();
+		onBox.m_Location = new Vector3(5f, 1.5f, 0f);
+		GameObject sphere = new GameObject();
+		sphere.AddComponent<SphereCollider>().radius = 2f;
+		CShowClosestPoint onSphere = sphere.AddComponent<CShowClosestPoint>();
+		onSphere.m_Location = new Vector3(0f, 0f, -10f);
+		EngineHost.DrawGizmos();
+		Assert.Equal(new Vector3(1f, 1.5f, 0f), onBox.m_ClosestPoint);
+		Assert.Equal(new Vector3(0f, 0f, -2f), onSphere.m_ClosestPoint);
+	}
 }
