@@ -12,6 +12,11 @@ namespace UnityEngine
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
         public Component GetComponent(System.Type type) { return m_GameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
+        public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return m_GameObject.GetComponentsInChildren<T>(includeInactive); }
+        public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
+        public bool CompareTag(string tag) { return m_GameObject.CompareTag(tag); }
+        public void SendMessage(string methodName, object value = null) { m_GameObject.SendMessage(methodName, value); }
     }
 
     public class Behaviour : Component

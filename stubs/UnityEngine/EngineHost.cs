@@ -54,6 +54,8 @@ namespace UnityEngine
             s_PendingScene = null;
             s_SceneName = "";
             Time.Reset();
+            Input.Reset();
+            GUI.Reset();
             Application.dataPath = null;
         }
 
@@ -82,9 +84,11 @@ namespace UnityEngine
                     animator.Advance(Time.deltaTime);
             Broadcast("LateUpdate");
             Render();
-            ScreenTexts.Clear();
-            Broadcast("OnGUI");
+            RunGui();
             ResumeCoroutines(Coroutine.Wait.EndOfFrame);
+            foreach (AudioSource source in Live<AudioSource>())
+                source.Advance(Time.unscaledDeltaTime);
+            Input.EndFrame();
             s_Coroutines.RemoveAll(c => c.m_Done);
             foreach (Object obj in s_PendingDestroy.ToArray())
                 DestroyNow(obj);
@@ -92,6 +96,56 @@ namespace UnityEngine
             if (s_QuitRequested)
                 Quit();
         }
+
+        /// <summary>OnGUI runs once for each key pressed this frame (a KeyDown event), then once for the repaint.</summary>
+        static void RunGui()
+        {
+            List<Event> events = new List<Event>();
+            foreach (KeyCode key in Input.s_Held)
+                if (key < KeyCode.Mouse0 && !Input.s_HeldBefore.Contains(key))
+                    events.Add(new Event { type = EventType.KeyDown, keyCode = key });
+            foreach (char c in Input.s_Typed)
+                events.Add(new Event { type = EventType.KeyDown, character = c });
+            foreach (Event e in events)
+            {
+                e.mousePosition = new Vector2(Input.s_MousePosition.x, Screen.height - Input.s_MousePosition.y);
+                Event.current = e;
+                Broadcast("OnGUI");
+            }
+            ScreenTexts.Clear();
+            Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(Input.s_MousePosition.x, Screen.height - Input.s_MousePosition.y) };
+            Broadcast("OnGUI");
+            Event.current = null;
+        }
+
+        /// <summary>The data folder (Application.dataPath).</summary>
+        public static string DataPath { get { return Application.dataPath; } set { Application.dataPath = value; } }
+
+        /// <summary>The user's folder (Application.persistentDataPath).</summary>
+        public static string PersistentDataPath { get { return Application.persistentDataPath; } set { Application.persistentDataPath = value; } }
+
+        /// <summary>Presses or releases a key or mouse button (KeyCode.Mouse0...).</summary>
+        public static void SetKey(KeyCode key, bool down)
+        {
+            if (down)
+                Input.s_Held.Add(key);
+            else
+                Input.s_Held.Remove(key);
+        }
+
+        /// <summary>Types text: Input.inputString and one KeyDown event per character in the next frame.</summary>
+        public static void TypeText(string text) { Input.s_Typed += text; }
+
+        /// <summary>Moves the mouse to a screen position (pixels, origin at the bottom left, as the engine's).</summary>
+        public static void SetMousePosition(Vector2 position) { Input.s_MousePosition = position; }
+
+        public static void Scroll(float delta) { Input.s_ScrollDelta.y += delta; }
+
+        /// <summary>Sets a named input axis (legacy joystick axes).</summary>
+        public static void SetAxis(string axisName, float value) { Input.s_Axes[axisName] = value; }
+
+        /// <summary>The joysticks that the engine's legacy input sees, by name.</summary>
+        public static List<string> JoystickNames { get { return Input.s_Joysticks; } }
 
         /// <summary>Quits as closing the window does: OnApplicationQuit, then every object is destroyed.</summary>
         public static void Quit()

@@ -11,8 +11,18 @@ namespace UnityEngine
         public Matrix4x4 transform;
     }
 
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+
+    public struct BoneWeight
+    {
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0, weight1, weight2, weight3;
+    }
+
     public sealed class Mesh : Object
     {
+        BoneWeight[] m_BoneWeights = new BoneWeight[0];
+        Matrix4x4[] m_Bindposes = new Matrix4x4[0];
         Vector3[] m_Vertices = new Vector3[0];
         Vector3[] m_Normals = new Vector3[0];
         Vector4[] m_Tangents = new Vector4[0];
@@ -30,7 +40,7 @@ namespace UnityEngine
             set
             {
                 m_Vertices = (Vector3[])value.Clone();
-                Fit(ref m_Normals); Fit(ref m_Tangents); Fit(ref m_Uv); Fit(ref m_Uv2); Fit(ref m_Colors);
+                Fit(ref m_Normals); Fit(ref m_Tangents); Fit(ref m_Uv); Fit(ref m_Uv2); Fit(ref m_Colors); Fit(ref m_BoneWeights);
             }
         }
 
@@ -45,6 +55,8 @@ namespace UnityEngine
         public Vector2[] uv { get { return (Vector2[])m_Uv.Clone(); } set { m_Uv = (Vector2[])value.Clone(); } }
         public Vector2[] uv2 { get { return (Vector2[])m_Uv2.Clone(); } set { m_Uv2 = (Vector2[])value.Clone(); } }
         public Color[] colors { get { return (Color[])m_Colors.Clone(); } set { m_Colors = (Color[])value.Clone(); } }
+        public BoneWeight[] boneWeights { get { return (BoneWeight[])m_BoneWeights.Clone(); } set { m_BoneWeights = (BoneWeight[])value.Clone(); } }
+        public Matrix4x4[] bindposes { get { return (Matrix4x4[])m_Bindposes.Clone(); } set { m_Bindposes = (Matrix4x4[])value.Clone(); } }
         public int vertexCount { get { return m_Vertices.Length; } }
 
         public int subMeshCount
@@ -82,6 +94,14 @@ namespace UnityEngine
             m_SubMeshes[submesh] = (int[])triangles.Clone();
             if (calculateBounds)
                 RecalculateBounds();
+        }
+
+        /// <summary>Only triangle lists are kept: other topologies are refused as the stand-in cannot draw them.</summary>
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
+        {
+            if (topology != MeshTopology.Triangles)
+                throw new System.NotSupportedException("Mesh topology " + topology);
+            SetTriangles(indices, submesh);
         }
 
         public void RecalculateBounds()

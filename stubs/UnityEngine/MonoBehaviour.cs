@@ -92,6 +92,8 @@ namespace UnityEngine
                 return;
             }
             object current = m_Routine.Current;
+            if (current is AsyncOperation operation)
+                current = operation.WaitUntilDone();
             switch (current)
             {
                 case WaitForSeconds w:

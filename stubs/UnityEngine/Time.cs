@@ -10,6 +10,8 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get { return unscaledTime; } }
         public static int frameCount { get; private set; }
+        public static float fixedDeltaTime = 0.02f;
+        public static float fixedTime { get { return time; } }
 
         internal static void Advance(float step)
         {
@@ -23,6 +25,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             timeScale = 1f;
+            fixedDeltaTime = 0.02f;
             deltaTime = unscaledDeltaTime = time = unscaledTime = 0f;
             frameCount = 0;
         }
