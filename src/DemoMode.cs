@@ -1,0 +1,5 @@
+public enum DemoMode
+{
+	gjt = 0,
+	gjv = 1,
+}

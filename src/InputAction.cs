@@ -1,0 +1,4 @@
+public enum InputAction
+{
+	Cancel = 0,
+}

@@ -1,0 +1,50 @@
+/// <summary>
+/// Three fixed-point numbers (bn is the third), indexed 0 to 2.
+/// </summary>
+public struct VectorValue
+{
+	public FixedPoint x;
+	public FixedPoint y;
+	public FixedPoint bn;
+
+	public VectorValue(FixedPoint x, FixedPoint y, FixedPoint bn)
+	{
+		this.x = x;
+		this.y = y;
+		this.bn = bn;
+	}
+
+	public FixedPoint this[int index]
+	{
+		get
+		{
+			switch (index)
+			{
+			case 0:
+				return x;
+			case 1:
+				return y;
+			case 2:
+				return bn;
+			}
+			throw new System.IndexOutOfRangeException("Index " + index + " for VectorValue is out of range");
+		}
+		set
+		{
+			switch (index)
+			{
+			case 0:
+				x = value;
+				break;
+			case 1:
+				y = value;
+				break;
+			case 2:
+				bn = value;
+				break;
+			default:
+				throw new System.IndexOutOfRangeException("Index " + index + " for VectorValue is out of range");
+			}
+		}
+	}
+}

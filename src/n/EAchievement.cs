@@ -1,0 +1,9 @@
+namespace n
+{
+	/// <summary>
+	/// Steam achievements, by their index in the achievement names given to SteamStats.Initialize.
+	/// </summary>
+	public enum EAchievement
+	{
+	}
+}
