@@ -598,7 +598,7 @@ public class CGameSys : MonoBehaviour
         m_MeshLod = GameUtils.Config.GetInt("3dEngine", "MeshLOD", 0, true);
 
         // Mod Download
-        m_Modded = ModFile.ModList != null && ModFile.ModList.ghf > 0 || ModFile.ModFolders != null && ModFile.ModFolders.Length > 0;
+        m_Modded = ModFile.ModList != null && ModFile.ModList.Count > 0 || ModFile.ModFolders != null && ModFile.ModFolders.Length > 0;
 
         if (ModFile.FileExists(m_DataFolder + "Menu", true))
         {
@@ -758,7 +758,7 @@ public class CGameSys : MonoBehaviour
         if (m_GameNameNoVersion.Length == 0)
         {
             InitMenus(fGameInit, true);
-            m_Menu = MenuScreen.dpz;
+            m_Menu = MenuScreen.None;
         }
         else
         {
@@ -815,7 +815,7 @@ public class CGameSys : MonoBehaviour
     }
     void OnSteamReviewPageLoaded(UnityEngine.Networking.UnityWebRequest aWWW)
     {
-        if (WebRequestHelper.dgb(aWWW) == false)
+        if (WebRequestHelper.HasError(aWWW) == false)
         {
             bool bNegLast = false;
 
@@ -875,7 +875,7 @@ public class CGameSys : MonoBehaviour
     // Configurable entry key search
     public static bool ReplaceJoyBinding(string section, string entry, string lookVal, string setVal, string[] aTable = null, bool forceReset = false)
     {
-        ButtonId actionIndex = ButtonId.gid;
+        ButtonId actionIndex = ButtonId.Up;
 
         if( aTable == null )
             aTable = m_pJoyIniString;
@@ -895,7 +895,7 @@ public class CGameSys : MonoBehaviour
         bool cIsJoystickExEx = (int)actionIndex >= 21;
         bool cIsOrientedButton = (int)actionIndex >= 8 && (int)actionIndex <= 11;
 
-        ButtonId cBegin = ButtonId.gid;
+        ButtonId cBegin = ButtonId.Up;
         bool changed = false;
         // Each action group searches only its own part of the table: joystick actions up to 14,
         // oriented buttons up to 24, extended actions from 42 to the end, everything else up to
@@ -949,7 +949,7 @@ public class CGameSys : MonoBehaviour
 
         DebugAssert.Assert(false, "CGameTe. should be called instead !");
 
-        if (aActionIndex == ButtonId.bcd || aActionIndex == ButtonId.gic)
+        if (aActionIndex == ButtonId.Left || aActionIndex == ButtonId.Right)
         {
             value |= InputSlot.ButtonFlags.gxz;
         }
@@ -1006,10 +1006,10 @@ public class CGameSys : MonoBehaviour
         {
             case InputIndex.gjf:      // Mouse
                 {
-                    aCTI.SetAxisBinding(0, "Mouse Y",  true, GetButtonFlags(ButtonId.gid), 0);   // Up
-                    aCTI.SetAxisBinding(1, "Mouse Y",  false, GetButtonFlags(ButtonId.gie), 0);   // Down
-                    aCTI.SetAxisBinding(2, "Mouse X",  true, GetButtonFlags(ButtonId.bcd), 0);   // Left
-                    aCTI.SetAxisBinding(3, "Mouse X",  false, GetButtonFlags(ButtonId.gic), 0);   // Right
+                    aCTI.SetAxisBinding(0, "Mouse Y",  true, GetButtonFlags(ButtonId.Up), 0);   // Up
+                    aCTI.SetAxisBinding(1, "Mouse Y",  false, GetButtonFlags(ButtonId.Down), 0);   // Down
+                    aCTI.SetAxisBinding(2, "Mouse X",  true, GetButtonFlags(ButtonId.Left), 0);   // Left
+                    aCTI.SetAxisBinding(3, "Mouse X",  false, GetButtonFlags(ButtonId.Right), 0);   // Right
 
                     // Mouse buttons 0, 1 and 3 plus 4 are bound to actions 4-7, and button 2 is
                     // skipped. Example: i=2 maps to button 3.
@@ -1204,7 +1204,7 @@ public class CGameSys : MonoBehaviour
 
         RefreshControllerList();
 
-        if (m_Menu == MenuScreen.dpz
+        if (m_Menu == MenuScreen.None
             && MenuManager.IsInGameMenu == false
             && CTooInterface.JoystickFallback == 1 )
         {
@@ -1344,7 +1344,7 @@ public class CGameSys : MonoBehaviour
             m_pInput[c] = m_pAttachedInput[useController];
         }
 
-        if (m_Menu != MenuScreen.dpz)
+        if (m_Menu != MenuScreen.None)
             ApplyDeadZones(-1f);
 
         RefreshControllerList();
@@ -1363,7 +1363,7 @@ public class CGameSys : MonoBehaviour
         {
             c.Entry2 = GetOrCreateIniEntry(c.SectionName, c.KeyName, 0);
 
-            c = c.ghd as CIniEntry;
+            c = c.Next as CIniEntry;
         }
     }
     public static void InitSound()
@@ -1395,7 +1395,7 @@ public class CGameSys : MonoBehaviour
         {
             if (m_MusicOn)
             {
-                if (m_CurrentMusic != MusicTrack.ve)
+                if (m_CurrentMusic != MusicTrack.None)
                     PlayMusic(m_CurrentMusic, m_MusicLoop);
             }
             else
@@ -1521,7 +1521,7 @@ public class CGameSys : MonoBehaviour
         }
 
         if (m_MusicOn
-            && m_CurrentMusic != MusicTrack.ve
+            && m_CurrentMusic != MusicTrack.None
             && SoundManager.IsMusicPlaying() == false)
         {
             ResumeMusic(m_CurrentMusic);
@@ -1626,7 +1626,7 @@ public class CGameSys : MonoBehaviour
     {
         // An INI with no sections has never been written, so it is replaced by a full copy of
         // Default.ini and reloaded. In that case no merge happens.
-        if( GameUtils.Config.SectionList.ghf == 0 )   // The player INI file had never been written to before.
+        if( GameUtils.Config.SectionList.Count == 0 )   // The player INI file had never been written to before.
         {
             ModFile file = ModFile.CreateTextFile(ModFile.ResolvePath(GameUtils.Config.FilePath, true), true);
 
@@ -1669,9 +1669,9 @@ public class CGameSys : MonoBehaviour
                     if (iniSection == null || !iniSection.IsReplaced)
                         default_value_was_added = true;
                 }
-                e = (IniFile.CEntry)e.ghd;
+                e = (IniFile.CEntry)e.Next;
             }
-            ki = ki.ghc as IniFile.CSection;
+            ki = ki.Previous as IniFile.CSection;
         }
 
         default_value_was_added |= m_pCurrent.ApplyDefaultOverrides(dfob);
@@ -1730,7 +1730,7 @@ public class CGameSys : MonoBehaviour
                                 nb--;
                         }
                     }
-                    ei = (IniFile.CEntry)ei.ghd;
+                    ei = (IniFile.CEntry)ei.Next;
                 }
             }
 
@@ -1774,7 +1774,7 @@ public class CGameSys : MonoBehaviour
         CMenu m = MenuManager.FindMenu(menuTodo);
         if (m != null)
         {
-            m_Menu = MenuScreen.dpz;
+            m_Menu = MenuScreen.None;
             // The random state is saved before the menu opens unless the game is paused.
             if (!m_Pause)
                 m_Random.SaveState();
@@ -1977,7 +1977,7 @@ public class CGameSys : MonoBehaviour
             if (withFirstMenu)
             {
                 m_DemoMode = DemoMode.gjt;
-                m_Menu = MenuScreen.dpz;
+                m_Menu = MenuScreen.None;
                 MenuManager.ProcessMenus();
                 m_Active = true;
                 bool startOnDefaultProfile = GameUtils.Config.GetBool("Game", "ProfileStartUp", false);
@@ -2082,13 +2082,13 @@ public class CGameSys : MonoBehaviour
                             MenuItem aFctn = MenuManager.FindItemByName(menuFunctionInitCall);
 
                             if (aFctn != null)
-                                MenuManager.ProcessItemActions(aFctn, ItemSlot.hll, 0, MenuItem.ItemFlag.hru, null, 0);
+                                MenuManager.ProcessItemActions(aFctn, ItemSlot.Any, 0, MenuItem.ItemFlag.OnEnter, null, 0);
                             else
                                 UnityEngine.Debug.LogWarningFormat("Warning: cannot find item '{0}' to init menus of Mod '{1}'\n", menuFunctionInitCall, ModFile.GetFileName(ModDir.RootPath));
                         }
                     }
 
-                    ModDir = ModDir.ghc as WorkshopItem2;
+                    ModDir = ModDir.Previous as WorkshopItem2;
                 }
             }
         }
@@ -2194,7 +2194,7 @@ public class CGameSys : MonoBehaviour
 
         GameUtils.UpdateTimers( m_Active );
 
-        if (m_Menu == MenuScreen.dpz &&
+        if (m_Menu == MenuScreen.None &&
             !MenuManager.ProcessMenus()
             )
         {
@@ -2209,7 +2209,7 @@ public class CGameSys : MonoBehaviour
 
     public void OnGUI()
     {
-        if( m_Menu == MenuScreen.dpz && !m_pMenuManager.RenderMenus() )
+        if( m_Menu == MenuScreen.None && !m_pMenuManager.RenderMenus() )
         {
             if( MenuManager.CurrentMenu == null || MenuManager.IsAlternateMode() )
             {
@@ -2297,7 +2297,7 @@ public class CGameSys : MonoBehaviour
         {
             ModDir.SaveDescription();
 
-            ModDir = ModDir.ghd as WorkshopItem2;
+            ModDir = ModDir.Next as WorkshopItem2;
         }
 
         m_Quitted = true;

@@ -79,7 +79,7 @@ public class CRemoveBones : MonoBehaviour
 
 		// Keeps existing entries (and their m_To settings) by copying them over before
 		// repopulating; entries beyond the new count are dropped.
-		CRemapBone[] remap = ObjectPool.chq<CRemapBone>(CountBones(m_RootBone), true);
+		CRemapBone[] remap = ObjectPool.CreateArray<CRemapBone>(CountBones(m_RootBone), true);
 		Array.Copy(m_Remap, remap, Mathf.Min(m_Remap.Length, remap.Length));
 		m_Remap = remap;
 
@@ -241,7 +241,7 @@ public class CRemoveBones : MonoBehaviour
 				nBones++;
 		}
 
-		CRemapBone[] newRemap = ObjectPool.chq<CRemapBone>(nBones, true);
+		CRemapBone[] newRemap = ObjectPool.CreateArray<CRemapBone>(nBones, true);
 		nBones = 0;
 		for (int i = 0; i < m_Remap.Length; i++)
 		{

@@ -460,7 +460,7 @@ public static void SetProbeUsageRecursive( this Transform root , UnityEngine.Ren
 /// </summary>
 public static GameObject[] CloneUnderParent( int count , Transform parent )
 {
-    GameObject[] objects = ObjectPool.chq<GameObject>( count , true );
+    GameObject[] objects = ObjectPool.CreateArray<GameObject>( count , true );
 
     if( parent != null )
     {

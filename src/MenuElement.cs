@@ -155,13 +155,13 @@ public partial class MenuElement
 		}
 		else if (hasText)
 		{
-			if ((grf & MenuFlags.gpe) != 0)
+			if ((Flags & MenuFlags.FormatText) != 0)
 			{
 				GuiHelper.crv(out TextExtent, TextOverride);
 			}
 			else
 			{
-				GuiHelper.cru(out TextExtent, (grf & MenuFlags.gpk) != 0, GetFormattedText());
+				GuiHelper.cru(out TextExtent, (Flags & MenuFlags.WordWrap) != 0, GetFormattedText());
 			}
 		}
 		else
@@ -184,7 +184,7 @@ public partial class MenuElement
 		if (hasText && hasImage && text == null)
 		{
 			Bounds.position = -TextExtent;
-			GuiHelper.cru(out TextExtent, (grf & MenuFlags.gpk) != 0, GetFormattedText());
+			GuiHelper.cru(out TextExtent, (Flags & MenuFlags.WordWrap) != 0, GetFormattedText());
 			TextExtent.x = ApplyAlignment(TextExtent.x, GuiHelper.m_Font.joy);
 			TextExtent.y = ApplyAlignment(TextExtent.y, GuiHelper.m_Font.joz);
 			Bounds.position += TextExtent;
@@ -229,9 +229,9 @@ public partial class MenuElement
 			ActiveMenu = this;
 			if (index != 0)
 			{
-				if (ValueSource.ghd != null)
+				if (ValueSource.Next != null)
 				{
-					return (ValueSource.ghd as ConfigNode).AsString();
+					return (ValueSource.Next as ConfigNode).AsString();
 				}
 			}
 			else
@@ -317,18 +317,18 @@ public partial class MenuElement
 		// image.
 		if (Skin.HasRoundCorners())
 		{
-			grf |= MenuFlags.goy;
+			Flags |= MenuFlags.Rounded;
 		}
 		else
 		{
 			// -65 clears only bit 64, which is the round-corner flag set above.
-			grf &= (MenuFlags)(-65);
+			Flags &= (MenuFlags)(-65);
 		}
 	}
 
 	public void RecordBest(Rect rect, Vector2 point, float score)
 	{
-		MenuManager.TriggerMenuAction(ItemSlot.hlr, true, ItemSlot.hln, false);
+		MenuManager.TriggerMenuAction(ItemSlot.Search, true, ItemSlot.Any, false);
 		BestCandidate = this;
 		BestRect = rect;
 		BestPoint = point;
@@ -338,18 +338,18 @@ public partial class MenuElement
 	public void SeekNeighbor(Rect rect)
 	{
 		bool inDirection;
-		switch (grk)
+		switch (PendingAxis)
 		{
-		case InputAxis.gid:
+		case InputAxis.Up:
 			// A candidate counts as lying in the pressed direction only when both its near edge
 			// and its centre are more than one pixel past the current selection's. This keeps
 			// overlapping or adjacent rects from qualifying.
 			inDirection = rect.yMin < SearchBounds.yMin - 1f && rect.center.y < SearchBounds.center.y - 1f;
 			break;
-		case InputAxis.gie:
+		case InputAxis.Down:
 			inDirection = rect.yMax > SearchBounds.yMax + 1f && rect.center.y > SearchBounds.center.y + 1f;
 			break;
-		case InputAxis.bcd:
+		case InputAxis.Left:
 			inDirection = rect.xMin < SearchBounds.xMin - 1f && rect.center.x < SearchBounds.center.x - 1f;
 			break;
 		default:
@@ -358,29 +358,29 @@ public partial class MenuElement
 		}
 		// Elements flagged gpz may still be considered off-axis, but only if a block rule applies
 		// to them (checked below).
-		if (!inDirection && (grf & MenuFlags.gpz) == 0)
+		if (!inDirection && (Flags & MenuFlags.gpz) == 0)
 		{
 			return;
 		}
 		// Directions is indexed by axis value minus one, so the axis enum values 1-4 must match
 		// its up/right/down/left order.
-		Vector2 direction = Directions[(int)grk - 1];
+		Vector2 direction = Directions[(int)PendingAxis - 1];
 		Vector2 origin;
 		Vector2 target;
-		switch (grk)
+		switch (PendingAxis)
 		{
-		case InputAxis.gid:
+		case InputAxis.Up:
 			origin = new Vector2(SearchBounds.center.x, SearchBounds.yMin);
 			// The target is the point on the candidate's facing edge closest to the selection's
 			// centre line. It is clamped to the candidate's span, so a candidate straddling the
 			// centre line uses the centre.
 			target = new Vector2((rect.xMax < SearchBounds.center.x) ? rect.xMax : ((rect.xMin > SearchBounds.center.x) ? rect.xMin : SearchBounds.center.x), rect.yMax);
 			break;
-		case InputAxis.gie:
+		case InputAxis.Down:
 			origin = new Vector2(SearchBounds.center.x, SearchBounds.yMax);
 			target = new Vector2((rect.xMax < SearchBounds.center.x) ? rect.xMax : ((rect.xMin > SearchBounds.center.x) ? rect.xMin : SearchBounds.center.x), rect.yMin);
 			break;
-		case InputAxis.bcd:
+		case InputAxis.Left:
 			origin = new Vector2(SearchBounds.xMin, SearchBounds.center.y);
 			target = new Vector2(rect.xMax, (rect.yMax < SearchBounds.center.y) ? rect.yMax : ((rect.yMin > SearchBounds.center.y) ? rect.yMin : SearchBounds.center.y));
 			break;
@@ -403,10 +403,10 @@ public partial class MenuElement
 		float alignment = Vector2.Dot((rect.center - SearchBounds.center).normalized, direction);
 		bool straight = alignment > 0.9975f;
 		float score;
-		switch (grk)
+		switch (PendingAxis)
 		{
-		case InputAxis.gid:
-		case InputAxis.gie:
+		case InputAxis.Up:
+		case InputAxis.Down:
 		{
 			Vector2 delta = target - origin;
 			// Vertical moves weight sideways drift at 0.475. Horizontal moves weight it at 1.5 and
@@ -443,31 +443,31 @@ public partial class MenuElement
 
 	public bool IsBlocked(Vector2 from, Vector2 to)
 	{
-		if ((grf & MenuFlags.gpz) != 0)
+		if ((Flags & MenuFlags.gpz) != 0)
 		{
-			switch (grk)
+			switch (PendingAxis)
 			{
-			case InputAxis.gid:
+			case InputAxis.Up:
 				// The 0.5 tolerance lets points on the same line pass without being blocked.
-				if ((grf & MenuFlags.gpt) != 0 && to.y < from.y - 0.5f)
+				if ((Flags & MenuFlags.BlockUp) != 0 && to.y < from.y - 0.5f)
 				{
 					return true;
 				}
 				break;
-			case InputAxis.gie:
-				if ((grf & MenuFlags.gpu) != 0 && to.y > from.y + 0.5f)
+			case InputAxis.Down:
+				if ((Flags & MenuFlags.BlockDown) != 0 && to.y > from.y + 0.5f)
 				{
 					return true;
 				}
 				break;
-			case InputAxis.bcd:
-				if ((grf & MenuFlags.gpv) != 0 && to.x < from.x - 0.5f)
+			case InputAxis.Left:
+				if ((Flags & MenuFlags.BlockLeft) != 0 && to.x < from.x - 0.5f)
 				{
 					return true;
 				}
 				break;
 			default:
-				if ((grf & MenuFlags.gpw) != 0 && to.x > from.x + 0.5f)
+				if ((Flags & MenuFlags.BlockRight) != 0 && to.x > from.x + 0.5f)
 				{
 					return true;
 				}
@@ -483,34 +483,34 @@ public partial class MenuElement
 	/// </summary>
 	public void PropagateBlock(MenuElement other)
 	{
-		if ((other.grf & MenuFlags.gpz) == 0)
+		if ((other.Flags & MenuFlags.gpz) == 0)
 		{
 			return;
 		}
-		switch (grk)
+		switch (PendingAxis)
 		{
-		case InputAxis.gid:
-			if ((other.grf & MenuFlags.gpt) != 0)
+		case InputAxis.Up:
+			if ((other.Flags & MenuFlags.BlockUp) != 0)
 			{
-				grf |= MenuFlags.gpt;
+				Flags |= MenuFlags.BlockUp;
 			}
 			break;
-		case InputAxis.gie:
-			if ((other.grf & MenuFlags.gpu) != 0)
+		case InputAxis.Down:
+			if ((other.Flags & MenuFlags.BlockDown) != 0)
 			{
-				grf |= MenuFlags.gpu;
+				Flags |= MenuFlags.BlockDown;
 			}
 			break;
-		case InputAxis.bcd:
-			if ((other.grf & MenuFlags.gpv) != 0)
+		case InputAxis.Left:
+			if ((other.Flags & MenuFlags.BlockLeft) != 0)
 			{
-				grf |= MenuFlags.gpv;
+				Flags |= MenuFlags.BlockLeft;
 			}
 			break;
 		default:
-			if ((other.grf & MenuFlags.gpw) != 0)
+			if ((other.Flags & MenuFlags.BlockRight) != 0)
 			{
-				grf |= MenuFlags.gpw;
+				Flags |= MenuFlags.BlockRight;
 			}
 			break;
 		}
@@ -529,7 +529,7 @@ public partial class MenuElement
 		float savedTextAlpha = 0f;
 		// A skin name that is driven by a value is reloaded only when the name changes. The layout
 		// is then recomputed and restored after drawing.
-		if (NameSource != null && (grf & MenuFlags.gpj) != 0)
+		if (NameSource != null && (Flags & MenuFlags.ImageEx) != 0)
 		{
 			string skinName = NameSource.ToText();
 			if (Skin == null || Skin.ImageName != skinName)
@@ -553,13 +553,13 @@ public partial class MenuElement
 		TextLabel selectedLabel = MenuContext ?? (menu?.SelectedStyle);
 		// Selected state borrows the menu's selected-label style. Elements flagged gov or gox, or
 		// renders flagged gpl, keep their own style.
-		if ((flags & MenuFlags.gpy) != 0 && selectedLabel != null && (grf & (MenuFlags.gov | MenuFlags.gox)) == 0 && (flags & MenuFlags.gpl) == 0)
+		if ((flags & MenuFlags.gpy) != 0 && selectedLabel != null && (Flags & (MenuFlags.NoFontChange | MenuFlags.OnlyBgChange)) == 0 && (flags & MenuFlags.gpl) == 0)
 		{
 			selectedLabel.FontStyle.CopyStyle(selectedLabel);
 			selectedLabel.FontStyle.CachedTexture = selectedLabel.Texture;
 			GUIStyle savedGuiStyle = selectedLabel.FontStyle.GuiStyle;
 			selectedLabel.FontStyle.GuiStyle = ActiveStyle.GuiStyle;
-			if ((grf & MenuFlags.gow) != 0 || TextSource == null)
+			if ((Flags & MenuFlags.NoFontSizeChange) != 0 || TextSource == null)
 			{
 				selectedLabel.FontStyle.Width = BaseStyle.Width;
 				selectedLabel.FontStyle.Height = BaseStyle.Height;
@@ -579,7 +579,7 @@ public partial class MenuElement
 		else
 		{
 			ActiveStyle.CopyStyle(BaseStyle);
-			if ((flags & MenuFlags.gpy) != 0 && (grf & MenuFlags.gox) != 0 && selectedLabel != null && selectedLabel.Texture != null)
+			if ((flags & MenuFlags.gpy) != 0 && (Flags & MenuFlags.OnlyBgChange) != 0 && selectedLabel != null && selectedLabel.Texture != null)
 			{
 				ActiveStyle.CachedTexture = selectedLabel.Texture;
 			}
@@ -588,13 +588,13 @@ public partial class MenuElement
 				ActiveStyle.CachedTexture = BaseBackground;
 			}
 			GuiHelper.cpa(ActiveStyle);
-			if ((ValueSource != null && 0 != (int)GuiHelper.m_Font.joy) || (flags & MenuFlags.gou) != 0)
+			if ((ValueSource != null && 0 != (int)GuiHelper.m_Font.joy) || (flags & MenuFlags.Forced) != 0)
 			{
 				UpdateLayout(null, false);
 			}
 		}
 		position += Origin;
-		if ((grf & MenuFlags.gpg) != 0 && AnimationTimer != null)
+		if ((Flags & MenuFlags.TimeAlpha) != 0 && AnimationTimer != null)
 		{
 			float duration = (float)AnimationTimer.GetFloat(1);
 			// Time left in the fade: start time (entry 0) plus duration (entry 1) minus now.
@@ -620,20 +620,20 @@ public partial class MenuElement
 		}
 		Rect rect = Bounds;
 		rect.position += position;
-		if (NameSource != null && 0 == (grf & MenuFlags.gpj))
+		if (NameSource != null && 0 == (Flags & MenuFlags.ImageEx))
 		{
 			UpdateModelView(position);
 		}
 		if (Skin != null)
 		{
 			image = Skin;
-			if ((flags & MenuFlags.gpy) != 0 || (HoverSkin != null && MenuManager.IsCurrentRender && 0 == (flags & MenuFlags.gpa) && 0 == (grf & MenuFlags.gpr) && rect.Contains(MenuManager.LastMousePos)))
+			if ((flags & MenuFlags.gpy) != 0 || (HoverSkin != null && MenuManager.IsCurrentRender && 0 == (flags & MenuFlags.Selectable) && 0 == (Flags & MenuFlags.gpr) && rect.Contains(MenuManager.LastMousePos)))
 			{
 				if (HoverSkin != null)
 				{
 					image = HoverSkin;
 				}
-				else if (0 == (grf & MenuFlags.goz) && MenuManager.ExtraTexture != null && 0 == (grf & MenuFlags.goy))
+				else if (0 == (Flags & MenuFlags.NoImageSelected) && MenuManager.ExtraTexture != null && 0 == (Flags & MenuFlags.Rounded))
 				{
 					usesHoverTexture = true;
 					image = MenuManager.ExtraTexture;
@@ -644,7 +644,7 @@ public partial class MenuElement
 			{
 				image.Draw(rect, this);
 			}
-			if (link == null && 0 == (grf & MenuFlags.gpm))
+			if (link == null && 0 == (Flags & MenuFlags.NoRenderPosUpdate))
 			{
 				MenuManager.ItemOffsetXEntry.cjx(rect.xMax - start.x);
 				MenuManager.ItemOffsetYEntry.cjx(rect.yMax - start.y);
@@ -671,7 +671,7 @@ public partial class MenuElement
 		}
 		if ((flags & MenuFlags.gpy) != 0 && 0 == (flags & MenuFlags.gpq))
 		{
-			if ((grf & MenuFlags.gpi) != 0)
+			if ((Flags & MenuFlags.Vertical) != 0)
 			{
 				if (MenuManager.LastMousePos.y >= rect.y && MenuManager.LastMousePos.y <= rect.yMax)
 				{
@@ -690,7 +690,7 @@ public partial class MenuElement
 			}
 		}
 		bool hasText = HasText();
-		if (hasText || ((flags & MenuFlags.gpy) != 0 && (Skin != null || (!hasText && (grf & MenuFlags.goz) != 0))))
+		if (hasText || ((flags & MenuFlags.gpy) != 0 && (Skin != null || (!hasText && (Flags & MenuFlags.NoImageSelected) != 0))))
 		{
 			float fontWidth = GuiHelper.m_Font.Width;
 			bool autoShrink = GuiHelper.m_AutoShrinkText;
@@ -707,11 +707,11 @@ public partial class MenuElement
 					GuiHelper.m_Font.BackgroundColor.a = 0f;
 				}
 				GuiHelper.crx(position);
-				GuiHelper.Print(GetFormattedText(), (grf & MenuFlags.gpk) != 0, true, ContentWidth);
+				GuiHelper.Print(GetFormattedText(), (Flags & MenuFlags.WordWrap) != 0, true, ContentWidth);
 				Vector2 textSize = GuiHelper.m_TextZone.size;
 				MenuManager.CaretXEntry.cjx(GuiHelper.m_TextPos.x - start.x);
 				MenuManager.CaretYEntry.cjx(GuiHelper.m_TextPos.y - start.y);
-				if (link == null && image == null && 0 == (grf & MenuFlags.gpm))
+				if (link == null && image == null && 0 == (Flags & MenuFlags.NoRenderPosUpdate))
 				{
 					MenuManager.ItemOffsetXEntry.cjx(position.x + textSize.x + GuiHelper.m_Font.Layout.ijm - start.x);
 					MenuManager.ItemOffsetYEntry.cjx(position.y + textSize.y + GuiHelper.m_Font.Layout.ijn - start.y);
@@ -724,7 +724,7 @@ public partial class MenuElement
 					rect.yMax = position.y + textSize.y + GuiHelper.m_Font.Layout.ijn;
 				}
 			}
-			if ((flags & MenuFlags.gpy) != 0 && (hasText || !usesHoverTexture || (flags & MenuFlags.got) != 0) && SecondaryLink == null && 0 == (grf & MenuFlags.gph))
+			if ((flags & MenuFlags.gpy) != 0 && (hasText || !usesHoverTexture || (flags & MenuFlags.FocusedAlt) != 0) && SecondaryLink == null && 0 == (Flags & MenuFlags.NoSymbolSelected))
 			{
 				float fontHeight = GuiHelper.m_Font.Height;
 				float left = rect.x;
@@ -738,9 +738,9 @@ public partial class MenuElement
 				GuiHelper.m_Font.Height *= symbolScale;
 				string firstArrow;
 				string secondArrow;
-				if (0 != (grf & MenuFlags.gpi))
+				if (0 != (Flags & MenuFlags.Vertical))
 				{
-					if ((flags & MenuFlags.got) != 0)
+					if ((flags & MenuFlags.FocusedAlt) != 0)
 					{
 						secondArrow = MenuManager.ArrowDownText;
 						firstArrow = MenuManager.ArrowUpText;
@@ -767,7 +767,7 @@ public partial class MenuElement
 				}
 				else
 				{
-					if ((flags & MenuFlags.got) != 0)
+					if ((flags & MenuFlags.FocusedAlt) != 0)
 					{
 						secondArrow = MenuManager.ArrowRightText;
 						firstArrow = MenuManager.ArrowLeftText;
@@ -802,12 +802,12 @@ public partial class MenuElement
 			GuiHelper.m_AutoShrinkText = autoShrink;
 			GuiHelper.m_Font.Width = fontWidth;
 		}
-		if ((grf & MenuFlags.gpp) != 0 && (flags & MenuFlags.gpa) != 0)
+		if ((Flags & MenuFlags.gpp) != 0 && (flags & MenuFlags.Selectable) != 0)
 		{
 			// -8 clears the three low flag bits before the arrow-specific flags are added. gpq
 			// stops the arrows from writing the analog value.
 			MenuFlags arrowFlags = (flags & (MenuFlags)(-8)) | MenuFlags.gpq;
-			if ((grf & MenuFlags.gpi) != 0)
+			if ((Flags & MenuFlags.Vertical) != 0)
 			{
 				MenuElement upArrow = MenuManager.ArrowUpItem.Display;
 				MenuElement downArrow = MenuManager.ArrowDownItem.Display;
@@ -818,20 +818,20 @@ public partial class MenuElement
 				downAnchor.x = upAnchor.x;
 				downAnchor.y = rect.yMax;
 				float width = rect.width;
-				if ((grf & MenuFlags.gpn) != 0)
+				if ((Flags & MenuFlags.ArrowBack) != 0)
 				{
 					upArrow.Bounds.height = width / upArrow.AspectRatio;
 					upArrow.Bounds.width = width;
 					rect.yMin -= upArrow.Bounds.height;
 				}
-				if ((grf & MenuFlags.gpo) != 0)
+				if ((Flags & MenuFlags.ArrowForward) != 0)
 				{
 					downArrow.Bounds.height = width / downArrow.AspectRatio;
 					downArrow.Bounds.width = width;
 					rect.height += downArrow.Bounds.height;
 				}
 				bool insideRect = rect.Contains(MenuManager.LastMousePos);
-				if ((grf & MenuFlags.gpn) != 0)
+				if ((Flags & MenuFlags.ArrowBack) != 0)
 				{
 					upArrow.ActiveStyle.CopyStyle(upArrow.BaseStyle);
 					GuiHelper.cpa(upArrow.ActiveStyle);
@@ -840,7 +840,7 @@ public partial class MenuElement
 					upRect.position += upAnchor + upArrow.Origin;
 					// Inside the combined rect, the half nearest an arrow selects that arrow, or
 					// the whole rect does when only one arrow is shown.
-					if (upRect.Contains(MenuManager.LastMousePos) || (insideRect && ((grf & MenuFlags.gpo) == 0 || MenuManager.LastMousePos.y < rect.y + rect.height * 0.5f)))
+					if (upRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowForward) == 0 || MenuManager.LastMousePos.y < rect.y + rect.height * 0.5f)))
 					{
 						MenuManager.HoverRect = upRect;
 						arrowFlags |= MenuFlags.gpy;
@@ -851,14 +851,14 @@ public partial class MenuElement
 					}
 					upArrow.Render(menu, upAnchor, arrowFlags);
 				}
-				if ((grf & MenuFlags.gpo) != 0)
+				if ((Flags & MenuFlags.ArrowForward) != 0)
 				{
 					downArrow.ActiveStyle.CopyStyle(downArrow.BaseStyle);
 					GuiHelper.cpa(downArrow.ActiveStyle);
 					downArrow.UpdateLayout();
 					Rect downRect = downArrow.Bounds;
 					downRect.position += downAnchor + downArrow.Origin;
-					if (downRect.Contains(MenuManager.LastMousePos) || (insideRect && ((grf & MenuFlags.gpn) == 0 || MenuManager.LastMousePos.y > rect.y + rect.height * 0.5f)))
+					if (downRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowBack) == 0 || MenuManager.LastMousePos.y > rect.y + rect.height * 0.5f)))
 					{
 						MenuManager.FocusRect = downRect;
 						arrowFlags |= MenuFlags.gpy;
@@ -887,27 +887,27 @@ public partial class MenuElement
 				rightAnchor.x = rect.xMax;
 				rightAnchor.y = leftAnchor.y;
 				float height = rect.height;
-				if ((grf & MenuFlags.gpn) != 0)
+				if ((Flags & MenuFlags.ArrowBack) != 0)
 				{
 					leftArrow.Bounds.height = height;
 					leftArrow.Bounds.width = height * leftArrow.AspectRatio;
 					rect.xMin -= leftArrow.Bounds.width;
 				}
-				if ((grf & MenuFlags.gpo) != 0)
+				if ((Flags & MenuFlags.ArrowForward) != 0)
 				{
 					rightArrow.Bounds.height = height;
 					rightArrow.Bounds.width = height * rightArrow.AspectRatio;
 					rect.width += rightArrow.Bounds.width;
 				}
 				bool insideRect = rect.Contains(MenuManager.LastMousePos);
-				if ((grf & MenuFlags.gpn) != 0)
+				if ((Flags & MenuFlags.ArrowBack) != 0)
 				{
 					leftArrow.ActiveStyle.CopyStyle(leftArrow.BaseStyle);
 					GuiHelper.cpa(leftArrow.ActiveStyle);
 					leftArrow.UpdateLayout();
 					Rect leftRect = leftArrow.Bounds;
 					leftRect.position += leftAnchor + leftArrow.Origin;
-					if (leftRect.Contains(MenuManager.LastMousePos) || (insideRect && ((grf & MenuFlags.gpo) == 0 || MenuManager.LastMousePos.x < rect.x + rect.width * 0.5f)))
+					if (leftRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowForward) == 0 || MenuManager.LastMousePos.x < rect.x + rect.width * 0.5f)))
 					{
 						MenuManager.HoverRect = leftRect;
 						arrowFlags |= MenuFlags.gpy;
@@ -916,21 +916,21 @@ public partial class MenuElement
 					{
 						arrowFlags |= MenuFlags.gpy;
 					}
-					InputAxis savedAxis = grk;
+					InputAxis savedAxis = PendingAxis;
 					// Axis il disables neighbour search while drawing arrow widgets; the real axis
 					// is restored afterwards.
-					grk = InputAxis.il;
+					PendingAxis = InputAxis.None;
 					leftArrow.Render(menu, leftAnchor, arrowFlags);
-					grk = savedAxis;
+					PendingAxis = savedAxis;
 				}
-				if ((grf & MenuFlags.gpo) != 0)
+				if ((Flags & MenuFlags.ArrowForward) != 0)
 				{
 					rightArrow.ActiveStyle.CopyStyle(rightArrow.BaseStyle);
 					GuiHelper.cpa(rightArrow.ActiveStyle);
 					rightArrow.UpdateLayout();
 					Rect rightRect = rightArrow.Bounds;
 					rightRect.position += rightAnchor + rightArrow.Origin;
-					if (rightRect.Contains(MenuManager.LastMousePos) || (insideRect && ((grf & MenuFlags.gpn) == 0 || MenuManager.LastMousePos.x > rect.x + rect.width * 0.5f)))
+					if (rightRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowBack) == 0 || MenuManager.LastMousePos.x > rect.x + rect.width * 0.5f)))
 					{
 						MenuManager.FocusRect = rightRect;
 						arrowFlags |= MenuFlags.gpy;
@@ -943,10 +943,10 @@ public partial class MenuElement
 					{
 						arrowFlags &= (MenuFlags)(-4);
 					}
-					InputAxis savedAxis = grk;
-					grk = InputAxis.il;
+					InputAxis savedAxis = PendingAxis;
+					PendingAxis = InputAxis.None;
 					rightArrow.Render(menu, rightAnchor, arrowFlags);
-					grk = savedAxis;
+					PendingAxis = savedAxis;
 				}
 			}
 		}
@@ -975,7 +975,7 @@ public partial class MenuElement
 				HasSearchBounds = true;
 			}
 		}
-		else if (InputAxis.il != grk && MenuManager.IsCurrentRender && (flags & MenuFlags.gpa) != 0)
+		else if (InputAxis.None != PendingAxis && MenuManager.IsCurrentRender && (flags & MenuFlags.Selectable) != 0)
 		{
 			SeekNeighbor(rect);
 		}
@@ -1113,7 +1113,7 @@ public partial class MenuElement
 			bool hovered = rect.Contains(MenuManager.LastMousePos);
 			if (!hovered)
 			{
-				C3dMenuObject connected = MenuItem.CurrentItem.GetConnected3dObject(ItemSlot.hll);
+				C3dMenuObject connected = MenuItem.CurrentItem.GetConnected3dObject(ItemSlot.Any);
 				if ((bool)connected)
 				{
 					hovered = connected.m_MouseIn;
@@ -1127,7 +1127,7 @@ public partial class MenuElement
 					// -2 reports plain hover. Once a redraw was requested, the result is -1 or 1
 					// depending on which half of the rect the mouse is in.
 					result = -2;
-					if (HasSecondaryText() && MenuManager.EditorItem != null && 0 == (flags & MenuFlags.gpa) && 0 != (grf & MenuFlags.gpd))
+					if (HasSecondaryText() && MenuManager.EditorItem != null && 0 == (flags & MenuFlags.Selectable) && 0 != (Flags & MenuFlags.ShowIfUnselectable))
 					{
 						MenuManager.EditorItem.ApplyDisplay(this);
 						ActionConsumed = true;
@@ -1135,16 +1135,16 @@ public partial class MenuElement
 				}
 				else
 				{
-					if (HasSecondaryText() && MenuManager.EditorItem != null && (0 != (flags & MenuFlags.gpa) || 0 != (grf & MenuFlags.gpd)))
+					if (HasSecondaryText() && MenuManager.EditorItem != null && (0 != (flags & MenuFlags.Selectable) || 0 != (Flags & MenuFlags.ShowIfUnselectable)))
 					{
 						MenuManager.EditorItem.ApplyDisplay(this);
 						ActionConsumed = true;
 					}
-					else if (0 != (flags & MenuFlags.gpa) && MenuManager.EditorItem != null && !ActionConsumed)
+					else if (0 != (flags & MenuFlags.Selectable) && MenuManager.EditorItem != null && !ActionConsumed)
 					{
 						MenuManager.EditorItem.ClearPending();
 					}
-					result = ((0 != (grf & MenuFlags.gpi)) ? ((!(MenuManager.LastMousePos.y < rect.y + rect.height * 0.5f)) ? 1 : (-1)) : ((!(MenuManager.LastMousePos.x < rect.x + rect.width * 0.5f)) ? 1 : (-1)));
+					result = ((0 != (Flags & MenuFlags.Vertical)) ? ((!(MenuManager.LastMousePos.y < rect.y + rect.height * 0.5f)) ? 1 : (-1)) : ((!(MenuManager.LastMousePos.x < rect.x + rect.width * 0.5f)) ? 1 : (-1)));
 				}
 			}
 		}
@@ -1155,7 +1155,7 @@ public partial class MenuElement
 	{
 		MenuManager.PendingItem = null;
 		MenuElement target = null;
-		if (item != null && MenuItem.TextMode.hqw == item.htc)
+		if (item != null && MenuItem.TextMode.ImageGi == item.ValueTextMode)
 		{
 			float current = (float)item.ActionList.GetDouble(-1);
 			// Position of the current value within the range [entry 0, entry 1], as a 0..1 ratio.
@@ -1216,14 +1216,14 @@ public partial class MenuElement
 			}
 		}
 		MenuElement display = target ?? source;
-		if ((display.grf & MenuFlags.gpf) != 0)
+		if ((display.Flags & MenuFlags.gpf) != 0)
 		{
 			TextOverride = string.Format(display.GetSecondaryFormat(), display.FormatValue.AsDouble());
 			return TextOverride;
 		}
 		if (display.FormatValue != null)
 		{
-			TextOverride = string.Format(display.GetSecondaryFormat(), display.FormatValue.AsString(), (display.FormatValue.ghd != null) ? (display.FormatValue.ghd as ConfigNode).AsString() : string.Empty);
+			TextOverride = string.Format(display.GetSecondaryFormat(), display.FormatValue.AsString(), (display.FormatValue.Next != null) ? (display.FormatValue.Next as ConfigNode).AsString() : string.Empty);
 			return TextOverride;
 		}
 		if (display.SecondaryTextOverride != null)
@@ -1257,6 +1257,58 @@ public partial class MenuElement
 				ContentWidth = Bounds.width - (BaseStyle.Layout.ijk + BaseStyle.Layout.ijm);
 			}
 		}
+	}
+
+	public MenuFlags Flags;
+
+	/// <summary>
+	/// The pending pad or keyboard move, resolved by the directional search while the elements render.
+	/// </summary>
+	public static InputAxis PendingAxis;
+
+	/// <summary>
+	/// Element and render bits. gpy tests either focus bit; gpf is the help text's FormatText bit (FormatText
+	/// shifted by TextTarget.HelpText) and the next bit is the value list's; bit 19 (0x80000) marks a child
+	/// link's render; gpp and gpz are the masks of the arrows and of the select blocks.
+	/// </summary>
+	[Flags]
+	public enum MenuFlags : long
+	{
+		Focused = 1L << 0,
+		FocusedAlt = 1L << 1,
+		gpy = Focused | FocusedAlt,
+		Forced = 1L << 2,
+		NoFontChange = 1L << 3,
+		NoFontSizeChange = 1L << 4,
+		OnlyBgChange = 1L << 5,
+		Rounded = 1L << 6,
+		NoImageSelected = 1L << 7,
+		Selectable = 1L << 8,
+		WidthPercent = 1L << 9,
+		HeightPercent = 1L << 10,
+		ShowIfUnselectable = 1L << 11,
+		FormatText = 1L << 12,
+		gpf = FormatText << 1,
+		TimeAlpha = 1L << 15,
+		NoSymbolSelected = 1L << 16,
+		Vertical = 1L << 17,
+		ImageEx = 1L << 18,
+		WordWrap = 1L << 20,
+		gpl = 1L << 21,
+		NoRenderPosUpdate = 1L << 22,
+		ArrowBack = 1L << 23,
+		ArrowForward = 1L << 24,
+		gpp = ArrowBack | ArrowForward,
+		gpq = 1L << 25,
+		gpr = 1L << 26,
+		BlockUp = 1L << 27,
+		BlockDown = 1L << 28,
+		BlockLeft = 1L << 29,
+		BlockRight = 1L << 30,
+		gpz = BlockUp | BlockDown | BlockLeft | BlockRight,
+		UseOwnSize = 1L << 31,
+		SelectableIf = 1L << 32,
+		Uppercase = 1L << 33,
 	}
 
 	public class ChildLink

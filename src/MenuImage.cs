@@ -785,7 +785,7 @@ public partial class MenuImage : RefCounted
         if (!k && c != null)
         {
             MenuElement.SharedScale = Mathf.Clamp01(MenuElement.SharedScale);
-            if ((c.grf & MenuElement.MenuFlags.gpb) != 0)
+            if ((c.Flags & MenuElement.MenuFlags.WidthPercent) != 0)
             {
                 a.width *= MenuElement.SharedScale;
                 sourceRect.width = MenuElement.SharedScale;
@@ -795,7 +795,7 @@ public partial class MenuImage : RefCounted
                 sourceRect.width = 1f;
             }
 
-            if ((c.grf & MenuElement.MenuFlags.gpc) != 0)
+            if ((c.Flags & MenuElement.MenuFlags.HeightPercent) != 0)
             {
                 a.height *= MenuElement.SharedScale;
                 sourceRect.height = MenuElement.SharedScale;

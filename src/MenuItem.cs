@@ -107,12 +107,12 @@ public partial class MenuItem
 		if(ref1!=null)
 		{
 			MenuElement.ChildLink b=new MenuElement.ChildLink();
-			b.Target=ref1;
+			b.Element=ref1;
 			s=GameUtils.ReadToken(text, ref SourcePos, true, false);
-			b.Offset.x=Menu.ParseFloat(s);
+			b.Padding.x=Menu.ParseFloat(s);
 			s=GameUtils.ReadToken(text, ref SourcePos, true, false);
 			// A missing y offset reuses the x offset.
-			b.Offset.y=s.Length>0 ? Menu.ParseFloat(s):b.Offset.x;
+			b.Padding.y=s.Length>0 ? Menu.ParseFloat(s):b.Padding.x;
 			
 			return b;
 		}
@@ -605,7 +605,7 @@ public partial class MenuItem
 		if(control=="apply")
 		{
 			action.Kind=ActionKind.Apply;
-			Flags|=ItemFlag.Apply;
+			Flags|=ItemFlag.RequiresApply;
 		}
 		else
 		if(control=="restartsound")
@@ -1548,7 +1548,7 @@ public partial class MenuItem
 			else
 			if(option.Equals("!Apply", StringComparison.OrdinalIgnoreCase))
 			{
-				action.Flags|=ItemFlag.Apply;
+				action.Flags|=ItemFlag.RequiresApply;
 			}
 			else
 			if(option.Equals("!Update", StringComparison.OrdinalIgnoreCase))
@@ -2071,9 +2071,9 @@ public partial class MenuItem
 		}
 
 		// Apply items are shown only while the root item has pending changes (Apply set).
-		if((Flags&ItemFlag.Apply)!=0)
+		if((Flags&ItemFlag.RequiresApply)!=0)
 		{
-			if((MenuManager.RootItem.Flags&ItemFlag.Apply)==0)
+			if((MenuManager.RootItem.Flags&ItemFlag.RequiresApply)==0)
 			{
 				ShowState=0;
 			}
@@ -4039,11 +4039,11 @@ public partial class MenuItem
 				if(Activated)
 				{
 					bool Entered=false;
-					MenuManager.TriggerMenuAction(ItemSlot.Leave, true, ItemSlot.Current, false);
+					MenuManager.TriggerMenuAction(ItemSlot.Pointer, true, ItemSlot.Any, false);
 					// A direction of -2 leaves only, without entering the next item.
 					if(PrevDirection!=-2 && Direction!=-2)
 					{
-						Entered=MenuManager.TriggerMenuAction(ItemSlot.Enter, true, ItemSlot.Current, false);
+						Entered=MenuManager.TriggerMenuAction(ItemSlot.Refresh, true, ItemSlot.Any, false);
 						MenuManager.ResetFocus=true;
 						if(Entered)
 						{
@@ -4117,8 +4117,227 @@ public partial class MenuItem
 	private static TextBuilder TextBuffer=new TextBuilder();
 	private static readonly WidgetStyle SavedStyle=new WidgetStyle();
 
+	public ItemFlag Flags;
+	public ItemType ControlType;
+	public ItemType BaseControlType;
+	public TextMode ValueTextMode;
+
+	/// <summary>
+	/// State and option bits of an item and of its actions. An action with OnRender runs only in the render pass,
+	/// whose filter carries that bit too.
+	/// </summary>
+	[Flags]
+	public enum ItemFlag : long
+	{
+		Hidden = 1L << 0,
+		Selectable = 1L << 1,
+		Unselectable = 1L << 2,
+		RequiresApply = 1L << 3,
+		Cycle = 1L << 4,
+		AbsDelta = 1L << 5,
+		NoMod = 1L << 6,
+		Negative = 1L << 7,
+		Positive = 1L << 8,
+		OnEnter = 1L << 9,
+		OnExit = 1L << 10,
+		OnEnterAlways = 1L << 11,
+		OnEnterRealOnly = 1L << 12,
+		OnExitRealOnly = 1L << 13,
+		Reversed = 1L << 14,
+		RenderPass = 1L << 15,
+		Triggered = 1L << 16,
+		Update = 1L << 17,
+		HasCfgTarget = 1L << 18,
+		NoSubMenuReset = 1L << 19,
+		Help = 1L << 20,
+		HelpBox = 1L << 21,
+		DefaultHelpMessage = 1L << 22,
+		DynamicLayout = 1L << 23,
+		Life = 1L << 24,
+		ActivatedByNext = 1L << 25,
+		SelectedFromPrevious = 1L << 26,
+		AbsoluteValue = 1L << 28,
+		NoFontCopy = 1L << 29,
+		Floor = 1L << 30,
+		Barrier = 1L << 31,
+		HideAfterExit = 1L << 32,
+		KeepMenu = 1L << 33,
+		Pressed = 1L << 34,
+		Held = 1L << 35,
+		Silent = 1L << 36,
+		Analog = 1L << 37,
+		ScrollUp = 1L << 38,
+		ScrollDown = 1L << 39,
+		OnRender = 1L << 27,
+	}
+
+	public enum ItemType
+	{
+		None,
+		CheckButton,
+		SlideButton,
+		PressButton,
+		SubMenu,
+	}
+
+	/// <summary>
+	/// How a slider or cycle button shows its value: a number, a percent, a text <Label>NN, a formatted text,
+	/// another item's image <Label>NN, that image at its size, or an ini entry.
+	/// </summary>
+	public enum TextMode
+	{
+		None,
+		Value,
+		Percent,
+		TextList,
+		FormattedTextList,
+		Index,
+		ImageGi,
+		IniEntry,
+	}
+
+	/// <summary>
+	/// Which text ParseText fills; HelpText's format flag is FormatText shifted by its value.
+	/// </summary>
+	public enum TextTarget
+	{
+		Text = 0,
+		HelpText = 1,
+		ValueList = 2,
+	}
+
+	public enum ActionKind
+	{
+		None,
+		Menu,
+		ConfirmBox,
+		Exit,
+		StartGame,
+		StopGame,
+		RestartGame,
+		MenuBack,
+		MenuExit,
+		SetCfg,
+		ToggleCfg,
+		SlideCfg,
+		ListCfg,
+		NumberCfg,
+		StringCfg,
+		BoundCfg,
+		KeyCfg,
+		SetKeyCfg,
+		JoyCfg,
+		SetJoyCfg,
+		TextCfg,
+		FileNameCfg,
+		EditCfg,
+		CycleProfile,
+		CatCfg,
+		MulAddMulCfg,
+		DivCfg,
+		GetNbNetworkProvider,
+		HostSession,
+		GetSessionStatus,
+		GetNbHostedGame,
+		GetPings,
+		CheckNewBuild,
+		GetServerList,
+		PingServerList,
+		ConnectionTest,
+		GetStringLang,
+		SetStringFormat,
+		Print,
+		SetLangCfg,
+		NamedUsedCfg,
+		GiveReputation,
+		SetCdKey,
+		Register,
+		CheckTrial,
+		Encrypt,
+		Decrypt,
+		GetShortcutInfo,
+		SetLangCfgRt,
+		AnyKeyCfg,
+		JoinSession,
+		GetListSize,
+		GetListEntry,
+		SlideVideoHertz,
+		SlideVideoSize,
+		RestoreCfg,
+		SaveCfg,
+		Apply,
+		RestartSound,
+		UpdateFxVolume,
+		UpdateMusicVolume,
+		UpdateVideo,
+		UpdateDisplay,
+		UpdateRenderState,
+		UpdateControllers,
+		UpdateMouse,
+		UpdateCursor,
+		UpdateProfile,
+		UpdateLastHiscore,
+		Restart,
+		FindBestMode,
+		SelectNext,
+		GiveUp,
+		Select,
+		SelectNextVisible,
+		SaveIni,
+		RestoreIni,
+		MenuSave,
+		MenuRestore,
+		SaveIniSection,
+		LoadIniSection,
+		SaveAllIniSectionFromRoot,
+		LoadAllIniSectionFromRoot,
+		GetIniInfo,
+		EmitVideoMode,
+		EmitVideoDevice,
+		ResetHelpText,
+		ResetSubMenus,
+		Function,
+		DoNotSaveSection,
+		ResetTime,
+		SysOpen,
+		DeleteProfile,
+		Render,
+		CloseSession,
+		SetNetworkPort,
+		SetNetworkLag,
+		GetHostInfo,
+		GetServerInfo,
+		BanClient,
+		StopAction,
+		ClearCfg,
+		SetMaxChatLine,
+		AddChatMessage,
+		Pause,
+		SetColor,
+		SetColorBg,
+		SetColorImg,
+		SetImage,
+		BuzzSound,
+		PlaySound,
+		InstantRepeat,
+		SetAltLanguage,
+		Break,
+		Crash,
+		Log,
+		CopyToClipboard,
+		SetDefaultShortcuts,
+		OpenDataPrivacyUrl,
+		UpdateAnalytics,
+		HideMouseThisFrame,
+		OnActionIf,
+		ActivateNext,
+		SelectFromPrevious,
+	}
+
 	public partial class MenuAction
 	{
+		public ActionKind Kind;
+		public ItemFlag Flags;
 		public ConfigAccessor Parameters;
 		public MenuItem.MenuAction Next;
 		public MenuAction()

@@ -565,7 +565,7 @@ public partial class MenuManager {
             // Entering an expanded submenu dives into it. The first item is taken when moving
             // forward and the last when moving back, so traversal stays in visual order. A submenu
             // with no items stops the dive.
-            while (CurrentItem.Type == MenuItem.ItemType.Submenu && (CurrentItem.Flags & MenuItem.ItemFlag.Collapsed) == 0) {
+            while (CurrentItem.ControlType == MenuItem.ItemType.SubMenu && (CurrentItem.Flags & MenuItem.ItemFlag.Hidden) == 0) {
                 if (CurrentItem.SubMenu == null) {
                     CurrentItem.SubMenu = FindMenu(CurrentItem.ActionList.GetString(0));
                 }
@@ -596,7 +596,7 @@ public partial class MenuManager {
             }
             // Items inside a collapsed owner are never chosen, even if they are flagged
             // selectable.
-            if (menu.SlotOwners[0] == null || (menu.SlotOwners[0].ItemSlots[0].Flags & MenuItem.ItemFlag.Collapsed) == 0) {
+            if (menu.SlotOwners[0] == null || (menu.SlotOwners[0].ItemSlots[0].Flags & MenuItem.ItemFlag.Hidden) == 0) {
                 CurrentItem.UpdateVisibility();
                 if ((CurrentItem.Flags & MenuItem.ItemFlag.Selectable) != 0) {
                     break;
@@ -614,7 +614,7 @@ public partial class MenuManager {
     }
 
     public static void ReplaceSubmenu(n.CMenu menu, MenuItem replacement) {
-        if (menu == null || menu.ItemSlots[0] == null || menu.ItemSlots[0].Type != MenuItem.ItemType.Submenu) {
+        if (menu == null || menu.ItemSlots[0] == null || menu.ItemSlots[0].ControlType != MenuItem.ItemType.SubMenu) {
             return;
         }
         MenuItem item = menu.ItemSlots[0];
@@ -704,7 +704,7 @@ public partial class MenuManager {
         while (true) {
             MenuItem item = menu.ItemSlots[(int) slot];
             DebugAssert.Assert(item != null || slot == ItemSlot.Back || slot == ItemSlot.Current, string.Empty);
-            if (item == null || (item.Flags & MenuItem.ItemFlag.Collapsed) != 0 || item.SubMenu == null) {
+            if (item == null || (item.Flags & MenuItem.ItemFlag.Hidden) != 0 || item.SubMenu == null) {
                 if (menu != DisplayedMenu) {
                     SetDisplayedMenu(menu);
                 }
@@ -770,9 +770,9 @@ public partial class MenuManager {
             if (action.Parameters != null) {
                 action.Parameters.ResolveVariables();
             }
-            if ((action.Flags & MenuItem.ItemFlag.StepForward) != 0) {
+            if ((action.Flags & MenuItem.ItemFlag.Positive) != 0) {
                 step = 1;
-            } else if ((action.Flags & MenuItem.ItemFlag.StepBackward) != 0) {
+            } else if ((action.Flags & MenuItem.ItemFlag.Negative) != 0) {
                 step = -1;
             }
             MenuItem.CurrentItem = item;
@@ -1189,7 +1189,7 @@ public partial class MenuManager {
             MenuItem item = menu.Items[i];
             for (int j = 0; j < item.ActionCount; j++) {
                 MenuItem.MenuAction action = item.Actions[j];
-                if ((action.Flags & MenuItem.ItemFlag.RequiresApply) != 0 && (action.Flags & MenuItem.ItemFlag.Backup) != 0) {
+                if ((action.Flags & MenuItem.ItemFlag.RequiresApply) != 0 && (action.Flags & MenuItem.ItemFlag.HasCfgTarget) != 0) {
                     // BackupEntries has MaxBackupCount slots and nothing stops a write past the
                     // end beyond the assert.
                     DebugAssert.Assert(BackupCount < MaxBackupCount, string.Empty);
@@ -1203,7 +1203,7 @@ public partial class MenuManager {
                     BackupCount++;
                 }
             }
-            if (item.Type == MenuItem.ItemType.Submenu) {
+            if (item.ControlType == MenuItem.ItemType.SubMenu) {
                 item.SubMenu = FindMenu(item.ActionList.GetString(0));
             }
             if (item.SubMenu != null) {
@@ -1307,7 +1307,7 @@ public partial class MenuManager {
         EditAction = action;
         GameUtils.Config.SetDouble("Intern", "EditResult", 0.0);
         EditMaxLength = action.Parameters.GetInt(0);
-        if (action.Kind == MenuItem.ActionKind.TextEdit) {
+        if (action.Kind == MenuItem.ActionKind.EditCfg) {
             EditText = action.Parameters.GetString(-1);
             if (action.Parameters.NodeCount > 1) {
                 menuName = action.Parameters.GetString(1);
@@ -1479,7 +1479,7 @@ public partial class MenuManager {
     public static bool TryReturnToParent(bool allowExit = false) {
         MenuItem item = ResolveItem(ItemSlot.Back, false);
         if (item != null) {
-            if ((item.Flags & MenuItem.ItemFlag.Collapsed) == 0 && !ProcessItemActions(null, ItemSlot.Back, 1, 0, null, 0)) {
+            if ((item.Flags & MenuItem.ItemFlag.Hidden) == 0 && !ProcessItemActions(null, ItemSlot.Back, 1, 0, null, 0)) {
                 IsProcessing = false;
                 return false;
             }
@@ -1639,7 +1639,7 @@ public partial class MenuManager {
             // Looks up a text key made of the active menu's name and the two-digit number value+1.
             // Example: 4.7 in menu "Diff" looks up "Diff05". Without a translation the number
             // itself is formatted.
-            string name = MenuElement.ActiveMenu.Name + ((char) (48 + number / 10 % 10)) + ((char) (48 + number % 10));
+            string name = MenuElement.ActiveMenu.Label + ((char) (48 + number / 10 % 10)) + ((char) (48 + number % 10));
             string text = GetLocalizedString(name, false, false);
             if (text != null) {
                 return text;
@@ -1679,14 +1679,14 @@ public partial class MenuManager {
         float range = action.Parameters.GetFloat(2);
         SlideDirectionEntry.SetDouble(step);
         SlideEntry.SetDouble(action.Parameters.GetDouble(-1));
-        if ((action.Flags & MenuItem.ItemFlag.Stepped) != 0) {
+        if ((action.Flags & MenuItem.ItemFlag.AbsDelta) != 0) {
             float increment = range;
             // For stepped values the span is the range cut to a whole number of increments.
             // Example: min 0, max 10, increment 3 gives span 9, so the values are 0, 3, 6 and 9. A
             // negative increment counts down.
             float span = increment >= 0f ? UnityEngine.Mathf.Max(action.Parameters.GetFloat(1) - action.Parameters.GetFloat(0), 0f) : UnityEngine.Mathf.Min(action.Parameters.GetFloat(1) - action.Parameters.GetFloat(0), 0f);
             float remainder = increment != 0f ? span % increment : 0f;
-            if ((action.Flags & MenuItem.ItemFlag.NoStep) != 0) {
+            if ((action.Flags & MenuItem.ItemFlag.NoMod) != 0) {
                 remainder = 0f;
             }
             span -= remainder;
@@ -1704,20 +1704,20 @@ public partial class MenuManager {
                 }
             } else {
                 value = (float) (action.Parameters.GetDouble(-1) - action.Parameters.GetDouble(0));
-                if (step > 0 && value + increment * step > span && (item.Flags & MenuItem.ItemFlag.Wrap) != 0) {
-                    if ((action.Flags & MenuItem.ItemFlag.NoStep) != 0) {
+                if (step > 0 && value + increment * step > span && (item.Flags & MenuItem.ItemFlag.Cycle) != 0) {
+                    if ((action.Flags & MenuItem.ItemFlag.NoMod) != 0) {
                         value = value == span ? 0f : span;
                     } else {
                         value = 0f;
                     }
                 } else {
                     value += increment * step;
-                    if (value < 0f && (item.Flags & MenuItem.ItemFlag.Wrap) != 0 && increment != 0f && value % increment != 0f) {
+                    if (value < 0f && (item.Flags & MenuItem.ItemFlag.Cycle) != 0 && increment != 0f && value % increment != 0f) {
                         value = 0f;
                     }
                 }
             }
-            if ((item.Flags & MenuItem.ItemFlag.Wrap) != 0) {
+            if ((item.Flags & MenuItem.ItemFlag.Cycle) != 0) {
                 if (increment > 0f) {
                     if (value < 0f) {
                         value = span;
@@ -1762,7 +1762,7 @@ public partial class MenuManager {
             // without Wrap clamps and plays the error sound.
             int steps = (int) range;
             int position = (int) (steps * value + 0.5f) + step;
-            if ((item.Flags & MenuItem.ItemFlag.Wrap) != 0) {
+            if ((item.Flags & MenuItem.ItemFlag.Cycle) != 0) {
                 position = MathHelper.WrapInt(position, steps + 1);
             } else {
                 if (position > steps || position < 0) {
@@ -1807,7 +1807,7 @@ public partial class MenuManager {
         MenuItem.MenuAction action = item.Actions[actionIndex];
         string listName = action.Parameters.GetString(0);
         MenuManager.MenuList list = GetList(listName, item);
-        if ((action.Flags & MenuItem.ItemFlag.NoStep) != 0) {
+        if ((action.Flags & MenuItem.ItemFlag.NoMod) != 0) {
             step = 0;
         }
         Evaluator.EntryNode indexNode = null;
@@ -1834,7 +1834,7 @@ public partial class MenuManager {
         // before its two-digit key is looked up. Example: "3" becomes "04".
         int offset = GameUtils.StartsWithAt(listName, "Animation/", 0) ? 1 : 0;
         float position;
-        if (AnalogStrength != -1f && (item.Flags & MenuItem.ItemFlag.Analog) != 0 && (action.Flags & MenuItem.ItemFlag.NoStep) == 0) {
+        if (AnalogStrength != -1f && (item.Flags & MenuItem.ItemFlag.Analog) != 0 && (action.Flags & MenuItem.ItemFlag.NoMod) == 0) {
             position = AnalogStrength;
             step = 0;
             if (LastInputFrame != 0L && LastInputFrame != CGameSys.m_NbFrame) {
@@ -1872,7 +1872,7 @@ public partial class MenuManager {
             position = (entry != null) ? (entry.Index + GameUtils.Index(allowNone)) / UnityEngine.Mathf.Max(1f, (float) last) : 0f;
         }
         int index = UnityEngine.Mathf.RoundToInt(last * position) + step;
-        if ((item.Flags & MenuItem.ItemFlag.Wrap) != 0) {
+        if ((item.Flags & MenuItem.ItemFlag.Cycle) != 0) {
             index = MathHelper.WrapInt(index, last + 1);
         } else {
             if (index > last || index < 0) {
@@ -2021,11 +2021,11 @@ public partial class MenuManager {
 
     public static void ResetMenuValues(n.CMenu menu) {
         for (int i = 0; i < menu.ItemCount; i++) {
-            if (menu.Items[i].Type == MenuItem.ItemType.Submenu) {
+            if (menu.Items[i].ControlType == MenuItem.ItemType.SubMenu) {
                 if (menu.Items[i].SubMenu != null) {
                     ResetMenuValues(menu.Items[i].SubMenu);
                 }
-                if ((menu.Items[i].Flags & MenuItem.ItemFlag.KeepValue) == 0) {
+                if ((menu.Items[i].Flags & MenuItem.ItemFlag.NoSubMenuReset) == 0) {
                     menu.Items[i].ActionList.SetDouble(0.0, 3);
                 }
             }
@@ -2451,7 +2451,7 @@ public partial class MenuManager {
                 for (int i = 0; i < InputState.AllKeyCodes.Length; i++) {
                     UnityEngine.KeyCode key = (UnityEngine.KeyCode) InputState.AllKeyCodes.GetValue(i);
                     // Joystick buttons are ignored for keyboard bindings, as are AltGr and None.
-                    if (action.Kind == MenuItem.ActionKind.KeyboardBinding && key >= UnityEngine.KeyCode.JoystickButton0 && key <= UnityEngine.KeyCode.JoystickButton19 || (key == UnityEngine.KeyCode.AltGr || key == UnityEngine.KeyCode.None)) {
+                    if (action.Kind == MenuItem.ActionKind.KeyCfg && key >= UnityEngine.KeyCode.JoystickButton0 && key <= UnityEngine.KeyCode.JoystickButton19 || (key == UnityEngine.KeyCode.AltGr || key == UnityEngine.KeyCode.None)) {
                         continue;
                     }
                     if (mode != BindingMode.Any && IsBindingUsed(mode, input, key, 0)) {
@@ -2461,7 +2461,7 @@ public partial class MenuManager {
                         // Mouse buttons 0-2 are left out of keyboard bindings, and other mouse
                         // buttons and joystick buttons are left out of any combination. A pressed
                         // Cancel key ends the capture unless the binding itself is for Cancel.
-                        if (action.Kind == MenuItem.ActionKind.KeyboardBinding && (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse2) || (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse6) && (key < UnityEngine.KeyCode.JoystickButton0 || key > UnityEngine.KeyCode.Joystick8Button19)) {
+                        if (action.Kind == MenuItem.ActionKind.KeyCfg && (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse2) || (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse6) && (key < UnityEngine.KeyCode.JoystickButton0 || key > UnityEngine.KeyCode.Joystick8Button19)) {
                             if (mode == BindingMode.Cancel || !InputState.IsActionDown(InputAction.Cancel)) {
                                 string name;
                                 if (InputState.KeyNames.TryGetValue(key, out name)) {
@@ -2503,7 +2503,7 @@ public partial class MenuManager {
             } else if (InputState.IsKeyboardActive()) {
                 for (int i = 0; i < InputState.AllKeyCodes.Length; i++) {
                     UnityEngine.KeyCode key = (UnityEngine.KeyCode) InputState.AllKeyCodes.GetValue(i);
-                    if (action.Kind == MenuItem.ActionKind.KeyboardBinding && key >= UnityEngine.KeyCode.JoystickButton0 && key <= UnityEngine.KeyCode.JoystickButton19) {
+                    if (action.Kind == MenuItem.ActionKind.KeyCfg && key >= UnityEngine.KeyCode.JoystickButton0 && key <= UnityEngine.KeyCode.JoystickButton19) {
                         continue;
                     }
                     if (InputState.IsKeyDown(key)) {
@@ -2511,7 +2511,7 @@ public partial class MenuManager {
                             continue;
                         }
                         ApplyPendingEdit();
-                        if (action.Kind == MenuItem.ActionKind.KeyboardBinding && (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse2) || (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse6) && (key < UnityEngine.KeyCode.JoystickButton0 || key > UnityEngine.KeyCode.Joystick8Button19)) {
+                        if (action.Kind == MenuItem.ActionKind.KeyCfg && (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse2) || (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse6) && (key < UnityEngine.KeyCode.JoystickButton0 || key > UnityEngine.KeyCode.Joystick8Button19)) {
                             if (mode == BindingMode.Cancel || !InputState.IsActionDown(InputAction.Cancel)) {
                                 string name;
                                 if (InputState.KeyNames.TryGetValue(key, out name)) {
@@ -2766,17 +2766,17 @@ public partial class MenuManager {
 
     public virtual bool TryParseItemType(ref MenuItem.TextMode mode, string text) {
         if (text.Equals("#Num", System.StringComparison.OrdinalIgnoreCase)) {
-            mode = MenuItem.TextMode.Number;
+            mode = MenuItem.TextMode.Value;
         } else if (text.Equals("#%", System.StringComparison.OrdinalIgnoreCase)) {
             mode = MenuItem.TextMode.Percent;
         } else if (text.Equals("#Text", System.StringComparison.OrdinalIgnoreCase)) {
-            mode = MenuItem.TextMode.Text;
+            mode = MenuItem.TextMode.TextList;
         } else if (text.Equals("#Image", System.StringComparison.OrdinalIgnoreCase)) {
-            mode = MenuItem.TextMode.Image;
+            mode = MenuItem.TextMode.Index;
         } else if (text.Equals("#ImageGI", System.StringComparison.OrdinalIgnoreCase) || text.Equals("#ImageGiSize", System.StringComparison.OrdinalIgnoreCase)) {
-            mode = MenuItem.TextMode.ImageSized;
+            mode = MenuItem.TextMode.ImageGi;
         } else if (text.Equals("#Entry", System.StringComparison.OrdinalIgnoreCase)) {
-            mode = MenuItem.TextMode.Entry;
+            mode = MenuItem.TextMode.IniEntry;
         } else if (text.Equals("#None", System.StringComparison.OrdinalIgnoreCase)) {
             mode = MenuItem.TextMode.None;
         } else {
@@ -3262,7 +3262,7 @@ public partial class MenuManager {
         if (CurrentMenu == null) {
             return false;
         }
-        bool showTip = (CurrentItem.Flags & MenuItem.ItemFlag.Adjustable) != 0 && LastInputIndex != InputIndex.None;
+        bool showTip = (CurrentItem.Flags & MenuItem.ItemFlag.Reversed) != 0 && LastInputIndex != InputIndex.None;
         if (showTip ^ TipShown || (showTip && LastInputIndex != TipInputIndex)) {
             TipShown = showTip;
             TipInputIndex = LastInputIndex;
@@ -3326,7 +3326,7 @@ public partial class MenuManager {
                 } else if (!isMouse && IsInputPressed(input, ButtonId.Right)) {
                     MenuElement.PendingAxis = InputAxis.Right;
                 } else if (!isMouse && IsInputPressed(input, ButtonId.Change)) {
-                    if ((CurrentItem.Flags & MenuItem.ItemFlag.Adjustable) != 0) {
+                    if ((CurrentItem.Flags & MenuItem.ItemFlag.Reversed) != 0) {
                         if (!ProcessItemActions(CurrentItem, ItemSlot.Current, -1, 0, null, 0)) {
                             return false;
                         }
@@ -3455,7 +3455,7 @@ public partial class MenuManager {
                 MenuImage cursor = CursorTexture;
                 // On an adjustable item the cursor turns into an arrow pointing the way of the
                 // last change. This starts only from the second hover frame.
-                if (CurrentItem != null && (CurrentItem.Flags & MenuItem.ItemFlag.Adjustable) != 0 && (AnalogStrength == -1f || (CurrentItem.Flags & MenuItem.ItemFlag.Analog) == 0)) {
+                if (CurrentItem != null && (CurrentItem.Flags & MenuItem.ItemFlag.Reversed) != 0 && (AnalogStrength == -1f || (CurrentItem.Flags & MenuItem.ItemFlag.Analog) == 0)) {
                     if (HoverFrames != 0) {
                         if ((CurrentItem.Display.Flags & MenuElement.MenuFlags.Vertical) != 0) {
                             if (NavDirection == -1) {
@@ -3542,7 +3542,7 @@ public partial class MenuManager {
         UnityEngine.GUI.skin.settings.cursorColor = TextColor;
         UnityEngine.GUI.color = (UnityEngine.GUI.backgroundColor = UnityEngine.Color.white);
         string text = GuiHelper.m_MaxPixelPerLine > 0f ? UnityEngine.GUI.TextArea(GuiHelper.ToScreenRect(rect), EditText, GuiHelper.m_Label) : GuiHelper.DrawTextField(rect, EditText, GuiHelper.m_Label, 0);
-        if (EditAction.Kind == MenuItem.ActionKind.FileName) {
+        if (EditAction.Kind == MenuItem.ActionKind.FileNameCfg) {
             text = GameUtils.RemoveChars(text, InvalidNameChars);
         }
         UnityEngine.GUI.contentColor = UnityEngine.Color.white;

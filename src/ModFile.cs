@@ -231,7 +231,7 @@ public partial class ModFile
 			while (mod != null)
 			{
 				mod.LoadAllBundles();
-				mod = mod.ghd as WorkshopItem2;
+				mod = mod.Next as WorkshopItem2;
 			}
 		}
 		return result;
@@ -268,7 +268,7 @@ public partial class ModFile
 		// once.
 		while (mod != null && string.Compare(mod.RootPath, path, ignoreCase: true) != 0)
 		{
-			mod = (mod.ghd as WorkshopItem2);
+			mod = (mod.Next as WorkshopItem2);
 		}
 		if (mod == null)
 		{
@@ -276,7 +276,7 @@ public partial class ModFile
 			ModList.Add(mod);
 			Debug.LogFormat("Mod Path added : {0}", new object[1] { path });
 		}
-		else if (moveToEnd && mod.ghc != null)
+		else if (moveToEnd && mod.Previous != null)
 		{
 			ModList.Remove(mod);
 			ModList.Add(mod);
@@ -364,7 +364,7 @@ public partial class ModFile
 							CachedTexture cached = moddedTextures.ghe as CachedTexture;
 							while (cached != null && cached.ArrayUtil != textureName)
 							{
-								cached = (cached.ghd as CachedTexture);
+								cached = (cached.Next as CachedTexture);
 							}
 							if (cached == null)
 							{
@@ -380,10 +380,10 @@ public partial class ModFile
 						}
 					}
 				}
-				mod = (mod.ghd as WorkshopItem2);
+				mod = (mod.Next as WorkshopItem2);
 			}
 		}
-		Texture2D[] textures = new Texture2D[original.Length + moddedTextures.ghf];
+		Texture2D[] textures = new Texture2D[original.Length + moddedTextures.Count];
 		for (int j = 0; j < original.Length; j++)
 		{
 			// The marker prefix is stripped only after all mods have been scanned.
@@ -397,14 +397,14 @@ public partial class ModFile
 				Debug.LogError("Problem with " + original[j].name);
 			}
 		}
-		if (moddedTextures.ghf > 0)
+		if (moddedTextures.Count > 0)
 		{
 			int index = original.Length;
 			CachedTexture entry = moddedTextures.ghe as CachedTexture;
 			while (entry != null)
 			{
 				textures[index++] = entry.Texture;
-				entry = (entry.ghd as CachedTexture);
+				entry = (entry.Next as CachedTexture);
 			}
 			// The cache is emptied after each call, so it removes duplicates only within one call.
 			moddedTextures.cjc();
@@ -528,7 +528,7 @@ public partial class ModFile
 					LastTextureFound = false;
 					return texture2D;
 				}
-				mod = (mod.ghd as WorkshopItem2);
+				mod = (mod.Next as WorkshopItem2);
 			}
 		}
 		if (UseBundles)
@@ -729,7 +729,7 @@ public partial class ModFile
 				{
 					return modPath;
 				}
-				mod = (mod.ghd as WorkshopItem2);
+				mod = (mod.Next as WorkshopItem2);
 			}
 		}
 		return null;
@@ -772,7 +772,7 @@ public partial class ModFile
 					{
 						break;
 					}
-					mod = (mod.ghd as WorkshopItem2);
+					mod = (mod.Next as WorkshopItem2);
 				}
 			}
 		}
@@ -975,7 +975,7 @@ public partial class ModFile
 					mod.EnabledFlags = new bool[mod.AuxiliaryPaths.Length];
 					foundInMods = true;
 				}
-				mod = (mod.ghd as WorkshopItem2);
+				mod = (mod.Next as WorkshopItem2);
 			}
 		}
 		// When nothing came from mods and there are no extra files, local results are returned
@@ -1030,7 +1030,7 @@ public partial class ModFile
 		}
 		if (searchMods)
 		{
-			for (WorkshopItem2 mod2 = ModList.ghe as WorkshopItem2; mod2 != null; mod2 = (mod2.ghd as WorkshopItem2))
+			for (WorkshopItem2 mod2 = ModList.ghe as WorkshopItem2; mod2 != null; mod2 = (mod2.Next as WorkshopItem2))
 			{
 				if (mod2.AuxiliaryNames != null)
 				{
@@ -1055,7 +1055,7 @@ public partial class ModFile
 		}
 		if (searchMods)
 		{
-			for (WorkshopItem2 mod3 = ModList.ghe as WorkshopItem2; mod3 != null; mod3 = (mod3.ghd as WorkshopItem2))
+			for (WorkshopItem2 mod3 = ModList.ghe as WorkshopItem2; mod3 != null; mod3 = (mod3.Next as WorkshopItem2))
 			{
 				if (mod3.AuxiliaryPaths != null)
 				{
@@ -1067,7 +1067,7 @@ public partial class ModFile
 		if (searchMods)
 		{
 			// The per-mod work arrays are cleared so the next call does not reuse stale results.
-			for (WorkshopItem2 mod4 = ModList.ghe as WorkshopItem2; mod4 != null; mod4 = (mod4.ghd as WorkshopItem2))
+			for (WorkshopItem2 mod4 = ModList.ghe as WorkshopItem2; mod4 != null; mod4 = (mod4.Next as WorkshopItem2))
 			{
 				mod4.AuxiliaryPaths = (mod4.AuxiliaryNames = null);
 				mod4.EnabledFlags = null;

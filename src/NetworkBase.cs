@@ -28,7 +28,7 @@ public class NetworkBase {
 		NameEntry entry = ReservedNames.ghe as NameEntry;
 		while (entry != null) {
 			if (entry.Name == n ) return true;
-			entry = entry.ghd as NameEntry;
+			entry = entry.Next as NameEntry;
 		}
 		return false;
 	}

@@ -49,7 +49,7 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 		Host.jrk = 12000;
 		// A fixed ring of 64 slots; a slot is reused after 64 further packets, so it must be freed
 		// by then.
-		packetPool = ObjectPool.chq<PooledPacket>( 64 );
+		packetPool = ObjectPool.CreateArray<PooledPacket>( 64 );
 	}
 
 	public static void ResetServer()

@@ -67,11 +67,11 @@ public partial class NetworkSession : NetworkServer {
 	public static ConfigAccessor hostCountListener;
 	public static global::n.IniFile.CEntry chatLogEntry;
 	public static PlayerStats localStats = new PlayerStats(0u);
-	public static HostSlot[] hostSlots = ObjectPool.chq<HostSlot>(150, true);
-	public static ServerEntry[] servers = ObjectPool.chq<ServerEntry>(300, true);
+	public static HostSlot[] hostSlots = ObjectPool.CreateArray<HostSlot>(150, true);
+	public static ServerEntry[] servers = ObjectPool.CreateArray<ServerEntry>(300, true);
 	public static NodeList outgoingQueue = new NodeList();
 	public static NodeList incomingQueue = new NodeList();
-	public static PeerEntry[] peers = ObjectPool.chq<PeerEntry>(3, true);
+	public static PeerEntry[] peers = ObjectPool.CreateArray<PeerEntry>(3, true);
 	public static string[] chatLines = new string[18];
 	public static bool[] chatLineIsSelf = new bool[16];
 	public static double[] chatLineTimes = new double[16];
@@ -160,7 +160,7 @@ public partial class NetworkSession : NetworkServer {
 		if (networkAddressCount < 0) {
 			Debug.Log("=====> Network init <=====\n");
 			networkAddressCount = CollectNetworkAddresses(NetworkInterfaceType.Ethernet, null);
-			networkAddresses = ObjectPool.chq<NetworkAddress>(networkAddressCount, true);
+			networkAddresses = ObjectPool.CreateArray<NetworkAddress>(networkAddressCount, true);
 			CollectNetworkAddresses(NetworkInterfaceType.Ethernet, networkAddresses);
 		}
 		return networkAddressCount;
@@ -417,12 +417,12 @@ public partial class NetworkSession : NetworkServer {
 			PooledPacket packet = outgoingQueue.cjb() as PooledPacket;
 			while (packet != null) {
 				ProcessPacket(packet, -9);
-				packet = packet.ghc as PooledPacket;
+				packet = packet.Previous as PooledPacket;
 			}
 			PooledPacket pending = outgoingQueue.cjb() as PooledPacket;
 			while (pending != null) {
 				ProcessPacket(pending, 8);
-				pending = pending.ghc as PooledPacket;
+				pending = pending.Previous as PooledPacket;
 			}
 			outgoingQueue.cjc();
 		}
@@ -430,7 +430,7 @@ public partial class NetworkSession : NetworkServer {
 			SessionMessage message = receivedMessages.cjb() as SessionMessage;
 			while (message != null) {
 				ProcessMessage(message);
-				message = message.ghc as SessionMessage;
+				message = message.Previous as SessionMessage;
 			}
 			receivedMessages.cjc();
 		}
@@ -438,7 +438,7 @@ public partial class NetworkSession : NetworkServer {
 			PooledPacket incoming = incomingQueue.cjb() as PooledPacket;
 			while (incoming != null) {
 				HandleIncomingPacket(incoming);
-				incoming = incoming.ghc as PooledPacket;
+				incoming = incoming.Previous as PooledPacket;
 			}
 			incomingQueue.cjc();
 		}
@@ -547,7 +547,7 @@ public partial class NetworkSession : NetworkServer {
 			GameUtils.StopRoutine(keepAlive);
 		}
 		string response = GameUtils.GetDownloadText(lastWebRequest);
-		if (WebRequestHelper.dgb(lastWebRequest) || string.IsNullOrEmpty(response)) {
+		if (WebRequestHelper.HasError(lastWebRequest) || string.IsNullOrEmpty(response)) {
 			listener.SetDouble(-1.0, -1);
 			yield break;
 		}
@@ -789,10 +789,10 @@ public partial class NetworkSession : NetworkServer {
 			}
 		}
 		UnityWebRequest webRequest = UnityWebRequest.Get(requestUrl);
-		yield return WebRequestHelper.dgc(webRequest);
+		yield return WebRequestHelper.Send(webRequest);
 
 		string responseText = webRequest.downloadHandler.text;
-		if (WebRequestHelper.dgb(webRequest) || string.IsNullOrEmpty(responseText)) {
+		if (WebRequestHelper.HasError(webRequest) || string.IsNullOrEmpty(responseText)) {
 			if (callback != null) callback(false, null);
 			yield break;
 		}
@@ -880,7 +880,7 @@ public partial class NetworkSession : NetworkServer {
 		yield return WebRequestHelper.dgd(serverListUrl, StoreWebRequest, queryParams, false);
 
 		string responseText = GameUtils.GetDownloadText(lastWebRequest);
-		if (WebRequestHelper.dgb(lastWebRequest) || responseText == null || !responseText.Contains("\nMG-on")) {
+		if (WebRequestHelper.HasError(lastWebRequest) || responseText == null || !responseText.Contains("\nMG-on")) {
 			serverCount = -1;
 			yield break;
 		}
@@ -1352,13 +1352,13 @@ public partial class NetworkSession : NetworkServer {
 		if (!active) {
 			WebRequestHelper.ied++;
 		}
-		yield return WebRequestHelper.dgc(webRequest);
+		yield return WebRequestHelper.Send(webRequest);
 
 		if (!active) {
 			WebRequestHelper.ied--;
 		}
 		string responseText = webRequest.downloadHandler.text;
-		if (WebRequestHelper.dgb(webRequest) || string.IsNullOrEmpty(responseText)) {
+		if (WebRequestHelper.HasError(webRequest) || string.IsNullOrEmpty(responseText)) {
 			yield break;
 		}
 		if (responseText.IndexOf("\nMG-on") >= 0) {
@@ -1401,7 +1401,7 @@ public partial class NetworkSession : NetworkServer {
 		yield return WebRequestHelper.dgd(requestUrl, StoreWebRequest, null, false);
 
 		string responseText = GameUtils.GetDownloadText(lastWebRequest);
-		if (WebRequestHelper.dgb(lastWebRequest) || string.IsNullOrEmpty(responseText) || !responseText.Contains("\nMG-on")) {
+		if (WebRequestHelper.HasError(lastWebRequest) || string.IsNullOrEmpty(responseText) || !responseText.Contains("\nMG-on")) {
 			listener.SetBoolAt(false, -1);
 		}
 		else {
@@ -1535,7 +1535,7 @@ public partial class NetworkSession : NetworkServer {
 					if (menu != null) {
 						chatTypingItem = menu.FindItemByName("ChatTyping", false, false);
 						if (chatTypingItem == null) Debug.LogWarningFormat("Warning: Can't find item 'ChatTyping' in menu 'HudChat'\n");
-						else if (chatTypingItem.ActionCount == 0 || chatTypingItem.Actions[0].hsi != MenuItem.ActionKind.hna) Debug.LogWarningFormat("Warning: 1st action of Item 'ChatTyping' in Menu 'HudChat' isn't EditCfg\n");
+						else if (chatTypingItem.ActionCount == 0 || chatTypingItem.Actions[0].Kind != MenuItem.ActionKind.EditCfg) Debug.LogWarningFormat("Warning: 1st action of Item 'ChatTyping' in Menu 'HudChat' isn't EditCfg\n");
 						else chatTypingReady = true;
 					}
 					else Debug.LogWarningFormat("Warning: Can't find menu 'HudChat'\n");

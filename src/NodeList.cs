@@ -1,14 +1,19 @@
 using System.Collections;
 
 /// <summary>
-/// Intrusive doubly linked list of CombineSource nodes; walks and enumeration go from ghe (the first node) along Next,
-/// in the order the nodes were added.
+/// Intrusive doubly linked list of CombineSource nodes: ghe is the first node and cjb() the last; walks and
+/// enumeration go from ghe along Next, in the order the nodes were added.
 /// </summary>
 public class NodeList : IEnumerable
 {
 	public CombineSource ghe { get; private set; }
 	public int Count { get; private set; }
 	CombineSource m_Last;
+
+	public CombineSource cjb()
+	{
+		return m_Last;
+	}
 
 	public void Add(CombineSource node)
 	{
@@ -48,6 +53,15 @@ public class NodeList : IEnumerable
 		node.Next = node.Previous = null;
 		node.Owner = null;
 		Count--;
+	}
+
+	/// <summary>
+	/// Removes every node.
+	/// </summary>
+	public void cjc()
+	{
+		while (ghe != null)
+			Remove(ghe);
 	}
 
 	public IEnumerator GetEnumerator()

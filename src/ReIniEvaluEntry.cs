@@ -19,7 +19,7 @@ public class ConfigNode : CombineSource
 			}
 			else
 			{
-				node.cir(owner.RootNode);
+				node.AppendTo(owner.RootNode);
 			}
 			owner.NodeCount++;
 		}
@@ -149,11 +149,11 @@ public class ConfigAccessor : CombineSource
 			if ((uint)index < this.NodeCount)
 			{
 				var node = this.RootNode;
-				// Walks PreviousItem from the root, so index 0 is the root and each step moves one
+				// Walks Next from the root, so index 0 is the root and each step moves one
 				// node further along the chain.
 				while (index != 0)
 				{
-					node = node.PreviousItem as ConfigNode;
+					node = node.Next as ConfigNode;
 					index--;
 				}
 				return node;

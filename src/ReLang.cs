@@ -152,14 +152,14 @@ public class Localization
 			while (entry != null)
 			{
 				entry.ResolveReferences();
-				entry = entry.PreviousItem as LangEntry;
+				entry = entry.Next as LangEntry;
 			}
 		}
 		Localization.AlternateIndex = altVersion;
 		Debug.LogFormat("TotalParseLang {0} codes = {1}ms (Alt = {2})\n", new object[] {Localization.Entries.Length, (GameUtils.Data.dol() - startTime).ToString("f1"), altVersion});
-		if (Localization.ModdedEntries != null && Localization.ModdedEntries.RefCount > 0)
+		if (Localization.ModdedEntries != null && Localization.ModdedEntries.Count > 0)
 		{
-			Debug.Log("Modded ParseLang : " + Localization.ModdedEntries.RefCount + " new codes");
+			Debug.Log("Modded ParseLang : " + Localization.ModdedEntries.Count + " new codes");
 		}
 		return;
 	}
@@ -225,7 +225,7 @@ public class Localization
 			}
 			if (!loaded)
 			{
-				Localization.Entries = ObjectPool.cij(codeCount);
+				Localization.Entries = ObjectPool.CreateArray<LangEntry>(codeCount);
 				for (int i = 0; i < codeCount; i++)
 				{
 					Localization.Entries[i].AllocateTexts();
@@ -451,7 +451,7 @@ public class Localization
 					{
 						Debug.Log("Info: Modded TextCode '" + modded.Code + "' is only in EnglishText\n");
 					}
-					modded = modded.PreviousItem as LangEntry;
+					modded = modded.Next as LangEntry;
 				}
 			}
 		}
@@ -473,7 +473,7 @@ public class Localization
 					}
 					Localization.ParseLanguageFile(mod.RootPath + baseDir, lanName, altVersion, parseTextCodes, true);
 				}
-				mod = mod.ghc as WorkshopItem2;
+				mod = mod.Previous as WorkshopItem2;
 			}
 		}
 		return;
@@ -491,7 +491,7 @@ public class Localization
 			while (entry != null)
 			{
 				entry.Reset();
-				entry = entry.PreviousItem as LangEntry;
+				entry = entry.Next as LangEntry;
 			}
 		}
 		return;

@@ -2,7 +2,7 @@ public class ResourceCache
 {
 	public ResourceCache(int size = 6)
 	{
-		this.slots = ObjectPool.cio(size);
+		this.slots = ObjectPool.CreateArray<ResourceCache.CacheEntry>(size);
 	}
 
 	public void Release()

@@ -881,7 +881,7 @@ public static partial class SoundManager
 			}
 			if (mod != null)
 			{
-				mod = mod.ghd as WorkshopItem2;
+				mod = mod.Next as WorkshopItem2;
 				continue;
 			}
 			break;

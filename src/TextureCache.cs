@@ -4,7 +4,7 @@ public class TextureCache
 {
 	public TextureCache(int size = 6)
 	{
-		this.slots = ObjectPool.chq<TextureCache.CacheSlot>(size, true);
+		this.slots = ObjectPool.CreateArray<TextureCache.CacheSlot>(size, true);
 	}
 
 	public void Release()

@@ -28,7 +28,7 @@ namespace n
 				int position = 0;
 				CMenu.DefaultVariables[i] = (this.ReadVariable(text, ref position) as MenuVariable);
 			}
-			CMenu.MenuSlots = ObjectPool.CreateArray<CMenu.MenuSlot>(GameUtils.Config.GetInt("Menu", "MaxStacked", 35, true), false);
+			CMenu.MenuSlots = ObjectPool.CreateArray<CMenu.MenuSlot>(GameUtils.Config.GetInt("Menu", "MaxStacked", 35, true), true);
 		}
 
 		public void AcquireSlot()
@@ -1506,7 +1506,7 @@ namespace n
 			return -2;
 		}
 
-		public bool SetFocusedItem(ItemSlot slot, bool apply, ItemSlot source = ItemSlot.Focused, CMenu owner = null, bool immediate = false)
+		public bool SetFocusedItem(ItemSlot slot, bool apply, ItemSlot source = ItemSlot.Current, CMenu owner = null, bool immediate = false)
 		{
 			bool result = false;
 			// When the source slot is empty it falls back to the first item. A menu not yet
@@ -1526,13 +1526,13 @@ namespace n
 					return false;
 				}
 				this.ItemSlots[(int)slot] = this.ItemSlots[(int)source];
-				if (slot == ItemSlot.Focused)
+				if (slot == ItemSlot.Current)
 				{
 					this.FocusedItemIndex = this.ItemSlots[(int)slot].ItemIndex;
 				}
 				result = true;
 			}
-			DebugAssert.Assert(slot != ItemSlot.Focused || this.FocusedItemIndex == this.ItemSlots[(int)slot].ItemIndex, string.Empty);
+			DebugAssert.Assert(slot != ItemSlot.Current || this.FocusedItemIndex == this.ItemSlots[(int)slot].ItemIndex, string.Empty);
 			if (apply)
 			{
 				this.SlotOwners[(int)slot] = owner;
@@ -1543,7 +1543,7 @@ namespace n
 				{
 					return true;
 				}
-				if (slot == ItemSlot.Focused)
+				if (slot == ItemSlot.Current)
 				{
 					MenuManager.NavigationMenu = this;
 					MenuManager.CurrentItem = this.ItemSlots[(int)slot];
@@ -1582,7 +1582,7 @@ namespace n
 				for (int i = 0; i < this.ItemCount; i++)
 				{
 					MenuItem item = this.Items[i];
-					if (item.Type == MenuItem.ItemType.SubMenu && item.SubMenu != null && item.SubMenu.GenerationSeen != CMenu.ReloadGeneration)
+					if (item.ControlType == MenuItem.ItemType.SubMenu && item.SubMenu != null && item.SubMenu.GenerationSeen != CMenu.ReloadGeneration)
 					{
 						item.SubMenu.LoadMenu(null, options);
 					}
@@ -2023,7 +2023,7 @@ namespace n
 				this.ItemSlots[1] = this.Items[i];
 				this.AllowInput = allowInput;
 				bool isFocused = this.Items[i] == this.ItemSlots[0] && allowInput;
-				if (MenuManager.RetryCountdown > 0 && MenuManager.EditorItem != null && isFocused && this.Items[i].Type != MenuItem.ItemType.SubMenu)
+				if (MenuManager.RetryCountdown > 0 && MenuManager.EditorItem != null && isFocused && this.Items[i].ControlType != MenuItem.ItemType.SubMenu)
 				{
 					// Looks back up to 3 visible items above the focused one and stops at a
 					// barrier. Hidden items don't count toward the 3.
@@ -2109,8 +2109,8 @@ namespace n
 							GuiHelper.MeasureText(out size, (display.Flags & MenuElement.MenuFlags.WordWrap) != 0, display.GetFormattedText());
 							if (display.PrimaryLink != null)
 							{
-								display.PrimaryLink.Size = size;
-								size += display.PrimaryLink.Offset;
+								display.PrimaryLink.ContentSize = size;
+								size += display.PrimaryLink.Padding;
 							}
 							else
 							{
@@ -2133,8 +2133,8 @@ namespace n
 							}
 							if (display.PrimaryLink != null)
 							{
-								display.Origin.x += display.PrimaryLink.Offset.x * direction.x;
-								display.Origin.y += display.PrimaryLink.Offset.y * direction.y;
+								display.Origin.x += display.PrimaryLink.Padding.x * direction.x;
+								display.Origin.y += display.PrimaryLink.Padding.y * direction.y;
 							}
 							else
 							{
@@ -2182,7 +2182,7 @@ namespace n
 			if (this.ReturnItem != null)
 			{
 				this.ItemSlots[1] = this.ReturnItem;
-				MenuManager.TriggerMenuAction(ItemSlot.Current, true, ItemSlot.Focused, false);
+				MenuManager.TriggerMenuAction(ItemSlot.Current, true, ItemSlot.Any, false);
 				DebugAssert.Assert(MenuManager.CurrentItem == this.ReturnItem, string.Empty);
 				DebugAssert.Assert(this.ItemSlots[0] == this.ReturnItem, string.Empty);
 				this.FocusedItemIndex = this.ReturnItem.ItemIndex;
@@ -2193,14 +2193,14 @@ namespace n
 				MenuItem item = this.ItemSlots[1] = this.Items[i];
 				// KeepOnReturn items are skipped when coming back from a submenu to the current
 				// menu. A re-entry runs only OnReenter items.
-				if (((item.Flags & MenuItem.ItemFlag.KeepOnReturn) == 0 || !MenuManager.IsExitingSubmenu || this != MenuManager.CurrentMenu) && (!reentering || (item.Flags & MenuItem.ItemFlag.OnReenter) != 0))
+				if (((item.Flags & MenuItem.ItemFlag.OnEnterRealOnly) == 0 || !MenuManager.IsExitingSubmenu || this != MenuManager.CurrentMenu) && (!reentering || (item.Flags & MenuItem.ItemFlag.OnEnterAlways) != 0))
 				{
 					MenuManager.Instance.OnEnter(this, item);
-					if ((item.Flags & MenuItem.ItemFlag.EnterAction) != 0)
+					if ((item.Flags & MenuItem.ItemFlag.OnEnter) != 0)
 					{
-						result &= MenuManager.ProcessItemActions(item, ItemSlot.Any, 0, MenuItem.ItemFlag.EnterAction | MenuItem.ItemFlag.Triggered, null, 0);
+						result &= MenuManager.ProcessItemActions(item, ItemSlot.Any, 0, MenuItem.ItemFlag.OnEnter | MenuItem.ItemFlag.Triggered, null, 0);
 					}
-					if (item.Type == MenuItem.ItemType.SubMenu)
+					if (item.ControlType == MenuItem.ItemType.SubMenu)
 					{
 						item.ActionList.SetValue(0.0, 3);
 					}
@@ -2223,13 +2223,13 @@ namespace n
 				MenuItem item = this.Items[i];
 				this.ItemSlots[1] = item;
 				// Leaving runs exit actions even for items marked NoExitAction.
-				if ((item.Flags & MenuItem.ItemFlag.NoExitAction) == 0 || leaving)
+				if ((item.Flags & MenuItem.ItemFlag.OnExitRealOnly) == 0 || leaving)
 				{
-					if ((item.Flags & MenuItem.ItemFlag.ExitAction) != 0)
+					if ((item.Flags & MenuItem.ItemFlag.OnExit) != 0)
 					{
-						MenuManager.ProcessItemActions(item, ItemSlot.Any, 0, MenuItem.ItemFlag.Triggered | MenuItem.ItemFlag.ExitAction, null, 0);
+						MenuManager.ProcessItemActions(item, ItemSlot.Any, 0, MenuItem.ItemFlag.Triggered | MenuItem.ItemFlag.OnExit, null, 0);
 					}
-					if (item.Type == MenuItem.ItemType.SubMenu && item.SubMenu != null && (item.Flags & MenuItem.ItemFlag.Hidden) == 0)
+					if (item.ControlType == MenuItem.ItemType.SubMenu && item.SubMenu != null && (item.Flags & MenuItem.ItemFlag.Hidden) == 0)
 					{
 						item.SubMenu.OnExit(leaving);
 						MenuManager.SetDisplayedMenu(this);
@@ -2263,7 +2263,7 @@ namespace n
 						continue;
 					}
 				}
-				if (item.Type == MenuItem.ItemType.SubMenu)
+				if (item.ControlType == MenuItem.ItemType.SubMenu)
 				{
 					if (recursive && item.SubMenu != null)
 					{

@@ -14,7 +14,7 @@ namespace n
 			this.sensitivity = 0.5f;
 			this.gzm = index;
 			this.bindings = new InputSlot[bindingCount];
-			this.deviceStates = global::ObjectPool.chq<CTooInterface.DeviceState>(deviceCount, true);
+			this.deviceStates = global::ObjectPool.CreateArray<CTooInterface.DeviceState>(deviceCount, true);
 			this.Configure(source);
 		}
 
@@ -647,7 +647,7 @@ namespace n
 								{
 									// Outside the dpz menu a blo analog slot stays pressed
 									// regardless of the axis value.
-									if (axisValue <= -this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.blo) && CGameSys.m_Menu != MenuScreen.dpz))
+									if (axisValue <= -this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.blo) && CGameSys.m_Menu != MenuScreen.None))
 									{
 										slot.state = 1;
 									}
@@ -663,7 +663,7 @@ namespace n
 							}
 							else if (slot.HasFlag(InputSlot.ButtonFlags.gxy))
 							{
-								if (axisValue >= this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.blo) && CGameSys.m_Menu != MenuScreen.dpz))
+								if (axisValue >= this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.blo) && CGameSys.m_Menu != MenuScreen.None))
 								{
 									slot.state = 1;
 								}

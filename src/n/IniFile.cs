@@ -234,7 +234,7 @@ namespace n
 			
 		    public CEntry GetNextEntry()
 		{
-			return (this.FirstEntry != null) ? (this.FirstEntry.civ() as CEntry) : null;
+			return (this.FirstEntry != null) ? (this.FirstEntry.Next as CEntry) : null;
 		}
 
 		/// <summary>
@@ -395,7 +395,7 @@ namespace n
 				if (ModFile.ModList != null)
 				{
 					string modPath = ModFile.AddModSuffix( path );
-					for( WorkshopItem2 item = ModFile.ModList.cjb() as WorkshopItem2; item != null; item = item.ghc as WorkshopItem2 )
+					for( WorkshopItem2 item = ModFile.ModList.cjb() as WorkshopItem2; item != null; item = item.Previous as WorkshopItem2 )
 					{
 						string text = item.RootPath + modPath;
 						if( ModFile.FileExists(text, false) )
@@ -615,7 +615,7 @@ namespace n
 				section.IsAppended = (section.IsReplaced = false);
 				section.ParentSection = null;
 			}
-			section.InsertOrder = this.SectionList.ghf;
+			section.InsertOrder = this.SectionList.Count;
 			this.SectionList.Add(section);
 			IniFile.CSection existing;
 			if (this.SectionsByName.TryGetValue(section.Name, out existing))
@@ -701,7 +701,7 @@ namespace n
 				}
 				while (string.CompareOrdinal(entry.Key, current.Key) > 0)
 				{
-					IniFile.CEntry next = (IniFile.CEntry)(current.ghd);
+					IniFile.CEntry next = (IniFile.CEntry)(current.Next);
 					if (next == null)
 					{
 						entry.ciq(current);
@@ -734,10 +734,10 @@ namespace n
 			{
 				if (entry == entry.Section.FirstEntry)
 				{
-					entry.Section.FirstEntry = (entry.ghd as IniFile.CEntry);
+					entry.Section.FirstEntry = (entry.Next as IniFile.CEntry);
 					if (entry.Section.FirstEntry != null)
 					{
-						entry.Section.FirstEntry.ghc = null;
+						entry.Section.FirstEntry.Previous = null;
 					}
 				}
 				entry.Section.EntriesByName.Remove(entry.Key);
@@ -750,7 +750,7 @@ namespace n
 
 		public int SectionCount()
 		{
-			return (this.SectionList != null) ? this.SectionList.ghf : 0;
+			return (this.SectionList != null) ? this.SectionList.Count : 0;
 		}
 
 		// ************************************************************************
@@ -940,7 +940,7 @@ namespace n
 								next = section;
 							}
 						}
-						section = (CSection)section.ghd;
+						section = (CSection)section.Next;
 					}
 				}
 				if (next == null)
@@ -969,7 +969,7 @@ namespace n
 								}
 							}
 						}
-						section = (CSection)section.ghd;
+						section = (CSection)section.Next;
 					}
 					// Two blank lines separate the original text from the first appended section,
 					// unless the file was empty.
@@ -1040,7 +1040,7 @@ namespace n
 							}
 							else
 							{
-								entry = (CEntry)pending.ghd;
+								entry = (CEntry)pending.Next;
 							}
 							while (entry != null)
 							{
@@ -1051,7 +1051,7 @@ namespace n
 									found = entry;
 									break;
 								}
-								entry = (entry.ghd as CEntry);
+								entry = (entry.Next as CEntry);
 							}
 							pending = found;
 						}
@@ -1071,7 +1071,7 @@ namespace n
 										found = entry;
 									}
 								}
-								entry = (CEntry)entry.ghd;
+								entry = (CEntry)entry.Next;
 							}
 						}
 						if (pending != null)
