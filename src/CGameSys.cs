@@ -364,7 +364,7 @@ public class CGameSys : MonoBehaviour
         if ((UnityEngine.Object)m_pCurrent == (UnityEngine.Object)null)
             m_pCurrent = this;
 
-        MenuManager.SetCursorVisibility(MenuManager.CursorMode.huj, true);
+        MenuManager.SetCursorVisibility(MenuManager.CursorMode.System, true);
         Application.SetStackTraceLogType(LogType.Log, StackTraceLogType.None);
 
         MenuImage.Initialize();
@@ -379,8 +379,8 @@ public class CGameSys : MonoBehaviour
             Width = 8f,
             Height = 12f,
             LineHeight = 10.4f,
-            joy = GuiHelper.e.bcd,
-            jpa = WidgetStyle.FontPosition.jok
+            HorizontalAlign = GuiHelper.Alignment.Near,
+            ImageMode = WidgetStyle.FontPosition.jok
         };
 
         m_DefaultFontParam = new WidgetStyle();
@@ -1208,7 +1208,7 @@ public class CGameSys : MonoBehaviour
             && MenuManager.IsInGameMenu == false
             && CTooInterface.JoystickFallback == 1 )
         {
-            MenuManager.OpenMenu( "MessageGeneric",5,0,0,0,0, MenuManager.OpenFlags.hub);
+            MenuManager.OpenMenu( "MessageGeneric",5,0,0,0,0, MenuManager.OpenFlags.PlaySound);
         }
     }
 
@@ -1781,11 +1781,11 @@ public class CGameSys : MonoBehaviour
 
             m.AcquireSlot();
 
-            m.CurrentSlot.fnc(0, aExtraLoadScreen);
+            m.CurrentSlot.SetEntryNumber(0, aExtraLoadScreen);
 
-            m.grf |= CMenu.MenuFlags.jkv;
+            m.Flags |= CMenu.MenuFlags.InGame;
 
-            MenuManager.SetActiveMenu(m, MenuManager.OpenFlags.hub);
+            MenuManager.SetActiveMenu(m, MenuManager.OpenFlags.PlaySound);
 
             // Menu input is ignored for 0.5 s so the keypress that opened the menu does not also
             // act in it.
@@ -1968,7 +1968,7 @@ public class CGameSys : MonoBehaviour
         UnityEngine.Debug.Log("\n=====> Menu init <=====\n");
 
         m_pBigFont = new BigFontStyle("HugeChars");
-        m_pBigFont.jpa = WidgetStyle.FontPosition.jok;
+        m_pBigFont.ImageMode = WidgetStyle.FontPosition.jok;
 
         GuiHelper.cpa(m_pBigFont);
 
@@ -2026,7 +2026,7 @@ public class CGameSys : MonoBehaviour
 
                     if (m != null)
                     {
-                        MenuManager.SetActiveMenu(m, MenuManager.OpenFlags.hub);
+                        MenuManager.SetActiveMenu(m, MenuManager.OpenFlags.PlaySound);
                     }
                     else
                     {
@@ -2043,14 +2043,14 @@ public class CGameSys : MonoBehaviour
                         CMenu n = MenuManager.FindMenu("NagDayLeft");
 
                         if (n != null)
-                            MenuManager.SetActiveMenu(n, MenuManager.OpenFlags.hub);
+                            MenuManager.SetActiveMenu(n, MenuManager.OpenFlags.PlaySound);
                     }
                     else
                     {
                         CMenu n = MenuManager.FindMenu("TrialOver");
 
                         if (n != null)
-                            MenuManager.SetActiveMenu(n, MenuManager.OpenFlags.hub);
+                            MenuManager.SetActiveMenu(n, MenuManager.OpenFlags.PlaySound);
                     }
                 }
             }
@@ -2263,7 +2263,7 @@ public class CGameSys : MonoBehaviour
         Application.runInBackground = aRunInBackgroundNoMoreFocus;
 
         if (hasFocus)
-            MenuManager.SetCursorVisibility(MenuManager.hyq, true);
+            MenuManager.SetCursorVisibility(MenuManager.CurrentCursorMode, true);
         else
             Cursor.visible = !hasFocus;
     }

@@ -479,7 +479,7 @@ public partial class Evaluator
                         Debug.LogWarningFormat("Warning: Variable '{0}' is not defined in Menu '{1}'\n", new object[]
                         {
                         text,
-                        MenuManager.DisplayedMenu.gc
+                        MenuManager.DisplayedMenu.ArrayFactory
                         });
                     }
                     else
@@ -1126,7 +1126,7 @@ public partial class Evaluator
         {
             if (this.Lookup.CurrentEntry.Section != null)
             {
-                this.Lookup.CurrentEntry = CGameSys.GetOrCreateIniEntry(this.Lookup.CurrentEntry.Section.gc, this.Lookup.CurrentEntry.Key, this.Lookup.GetDouble(-1), true);
+                this.Lookup.CurrentEntry = CGameSys.GetOrCreateIniEntry(this.Lookup.CurrentEntry.Section.Name, this.Lookup.CurrentEntry.Key, this.Lookup.GetDouble(-1), true);
             }
         }
 

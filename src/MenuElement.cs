@@ -118,13 +118,13 @@ public partial class MenuElement
 	/// Returns how far the origin moves back for the alignment: half the size for uy, none for bcd,
 	/// and the full size otherwise.
 	/// </summary>
-	public static float ApplyAlignment(float size, GuiHelper.e alignment)
+	public static float ApplyAlignment(float size, GuiHelper.Alignment alignment)
 	{
 		switch (alignment)
 		{
-		case GuiHelper.e.uy:
+		case GuiHelper.Alignment.Center:
 			return size * 0.5f;
-		case GuiHelper.e.bcd:
+		case GuiHelper.Alignment.Near:
 			return 0f;
 		default:
 			return size;
@@ -176,8 +176,8 @@ public partial class MenuElement
 		{
 			SecondaryLink.ContentSize = TextExtent;
 		}
-		TextExtent.x = ApplyAlignment(TextExtent.x, GuiHelper.m_Font.joy);
-		TextExtent.y = ApplyAlignment(TextExtent.y, GuiHelper.m_Font.joz);
+		TextExtent.x = ApplyAlignment(TextExtent.x, GuiHelper.m_Font.HorizontalAlign);
+		TextExtent.y = ApplyAlignment(TextExtent.y, GuiHelper.m_Font.VerticalAlign);
 		// With both text and an image, the image rectangle is shifted by the difference between
 		// the image's aligned extent and the text's aligned extent, so the image stays aligned
 		// with the text. The text extent is then used for the origin.
@@ -185,8 +185,8 @@ public partial class MenuElement
 		{
 			Bounds.position = -TextExtent;
 			GuiHelper.cru(out TextExtent, (Flags & MenuFlags.WordWrap) != 0, GetFormattedText());
-			TextExtent.x = ApplyAlignment(TextExtent.x, GuiHelper.m_Font.joy);
-			TextExtent.y = ApplyAlignment(TextExtent.y, GuiHelper.m_Font.joz);
+			TextExtent.x = ApplyAlignment(TextExtent.x, GuiHelper.m_Font.HorizontalAlign);
+			TextExtent.y = ApplyAlignment(TextExtent.y, GuiHelper.m_Font.VerticalAlign);
 			Bounds.position += TextExtent;
 		}
 		// Padding only applies on the aligned sides: left/top padding when aligned to bcd, and the
@@ -194,21 +194,21 @@ public partial class MenuElement
 		if (hasText)
 		{
 			Vector2 padding = Vector2.zero;
-			switch (GuiHelper.m_Font.joy)
+			switch (GuiHelper.m_Font.HorizontalAlign)
 			{
-			case GuiHelper.e.bcd:
+			case GuiHelper.Alignment.Near:
 				padding.x = BaseStyle.Layout.ijk;
 				break;
-			case GuiHelper.e.bcf:
+			case GuiHelper.Alignment.Far:
 				padding.x = 0f - BaseStyle.Layout.ijm;
 				break;
 			}
-			switch (GuiHelper.m_Font.joz)
+			switch (GuiHelper.m_Font.VerticalAlign)
 			{
-			case GuiHelper.e.bcd:
+			case GuiHelper.Alignment.Near:
 				padding.y = BaseStyle.Layout.ijl;
 				break;
-			case GuiHelper.e.bcf:
+			case GuiHelper.Alignment.Far:
 				padding.y = 0f - BaseStyle.Layout.ijn;
 				break;
 			}
@@ -569,8 +569,8 @@ public partial class MenuElement
 				selectedLabel.FontStyle.MaxSize = BaseStyle.MaxSize;
 			}
 			GuiHelper.cpa(selectedLabel.FontStyle);
-			GuiHelper.m_Font.joy = BaseStyle.joy;
-			GuiHelper.m_Font.joz = BaseStyle.joz;
+			GuiHelper.m_Font.HorizontalAlign = BaseStyle.HorizontalAlign;
+			GuiHelper.m_Font.VerticalAlign = BaseStyle.VerticalAlign;
 			// The label's own GUI style is put back once the font state has been set from it.
 			selectedLabel.FontStyle.GuiStyle = savedGuiStyle;
 			UpdateLayout(null, false);
@@ -588,7 +588,7 @@ public partial class MenuElement
 				ActiveStyle.CachedTexture = BaseBackground;
 			}
 			GuiHelper.cpa(ActiveStyle);
-			if ((ValueSource != null && 0 != (int)GuiHelper.m_Font.joy) || (flags & MenuFlags.Forced) != 0)
+			if ((ValueSource != null && 0 != (int)GuiHelper.m_Font.HorizontalAlign) || (flags & MenuFlags.Forced) != 0)
 			{
 				UpdateLayout(null, false);
 			}

@@ -682,12 +682,12 @@ public partial class MenuImage : RefCounted
 
     public void Draw(Rect a, bool b = false)
     {
-        Draw(a, b ? GuiHelper.m_Font.jox : Color.white, null, false);
+        Draw(a, b ? GuiHelper.m_Font.BorderColor : Color.white, null, false);
     }
 
     public void Draw(Rect a, MenuElement b)
     {
-        Draw(a, GuiHelper.m_Font.jox, b, false);
+        Draw(a, GuiHelper.m_Font.BorderColor, b, false);
     }
 
     public void DrawWithMaterial(Material a, Color b, MenuElement c = null)
@@ -1102,8 +1102,94 @@ public partial class MenuImage : RefCounted
         GL.PopMatrix();
     }
 
+    public ImageFlags grf;
+
+    /// <summary>
+    /// jhg: blended (needs alpha); jhh: the #invisible image, never drawn; jhp: has vertex deforms; jhq: a shared
+    /// built-in texture, never freed; jhr: the texture came from Resources; jhs: the 3D variant.
+    /// </summary>
+    [Flags]
+    public enum ImageFlags
+    {
+        jhg = 1,
+        jhh = 2,
+        jhp = 4,
+        jhq = 8,
+        jhr = 16,
+        jhs = 32,
+        Opaque = 64,
+    }
+
+    /// <summary>
+    /// Periodic functions: none, sine, triangle, square, sawtooth, inverse sawtooth.
+    /// </summary>
+    public enum WaveKind
+    {
+        jht = 0,
+        jhu,
+        jhv,
+        jhw,
+        jhx,
+        jhy,
+    }
+
+    /// <summary>
+    /// Vertex deforms: none, scale, move, rotate by a wave, rotate at a speed, skew.
+    /// </summary>
+    public enum DeformKind
+    {
+        jia = 0,
+        jib,
+        jic,
+        jid,
+        jie,
+        jif,
+    }
+
+    /// <summary>
+    /// The colour channels a stage generates, in this order: RGB, red, green, blue, alpha.
+    /// </summary>
+    public enum ColorStage
+    {
+        jig = 0,
+        jih = 1,
+        jii = 2,
+        jij = 3,
+        jik = 4,
+    }
+
+    /// <summary>
+    /// Colour generators: none (hqy), identity, wave, entity, one minus entity, previous stage, fixed.
+    /// </summary>
+    public enum ColorFuncKind
+    {
+        hqy = 0,
+        jil,
+        jim,
+        jin,
+        jio,
+        jip,
+        jiq,
+    }
+
     public partial class ImageStage
     {
+        /// <summary>
+        /// Texture coordinate modifiers: none (the default), rotate, scale, scroll, stretch, transform, turbulence,
+        /// and jje, a kind no stage supports.
+        /// </summary>
+        public enum TexModKind
+        {
+            jjf = 0,
+            jiy,
+            jiz,
+            jja,
+            jjb,
+            jjc,
+            jjd,
+            jje,
+        }
+
         public Texture2D StageTexture;
         public string TextureName;
         public ColorFuncState[] ColorFuncs;

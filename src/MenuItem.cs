@@ -149,17 +149,17 @@ public partial class MenuItem
 				{
 					if(param3.Equals("Center", StringComparison.OrdinalIgnoreCase))
 					{
-						Display.BaseStyle.AlignX=GuiHelper.AlignKind.Center;
+						Display.BaseStyle.HorizontalAlign=GuiHelper.Alignment.Center;
 					}
 					else
 					if(param3.Equals("Left", StringComparison.OrdinalIgnoreCase))
 					{
-						Display.BaseStyle.AlignX=GuiHelper.AlignKind.Up;
+						Display.BaseStyle.HorizontalAlign=GuiHelper.Alignment.Near;
 					}
 					else
 					if(param3.Equals("Right", StringComparison.OrdinalIgnoreCase))
 					{
-						Display.BaseStyle.AlignX=GuiHelper.AlignKind.Down;
+						Display.BaseStyle.HorizontalAlign=GuiHelper.Alignment.Far;
 					}
 					else
 					{
@@ -171,17 +171,17 @@ public partial class MenuItem
 					{
 						if(param3.Equals("Center", StringComparison.OrdinalIgnoreCase))
 						{
-							Display.BaseStyle.AlignY=GuiHelper.AlignKind.Center;
+							Display.BaseStyle.VerticalAlign=GuiHelper.Alignment.Center;
 						}
 						else
 						if(param3.Equals("Up", StringComparison.OrdinalIgnoreCase) || param3.Equals("Top", StringComparison.OrdinalIgnoreCase))
 						{
-							Display.BaseStyle.AlignY=GuiHelper.AlignKind.Up;
+							Display.BaseStyle.VerticalAlign=GuiHelper.Alignment.Near;
 						}
 						else
 						if(param3.Equals("Down", StringComparison.OrdinalIgnoreCase) || param3.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
 						{
-							Display.BaseStyle.AlignY=GuiHelper.AlignKind.Down;
+							Display.BaseStyle.VerticalAlign=GuiHelper.Alignment.Far;
 						}
 						else
 						{
@@ -194,7 +194,7 @@ public partial class MenuItem
 						TextLabel DefaultFont = Menu.FindFont("Default");
 						if(DefaultFont!=null)
 						{
-							Display.BaseStyle.AlignY=DefaultFont.AlignY;
+							Display.BaseStyle.VerticalAlign=DefaultFont.VerticalAlign;
 						}
 					}
 					// After an explicit horizontal alignment, later fonts keep it.
@@ -1818,8 +1818,8 @@ public partial class MenuItem
 		
 		if(!AlignCenter)
 		{
-			Display.BaseStyle.AlignX=GuiHelper.AlignKind.Up;
-			Display.BaseStyle.AlignY=GuiHelper.AlignKind.Up;
+			Display.BaseStyle.HorizontalAlign=GuiHelper.Alignment.Near;
+			Display.BaseStyle.VerticalAlign=GuiHelper.Alignment.Near;
 		}
 		
 		string param;
@@ -1966,8 +1966,8 @@ public partial class MenuItem
 		
 		if(!AlignCenter)
 		{
-			Display.BaseStyle.AlignX=GuiHelper.AlignKind.Up;
-			Display.BaseStyle.AlignY=GuiHelper.AlignKind.Up;
+			Display.BaseStyle.HorizontalAlign=GuiHelper.Alignment.Near;
+			Display.BaseStyle.VerticalAlign=GuiHelper.Alignment.Near;
 		}
 		
 		string param;
@@ -2138,12 +2138,12 @@ public partial class MenuItem
 			int idx=4+i;
 			if(idx<ActionList.NodeCount)
 			{
-				Changed|=SubMenu.CurrentSlot.AssignParam(i, ActionList.GetNode(idx));
+				Changed|=SubMenu.CurrentSlot.UpdateEntryFromValue(i, ActionList.GetNode(idx));
 			}
 			else
-			if(SubMenu.CurrentSlot.Params[i].GetDouble(false)!=0d)
+			if(SubMenu.CurrentSlot.Entries[i].GetDouble(false)!=0d)
 			{
-				SubMenu.CurrentSlot.SetParamValue(i, 0d);
+				SubMenu.CurrentSlot.SetEntryNumber(i, 0d);
 				Changed=true;
 			}
 		}
@@ -2401,14 +2401,14 @@ public partial class MenuItem
 					TextLabel font=Menu.FindFont(cmd);
 					if(font!=null)
 					{
-						GuiHelper.AlignKind AlignX=Display.BaseStyle.AlignX;
-						GuiHelper.AlignKind AlignY=Display.BaseStyle.AlignY;
+						GuiHelper.Alignment AlignX=Display.BaseStyle.HorizontalAlign;
+						GuiHelper.Alignment AlignY=Display.BaseStyle.VerticalAlign;
 						Display.BaseStyle.CopyStyle(font);
 						Display.ActiveStyle=font.FontStyle;
 						if(AlignSet)
 						{
-							Display.BaseStyle.AlignX=AlignX;
-							Display.BaseStyle.AlignY=AlignY;
+							Display.BaseStyle.HorizontalAlign=AlignX;
+							Display.BaseStyle.VerticalAlign=AlignY;
 						}
 						if(Display.BaseBackground!=null)
 						{
@@ -3179,8 +3179,8 @@ public partial class MenuItem
 			TextLabel DefaultFont=Menu.FindFont("Default");
 			if(DefaultFont!=null)
 			{
-				Display.BaseStyle.AlignX=DefaultFont.AlignX;
-				Display.BaseStyle.AlignY=DefaultFont.AlignY;
+				Display.BaseStyle.HorizontalAlign=DefaultFont.HorizontalAlign;
+				Display.BaseStyle.VerticalAlign=DefaultFont.VerticalAlign;
 			}
 		}
 		if(Display.HasSecondaryText() && (Display.Flags&MenuElement.MenuFlags.SelectableIf)==0)
@@ -3409,7 +3409,7 @@ public partial class MenuItem
 					Display.UpdateAnchors();
 					// The sub-menu may use another screen mode. It is switched for its frame and
 					// restored after.
-					bool SwitchScreen=DoRender && MenuManager.ScreenMode!=SubMenu.GetScreenMode();
+					bool SwitchScreen=DoRender && MenuManager.CurrentScreenMode!=SubMenu.GetScreenMode();
 					if(SwitchScreen)
 					{
 						MenuManager.ApplyMenuScreen(SubMenu, false);
@@ -3592,14 +3592,14 @@ public partial class MenuItem
 					pos.x-=element.TextExtent.x;
 				}
 				element=CheckStates[1];
-				GuiHelper.AlignKind AlignX=element.BaseStyle.AlignX;
-				GuiHelper.AlignKind AlignY=element.BaseStyle.AlignY;
+				GuiHelper.Alignment AlignX=element.BaseStyle.HorizontalAlign;
+				GuiHelper.Alignment AlignY=element.BaseStyle.VerticalAlign;
 				element.ActiveStyle=Display.ActiveStyle;
 				element.BaseStyle.CopyStyle(Display.BaseStyle);
 				// The slider button is drawn with no focus flags, and it keeps its own alignment.
 				RenderFlags=0;
-				element.BaseStyle.AlignX=AlignX;
-				element.BaseStyle.AlignY=AlignY;
+				element.BaseStyle.HorizontalAlign=AlignX;
+				element.BaseStyle.VerticalAlign=AlignY;
 				element.ActiveStyle.CopyStyle(element.BaseStyle);
 				GuiHelper.SetFont(element.ActiveStyle);
 				element.UpdateLayout(null, true);

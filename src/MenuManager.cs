@@ -1,5 +1,61 @@
 public partial class MenuManager {
+    public static CursorMode CurrentCursorMode;
+    public static ScreenMode CurrentScreenMode;
+    public static InputIndex LastInputIndex = InputIndex.None;
+    public static InputIndex TipInputIndex = InputIndex.None;
+
+    /// <summary>
+    /// How a menu opens: without its sound, with it, relinking its submenus and back item, leaving the
+    /// previous menu (its exit actions run), as a menu over the game.
+    /// </summary>
+    [System.Flags]
+    public enum OpenFlags {
+        Default = 0,
+        Quiet = 1,
+        PlaySound = 2,
+        Relink = 4,
+        ExitPrevious = 8,
+        InGame = 16,
+    }
+
+    public enum CursorMode {
+        System,
+        Software,
+        Locked,
+    }
+
+    public enum MenuResult {
+        Unchanged,
+        Created,
+        Switched,
+    }
+
+    /// <summary>
+    /// Result of a licence key check; kept in a status entry where 1 also means an invalid key, 3 no answer
+    /// from the server and 4 a request in flight.
+    /// </summary>
+    public enum KeyStatus {
+        Accepted = 0,
+        Failed = 1,
+        Missing = 5,
+    }
+
+    /// <summary>
+    /// What a key or controller capture takes (the action's first parameter): modes from Axis on capture keys,
+    /// buttons and axes; Menu guards the four directions against conflicts, Special the actions 21 and 22.
+    /// </summary>
+    public enum BindingMode {
+        Plain = 0,
+        Menu = 1,
+        Special = 2,
+        Axis = 3,
+        Any = 4,
+        Cancel = 5,
+    }
+
     private partial class PendingAction {
+        public ItemSlot Slot;
+        public MenuItem.ItemFlag Flags;
         public MenuItem QueuedItem;
         public MenuItem ContextItem;
         public int Step;
@@ -607,7 +663,7 @@ public partial class MenuManager {
         bool overlay = previousMenu != null && (previousMenu.Flags & n.CMenu.MenuFlags.Overlay) != 0;
         UpdateMenuObject(!overlay && moved);
         if (moved && !overlay) {
-            if (CurrentMenu == null || (CurrentMenu.Flags & n.CMenu.MenuFlags.Silent) == 0) {
+            if (CurrentMenu == null || (CurrentMenu.Flags & n.CMenu.MenuFlags.SilentMode) == 0) {
                 CGameSys.PlaySoundEffect(SoundEffect.Move, false, 0, 0, 0, 1f, -1, null);
             }
         }
@@ -645,7 +701,7 @@ public partial class MenuManager {
 
     public static n.CMenu FindMenu(string name) {
         for (int i = 0; i < MenuCount; i++) {
-            if (AllMenus[i].Name.Equals(name, System.StringComparison.OrdinalIgnoreCase)) {
+            if (AllMenus[i].ArrayFactory.Equals(name, System.StringComparison.OrdinalIgnoreCase)) {
                 return AllMenus[i];
             }
         }
@@ -663,7 +719,7 @@ public partial class MenuManager {
         if (restoreBackups && withSound) {
             RestoreBackups();
         }
-        if ((CurrentMenu.Flags & n.CMenu.MenuFlags.Overlay) == 0 && (CurrentMenu.Flags & n.CMenu.MenuFlags.Silent) == 0) {
+        if ((CurrentMenu.Flags & n.CMenu.MenuFlags.Overlay) == 0 && (CurrentMenu.Flags & n.CMenu.MenuFlags.SilentMode) == 0) {
             CGameSys.PlaySoundEffect(SoundEffect.Back, false, 0, 0, 0, 1f, -1, null);
         }
         // Unlink the menu from its neighbours before Remove and OnExit, so the chain stays
@@ -819,7 +875,7 @@ public partial class MenuManager {
             }
         }
         if ((filter & MenuItem.ItemFlag.Silent) == 0) {
-            if (CurrentMenu == null || (CurrentMenu.Flags & n.CMenu.MenuFlags.Silent) == 0) {
+            if (CurrentMenu == null || (CurrentMenu.Flags & n.CMenu.MenuFlags.SilentMode) == 0) {
                 if (sound == -1) {
                     CGameSys.PlaySoundEffect(SoundEffect.Error, false, 0, 0, 0, 1f, -1, null);
                 } else if (sound != 0 && (filter & MenuItem.ItemFlag.Silent) == 0) {
@@ -837,7 +893,7 @@ public partial class MenuManager {
         }
         OpenFlags flags = (OpenFlags) 6;
         while (CurrentMenu.Previous != null) {
-            if ((CurrentMenu.Flags & n.CMenu.MenuFlags.Silent) != 0) {
+            if ((CurrentMenu.Flags & n.CMenu.MenuFlags.SilentMode) != 0) {
                 flags |= OpenFlags.Quiet;
             }
             CurrentMenu.OnExit(true);
@@ -950,11 +1006,11 @@ public partial class MenuManager {
         }
         bool result = true;
         menu.AcquireSlot();
-        menu.CurrentSlot.SetNumber(0, value1);
-        menu.CurrentSlot.SetNumber(1, value2);
-        menu.CurrentSlot.SetNumber(2, value3);
-        menu.CurrentSlot.SetNumber(3, value4);
-        menu.CurrentSlot.SetNumber(4, value5);
+        menu.CurrentSlot.SetEntryNumber(0, value1);
+        menu.CurrentSlot.SetEntryNumber(1, value2);
+        menu.CurrentSlot.SetEntryNumber(2, value3);
+        menu.CurrentSlot.SetEntryNumber(3, value4);
+        menu.CurrentSlot.SetEntryNumber(4, value5);
         if (menu != CurrentMenu) {
             bool noMenuOpen = CurrentMenu == null;
             if (noMenuOpen) {
@@ -1011,16 +1067,16 @@ public partial class MenuManager {
             // an in-game menu that had music for one without music resumes as well. Otherwise the
             // menu's own track is used, or a theme.
             if ((menu.Flags & n.CMenu.MenuFlags.InGame) != 0) {
-                if (menu.Music == MusicTrack.None) {
+                if (menu.ForcedMusic == MusicTrack.None) {
                     track = MusicTrack.Resume;
                 } else {
-                    track = menu.Music;
+                    track = menu.ForcedMusic;
                     restart = true;
                 }
-            } else if (CurrentMenu != null && (CurrentMenu.Flags & n.CMenu.MenuFlags.InGame) != 0 && CurrentMenu.Music != MusicTrack.None && menu.Music == MusicTrack.None) {
+            } else if (CurrentMenu != null && (CurrentMenu.Flags & n.CMenu.MenuFlags.InGame) != 0 && CurrentMenu.ForcedMusic != MusicTrack.None && menu.ForcedMusic == MusicTrack.None) {
                 track = MusicTrack.Resume;
-            } else if (menu.Music != MusicTrack.None) {
-                track = menu.Music;
+            } else if (menu.ForcedMusic != MusicTrack.None) {
+                track = menu.ForcedMusic;
             } else {
                 track = ((CGameSys.m_CurrentMusic != MusicTrack.Resume || CurrentMenu == null || menu == CurrentMenu) ? MusicTrack.MainTheme : MusicTrack.SubTheme);
             }
@@ -1051,7 +1107,7 @@ public partial class MenuManager {
             }
         }
         // quiet is taken from the outgoing menu before CurrentMenu is replaced.
-        bool quiet = CurrentMenu != null && (CurrentMenu.Flags & (n.CMenu.MenuFlags.Overlay | n.CMenu.MenuFlags.Silent)) != 0 || (flags & OpenFlags.Quiet) != 0;
+        bool quiet = CurrentMenu != null && (CurrentMenu.Flags & (n.CMenu.MenuFlags.Overlay | n.CMenu.MenuFlags.SilentMode)) != 0 || (flags & OpenFlags.Quiet) != 0;
         CurrentMenu = menu;
         SetDisplayedMenu(CurrentMenu);
         LastPressedButton = -1;
@@ -1147,9 +1203,9 @@ public partial class MenuManager {
             int index = entry.Key[1] - '1';
             if (index >= 0 && index < 5) {
                 if (text != null) {
-                    DisplayedMenu.CurrentSlot.SetText(index, text);
+                    DisplayedMenu.CurrentSlot.SetEntryText(index, text);
                 } else {
-                    DisplayedMenu.CurrentSlot.SetNumber(index, value);
+                    DisplayedMenu.CurrentSlot.SetEntryNumber(index, value);
                 }
             }
         }
@@ -1167,7 +1223,7 @@ public partial class MenuManager {
         if (n.CMenu.NamedVariableCount >= 5) {
             for (int i = 0; i < 5; i++) {
                 if (menu != null) {
-                    n.CMenu.DefaultVariables[i].Entry.CopyFrom(menu.CurrentSlot.Values[i]);
+                    n.CMenu.DefaultVariables[i].Entry.CopyFrom(menu.CurrentSlot.Entries[i]);
                 } else {
                     n.CMenu.DefaultVariables[i].Entry.SetDouble(0.0);
                 }
@@ -1212,7 +1268,7 @@ public partial class MenuManager {
                 n.CMenu owner = menu;
                 do {
                     if (item.SubMenu == owner) {
-                        UnityEngine.Debug.LogWarningFormat("Error: recursion detected in Menus !!! (submenu: '{0}', in menu: '{1}')\n", new object[] {owner.Name, menu.Name});
+                        UnityEngine.Debug.LogWarningFormat("Error: recursion detected in Menus !!! (submenu: '{0}', in menu: '{1}')\n", new object[] {owner.ArrayFactory, menu.ArrayFactory});
                         CGameSys.m_pCurrent.ClearScreen(ClearMode.Error);
                     }
                     owner = owner.SlotOwners[1];
@@ -1322,13 +1378,13 @@ public partial class MenuManager {
             UsesEditMenu = true;
             editMenu = FindMenu(menuName);
             if (editMenu == null) {
-                UnityEngine.Debug.LogWarningFormat("Warning: needed Menu '{0}' doesn't exist (in {1}/{2:D})\n", new object[] {menuName, DisplayedMenu.Name, DisplayedMenu.FocusedItemIndex + 1});
+                UnityEngine.Debug.LogWarningFormat("Warning: needed Menu '{0}' doesn't exist (in {1}/{2:D})\n", new object[] {menuName, DisplayedMenu.ArrayFactory, DisplayedMenu.FocusedItemIndex + 1});
                 return true;
             }
             if (editMenu.ItemCount != 0 && SetActiveMenu(editMenu, (OpenFlags) 5)) {
                 EditItem = editMenu.FindItemByName("Edit", false, false);
                 if (EditItem == null) {
-                    UnityEngine.Debug.LogWarningFormat("Warning: needed item 'Edit' doesn't exist (in Menu {0}/{1:D})\n", new object[] {DisplayedMenu.Name, DisplayedMenu.FocusedItemIndex + 1});
+                    UnityEngine.Debug.LogWarningFormat("Warning: needed item 'Edit' doesn't exist (in Menu {0}/{1:D})\n", new object[] {DisplayedMenu.ArrayFactory, DisplayedMenu.FocusedItemIndex + 1});
                     return true;
                 }
                 editMenu.ItemSlots[1] = EditItem;
@@ -1483,7 +1539,7 @@ public partial class MenuManager {
                 IsProcessing = false;
                 return false;
             }
-        } else if (allowExit && CurrentMenu.Name.Equals(MainMenuName, System.StringComparison.OrdinalIgnoreCase) && !MenuBack(true, true)) {
+        } else if (allowExit && CurrentMenu.ArrayFactory.Equals(MainMenuName, System.StringComparison.OrdinalIgnoreCase) && !MenuBack(true, true)) {
             IsProcessing = false;
             return false;
         }
@@ -1491,7 +1547,7 @@ public partial class MenuManager {
     }
 
     public static bool IsMenuOpen(string name) {
-        return CurrentMenu != null && string.Equals(CurrentMenu.Name, name, System.StringComparison.OrdinalIgnoreCase);
+        return CurrentMenu != null && string.Equals(CurrentMenu.ArrayFactory, name, System.StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -2337,7 +2393,7 @@ public partial class MenuManager {
         for (int i = 0; i < MenuCount; i++) {
             n.CMenu current = AllMenus[i];
             if ((current.Flags & n.CMenu.MenuFlags.KeyDependent) != 0) {
-                current.LoadMenu(current.Name + ".menu", n.CMenu.MenuOptions.KeyReload);
+                current.LoadMenu(current.ArrayFactory + ".menu", n.CMenu.MenuOptions.KeepItems);
             }
         }
         if (CurrentMenu != menu) {
@@ -2365,7 +2421,7 @@ public partial class MenuManager {
             SetActiveMenu((n.CMenu) CurrentMenu.Previous, (OpenFlags) (withSound ? 2 : 0));
             CGameSys.m_pCurrent.SetPause(false, 1);
             CGameSys.PlayMusic(MusicTrack.Game, true);
-        } else if (CurrentMenu.Name.Equals(MainMenuName, System.StringComparison.OrdinalIgnoreCase) && !GameUtils.IsReady) {
+        } else if (CurrentMenu.ArrayFactory.Equals(MainMenuName, System.StringComparison.OrdinalIgnoreCase) && !GameUtils.IsReady) {
             UnityEngine.Debug.Log("=== Exit from MenuBack() ===\n");
             RestoreBackups();
             CGameSys.m_pCurrent.ClearScreen(ClearMode.Exit);
@@ -2808,7 +2864,7 @@ public partial class MenuManager {
                 return true;
             }
         }
-        return !n.CMenu.IsBackground3DActive && ((menu.Flags & n.CMenu.MenuFlags.Transparent) == 0 || !HasSoftMenu);
+        return !n.CMenu.IsBackground3DActive && ((menu.Flags & n.CMenu.MenuFlags.GameBackground) == 0 || !HasSoftMenu);
     }
 
     /// <summary>
@@ -3284,7 +3340,7 @@ public partial class MenuManager {
             }
         }
         DebugAssert.Assert(CurrentMenu != null, string.Empty);
-        bool controllerOnly = (CurrentMenu.Flags & n.CMenu.MenuFlags.ControllerOnly) != 0;
+        bool controllerOnly = (CurrentMenu.Flags & n.CMenu.MenuFlags.OnlyInputFromMouse) != 0;
         // Input 0 is the mouse. The first device that acts ends the loop, and inputIndex then says
         // which one acted. Other devices wait until the cooldown drops below 2 after a menu
         // switch.
@@ -3409,10 +3465,10 @@ public partial class MenuManager {
     /// </summary>
     public static float GetMenuWidth() {
         if (DisplayedMenu != null) {
-            if ((DisplayedMenu.Flags & n.CMenu.MenuFlags.FullWidth) != 0) {
+            if ((DisplayedMenu.Flags & n.CMenu.MenuFlags.FitScreen) != 0) {
                 return GuiHelper.m_CurrentScreen.Width;
             }
-            if ((DisplayedMenu.Flags & n.CMenu.MenuFlags.Compact) == 0) {
+            if ((DisplayedMenu.Flags & n.CMenu.MenuFlags.WideScreen) == 0) {
                 return 960f;
             }
         }
@@ -3447,7 +3503,7 @@ public partial class MenuManager {
             GuiHelper.m_ShrinkLx = 0f;
             GuiHelper.m_ShrinkRx = 1280f;
             bool drewCursor = false;
-            if (!(IsWaitingInput || CurrentCursorMode == CursorMode.System || (CurrentMenu != null && (CurrentMenu.Flags & n.CMenu.MenuFlags.Silent) != 0))) {
+            if (!(IsWaitingInput || CurrentCursorMode == CursorMode.System || (CurrentMenu != null && (CurrentMenu.Flags & n.CMenu.MenuFlags.SilentMode) != 0))) {
                 if (RedrawRequested) {
                     NavDirection = 0;
                     RedrawRequested = false;
@@ -3507,12 +3563,12 @@ public partial class MenuManager {
         GuiHelper.MeasureText(out size, EditText);
         UnityEngine.Rect rect = new UnityEngine.Rect(EditTextOffset, size);
         if (GuiHelper.m_MaxPixelPerLine > 0f) {
-            if (style.Alignment != 0) {
-                GuiHelper.m_Label.alignment = style.Alignment == GuiHelper.TextAlign.Center ? UnityEngine.TextAnchor.UpperCenter : UnityEngine.TextAnchor.UpperRight;
+            if (style.HorizontalAlign != 0) {
+                GuiHelper.m_Label.alignment = style.HorizontalAlign == GuiHelper.Alignment.Center ? UnityEngine.TextAnchor.UpperCenter : UnityEngine.TextAnchor.UpperRight;
             }
         } else if (EditItem.Display.ContentWidth != 0f && size.x > EditItem.Display.ContentWidth) {
             GuiHelper.m_TextMatBak = UnityEngine.GUI.matrix;
-            UnityEngine.Vector2 pivot = GuiHelper.ToScreenPoint(new UnityEngine.Vector2(rect.x + MenuElement.ApplyAlignment(size.x, style.Alignment), rect.y));
+            UnityEngine.Vector2 pivot = GuiHelper.ToScreenPoint(new UnityEngine.Vector2(rect.x + MenuElement.ApplyAlignment(size.x, style.HorizontalAlign), rect.y));
             UnityEngine.GUIUtility.ScaleAroundPivot(new UnityEngine.Vector2(EditItem.Display.ContentWidth / size.x, 1f), pivot);
             scaled = true;
         }
@@ -3635,12 +3691,12 @@ public partial class MenuManager {
         AnalogStrength = -1f;
         MenuElement.ActionConsumed = false;
         HideCursorImage = false;
-        while (!menu.ReturnToPrevious && menu.Previous != null && (menu.Flags & n.CMenu.MenuFlags.Transparent) == 0) {
+        while (!menu.ReturnToPrevious && menu.Previous != null && (menu.Flags & n.CMenu.MenuFlags.GameBackground) == 0) {
             menu = menu.Previous as n.CMenu;
         }
         ResetScreenState();
         if (menu.SceneName == null && !n.CMenu.IsBackground3DActive) {
-            if ((menu.Flags & n.CMenu.MenuFlags.Transparent) == 0 && menu.ReturnToPrevious || !HasSoftMenu) {
+            if ((menu.Flags & n.CMenu.MenuFlags.GameBackground) == 0 && menu.ReturnToPrevious || !HasSoftMenu) {
                 GuiHelper.ClearBackground(false, 1f);
             }
         }
@@ -3739,7 +3795,7 @@ public partial class MenuManager {
     }
 
     public static bool IsAlternateMode() {
-        return CurrentMenu != null && (CurrentMenu.Flags & n.CMenu.MenuFlags.Pauses) != 0;
+        return CurrentMenu != null && (CurrentMenu.Flags & n.CMenu.MenuFlags.RunGame) != 0;
     }
 
     public static void ResetAnalogValue() {

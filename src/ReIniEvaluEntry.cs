@@ -237,7 +237,7 @@ public class ConfigAccessor : CombineSource
 		{
 			// Only the sides that came from a variable are re-read; the other side is kept from
 			// the current entry.
-			var section = (this.LeftVariable == null) ? this.CurrentEntry.Section.gc : this.LeftVariable.Value;
+			var section = (this.LeftVariable == null) ? this.CurrentEntry.Section.Name : this.LeftVariable.Value;
 			var key = (this.RightVariable == null) ? this.CurrentEntry.Key : this.RightVariable.Value;
 			DebugAssert.Assert(section != null, string.Empty);
 			DebugAssert.Assert(key != null, string.Empty);
@@ -348,7 +348,7 @@ public class ConfigAccessor : CombineSource
 			this.IsReadOnly = true;
 			if (!this.CurrentEntry.Section.ima)
 			{
-				this.CurrentEntry = CGameSys.GetOrCreateIniEntry(this.CurrentEntry.Section.gc, this.CurrentEntry.Key, 0, this.IsReadOnly);
+				this.CurrentEntry = CGameSys.GetOrCreateIniEntry(this.CurrentEntry.Section.Name, this.CurrentEntry.Key, 0, this.IsReadOnly);
 			}
 		}
 		return;

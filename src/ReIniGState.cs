@@ -19,7 +19,7 @@ public class TextLabel : WidgetStyle
 		this.TextKey = string.Empty;
 		this.CopyStyle(source);
 		this.LineHeight = this.LineHeight * this.Height;
-		this.elh = WidgetStyle.FontAlign.joj;
+		this.Alignment = WidgetStyle.FontAlign.joj;
 		// The texture is looked up anew from the copied text key, replacing the reference
 		// CopyStyle copied.
 		this.Texture = (this.TextKey.Length > 0) ? MenuImage.GetImage(this.TextKey, true, false) : null;
@@ -75,6 +75,37 @@ public partial class WidgetStyle : CombineSource
 	public float Alpha;
 	public bool Visible;
 	public bool Disabled;
+	public FontAlign Alignment;
+	public FontFlags Flags;
+	public GuiHelper.Alignment HorizontalAlign;
+	public GuiHelper.Alignment VerticalAlign;
+	public FontPosition ImageMode;
+	public ClearMode kio;
+
+	public enum FontAlign
+	{
+		Default = 0,
+		joh,
+		joj,
+		Center,
+	}
+
+	[System.Flags]
+	public enum FontFlags
+	{
+		FixedWidth = 1,
+		Font3D = 2,
+	}
+
+	/// <summary>
+	/// Where a font's image goes with its text.
+	/// </summary>
+	public enum FontPosition
+	{
+		None = 0,
+		Image,
+		jok,
+	}
 
 	public WidgetStyle()
 	{
@@ -84,20 +115,20 @@ public partial class WidgetStyle : CombineSource
 
 	public void CopyStyle(WidgetStyle source)
 	{
-		this.elh = source.elh;
+		this.Alignment = source.Alignment;
 		this.Width = source.Width;
 		this.Height = source.Height;
 		this.LineHeight = source.LineHeight;
 		this.Spacing = source.Spacing;
 		this.Padding = source.Padding;
 		this.MaxSize = source.MaxSize;
-		this.grf = source.grf;
+		this.Flags = source.Flags;
 		this.TextColor = source.TextColor;
 		this.BackgroundColor = source.BackgroundColor;
 		this.BorderColor = source.BorderColor;
-		this.joy = source.joy;
-		this.joz = source.joz;
-		this.jpa = source.jpa;
+		this.HorizontalAlign = source.HorizontalAlign;
+		this.VerticalAlign = source.VerticalAlign;
+		this.ImageMode = source.ImageMode;
 		this.Alpha = source.Alpha;
 		this.Layout.CopyFrom(source.Layout);
 		this.Visible = source.Visible;
@@ -111,8 +142,8 @@ public partial class WidgetStyle : CombineSource
 	public void ResetDefaults()
 	{
 		this.Spacing = 0f;
-		this.elh = WidgetStyle.FontAlign.jog;
-		this.grf = 0;
+		this.Alignment = WidgetStyle.FontAlign.Default;
+		this.Flags = 0;
 		this.Alpha = 0f;
 		this.Padding = 2f;
 		this.Visible = true;
@@ -130,15 +161,15 @@ public class DefaultTextStyle : WidgetStyle
 		this.kio = ClearMode.iht;
 		this.BackgroundColor = UnityEngine.Color.white;
 		this.TextColor = UnityEngine.Color.black;
-		this.elh = WidgetStyle.FontAlign.joh;
-		this.joy = GuiHelper.e.bcd;
-		this.joz = GuiHelper.e.bcd;
+		this.Alignment = WidgetStyle.FontAlign.joh;
+		this.HorizontalAlign = GuiHelper.Alignment.Near;
+		this.VerticalAlign = GuiHelper.Alignment.Near;
 		this.Width = 32f;
 		this.Height = 32f;
 		// Line height is 5% over the glyph height: 32 * 1.05 = 33.6.
 		this.LineHeight = this.Height * 1.05f;
 		this.Spacing = 0f;
-		this.grf |= WidgetStyle.FontFlags.joo;
+		this.Flags |= WidgetStyle.FontFlags.FixedWidth;
 		return;
 	}
 }
@@ -153,11 +184,11 @@ public class BigFontStyle : DefaultTextStyle
 	public BigFontStyle(string font = "BigFont") : base(font)
 	{
 		this.Scale = 0f;
-		this.elh = WidgetStyle.FontAlign.joj;
-		this.jpa = WidgetStyle.FontPosition.jok;
-		// Clears the lowest flag bit, which is the FontFlags.joo value set by the base constructor
+		this.Alignment = WidgetStyle.FontAlign.joj;
+		this.ImageMode = WidgetStyle.FontPosition.jok;
+		// Clears the lowest flag bit, which is the FontFlags.FixedWidth value set by the base constructor
 		// only if that flag is 1.
-		this.grf &= (WidgetStyle.FontFlags)(-2);
+		this.Flags &= (WidgetStyle.FontFlags)(-2);
 		if (font != null)
 		{
 			// GetStyle is expected to throw for an unknown name; the fallback looks up the BigFont

@@ -49,7 +49,7 @@ namespace n
 					// A slot can be taken from another menu only if that menu is detached (no
 					// parent, no child), is not current, and was not used this frame or the last
 					// one.
-					if (slot.Owner.ParentMenu == null && slot.Owner.ChildMenu == null && slot.Owner != MenuManager.CurrentMenu && slot.LastUsedFrame < CGameSys.m_NbFrame - 1L)
+					if (slot.Owner.Next == null && slot.Owner.Previous == null && slot.Owner != MenuManager.CurrentMenu && slot.LastUsedFrame < CGameSys.m_NbFrame - 1L)
 					{
 						this.CurrentSlot = slot;
 						break;
@@ -1983,7 +1983,7 @@ namespace n
 			{
 				if ((this.Flags & MenuFlags.Background3D) == 0 || !CMenu.IsBackground3DActive)
 				{
-					if ((this.Flags & MenuFlags.GameBackground) != 0 && (this.Flags & MenuFlags.DefaultRect) != 0 && image != this.GameBackgroundImage && MenuManager.ActiveScreenMode != ScreenMode.Fit)
+					if ((this.Flags & MenuFlags.GameBackground) != 0 && (this.Flags & MenuFlags.DefaultRect) != 0 && image != this.GameBackgroundImage && MenuManager.CurrentScreenMode != ScreenMode.Fit)
 					{
 						image.Draw(GuiHelper.m_CurrentScreen.FullRect, this.BackgroundColor, null, false);
 					}
@@ -2063,7 +2063,7 @@ namespace n
 			GuiHelper.m_ShrinkLx = shrinkLx;
 			GuiHelper.m_ShrinkRx = shrinkRx;
 			float menuWidth = MenuManager.GetMenuWidth();
-			if (i == this.ItemCount && this.ParentMenu == null && draw && !isChild)
+			if (i == this.ItemCount && this.Next == null && draw && !isChild)
 			{
 				GuiHelper.m_ShrinkLx = 0f;
 				GuiHelper.m_ShrinkRx = menuWidth;
@@ -2418,6 +2418,56 @@ namespace n
 		public CMenu[] SlotOwners = new CMenu[6];
 
 		public Color BackgroundColor;
+
+		public MenuFlags Flags;
+
+		public MusicTrack ForcedMusic;
+
+		/// <summary>
+		/// Menu option bits, set by the script's keywords and by the menu stack.
+		/// </summary>
+		[Flags]
+		public enum MenuFlags
+		{
+			FitScreen = 1 << 0,
+			WideScreen = 1 << 1,
+			Protected = 1 << 2,
+			RunGame = 1 << 3,
+			OnlyInputFromMouse = 1 << 4,
+			Background3D = 1 << 5,
+			NoGetFullVersion = 1 << 6,
+			GameBackground = 1 << 7,
+			Rounded = 1 << 8,
+			DefaultRect = 1 << 9,
+			BlockRant = 1 << 10,
+			RantPrevious = 1 << 11,
+			AllowPreview = 1 << 12,
+			CamNoRotation = 1 << 13,
+			SilentMode = 1 << 14,
+			ClearHover = 1 << 15,
+			Entering = 1 << 16,
+			InGame = 1 << 17,
+			FirstOpen = 1 << 18,
+			Inherit = 1 << 19,
+			InheritedMask = InGame,
+			KeyDependent = 1 << 20,
+			Overlay = 1 << 21,
+			HasBack = 1 << 22,
+			OnEnterAlways = 1 << 23,
+		}
+
+		/// <summary>
+		/// How LoadMenu loads: a reload of the menu's own file, keeping its items, through its submenus, only if
+		/// the file changed.
+		/// </summary>
+		[Flags]
+		public enum MenuOptions
+		{
+			Reload = 1,
+			KeepItems = 2,
+			Recursive = 4,
+			IfChanged = 8,
+		}
 
 		public int ItemCount;
 
