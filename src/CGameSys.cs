@@ -1240,7 +1240,7 @@ public class CGameSys : MonoBehaviour
         {
             CTooInterface aliasJoy = m_pAttachedInput[t + 3];
 
-            string s = CTooInterface.JoystickEnabled && aliasJoy.isJoystick ? ((Rewired.Controller)aliasJoy.joystickState.gyr).name : (CTooInterface.JoystickFallback > 0 ? xi[t < xi.Length ? t : 0] : null);
+            string s = CTooInterface.JoystickEnabled && aliasJoy.isJoystick ? ((Rewired.Controller)aliasJoy.joystickState.joystick).name : (CTooInterface.JoystickFallback > 0 ? xi[t < xi.Length ? t : 0] : null);
 
             if (s != null)
             {
@@ -2003,7 +2003,7 @@ public class CGameSys : MonoBehaviour
                 // On a first run with existing profiles, the game opens on the profile screen.
                 if (!startOnDefaultProfile && m_1stTimeRun)
                 {
-                    bool hasProfiles = ModFile.FindFiles(m_DataFolder + "Profiles", "*.ini", true, false, null, ModFile.FindMode.il, false, false).Length > 0;
+                    bool hasProfiles = ModFile.FindFiles(m_DataFolder + "Profiles", "*.ini", true, false, null, ModFile.FindMode.Files, false, false).Length > 0;
 
                     if (hasProfiles)
                     {
@@ -2440,7 +2440,7 @@ public class CGameSys : MonoBehaviour
 
         int pick = GameUtils.RandomInt(m_pMusicFile[(int)aMusicID].Length);
 
-        SoundManager.PlayMusic( m_pMusicFile[(int)aMusicID][pick], SoundManager.SoundKind.iff, aLoop, false, false );
+        SoundManager.PlayMusic( m_pMusicFile[(int)aMusicID][pick], SoundManager.SoundKind.Music, aLoop, false, false );
         
         return true;
     }

@@ -8,6 +8,40 @@ using UnityEngine;
 public partial class Evaluator
 {
     /// <summary>
+    /// What a compiled node is: a constant (which may be folded), a leaf, an ini entry, an operator, a function.
+    /// </summary>
+    public enum NodeKind
+    {
+        Value,
+        Leaf,
+        Entry,
+        Binary,
+        Function,
+    }
+
+    /// <summary>
+    /// The operators, lowest precedence first; each value is the operator's index in operatorTokens.
+    /// </summary>
+    enum Operator
+    {
+        Concatenate = 0,
+        And = 1,
+        Or = 2,
+        Xor = 3,
+        NotEqual = 4,
+        Equal = 5,
+        GreaterOrEqual = 6,
+        LessOrEqual = 7,
+        GreaterThan = 8,
+        LessThan = 9,
+        Add2 = 10,
+        Subtract = 11,
+        Multiply = 12,
+        Divide = 13,
+        Power = 14,
+    }
+
+    /// <summary>
     /// Shared by every evaluation and by compiled trees at evaluation time. It stays set after
     /// EvaluateWithVariables returns, so a later Evaluate call still sees the old dictionary. While
     /// it is null, EvaluateLeaf treats every leaf as a number literal.

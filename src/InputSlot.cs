@@ -63,4 +63,33 @@ public partial class InputSlot
 	public bool blocked;
 
 	public InputBinding binding;
+
+	public InputSlot.ButtonFlags grf;
+
+	/// <summary>
+	/// gxy: analog, reads the axis value; blo: mouse movement (implies gxy); gxz: excluded from its device's own
+	/// mask (implies gyb); gyb: tested against the all-buttons masks; gyc: claims exclusive buttons; gyd: shares a
+	/// gyc slot's button (worked out by BuildStates).
+	/// </summary>
+	[System.Flags]
+	public enum ButtonFlags
+	{
+		gxy = 1,
+		blo = 2,
+		gxz = 4,
+		gyb = 8,
+		gyc = 16,
+		gyd = 32,
+	}
+
+	/// <summary>
+	/// A button's state, worked out as state * 2 + previous state: idle (gxv), released, pressed, held.
+	/// </summary>
+	public enum ControlState
+	{
+		gxv = 0,
+		Released = 1,
+		Pressed = 2,
+		Held = 3,
+	}
 }

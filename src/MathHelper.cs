@@ -836,31 +836,31 @@ public static partial class MathHelper
     }
 
     // 左手系⇔右手系で符号を反転する
-    public static Quaternion FlipQuaternion(this Quaternion rotation, MathHelper.Axis axis)
+    public static Quaternion FlipQuaternion(this Quaternion rotation, CMirrorQuaternion.MirrorAxis axis)
     {
         switch (axis)
         {
-            case Axis.hkl:
+            case CMirrorQuaternion.MirrorAxis.X:
                 rotation = new Quaternion(rotation.x, -rotation.y, -rotation.z, rotation.w);
                 break;
 
-            case Axis.hkm:
+            case CMirrorQuaternion.MirrorAxis.Y:
                 rotation = new Quaternion(-rotation.x, rotation.y, -rotation.z, rotation.w);
                 break;
 
-            case Axis.hkn:
+            case CMirrorQuaternion.MirrorAxis.Z:
                 rotation = new Quaternion(-rotation.x, -rotation.y, rotation.z, rotation.w);
                 break;
 
-            case Axis.hko:
+            case CMirrorQuaternion.MirrorAxis.RX:
                 rotation = Quaternion.Euler(180.0f, 0.0f, 0.0f) * rotation;
                 break;
 
-            case Axis.hkp:
+            case CMirrorQuaternion.MirrorAxis.RY:
                 rotation = Quaternion.Euler(0.0f, 180.0f, 0.0f) * rotation;
                 break;
 
-            case Axis.hkq:
+            case CMirrorQuaternion.MirrorAxis.RZ:
                 rotation = Quaternion.Euler(0.0f, 0.0f, 180.0f) * rotation;
                 break;
         }
@@ -869,19 +869,19 @@ public static partial class MathHelper
     }
 
     // 左手系⇔右手系で符号を反転する
-    public static Vector3 FlipVector3(this Vector3 vector, MathHelper.Axis axis)
+    public static Vector3 FlipVector3(this Vector3 vector, CMirrorQuaternion.MirrorAxis axis)
     {
         switch (axis)
         {
-            case Axis.hkl:
+            case CMirrorQuaternion.MirrorAxis.X:
                 vector.x = -vector.x;
                 break;
 
-            case Axis.hkm:
+            case CMirrorQuaternion.MirrorAxis.Y:
                 vector.y = -vector.y;
                 break;
 
-            case Axis.hkn:
+            case CMirrorQuaternion.MirrorAxis.Z:
                 vector.z = -vector.z;
                 break;
         }

@@ -248,7 +248,7 @@ public partial class MenuElement
 		string result = string.Empty;
 		// The binding prefix comes from the attached input at playerIndex + 3. A negative
 		// playerIndex means no prefix.
-		string prefix = ((playerIndex >= 0) ? CGameSys.m_pAttachedInput[playerIndex + 3].gzg : null);
+		string prefix = ((playerIndex >= 0) ? CGameSys.m_pAttachedInput[playerIndex + 3].TypeTag : null);
 		for (int i = 0; i < tokens.Length; i++)
 		{
 			string token = tokens[i];

@@ -3004,7 +3004,7 @@ public partial class MenuManager {
             string folder = (index == 0) ? MenuRootPath : ExtraMenuPath;
             if (folder != null) {
                 menuFiles[index] = GameUtils.SplitTrimmed(ModFile.ReadTextFile(folder + "MenuList", true), separators);
-                menuFiles[index] = ModFile.FindFiles(folder, "*.menu", true, false, menuFiles[index], ModFile.FindMode.Listed, false, false);
+                menuFiles[index] = ModFile.FindFiles(folder, "*.menu", true, false, menuFiles[index], ModFile.FindMode.Files, false, false);
                 if (menuFiles[index] != null) {
                     MenuCount += menuFiles[index].Length;
                 }

@@ -72,6 +72,20 @@ public partial class ModFile
 		contentLength = 0L;
 	}
 
+	public static FindMode MultiFindState;
+
+	/// <summary>
+	/// Where a FindFiles call stands in a MultiFind sequence: a single call, the first call of a sequence, a call
+	/// in the middle, the call that ends it.
+	/// </summary>
+	public enum FindMode
+	{
+		Files = 0,
+		iko = 1,
+		ikp = 2,
+		byv = 3,
+	}
+
 	static ModFile()
 	{
 		ModList = null;
@@ -79,7 +93,7 @@ public partial class ModFile
 		TextureExtensions = new string[3] { ".jpg", ".png", ".tga" };
 		moddedTextures = new NodeList();
 		emptyFileList = new string[0];
-		ilm = FindMode.il;
+		MultiFindState = FindMode.Files;
 	}
 
 	public static DateTime GetBaseDate()
@@ -144,7 +158,7 @@ public partial class ModFile
 			string[] folders = GetDirectories(basePath, "*.*", false);
 			if ((folders != null && folders.Length > 0) || workshopCount > 0)
 			{
-				// Local folders fill the first slots, and workshop items of kind igr follow in the
+				// Local folders fill the first slots, and workshop items of kind Ready follow in the
 				// order they appear.
 				int folderCount = ((folders != null) ? folders.Length : 0);
 				ModFolders = new WorkshopItem2[workshopCount + folderCount];
@@ -161,7 +175,7 @@ public partial class ModFile
 					for (int k = 0; k < CSteam.m_WorkshopItem.Length; k++)
 					{
 						WorkshopItem item = CSteam.m_WorkshopItem[k];
-						if (item.igv == WorkshopItem.WorkshopItemKind.igr)
+						if (item.Kind == WorkshopItem.WorkshopItemKind.Ready)
 						{
 							ModFolders[slot] = new WorkshopItem2(item.Preview + "/", false);
 							ModFolders[slot++].Parent = item;
@@ -195,7 +209,7 @@ public partial class ModFile
 						{
 							for (int itemIndex = 0; itemIndex < CSteam.m_WorkshopItem.Length; itemIndex++)
 							{
-								if (CSteam.m_WorkshopItem[itemIndex].igv != WorkshopItem.WorkshopItemKind.igs)
+								if (CSteam.m_WorkshopItem[itemIndex].Kind != WorkshopItem.WorkshopItemKind.NotInstalled)
 								{
 									AddWorkshopMod(CSteam.m_WorkshopItem[itemIndex]);
 								}
@@ -207,7 +221,7 @@ public partial class ModFile
 						WorkshopItem workshopItem = CSteam.FindWorkshopItem(entry.Substring(steamPrefix.Length));
 						if (workshopItem != null)
 						{
-							if (workshopItem.igv != WorkshopItem.WorkshopItemKind.igs)
+							if (workshopItem.Kind != WorkshopItem.WorkshopItemKind.NotInstalled)
 							{
 								AddWorkshopMod(workshopItem, true);
 							}
@@ -938,7 +952,7 @@ public partial class ModFile
 		return files;
 	}
 
-	public static string[] FindFilesInBundle(WorkshopItem2.BundleFile bundleFile, string path, string pattern = "*.*", bool searchMods = true, bool recursive = false, FindMode mode = FindMode.il, bool stripExtension = false)
+	public static string[] FindFilesInBundle(WorkshopItem2.BundleFile bundleFile, string path, string pattern = "*.*", bool searchMods = true, bool recursive = false, FindMode mode = FindMode.Files, bool stripExtension = false)
 	{
 		if (GameUtils.CharAtOrZero(path, 0) == '/' || GameUtils.CharAtOrZero(path, 1) == ':')
 		{
@@ -948,17 +962,17 @@ public partial class ModFile
 		return FindFiles(path, pattern, searchMods, recursive, bundleFiles, mode, stripExtension);
 	}
 
-	public static string[] FindFiles(string path, string pattern = "*.*", bool searchMods = true, bool recursive = false, string[] extraFiles = null, FindMode mode = FindMode.il, bool stripExtension = false, bool directories = false)
+	public static string[] FindFiles(string path, string pattern = "*.*", bool searchMods = true, bool recursive = false, string[] extraFiles = null, FindMode mode = FindMode.Files, bool stripExtension = false, bool directories = false)
 	{
 		if (GameUtils.CharAtOrZero(path, 0) == '/' || GameUtils.CharAtOrZero(path, 1) == ':')
 		{
 			searchMods = false;
 		}
-		// FindMode sequencing: the previous call must have ended a sequence (ilm 0), or the
+		// FindMode sequencing: the previous call must have ended a sequence (MultiFindState 0), or the
 		// sequence must still be open in mode iko or ikp. foundFiles carries names between calls
 		// until a call with mode 0 or byv clears it.
-		DebugAssert.Assert((int)mode <= 1 && (int)ilm == 0 || ilm == FindMode.iko || ilm == FindMode.ikp, "Wrong MultiFind sequencing");
-		ilm = mode;
+		DebugAssert.Assert((int)mode <= 1 && (int)MultiFindState == 0 || MultiFindState == FindMode.iko || MultiFindState == FindMode.ikp, "Wrong MultiFind sequencing");
+		MultiFindState = mode;
 		bool foundInMods = false;
 		bool lookInMods = searchMods;
 		if (searchMods)
@@ -1076,7 +1090,7 @@ public partial class ModFile
 		if ((int)mode == 0 || mode == FindMode.byv)
 		{
 			foundFiles.Clear();
-			ilm = FindMode.il;
+			MultiFindState = FindMode.Files;
 		}
 		return result;
 	}

@@ -123,6 +123,30 @@ public class ConfigAccessor : CombineSource
 	public string Suffix;
 	public ConfigNode RootNode;
 	public int NodeCount;
+	public ConditionType Condition;
+	public ConditionFlags Flags;
+
+	/// <summary>
+	/// What a parameter list decides when it is a condition: whether its item shows, or can be selected.
+	/// </summary>
+	public enum ConditionType
+	{
+		None = 0,
+		ShowIf,
+		SelectableIf,
+	}
+
+	/// <summary>
+	/// How a condition combines: or'ed with the previous one, negated, or an expression (OnActionIf #expr)
+	/// rather than a value range.
+	/// </summary>
+	[System.Flags]
+	public enum ConditionFlags
+	{
+		Or = 1,
+		Not = 2,
+		Expression = 4,
+	}
 
 	public ConfigAccessor(n.IniFile.CEntry cfg)
 	{

@@ -6,6 +6,16 @@ public partial class SoundAnchor
 
 	public GameObject Parent;
 
+	public SourceKind Kind;
+
+	/// <summary>
+	/// What a sound is attached to; saved as a byte.
+	/// </summary>
+	public enum SourceKind : byte
+	{
+		None = 0,
+	}
+
 	public SoundAnchor()
 	{
 		this.Kind = SourceKind.None;

@@ -52,6 +52,35 @@ public static partial class SoundManager
 
 	public static readonly AudioType[] AudioTypes;
 
+	public static SoundManager.SoundKind MusicKind;
+
+	public enum SoundKind
+	{
+		Music,
+		Ambience,
+	}
+
+	/// <summary>
+	/// How a sound takes a channel: alongside the others, once per key, or alone on its channel.
+	/// </summary>
+	public enum PlayMode
+	{
+		Overlap,
+		Unique,
+		Exclusive,
+	}
+
+	/// <summary>
+	/// The loose sound files tried, in this order, with their audio types; the speaker modes that [Audio]
+	/// SpeakerMode indexes.
+	/// </summary>
+	static SoundManager()
+	{
+		AudioExtensions = new string[] { ".ogg", ".wav" };
+		AudioTypes = new AudioType[] { AudioType.OGGVORBIS, AudioType.WAV };
+		SpeakerModes = new AudioSpeakerMode[] { AudioSpeakerMode.Mono, AudioSpeakerMode.Stereo, AudioSpeakerMode.Quad, AudioSpeakerMode.Surround, AudioSpeakerMode.Mode5point1, AudioSpeakerMode.Mode7point1, AudioSpeakerMode.Prologic };
+	}
+
 	/// <summary>
 	/// Channels are written from the first up to, but not including, the fading channel, so music
 	/// is saved and the crossfade source is not. The field order here must match Load exactly.

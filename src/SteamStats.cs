@@ -27,8 +27,22 @@ public static partial class SteamStats
         }
     }
 
+    public enum StatType
+    {
+        Integer,
+        Float,
+        Average,
+    }
+
+    /// <summary>
+    /// Called with the stats version that Steam had, when it differs from the one given to Initialize.
+    /// </summary>
+    public delegate void StatsVersionHandler(int oldVersion);
+
     private partial class StatInfo
     {
+        public StatType Kind;
+
         public string StatName;
 
         public int IntValue;

@@ -12,6 +12,18 @@ public class WorkshopItem
 
 	public PublishedFileId_t ItemId;
 
+	public WorkshopItemKind Kind;
+
+	/// <summary>
+	/// A subscribed item: installed with a description (a mod), installed without one, or not installed.
+	/// </summary>
+	public enum WorkshopItemKind
+	{
+		Ready,
+		NoDescription,
+		NotInstalled,
+	}
+
 	public WorkshopItem()
 	{
 	}

@@ -24,7 +24,7 @@ namespace n
 			switch (this.gzm)
 			{
 			case InputIndex.gjf:
-				this.elh = CTooInterface.DeviceKind.gjf;
+				this.Kind = CTooInterface.DeviceKind.gjf;
 				this.axisNames = new string[]
 				{
 					"Mouse X",
@@ -35,7 +35,7 @@ namespace n
 				break;
 			case InputIndex.gjg:
 			case InputIndex.gjh:
-				this.elh = CTooInterface.DeviceKind.gzc;
+				this.Kind = CTooInterface.DeviceKind.Keyboard;
 				if (this.sourceInterface == null)
 				{
 					this.buttonStates = new bool[320];
@@ -47,7 +47,7 @@ namespace n
 				// Joystick indices start after the three non-joystick values of InputIndex, so the
 				// first joystick value gives index 0.
 				int joystickIndex = (int)this.gzm - 3;
-				this.elh = CTooInterface.DeviceKind.gzd;
+				this.Kind = CTooInterface.DeviceKind.gzd;
 				if (CTooInterface.JoystickEnabled && ReInput.controllers.Joysticks.Count > 0)
 				{
 					this.isJoystick = true;
@@ -436,7 +436,7 @@ namespace n
 			this.isAwaitingInput = false;
 			// Keyboard-type devices (gzc) have up to 320 buttons, more than a long holds, so they
 			// use the int arrays; others use 64-bit masks.
-			bool useMasks = this.elh != CTooInterface.DeviceKind.gzc;
+			bool useMasks = this.Kind != CTooInterface.DeviceKind.Keyboard;
 			// Interfaces with a source share its arrays, which the source refreshes.
 			if (this.sourceInterface == null)
 			{
@@ -698,7 +698,7 @@ namespace n
 				for (int i = 0; i < buttonCount; i++)
 				{
 					// Keyboard button 313 is never read, so its state is whatever was last stored.
-					if (this.elh != CTooInterface.DeviceKind.gzc || i != 313)
+					if (this.Kind != CTooInterface.DeviceKind.Keyboard || i != 313)
 					{
 						this.buttonStates[i] = InputState.cuc(this.buttonBase + i);
 					}
@@ -827,11 +827,40 @@ namespace n
 			public bool[] buttons;
 		}
 
+		public InputIndex gzm;
+
+		public CTooInterface.DeviceKind Kind;
+
+		public enum DeviceKind
+		{
+			gjf,
+			Keyboard,
+			gzd,
+		}
+
+		/// <summary>
+		/// How a button or axis is marked for conflicts, in increasing order: unbound, excluded by a gxz slot,
+		/// bound, claimed by a gyc slot, bound as an axis in the positive, the negative, or both directions.
+		/// </summary>
+		public enum a
+		{
+			gyl = 1,
+			gym,
+			gyn,
+			gyo,
+			gyp,
+			gyq,
+		}
+
 		public partial class DeviceState
 		{
 			public DeviceState()
 			{
 			}
+
+			public CTooInterface.a[] gyt;
+
+			public CTooInterface.a[] gyu;
 
 			public int[] buttonBits;
 
