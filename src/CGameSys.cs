@@ -1970,7 +1970,7 @@ public class CGameSys : MonoBehaviour
         m_pBigFont = new BigFontStyle("HugeChars");
         m_pBigFont.ImageMode = WidgetStyle.FontPosition.jok;
 
-        GuiHelper.cpa(m_pBigFont);
+        GuiHelper.SetFont(m_pBigFont);
 
         if (m_pMenuManager.LoadMenus(m_pCurrent.m_MenuPath, "None"))
         {

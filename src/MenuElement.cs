@@ -147,7 +147,7 @@ public partial class MenuElement
 		bool hasImage = Skin != null || NameSource != null;
 		if (text != null)
 		{
-			GuiHelper.crv(out TextExtent, text);
+			GuiHelper.MeasureText(out TextExtent, text);
 		}
 		else if (hasImage)
 		{
@@ -157,11 +157,11 @@ public partial class MenuElement
 		{
 			if ((Flags & MenuFlags.FormatText) != 0)
 			{
-				GuiHelper.crv(out TextExtent, TextOverride);
+				GuiHelper.MeasureText(out TextExtent, TextOverride);
 			}
 			else
 			{
-				GuiHelper.cru(out TextExtent, (Flags & MenuFlags.WordWrap) != 0, GetFormattedText());
+				GuiHelper.MeasureText(out TextExtent, (Flags & MenuFlags.WordWrap) != 0, GetFormattedText());
 			}
 		}
 		else
@@ -184,7 +184,7 @@ public partial class MenuElement
 		if (hasText && hasImage && text == null)
 		{
 			Bounds.position = -TextExtent;
-			GuiHelper.cru(out TextExtent, (Flags & MenuFlags.WordWrap) != 0, GetFormattedText());
+			GuiHelper.MeasureText(out TextExtent, (Flags & MenuFlags.WordWrap) != 0, GetFormattedText());
 			TextExtent.x = ApplyAlignment(TextExtent.x, GuiHelper.m_Font.HorizontalAlign);
 			TextExtent.y = ApplyAlignment(TextExtent.y, GuiHelper.m_Font.VerticalAlign);
 			Bounds.position += TextExtent;
@@ -568,7 +568,7 @@ public partial class MenuElement
 				selectedLabel.FontStyle.Padding = BaseStyle.Padding;
 				selectedLabel.FontStyle.MaxSize = BaseStyle.MaxSize;
 			}
-			GuiHelper.cpa(selectedLabel.FontStyle);
+			GuiHelper.SetFont(selectedLabel.FontStyle);
 			GuiHelper.m_Font.HorizontalAlign = BaseStyle.HorizontalAlign;
 			GuiHelper.m_Font.VerticalAlign = BaseStyle.VerticalAlign;
 			// The label's own GUI style is put back once the font state has been set from it.
@@ -587,7 +587,7 @@ public partial class MenuElement
 			{
 				ActiveStyle.CachedTexture = BaseBackground;
 			}
-			GuiHelper.cpa(ActiveStyle);
+			GuiHelper.SetFont(ActiveStyle);
 			if ((ValueSource != null && 0 != (int)GuiHelper.m_Font.HorizontalAlign) || (flags & MenuFlags.Forced) != 0)
 			{
 				UpdateLayout(null, false);
@@ -706,7 +706,7 @@ public partial class MenuElement
 					MenuManager.EditTextOffset = position;
 					GuiHelper.m_Font.BackgroundColor.a = 0f;
 				}
-				GuiHelper.crx(position);
+				GuiHelper.SetCursor(position);
 				GuiHelper.Print(GetFormattedText(), (Flags & MenuFlags.WordWrap) != 0, true, ContentWidth);
 				Vector2 textSize = GuiHelper.m_TextZone.size;
 				MenuManager.CaretXEntry.cjx(GuiHelper.m_TextPos.x - start.x);
@@ -750,7 +750,7 @@ public partial class MenuElement
 						firstArrow = MenuManager.ArrowDownText;
 						secondArrow = MenuManager.ArrowUpText;
 					}
-					GuiHelper.crv(out var arrowSize, firstArrow);
+					GuiHelper.MeasureText(out var arrowSize, firstArrow);
 					float arrowHeight = arrowSize.y;
 					GuiHelper.m_Font.TextColor = GuiHelper.es_Color_Transparent;
 					// Arrows bob with a sine at 10 rad/s between 0.5 and 2.5 times 20% of the
@@ -759,7 +759,7 @@ public partial class MenuElement
 					float reach = arrowHeight * 0.2f * 2.5f;
 					rect.y = position.y - arrowSize.y - reach;
 					MenuManager.FirstSelection.Pos.y = position.y - pulse - arrowSize.y;
-					GuiHelper.crv(out arrowSize, secondArrow);
+					GuiHelper.MeasureText(out arrowSize, secondArrow);
 					rect.yMax = top + areaSize.y + reach + arrowSize.y;
 					MenuManager.FirstSelection.Pos.x = position.x + areaSize.x * 0.5f - arrowSize.x * 0.5f * symbolScale;
 					MenuManager.SecondSelection.Pos.x = MenuManager.FirstSelection.Pos.x;
@@ -777,7 +777,7 @@ public partial class MenuElement
 						firstArrow = MenuManager.ArrowRightText;
 						secondArrow = MenuManager.ArrowLeftText;
 					}
-					GuiHelper.crv(out var arrowSize, firstArrow);
+					GuiHelper.MeasureText(out var arrowSize, firstArrow);
 					float arrowWidth = arrowSize.x;
 					GuiHelper.m_Font.TextColor = GuiHelper.es_Color_Transparent;
 					// Same bobbing as the vertical case, but with 25% of the arrow width.
@@ -785,7 +785,7 @@ public partial class MenuElement
 					float reach = arrowWidth * 0.25f * 2.5f;
 					rect.x = left - arrowSize.x - reach;
 					MenuManager.FirstSelection.Pos.x = left - arrowSize.x - pulse;
-					GuiHelper.crv(out arrowSize, secondArrow);
+					GuiHelper.MeasureText(out arrowSize, secondArrow);
 					rect.xMax = left + areaSize.x + reach + arrowSize.x;
 					MenuManager.FirstSelection.Pos.y = top + areaSize.y * 0.5f - arrowSize.y * 0.5f * symbolScale;
 					MenuManager.SecondSelection.Pos.x = left + areaSize.x + pulse;
@@ -834,7 +834,7 @@ public partial class MenuElement
 				if ((Flags & MenuFlags.ArrowBack) != 0)
 				{
 					upArrow.ActiveStyle.CopyStyle(upArrow.BaseStyle);
-					GuiHelper.cpa(upArrow.ActiveStyle);
+					GuiHelper.SetFont(upArrow.ActiveStyle);
 					upArrow.UpdateLayout();
 					Rect upRect = upArrow.Bounds;
 					upRect.position += upAnchor + upArrow.Origin;
@@ -854,7 +854,7 @@ public partial class MenuElement
 				if ((Flags & MenuFlags.ArrowForward) != 0)
 				{
 					downArrow.ActiveStyle.CopyStyle(downArrow.BaseStyle);
-					GuiHelper.cpa(downArrow.ActiveStyle);
+					GuiHelper.SetFont(downArrow.ActiveStyle);
 					downArrow.UpdateLayout();
 					Rect downRect = downArrow.Bounds;
 					downRect.position += downAnchor + downArrow.Origin;
@@ -903,7 +903,7 @@ public partial class MenuElement
 				if ((Flags & MenuFlags.ArrowBack) != 0)
 				{
 					leftArrow.ActiveStyle.CopyStyle(leftArrow.BaseStyle);
-					GuiHelper.cpa(leftArrow.ActiveStyle);
+					GuiHelper.SetFont(leftArrow.ActiveStyle);
 					leftArrow.UpdateLayout();
 					Rect leftRect = leftArrow.Bounds;
 					leftRect.position += leftAnchor + leftArrow.Origin;
@@ -926,7 +926,7 @@ public partial class MenuElement
 				if ((Flags & MenuFlags.ArrowForward) != 0)
 				{
 					rightArrow.ActiveStyle.CopyStyle(rightArrow.BaseStyle);
-					GuiHelper.cpa(rightArrow.ActiveStyle);
+					GuiHelper.SetFont(rightArrow.ActiveStyle);
 					rightArrow.UpdateLayout();
 					Rect rightRect = rightArrow.Bounds;
 					rightRect.position += rightAnchor + rightArrow.Origin;
@@ -989,7 +989,7 @@ public partial class MenuElement
 		if (restoreLayout)
 		{
 			ActiveStyle.CopyStyle(BaseStyle);
-			GuiHelper.cpa(ActiveStyle);
+			GuiHelper.SetFont(ActiveStyle);
 			UpdateLayout(null, false);
 		}
 		// A hover result from this element takes precedence over the child's.
@@ -1028,7 +1028,7 @@ public partial class MenuElement
 			modelObject.transform.localPosition = menuCamera.transform.localPosition + new Vector3(0f, 0f, distance);
 			Rect viewport = Bounds;
 			viewport.position = position;
-			viewport = GuiHelper.cqp(viewport);
+			viewport = GuiHelper.ToScreenRect(viewport);
 			// GUI coordinates have y going down, while camera pixel rects have y going up.
 			viewport.y = (float)Screen.height - viewport.yMax;
 			viewport.position = viewport.center - viewport.size * margin * 0.5f;

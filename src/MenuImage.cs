@@ -839,12 +839,12 @@ public partial class MenuImage : RefCounted
             if (Material == null)
             {
                 GUI.color = b;
-                GUI.DrawTexture(GuiHelper.crj(a), GetTexture(), ScaleMode.StretchToFill, HasFlag(ImageFlags.jhg));
+                GUI.DrawTexture(GuiHelper.ToScreenRect(a), GetTexture(), ScaleMode.StretchToFill, HasFlag(ImageFlags.jhg));
             }
             else
             {
                 Material.SetColor(ColorIds[0], b);
-                Graphics.DrawTexture(GuiHelper.crj(a), GetTexture(), Material);
+                Graphics.DrawTexture(GuiHelper.ToScreenRect(a), GetTexture(), Material);
             }
         }
         else
@@ -857,7 +857,7 @@ public partial class MenuImage : RefCounted
             {
                 Material.SetColor(ColorIds[0], b);
             }
-            Graphics.DrawTexture(GuiHelper.crj(a), GetTexture(), sourceRect, 0, 0, 0, 0, b, Material);
+            Graphics.DrawTexture(GuiHelper.ToScreenRect(a), GetTexture(), sourceRect, 0, 0, 0, 0, b, Material);
         }
 
         // Rotation and deform change GUI.matrix; it must be restored before the After image draws.
@@ -974,7 +974,7 @@ public partial class MenuImage : RefCounted
 
     public void ApplyDeform(Vector2 a)
     {
-        a = GuiHelper.crk(a);
+        a = GuiHelper.ToScreenPoint(a);
         float i;
         for (var j = DeformChain; j != null; j = j.Next)
         {

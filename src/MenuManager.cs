@@ -2910,14 +2910,14 @@ public partial class MenuManager {
                 MenuElement element = menu.Items[j].Display;
                 if (element.ValueSource == null) {
                     element.ActiveStyle.CopyStyle(element.BaseStyle);
-                    GuiHelper.ApplyFont(element.ActiveStyle);
+                    GuiHelper.SetFont(element.ActiveStyle);
                     element.UpdateLayout(null, true);
                 }
             }
         }
         CurrentMenu = currentMenu;
         DisplayedMenu = displayedMenu;
-        GuiHelper.ApplyFont(font);
+        GuiHelper.SetFont(font);
     }
 
     public virtual void ReopenMenu(n.CMenu.MenuOptions options = n.CMenu.MenuOptions.Reload) {
@@ -3557,7 +3557,7 @@ public partial class MenuManager {
         bool scaled = false;
         BigFontStyle style = EditItem.Display.ActiveStyle;
         style.CopyStyle(EditItem.Display.BaseStyle);
-        GuiHelper.ApplyFont(style);
+        GuiHelper.SetFont(style);
         GuiHelper.m_MaxPixelPerLine = EditItem.Display.MaxLineWidth;
         UnityEngine.Vector2 size;
         GuiHelper.MeasureText(out size, EditText);

@@ -3,6 +3,31 @@ using System.Net.Sockets;
 using System.Net;
 
 public class NetworkBase {
+	/// <summary>
+	/// The first byte of an unconnected datagram: a host query, its reply, a relay's "punch to" order, the punch,
+	/// a push-through keep-alive, and a second form of query. ProcessPacket handles kind 3 (the punch) after all
+	/// the others of a frame.
+	/// </summary>
+	public enum ChannelOption : byte
+	{
+		idm = 0,
+		idn = 1,
+		ido = 2,
+		idp = 3,
+		idq = 4,
+		hox = 5,
+	}
+
+	/// <summary>
+	/// A connection as the session sees it: none (or failed), connecting, connected.
+	/// </summary>
+	public enum PeerState
+	{
+		idr,
+		ids,
+		idt,
+	}
+
 	public class NameEntry : CombineSource
 	{
 		public string Name;

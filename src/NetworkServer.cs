@@ -128,8 +128,8 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 
 	public void OnConnectionRequest( ConnectionRequest request )
 	{
-		if (CanAccept(request.inw.ToString())){
-			request.dyy(NetworkBase.ConnectionKey);
+		if (CanAccept(request.remoteEndPoint.ToString())){
+			request.Validate(NetworkBase.ConnectionKey);
 		}
 	}
 

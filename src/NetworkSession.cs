@@ -9,6 +9,57 @@ using UnityEngine.Networking;
 
 
 public partial class NetworkSession : NetworkServer {
+	/// <summary>
+	/// Session status: kis host status refresh failed, kip closed or failed, ve none, kiq hosting and waiting for
+	/// a player, ids connecting, idt connected, bww match running, kir connection lost. A value of 0 or less is
+	/// "not in a session".
+	/// </summary>
+	public enum EStatus
+	{
+		kis = -2,
+		kip = -1,
+		ve = 0,
+		kiq = 1,
+		ids = 2,
+		idt = 3,
+		bww = 4,
+		kir = 5,
+	}
+
+	public enum ClientMode
+	{
+		klp,
+		klq,
+	}
+
+	public enum PingLevel
+	{
+		kkh,
+		kki,
+	}
+
+	/// <summary>
+	/// The 3-bit kind of a session message: ping, start (latency and random state), and chat; a chat message's
+	/// sub-kind byte uses the same values: text, preset, typing, block.
+	/// </summary>
+	public enum MessageKind
+	{
+		kit = 0,
+		kiu = 1,
+		kiv = 2,
+		kiw = 3,
+	}
+
+	public delegate void HostCallback(bool success, object state);
+
+	public delegate void ConnectCallback(bool success, object connection, object state);
+
+	public delegate void ServerListCallback(int count);
+
+	public static EStatus kio;
+	public static ClientMode kpd;
+	public static PingLevel koj;
+
 	public static bool isHosting;
 	public static bool announceHost = true;
 	public static bool chatBlocked;
@@ -1745,6 +1796,14 @@ public partial class NetworkSession : NetworkServer {
 
 
 	public partial class PlayerStats {
+		/// <summary>
+		/// The packed stat fields, by their index in fieldWidths.
+		/// </summary>
+		public enum StatKind
+		{
+			kkm = 0,
+		}
+
 		static BitFieldLayout layout;
 
 		///<summary>bit field (to use via "Set" and "GetStat" methods)</summary>
@@ -1915,6 +1974,8 @@ public partial class NetworkSession : NetworkServer {
 
 
 	public partial class SessionMessage : CombineSource {
+		public MessageKind klr;
+
 		///<summary>Send time</summary>
 		public double created;
 		///<summary>Receive time</summary>

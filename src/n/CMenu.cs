@@ -2073,7 +2073,7 @@ namespace n
 					MenuManager.IsMouseHeld = false;
 					MenuManager.MainStyle.CopyStyle(MenuManager.PrimaryBuffer);
 					MenuManager.MainStyle.GuiStyle = MenuManager.MenuGuiStyle;
-					GuiHelper.SetStyle(MenuManager.MainStyle);
+					GuiHelper.SetFont(MenuManager.MainStyle);
 					GuiHelper.SetCursor(MenuManager.FirstSelection.Pos);
 					GuiHelper.Print(MenuManager.FirstSelection.String, false, false, 0f);
 					GuiHelper.SetCursor(MenuManager.SecondSelection.Pos);
@@ -2103,7 +2103,7 @@ namespace n
 							display.Origin = MenuManager.LastMousePos + halfZone;
 							display.ActiveStyle.CopyStyle(display.BaseStyle);
 							display.ActiveStyle.BackgroundImage = display.BaseBackground;
-							GuiHelper.SetStyle(display.ActiveStyle);
+							GuiHelper.SetFont(display.ActiveStyle);
 							GuiHelper.m_MaxPixelPerLine = display.MaxLineWidth;
 							Vector2 size;
 							GuiHelper.MeasureText(out size, (display.Flags & MenuElement.MenuFlags.WordWrap) != 0, display.GetFormattedText());
