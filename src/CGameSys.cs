@@ -356,7 +356,7 @@ public class CGameSys : MonoBehaviour
     }
     public void LoadConfiguration(string iniFileName = m_DefaultIni)
     {
-        bool b = GameUtils.Data.dok();
+        bool b = GameUtils.Data.StartIfStopped();
 
         // Inits
         DebugAssert.Assert(sizeof(int) == 4, "Int size isn't 4-byte ?!?" );
@@ -543,13 +543,13 @@ public class CGameSys : MonoBehaviour
             System.IO.Directory.SetCurrentDirectory( cwd + "/Build" );
 
         // Debug Profiler Control
-        if (!GameUtils.Data.dom())
+        if (!GameUtils.Data.IsTimerRunning())
         {
             GameUtils.Data.Start(true);
             fGameInit = -1.0f;
         }
         else
-            fGameInit = GameUtils.Data.dol();
+            fGameInit = GameUtils.Data.ElapsedMilliseconds();
 
         GameUtils.CoroutineHost = this;
 
@@ -2101,7 +2101,7 @@ public class CGameSys : MonoBehaviour
             fFirstFrameTime = 0;
         }
 
-        UnityEngine.Debug.Log("CGameInit = " + (GameUtils.Data.dol() - fFirstFrameTime).ToString("f1") + "ms\n");
+        UnityEngine.Debug.Log("CGameInit = " + (GameUtils.Data.ElapsedMilliseconds() - fFirstFrameTime).ToString("f1") + "ms\n");
     }
 
     //

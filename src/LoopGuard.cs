@@ -27,6 +27,27 @@ public static partial class LoopGuard
 
     public static bool ExitAllowed = true;
 
+    private static LoopExitMode m_ExitMode;
+
+    private static LoopId m_AbortedLoop;
+
+    /// <summary>
+    /// How many guarded loops are running now.
+    /// </summary>
+    public static int ActiveLoop
+    {
+        get
+        {
+            int count = 0;
+            foreach (bool inLoop in m_InLoop)
+            {
+                if (inLoop)
+                    count++;
+            }
+            return count;
+        }
+    }
+
     /// <summary>
     /// Entering a loop still marked as active counts as an abort of its previous run.
     /// </summary>
@@ -59,8 +80,8 @@ public static partial class LoopGuard
             m_LoopCount[index]++;
             if (GameUtils.Config != null)
             {
-                GameUtils.Config.SetValue("Intern", m_LoopNames[index], m_LoopCount[index]);
-                GameUtils.Config.SetValue("Intern", m_LoopNames[index] + "Time", m_LoopTime[index]);
+                GameUtils.Config.SetDouble("Intern", m_LoopNames[index], m_LoopCount[index]);
+                GameUtils.Config.SetDouble("Intern", m_LoopNames[index] + "Time", m_LoopTime[index]);
             }
 
             m_InLoop[(int)loop] = false;

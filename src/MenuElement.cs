@@ -197,19 +197,19 @@ public partial class MenuElement
 			switch (GuiHelper.m_Font.HorizontalAlign)
 			{
 			case GuiHelper.Alignment.Near:
-				padding.x = BaseStyle.Layout.ijk;
+				padding.x = BaseStyle.Layout.MinX;
 				break;
 			case GuiHelper.Alignment.Far:
-				padding.x = 0f - BaseStyle.Layout.ijm;
+				padding.x = 0f - BaseStyle.Layout.MaxX;
 				break;
 			}
 			switch (GuiHelper.m_Font.VerticalAlign)
 			{
 			case GuiHelper.Alignment.Near:
-				padding.y = BaseStyle.Layout.ijl;
+				padding.y = BaseStyle.Layout.MinY;
 				break;
 			case GuiHelper.Alignment.Far:
-				padding.y = 0f - BaseStyle.Layout.ijn;
+				padding.y = 0f - BaseStyle.Layout.MaxY;
 				break;
 			}
 			TextExtent -= padding;
@@ -306,7 +306,7 @@ public partial class MenuElement
 	{
 		if (ResourceLoader != null)
 		{
-			Skin = ResourceLoader.Load(name);
+			Skin = ResourceLoader.Load(name, true);
 		}
 		else
 		{
@@ -646,8 +646,8 @@ public partial class MenuElement
 			}
 			if (link == null && 0 == (Flags & MenuFlags.NoRenderPosUpdate))
 			{
-				MenuManager.ItemOffsetXEntry.cjx(rect.xMax - start.x);
-				MenuManager.ItemOffsetYEntry.cjx(rect.yMax - start.y);
+				MenuManager.ItemOffsetXEntry.SetDouble(rect.xMax - start.x);
+				MenuManager.ItemOffsetYEntry.SetDouble(rect.yMax - start.y);
 			}
 			if (usesHoverTexture)
 			{
@@ -709,19 +709,19 @@ public partial class MenuElement
 				GuiHelper.SetCursor(position);
 				GuiHelper.Print(GetFormattedText(), (Flags & MenuFlags.WordWrap) != 0, true, ContentWidth);
 				Vector2 textSize = GuiHelper.m_TextZone.size;
-				MenuManager.CaretXEntry.cjx(GuiHelper.m_TextPos.x - start.x);
-				MenuManager.CaretYEntry.cjx(GuiHelper.m_TextPos.y - start.y);
+				MenuManager.CaretXEntry.SetDouble(GuiHelper.m_TextPos.x - start.x);
+				MenuManager.CaretYEntry.SetDouble(GuiHelper.m_TextPos.y - start.y);
 				if (link == null && image == null && 0 == (Flags & MenuFlags.NoRenderPosUpdate))
 				{
-					MenuManager.ItemOffsetXEntry.cjx(position.x + textSize.x + GuiHelper.m_Font.Layout.ijm - start.x);
-					MenuManager.ItemOffsetYEntry.cjx(position.y + textSize.y + GuiHelper.m_Font.Layout.ijn - start.y);
+					MenuManager.ItemOffsetXEntry.SetDouble(position.x + textSize.x + GuiHelper.m_Font.Layout.MaxX - start.x);
+					MenuManager.ItemOffsetYEntry.SetDouble(position.y + textSize.y + GuiHelper.m_Font.Layout.MaxY - start.y);
 				}
 				if (image == null)
 				{
-					rect.x = GuiHelper.m_LastPrintLx - GuiHelper.m_Font.Layout.ijk;
-					rect.xMax = GuiHelper.m_LastPrintRx + GuiHelper.m_Font.Layout.ijm;
-					rect.y = position.y - GuiHelper.m_Font.Layout.ijl;
-					rect.yMax = position.y + textSize.y + GuiHelper.m_Font.Layout.ijn;
+					rect.x = GuiHelper.m_LastPrintLx - GuiHelper.m_Font.Layout.MinX;
+					rect.xMax = GuiHelper.m_LastPrintRx + GuiHelper.m_Font.Layout.MaxX;
+					rect.y = position.y - GuiHelper.m_Font.Layout.MinY;
+					rect.yMax = position.y + textSize.y + GuiHelper.m_Font.Layout.MaxY;
 				}
 			}
 			if ((flags & MenuFlags.gpy) != 0 && (hasText || !usesHoverTexture || (flags & MenuFlags.FocusedAlt) != 0) && SecondaryLink == null && 0 == (Flags & MenuFlags.NoSymbolSelected))
@@ -1005,7 +1005,7 @@ public partial class MenuElement
 			{
 				UnityEngine.Object.Destroy(Model3d.gameObject);
 			}
-			GameObject model = CGameSys.InstantiateModel(modelName, CGameSys.ModelSet.glb);
+			GameObject model = CGameSys.InstantiateModel(modelName, CGameSys.ModelSet.Menu);
 			Model3d = model.AddComponent<CMenuObject3d>();
 			Model3d.name = modelName;
 			GameUtils.SetLayerRecursive(Model3d.transform, LayerMask.NameToLayer("Menu3D"));
@@ -1013,10 +1013,10 @@ public partial class MenuElement
 		}
 		else
 		{
-			Model3d.dyr();
+			Model3d.EnableVisible();
 		}
 		Camera menuCamera = CGameSys.m_pCurrent.m_CameraMenu3D;
-		if (CGameSys.m_VisibilityCameraMenu3D.dyr())
+		if (CGameSys.m_VisibilityCameraMenu3D.EnableVisible())
 		{
 			GameObject modelObject = Model3d.gameObject;
 			Vector3 size = GameUtils.GetBoundsSize(modelObject);
@@ -1199,15 +1199,15 @@ public partial class MenuElement
 				// characters of this item's label, treated as a two-digit decimal suffix. Example:
 				// label "Opt07" with index 5 gives 7+5=12, so the units digit wraps to '2' and the
 				// tens digit carries to '1', giving "Opt12".
-				NameBuilder.grt[length - 1] += (char)(index % 10);
-				if (NameBuilder.grt[length - 1] > '9')
+				NameBuilder.builder[length - 1] += (char)(index % 10);
+				if (NameBuilder.builder[length - 1] > '9')
 				{
 					int last = length - 1;
-					NameBuilder.grt[last] -= '\n';
-					NameBuilder.grt[length - 2]++;
+					NameBuilder.builder[last] -= '\n';
+					NameBuilder.builder[length - 2]++;
 				}
 				int tens = length - 2;
-				NameBuilder.grt[tens] += (char)(index / 10);
+				NameBuilder.builder[tens] += (char)(index / 10);
 				item = MenuManager.DisplayedMenu.FindItemByName(NameBuilder.ToString());
 				if (item != null)
 				{
@@ -1254,7 +1254,7 @@ public partial class MenuElement
 			{
 				// Content width is the bounds minus left and right layout padding, and is only
 				// updated while the style is visible.
-				ContentWidth = Bounds.width - (BaseStyle.Layout.ijk + BaseStyle.Layout.ijm);
+				ContentWidth = Bounds.width - (BaseStyle.Layout.MinX + BaseStyle.Layout.MaxX);
 			}
 		}
 	}

@@ -3166,13 +3166,13 @@ public partial class MenuItem
 			Display.BaseStyle.Visible=false;
 			if(Display.ContentWidth!=0f)	// Take border into account
 			{
-				Display.ContentWidth=Mathf.Max(0f, Display.ContentWidth-(Display.BaseStyle.Layout.Left+Display.BaseStyle.Layout.Right));
+				Display.ContentWidth=Mathf.Max(0f, Display.ContentWidth-(Display.BaseStyle.Layout.MinX+Display.BaseStyle.Layout.MaxX));
 			}
 		}
 		else
 		if(Display.Skin!=null && Display.BaseStyle.Visible)
 		{
-			Display.ContentWidth=Display.Bounds.xMax-(Display.BaseStyle.Layout.Left+Display.BaseStyle.Layout.Right);
+			Display.ContentWidth=Display.Bounds.xMax-(Display.BaseStyle.Layout.MinX+Display.BaseStyle.Layout.MaxX);
 		}
 		if(!AlignSet && MenuManager.OptionFlagD)
 		{
@@ -3189,7 +3189,7 @@ public partial class MenuItem
 		}
 		if(Display.MaxLineWidth!=0f)	// Take border into account
 		{
-			Display.MaxLineWidth=Mathf.Max(0f, Display.MaxLineWidth-(Display.BaseStyle.Layout.Left+Display.BaseStyle.Layout.Right));
+			Display.MaxLineWidth=Mathf.Max(0f, Display.MaxLineWidth-(Display.BaseStyle.Layout.MinX+Display.BaseStyle.Layout.MaxX));
 		}
 		Finish(DoLayout);
 		return SourcePos;
@@ -3353,7 +3353,7 @@ public partial class MenuItem
 	{
 		CurrentItem=this;
 		// Help items are skipped entirely while help display is off.
-		if((Flags&ItemFlag.Help)!=0 && MenuManager.HelpEntry.GetValue()==0d)
+		if((Flags&ItemFlag.Help)!=0 && MenuManager.HelpEntry.GetDouble()==0d)
 		{
 			return true;
 		}
@@ -3752,7 +3752,7 @@ public partial class MenuItem
 							index--;
 							for(; index>0 && CharIdx>=0; index/=10, CharIdx--)
 							{
-								TextBuffer.Builder[CharIdx]=(char)(TextBuffer.Builder[CharIdx]+index%10);
+								TextBuffer.builder[CharIdx]=(char)(TextBuffer.builder[CharIdx]+index%10);
 							}
 							n.IniFile.CEntry ini=GameUtils.Config.GetEntry(lookup.CurrentEntry.Section.Name, TextBuffer.ToString(), false);
 							if(ini==null)
@@ -3803,16 +3803,16 @@ public partial class MenuItem
 									if(index>=999)
 									{
 										index++;
-										TextBuffer.Builder[len-2]=(char)('0'+index/1000);
-										TextBuffer.Builder[len-1]=(char)('0'+index/100%10);
+										TextBuffer.builder[len-2]=(char)('0'+index/1000);
+										TextBuffer.builder[len-1]=(char)('0'+index/100%10);
 										TextBuffer+=(char)('0'+index/10%10);
 										TextBuffer+=(char)('0'+index%10);
 									}
 									else
 									{
 										index++;
-										TextBuffer.Builder[len-2]=(char)('0'+index/100);
-										TextBuffer.Builder[len-1]=(char)('0'+index/10%10);
+										TextBuffer.builder[len-2]=(char)('0'+index/100);
+										TextBuffer.builder[len-1]=(char)('0'+index/10%10);
 										TextBuffer+=(char)('0'+index%10);
 									}
 								}
@@ -3820,13 +3820,13 @@ public partial class MenuItem
 								{
 									// Below 99 the index is added to the two trailing digits with
 									// a manual carry. Example: "Img07" with index 5 gives "Img12".
-									TextBuffer.Builder[len-1]=(char)(TextBuffer.Builder[len-1]+index%10);
-									if(TextBuffer.Builder[len-1]>'9')
+									TextBuffer.builder[len-1]=(char)(TextBuffer.builder[len-1]+index%10);
+									if(TextBuffer.builder[len-1]>'9')
 									{
-										TextBuffer.Builder[len-1]=(char)(TextBuffer.Builder[len-1]-10);
-										TextBuffer.Builder[len-2]++;
+										TextBuffer.builder[len-1]=(char)(TextBuffer.builder[len-1]-10);
+										TextBuffer.builder[len-2]++;
 									}
-									TextBuffer.Builder[len-2]=(char)(TextBuffer.Builder[len-2]+index/10);
+									TextBuffer.builder[len-2]=(char)(TextBuffer.builder[len-2]+index/10);
 								}
 								MenuItem target=Menu.FindItemByName(TextBuffer.ToString(), false, false);
 								if(target!=null)
@@ -3864,12 +3864,12 @@ public partial class MenuItem
 							TextBuffer.Length=0;
 							TextBuffer+=element.Label;
 							int len=TextBuffer.Length;
-							if(TextBuffer.Builder[len-1]>='0' && TextBuffer.Builder[len-1]<='9')
+							if(TextBuffer.builder[len-1]>='0' && TextBuffer.builder[len-1]<='9')
 							{
 								// A label that already ends in two digits uses them as a base
 								// offset and drops them before the new number is appended.
 								// Example: "Txt10" with index 3 looks up "Txt13".
-								index+=TextBuffer.Builder[len-1]-'0'+(TextBuffer.Builder[len-2]-'0')*10;
+								index+=TextBuffer.builder[len-1]-'0'+(TextBuffer.builder[len-2]-'0')*10;
 								TextBuffer.Length-=2;
 							}
 							// The code always gets at least two digits, so index 3 on "Txt" looks

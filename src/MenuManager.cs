@@ -2069,7 +2069,7 @@ public partial class MenuManager {
         Builder.Length = 0;
         Builder += entry.Key;
         for (int i = Builder.Length - 1; number > 0 && i >= 0; number /= 10, i--) {
-            System.Text.StringBuilder buffer = Builder.Buffer;
+            System.Text.StringBuilder buffer = Builder.builder;
             buffer[i] = (char) (buffer[i] + number % 10);
         }
         GameUtils.Config.SetString(entry.Section.Name, PassThrough(Builder.ToString()), PassThrough(value));

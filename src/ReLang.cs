@@ -139,7 +139,7 @@ public class Localization
 	/// </summary>
 	public static void LoadLanguage(string baseDir, string lanName, int altVersion)
 	{
-		double startTime = GameUtils.Data.dol();
+		double startTime = GameUtils.Data.ElapsedMilliseconds();
 		Localization.CurrentLanguage = lanName;
 		Localization.ParseLanguageFile(baseDir, lanName, altVersion, false, false);
 		for (int i = 0; i < Localization.Entries.Length; i++)
@@ -156,7 +156,7 @@ public class Localization
 			}
 		}
 		Localization.AlternateIndex = altVersion;
-		Debug.LogFormat("TotalParseLang {0} codes = {1}ms (Alt = {2})\n", new object[] {Localization.Entries.Length, (GameUtils.Data.dol() - startTime).ToString("f1"), altVersion});
+		Debug.LogFormat("TotalParseLang {0} codes = {1}ms (Alt = {2})\n", new object[] {Localization.Entries.Length, (GameUtils.Data.ElapsedMilliseconds() - startTime).ToString("f1"), altVersion});
 		if (Localization.ModdedEntries != null && Localization.ModdedEntries.Count > 0)
 		{
 			Debug.Log("Modded ParseLang : " + Localization.ModdedEntries.Count + " new codes");
@@ -433,7 +433,7 @@ public class Localization
 				Localization.BuildLookup();
 			}
 		}
-		else if (CGameSys.m_pDevMode.cjv())
+		else if (CGameSys.m_pDevMode.GetBool())
 		{
 			for (int i = 0; i < Localization.Entries.Length; i++)
 			{

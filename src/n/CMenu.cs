@@ -450,16 +450,16 @@ namespace n
 					switch (count)
 					{
 					case 1:
-						style.Layout.Left = value;
+						style.Layout.MinX = value;
 						break;
 					case 2:
-						style.Layout.Top = value;
+						style.Layout.MinY = value;
 						break;
 					case 3:
-						style.Layout.Right = value;
+						style.Layout.MaxX = value;
 						break;
 					case 4:
-						style.Layout.Bottom = value;
+						style.Layout.MaxY = value;
 						break;
 					}
 				}
@@ -471,15 +471,15 @@ namespace n
 			{
 				if (count < 2)
 				{
-					style.Layout.Top = style.Layout.Left;
+					style.Layout.MinY = style.Layout.MinX;
 				}
 				if (count < 3)
 				{
-					style.Layout.Right = style.Layout.Left;
+					style.Layout.MaxX = style.Layout.MinX;
 				}
 				if (count < 4)
 				{
-					style.Layout.Bottom = style.Layout.Top;
+					style.Layout.MaxY = style.Layout.MinY;
 				}
 			}
 			else
@@ -2093,7 +2093,7 @@ namespace n
 								hasText = true;
 							}
 						}
-						else if (display.TextSource != null && (display.TextSource.Text != null || (display.TextSource.Lines[0] != null && display.TextSource.Lines[0].Length > 0)))
+						else if (display.TextSource != null && (display.TextSource.GetText() != null || (display.TextSource.Texts[0] != null && display.TextSource.Texts[0].Length > 0)))
 						{
 							hasText = true;
 						}
@@ -2102,7 +2102,7 @@ namespace n
 							Vector2 halfZone = new Vector2(MenuManager.PanelRect.width * 0.5f, MenuManager.PanelRect.height * 0.5f);
 							display.Origin = MenuManager.LastMousePos + halfZone;
 							display.ActiveStyle.CopyStyle(display.BaseStyle);
-							display.ActiveStyle.BackgroundImage = display.BaseBackground;
+							display.ActiveStyle.CachedTexture = display.BaseBackground;
 							GuiHelper.SetFont(display.ActiveStyle);
 							GuiHelper.m_MaxPixelPerLine = display.MaxLineWidth;
 							Vector2 size;
@@ -2114,8 +2114,8 @@ namespace n
 							}
 							else
 							{
-								size.x += display.BaseStyle.Layout.Left;
-								size.y += display.BaseStyle.Layout.Top;
+								size.x += display.BaseStyle.Layout.MinX;
+								size.y += display.BaseStyle.Layout.MinY;
 							}
 							Vector2 direction = new Vector2(1f, 1f);
 							// Tooltips that would run off the right edge or the bottom edge (720)
@@ -2138,8 +2138,8 @@ namespace n
 							}
 							else
 							{
-								display.Origin.x += display.BaseStyle.Layout.Left * direction.x;
-								display.Origin.y += display.BaseStyle.Layout.Top * direction.y;
+								display.Origin.x += display.BaseStyle.Layout.MinX * direction.x;
+								display.Origin.y += display.BaseStyle.Layout.MinY * direction.y;
 							}
 							if (MenuManager.HoverTime < GameUtils.TotalTime)
 							{
@@ -2202,7 +2202,7 @@ namespace n
 					}
 					if (item.ControlType == MenuItem.ItemType.SubMenu)
 					{
-						item.ActionList.SetValue(0.0, 3);
+						item.ActionList.SetDouble(0.0, 3);
 					}
 					item.UpdateVisibility();
 				}

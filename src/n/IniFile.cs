@@ -19,6 +19,7 @@ namespace n
 			Text
 		}
 
+		public ValueKind ga;
 		public string Key;	// 變數名字(去掉前面的空白)
 		public string Value;	// dat内容(去掉后面的空白)
 		public string RawValue;	// origin : 初始的dat内容，用于存盘时判断这一项是否改变
@@ -55,26 +56,26 @@ namespace n
 		}
 
 		/// <summary>
-		/// True only for Text, which is the state in which Value has not been converted yet.
+		/// True when NumericValue holds the value: a number that was set, or a text already parsed as one.
 		/// </summary>
 		public bool IsParsed()
 		{
-			return ga >= ValueKind.Text;
+			return ga != ValueKind.Text;
 		}
 
 		/// <summary>
-		/// Parses Value only once and caches the result in NumericValue; later calls return the
-		/// cached number even if parsing failed.
+		/// Parses a Text value once and caches the number in NumericValue; a text that is not a number
+		/// stays Text and gives 0.
 		/// </summary>
 		public double GetDouble(bool warn = false)
 		{
-			if (ga != ValueKind.Number)
+			if (ga != ValueKind.Text)
 			{
 				return NumericValue;
 			}
-			ga = ValueKind.Parsed;
 			if (MathHelper.TryParseDouble(Value, out NumericValue))
 			{
+				ga = ValueKind.Parsed;
 				return NumericValue;
 			}
 			// If the value starts with a digit, GameUtils.ParseDouble is tried as a fallback;
@@ -85,6 +86,7 @@ namespace n
 				if (first >= '0' && first <= '9')
 				{
 					NumericValue = GameUtils.ParseDouble(Value, 0);
+					ga = ValueKind.Parsed;
 				}
 				else if (warn)
 				{
@@ -110,12 +112,11 @@ namespace n
 		}
 
 		/// <summary>
-		/// Uses the cached number only for Text entries; Number and Parsed entries are reparsed
-		/// from Value, which is null after SetDouble, and then give 0.
+		/// A number that was set gives its value; a text is parsed as a decimal, else a hexadecimal integer.
 		/// </summary>
 		public long GetLong(bool warn = true)
 		{
-			if (this.ga != ValueKind.Number && this.ga != ValueKind.Parsed)
+			if (this.ga == ValueKind.Number)
 			{
 				return (long)this.NumericValue;
 			}
@@ -221,6 +222,18 @@ namespace n
 		public int InsertOrder;// 在章节链表中的位置(序号)
 		
 		public Dictionary<string, CEntry> EntriesByName = new Dictionary<string, CEntry>();
+
+		/// <summary>
+		/// The section is one of the player's own file (GameUtils.Config), not of its parent file.
+		/// </summary>
+		public bool ima
+		{
+			get
+			{
+				CSection own;
+				return GameUtils.Config != null && GameUtils.Config.SectionsByName.TryGetValue(Name, out own) && own == this;
+			}
+		}
 
 		public CSection() : base()
 		{

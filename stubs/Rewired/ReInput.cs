@@ -111,11 +111,15 @@ namespace Rewired
     }
 }
 
-namespace Rewired.ControllerExtensions
+namespace Rewired
 {
-    public interface IDualShock4Extension {}
+    /// <summary>The extensions that some controllers offer beyond the common ones.</summary>
+    public static class ControllerExtensions
+    {
+        public interface IDualShock4Extension {}
 
-    internal sealed class DualShock4Extension : IDualShock4Extension {}
+        internal sealed class DualShock4Extension : IDualShock4Extension {}
+    }
 }
 
 namespace Rewired.Data

@@ -11,6 +11,17 @@ namespace UnityEngine
         public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) { return Math.Abs(f); }
+        public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
+        public static float Tan(float f) { return (float)Math.Tan(f); }
+        public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
+        public static float Log(float f) { return (float)Math.Log(f); }
+        public static float Floor(float f) { return (float)Math.Floor(f); }
+        public static float Ceil(float f) { return (float)Math.Ceiling(f); }
+        public static int FloorToInt(float f) { return (int)Math.Floor(f); }
+        public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
+
+        /// <summary>Equal within a small tolerance scaled to the numbers' size.</summary>
+        public static bool Approximately(float a, float b) { return Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f); }
         public static int Abs(int i) { return Math.Abs(i); }
         public static float Min(float a, float b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }

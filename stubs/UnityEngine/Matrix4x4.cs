@@ -16,6 +16,8 @@ namespace UnityEngine
             set { fixed (float* p = &m00) p[row + column * 4] = value; }
         }
 
+        public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
+
         public static Matrix4x4 zero { get { return new Matrix4x4(); } }
         public static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
 

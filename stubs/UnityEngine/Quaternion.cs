@@ -66,6 +66,60 @@ namespace UnityEngine
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
 
+        /// <summary>The rotation that looks along forward, with upwards as near to up as it can be.</summary>
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            Vector3 f = forward.normalized;
+            Vector3 r = Vector3.Cross(upwards, f).normalized;
+            if (r.sqrMagnitude < 1e-10f)
+                return FromToRotation(Vector3.forward, f);
+            Vector3 u = Vector3.Cross(f, r);
+            Matrix4x4 m = Matrix4x4.identity;
+            m.m00 = r.x; m.m10 = r.y; m.m20 = r.z;
+            m.m01 = u.x; m.m11 = u.y; m.m21 = u.z;
+            m.m02 = f.x; m.m12 = f.y; m.m22 = f.z;
+            return FromMatrix(m);
+        }
+
+        static Quaternion FromMatrix(Matrix4x4 m)
+        {
+            float trace = m.m00 + m.m11 + m.m22;
+            if (trace > 0f)
+            {
+                float s = Mathf.Sqrt(trace + 1f) * 2f;
+                return Normalize(new Quaternion((m.m21 - m.m12) / s, (m.m02 - m.m20) / s, (m.m10 - m.m01) / s, 0.25f * s));
+            }
+            if (m.m00 > m.m11 && m.m00 > m.m22)
+            {
+                float s = Mathf.Sqrt(1f + m.m00 - m.m11 - m.m22) * 2f;
+                return Normalize(new Quaternion(0.25f * s, (m.m01 + m.m10) / s, (m.m02 + m.m20) / s, (m.m21 - m.m12) / s));
+            }
+            if (m.m11 > m.m22)
+            {
+                float s = Mathf.Sqrt(1f + m.m11 - m.m00 - m.m22) * 2f;
+                return Normalize(new Quaternion((m.m01 + m.m10) / s, 0.25f * s, (m.m12 + m.m21) / s, (m.m02 - m.m20) / s));
+            }
+            float t = Mathf.Sqrt(1f + m.m22 - m.m00 - m.m11) * 2f;
+            return Normalize(new Quaternion((m.m02 + m.m20) / t, (m.m12 + m.m21) / t, 0.25f * t, (m.m10 - m.m01) / t));
+        }
+
+        /// <summary>Spherical interpolation along the shorter arc, t clamped to 0..1.</summary>
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            float d = Dot(a, b);
+            if (d < 0f)
+            {
+                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+                d = -d;
+            }
+            if (d > 0.9995f)
+                return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
+            float angle = (float)Math.Acos(d), sin = Mathf.Sin(angle);
+            float wa = Mathf.Sin((1f - t) * angle) / sin, wb = Mathf.Sin(t * angle) / sin;
+            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
+        }
+
         public static Quaternion Inverse(Quaternion q)
         {
             float n = Dot(q, q);

@@ -21,9 +21,20 @@ namespace UnityEngine
         internal static Vector2 GlobalAnisotropicLimits;
     }
 
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
+
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+
+        /// <summary>The target that drawing and ReadPixels use; null is the screen.</summary>
+        public static RenderTexture active;
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) { return new RenderTexture(width, height, depthBuffer); }
+
+        public static void ReleaseTemporary(RenderTexture temp) { Destroy(temp); }
     }
 
     public class Cubemap : Texture {}
@@ -257,6 +268,7 @@ namespace UnityEngine
 
         /// <summary>Copies source into dest through the material's shader; the stand-in has no pixels to copy.</summary>
         public static void Blit(Texture source, RenderTexture dest, Material mat) {}
+        public static void Blit(Texture source, RenderTexture dest) {}
 
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) {}
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Material mat) {}
