@@ -1052,7 +1052,7 @@ public class CGameSys : MonoBehaviour
                             for (int k = 0; k < separateButton.Length; k++)
                             {
                                 string key = separateButton[k];
-                                if (!InputState.hdm.TryGetValue(key, out tKc))
+                                if (!InputState.KeyCodesByName.TryGetValue(key, out tKc))
                                 {
                                     if (i == 0)
                                     {
@@ -1072,7 +1072,7 @@ public class CGameSys : MonoBehaviour
                                     kiz.keyCodes = new int[c];
                                 else
                                 {
-                                    InputState.hdm.TryGetValue(m_pKeyIniString[tKi * 2 + 1], out tKc);
+                                    InputState.KeyCodesByName.TryGetValue(m_pKeyIniString[tKi * 2 + 1], out tKc);
                                     kiz.Set(tKc);
                                     break; // nothing else to setup
                                 }

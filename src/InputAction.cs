@@ -1,4 +1,7 @@
+/// <summary>
+/// Contextual input actions, by their slot in InputState.DefaultKeys.
+/// </summary>
 public enum InputAction
 {
-	Cancel = 0,
+	Cancel = 2,
 }

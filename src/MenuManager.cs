@@ -2500,7 +2500,7 @@ public partial class MenuManager {
             InputState.RepeatDelay = 2;
             yield return null;
             if (allowsText) {
-                action.Parameters.SetString((InputState.ModifierKey != 0) ? InputState.DescribeModifier(string.Empty, InputState.ModifierKey) : defaultText, -1, false);
+                action.Parameters.SetString((InputState.ModifierKey != 0) ? InputState.DescribeKey(string.Empty, InputState.ModifierKey) : defaultText, -1, false);
             }
             if (isNumberInput) {
                 string combo = string.Empty;
@@ -2520,7 +2520,7 @@ public partial class MenuManager {
                         if (action.Kind == MenuItem.ActionKind.KeyCfg && (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse2) || (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse6) && (key < UnityEngine.KeyCode.JoystickButton0 || key > UnityEngine.KeyCode.Joystick8Button19)) {
                             if (mode == BindingMode.Cancel || !InputState.IsActionDown(InputAction.Cancel)) {
                                 string name;
-                                if (InputState.KeyNames.TryGetValue(key, out name)) {
+                                if (InputState.NamesByKeyCode.TryGetValue(key, out name)) {
                                     if (combo.Length > 0) {
                                         combo += " + ";
                                     }
@@ -2570,7 +2570,7 @@ public partial class MenuManager {
                         if (action.Kind == MenuItem.ActionKind.KeyCfg && (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse2) || (key < UnityEngine.KeyCode.Mouse0 || key > UnityEngine.KeyCode.Mouse6) && (key < UnityEngine.KeyCode.JoystickButton0 || key > UnityEngine.KeyCode.Joystick8Button19)) {
                             if (mode == BindingMode.Cancel || !InputState.IsActionDown(InputAction.Cancel)) {
                                 string name;
-                                if (InputState.KeyNames.TryGetValue(key, out name)) {
+                                if (InputState.NamesByKeyCode.TryGetValue(key, out name)) {
                                     if (allowsText && InputState.ModifierKey != 0) {
                                         name = name + " " + InputState.ModifierKey;
                                     }

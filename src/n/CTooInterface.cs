@@ -700,14 +700,14 @@ namespace n
 					// Keyboard button 313 is never read, so its state is whatever was last stored.
 					if (this.Kind != CTooInterface.DeviceKind.Keyboard || i != 313)
 					{
-						this.buttonStates[i] = InputState.cuc(this.buttonBase + i);
+						this.buttonStates[i] = InputState.IsKeyHeld(this.buttonBase + i);
 					}
 				}
 				if (this.axisValues != null)
 				{
 					for (int j = 0; j < this.axisValues.Length; j++)
 					{
-						this.axisValues[j] = InputState.cuy(this.axisNames[j]);
+						this.axisValues[j] = InputState.GetAxis(this.axisNames[j]);
 					}
 				}
 			}
