@@ -1347,9 +1347,10 @@ public partial class ModFile
 		path = NormalizeSlashes(path);
 		// The path is returned unchanged if it already ends with the extension. Otherwise the
 		// extension replaces the last dot suffix in the file name. Example: "dir/file.png" with
-		// ".bak" gives "dir/file.bak", and "dir.v2/file" with ".bak" gives "dir.v2/file.bak".
+		// ".bak" gives "dir/file.bak", and "dir.v2/file" with ".bak" gives "dir.v2/file.bak". An
+		// empty extension strips the suffix (.NET finds "" at Length, where the engine found Length-1).
 		int index = path.LastIndexOf(extension);
-		if (index >= 0 && index == path.Length - extension.Length)
+		if (extension.Length > 0 && index >= 0 && index == path.Length - extension.Length)
 		{
 			return path;
 		}

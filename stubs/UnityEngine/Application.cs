@@ -36,7 +36,12 @@ namespace UnityEngine
         /// <summary>The user's folder, which the host sets; by default a folder of the user's local application data.</summary>
         public static string persistentDataPath
         {
-            get { return s_PersistentDataPath ?? (s_PersistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Game").Replace('\\', '/')); }
+            get
+            {
+                s_PersistentDataPath = s_PersistentDataPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Game").Replace('\\', '/');
+                Directory.CreateDirectory(s_PersistentDataPath);	// the engine makes the folder
+                return s_PersistentDataPath;
+            }
             internal set { s_PersistentDataPath = value; }
         }
 

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -32,5 +36,46 @@ public abstract class EngineTest
 			Console.SetOut(saved);
 		}
 		return log.ToString();
+	}
+
+	/// <summary>
+	/// Runs the calling test again in a fresh load of the game, as a new run of the program: the game's statics
+	/// (CGameSys starts once a process) begin anew. Returns true to the caller, which then returns; inside the
+	/// fresh load it returns false and the test runs.
+	/// </summary>
+	protected bool InFreshProgram([CallerMemberName] string test = null)
+	{
+		if (AssemblyLoadContext.GetLoadContext(GetType().Assembly) != AssemblyLoadContext.Default)
+			return false;
+		FreshProgram program = new FreshProgram();
+		try
+		{
+			Type type = program.LoadFromAssemblyPath(GetType().Assembly.Location).GetType(GetType().FullName);
+			object instance = Activator.CreateInstance(type);
+			type.GetMethod(test).Invoke(instance, null);
+			(instance as IDisposable)?.Dispose();
+		}
+		catch (TargetInvocationException e)
+		{
+			ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+		}
+		finally
+		{
+			program.Unload();
+		}
+		return true;
+	}
+
+	/// <summary>The game and its host loaded anew; the runtime and the test framework stay shared.</summary>
+	class FreshProgram : AssemblyLoadContext
+	{
+		public FreshProgram() : base(true) {}
+
+		protected override Assembly Load(AssemblyName name)
+		{
+			if (name.Name != "Game" && name.Name != "Example")
+				return null;
+			return LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
+		}
 	}
 }
