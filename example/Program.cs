@@ -53,6 +53,7 @@ public static class Program
 		GameObject root = new GameObject("GameSys");
 		root.SetActive(false);
 		Mesh quad = new Mesh();
+		quad.name = "Quad";
 		quad.vertices = new[] { new Vector3(-1f, -1f, 0f), new Vector3(1f, -1f, 0f), new Vector3(-1f, 1f, 0f), new Vector3(1f, 1f, 0f) };
 		quad.uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f) };
 		quad.triangles = new[] { 0, 2, 1, 2, 3, 1 };
@@ -80,16 +81,18 @@ public static class Program
 		for (int i = 0; i < frames && !EngineHost.HasQuit; i++)
 		{
 			EngineHost.Frame();
-			StringBuilder screen = new StringBuilder();
+			// A text that only wobbles along its line (a focus mark's animation) is no change.
+			StringBuilder screen = new StringBuilder(), lines = new StringBuilder();
 			foreach (ScreenText text in EngineHost.ScreenTexts)
 			{
 				Color32 c = text.color;
-				screen.AppendFormat("{0,5:0} {1,5:0}  #{2:X2}{3:X2}{4:X2}{5:X2}  {6}\n", text.rect.x, text.rect.y, c.r, c.g, c.b, c.a, text.text);
+				screen.AppendFormat("{0:0} #{1:X2}{2:X2}{3:X2}{4:X2} {5}\n", text.rect.y, c.r, c.g, c.b, c.a, text.text);
+				lines.AppendFormat("{0,5:0} {1,5:0}  #{2:X2}{3:X2}{4:X2}{5:X2}  {6}\n", text.rect.x, text.rect.y, c.r, c.g, c.b, c.a, text.text);
 			}
 			if (screen.ToString() != s_Shown)
 			{
 				s_Shown = screen.ToString();
-				Console.Write("--- screen\n" + s_Shown);
+				Console.Write("--- screen\n" + lines);
 			}
 		}
 	}

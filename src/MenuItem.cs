@@ -351,7 +351,9 @@ public partial class MenuItem
 				control=="getshortcutinfo" ||
 				control=="setlangcfgrt" ||
 				control=="anykeycfg" ||
-				control=="joinsession")
+				control=="joinsession" ||
+				control=="getlistsize" ||
+				control=="getlistentry")
 		{
 			string str5=control;
 
@@ -438,6 +440,11 @@ public partial class MenuItem
 			if(control=="cycleprofile")
 			{
 				action.Kind=ActionKind.CycleProfile;
+			}
+			else
+			if(control=="cycledemo")
+			{
+				action.Kind=ActionKind.CycleDemo;
 			}
 			else
 			if(control=="catcfg")
@@ -1121,6 +1128,8 @@ public partial class MenuItem
 		CheckStates[1]=OptionalParam!=null ? n.CMenu.FindGraphItem(OptionalParam, Menu, this):null;	// Next text
 		
 		string id;
+		// An option token ('!…') is left for the caller.
+		int OptionPos=SourcePos;
 		id=GameUtils.ReadToken(text, ref SourcePos, true, false);
 		if(GameUtils.CharAtOrZero(id, 0)!='!')
 		{
@@ -1134,6 +1143,7 @@ public partial class MenuItem
 				CheckStates[0]=n.CMenu.FindGraphItem(cmd, Menu, this);	// Current
 			}
 
+			OptionPos=SourcePos;
 			id=GameUtils.ReadToken(text, ref SourcePos, true, false);
 			if(GameUtils.CharAtOrZero(id, 0)!='!')
 			{
@@ -1145,12 +1155,14 @@ public partial class MenuItem
 			}
 			else
 			{
+				SourcePos=OptionPos;
 				Debug.LogWarningFormat("Warning: no '{0}' specified after 'CheckButton' {1}\n",OptionalParam,DescribeLocation());
 			}
 			Menu.ItemCount--;
 		}
 		else
 		{
+			SourcePos=OptionPos;
 			CheckStates[0]=n.CMenu.FindGraphItem(cmd, null, null);
 		}
 		
@@ -2275,9 +2287,12 @@ public partial class MenuItem
 					if(cmd.EndsWith("!OnEnter", StringComparison.OrdinalIgnoreCase))
 					{
 						cmd=cmd.Substring(0, cmd.Length-"!OnEnter".Length);
+						action.Flags|=ItemFlag.OnEnter;
+						Flags|=ItemFlag.OnEnter;
 					}
 					action.Parameters.ParseText(cmd, this, Menu, -2);
 					action.Parameters.Flags|=ConfigAccessor.ConditionFlags.Expression;
+					SourcePos=pos-1;
 				}
 				else
 				{
@@ -4232,6 +4247,7 @@ public partial class MenuItem
 		FileNameCfg,
 		EditCfg,
 		CycleProfile,
+		CycleDemo,
 		CatCfg,
 		MulAddMulCfg,
 		DivCfg,

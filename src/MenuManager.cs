@@ -2432,7 +2432,7 @@ public partial class MenuManager {
         return false;
     }
 
-    private static void OnConnectResult(bool success, object state) {
+    private static void OnConnectResult(bool success, object connection, object state) {
         MenuItem.MenuAction action = state as MenuItem.MenuAction;
         action.Parameters.SetDouble(success ? 1 : -1, -1);
     }

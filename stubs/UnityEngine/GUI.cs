@@ -218,6 +218,7 @@ namespace UnityEngine
         static readonly Dictionary<int, object> s_StateObjects = new Dictionary<int, object>();
 
         public static int keyboardControl;
+        public static string systemCopyBuffer = "";
 
         public static object GetStateObject(Type t, int controlID)
         {

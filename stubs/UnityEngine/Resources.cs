@@ -88,7 +88,7 @@ namespace UnityEngine
             if (ext == ".prefab")
                 asset = LoadPrefab(file);
             else if (ext == ".mat")
-                asset = new Material((Shader)null);
+                asset = new Material(Shader.Find("Standard"));
             else if (Array.IndexOf(s_Images, ext) >= 0 && type != typeof(TextAsset))
             {
                 Texture2D texture = new Texture2D(2, 2);
