@@ -21,7 +21,7 @@ public static class Program
 		if (user != null)
 			EngineHost.PersistentDataPath = user;
 		BuildScene();
-		Run(30);
+		Run(90);
 		string line;
 		while ((line = Console.In.ReadLine()) != null && !EngineHost.HasQuit)
 		{

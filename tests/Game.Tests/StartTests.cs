@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -15,6 +17,20 @@ public class StartTests : EngineTest, System.IDisposable
 		CGameSys game = Program.BuildScene();
 		EngineHost.Frames(frames);
 		return game;
+	}
+
+	/// <summary>Presses a key for one frame, as the example does, and lets the menus settle.</summary>
+	protected static void Press(KeyCode key, int frames = 30)
+	{
+		EngineHost.SetKey(key, true);
+		EngineHost.Frame();
+		EngineHost.SetKey(key, false);
+		EngineHost.Frames(frames);
+	}
+
+	protected static List<string> Screen()
+	{
+		return EngineHost.ScreenTexts.Select(text => text.text).ToList();
 	}
 
 	public void Dispose()
@@ -35,5 +51,18 @@ public class StartTests : EngineTest, System.IDisposable
 		Assert.DoesNotContain("Exception", log);
 		Assert.Same(game, CGameSys.m_pCurrent);
 		Assert.False(game.m_CameraMenu3D.gameObject.activeSelf);
+	}
+
+	[Fact]
+	public void TrialNagLeadsToTheMainMenuAndQuitSavesTheSettings()
+	{
+		if (InFreshProgram())
+			return;
+		StartGame(30);
+		Assert.Contains("Trial version", Screen());
+		Press(KeyCode.Return);
+		Assert.Equal(new[] { "Main menu", "Play", "Settings", "Quit" }, Screen().Take(4));
+		EngineHost.Quit();
+		Assert.Contains("[Menu]", File.ReadAllText(Path.Combine(UserFolder, "MyGame.ini")));
 	}
 }
