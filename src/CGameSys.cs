@@ -221,7 +221,7 @@ public class CGameSys : MonoBehaviour
     public static readonly string es_JoystickSection = "JoyN";
     public static readonly string es_KeyboardSection = "KeysN";
 
-    public static Dictionary<string, C3dMenuObject> m_StringToSceneGameObject;
+    public static Dictionary<string, C3dMenuObject> m_StringToSceneGameObject = new Dictionary<string, C3dMenuObject>();
 
     private static readonly LanguageTag[] LanguageTags = {
         new LanguageTag{ SystemLanguage = SystemLanguage.English,    Game = "English",    Steam = "english" },

@@ -199,7 +199,7 @@ public partial class MenuImage : RefCounted
                 else
                 {
                     r = ArtFolder + r;
-                    v = ModFile.LoadTexture(r, true, false, true, true);
+                    v = ModFile.LoadTexture(r, false, false, true, true);
                     if (ModFile.LastTextureFound)
                     {
                         grf |= ImageFlags.jhr;
@@ -229,9 +229,10 @@ public partial class MenuImage : RefCounted
                 // With no explicit "_Repeat" and a Scroll tcMod present, Repeat is chosen so
                 // scrolled coordinates tile; any other case without an explicit mode falls back to
                 // Clamp.
-                if (w != null && (int)p == -1)
+                if ((int)p == -1)
                 {
-                    for (var x = 0; x < w.Length; ++x)
+                    p = TextureWrapMode.Clamp;
+                    for (var x = 0; w != null && x < w.Length; ++x)
                     {
                         if (w[x].Function == ImageStage.TexModKind.jja)
                         {
@@ -239,10 +240,6 @@ public partial class MenuImage : RefCounted
                             break;
                         }
                     }
-                }
-                else
-                {
-                    p = TextureWrapMode.Clamp;
                 }
 
                 v.wrapMode = p;
@@ -289,6 +286,8 @@ public partial class MenuImage : RefCounted
 
         if (i != null)
         {
+            // Cached before its Before/After are looked up, so an image linked back to itself is found.
+            ImageCache[ImageName + (c ? Suffix3D : string.Empty)] = this;
             var z = i.GetString4("Before", null, true);
             if (z != null)
             {
@@ -433,7 +432,7 @@ public partial class MenuImage : RefCounted
         }
 
         i = new MenuImage(a, b, c);
-        ImageCache.Add(j, i);
+        ImageCache[j] = i;
         return i;
     }
 
@@ -764,6 +763,7 @@ public partial class MenuImage : RefCounted
     {
         var i = a;
         var j = false;
+        var e = b;
         if (BeforeImage != null)
         {
             if (!d)
@@ -779,9 +779,9 @@ public partial class MenuImage : RefCounted
         }
 
         ApplyColors(ref b, c);
-        // Nine-slice is used only when the rect is taller than about two corner heights; a smaller
+        // Nine-slice is used only when the rect is taller and wider than about two corners; a smaller
         // rect falls back to a plain stretch.
-        var k = HasRoundCorners() && Mathf.Abs(a.height) > GetRoundHeight() * 1.95f;
+        var k = HasRoundCorners() && Mathf.Abs(a.height) > GetRoundHeight() * 1.95f && Mathf.Abs(a.width) > GetRoundWidth() * 1.95f;
         if (!k && c != null)
         {
             MenuElement.SharedScale = Mathf.Clamp01(MenuElement.SharedScale);
@@ -871,12 +871,12 @@ public partial class MenuImage : RefCounted
             if (!d)
             {
                 LastDrawSerial = ++drawSerial;
-                AfterImage.Draw(i, b, c, true);
+                AfterImage.Draw(i, e, c, true);
             }
             else if (LastDrawSerial != drawSerial)
             {
                 LastDrawSerial = drawSerial;
-                AfterImage.Draw(i, b, c, true);
+                AfterImage.Draw(i, e, c, true);
             }
         }
     }
@@ -1604,6 +1604,8 @@ public partial class MenuImage : RefCounted
                 var m = 0;
                 b = i[j];
                 var o = GameUtils.ReadToken(b, ref m, true, false);
+                // An empty entry (a trailing ';') stays a TexModState of kind None (jjf).
+                var p = TexMods[j] = new TexModState();
                 if (o.Length == 0)
                 {
                     Debug.LogWarningFormat(
@@ -1612,7 +1614,6 @@ public partial class MenuImage : RefCounted
                     continue;
                 }
                 l = -1;
-                var p = TexMods[j] = new TexModState();
 
                 for (k = 0; k < texModEntries.Length; ++k)
                 {
@@ -1650,8 +1651,6 @@ public partial class MenuImage : RefCounted
                     l = -1;
                 }
 
-                // An empty token leaves its TexMods slot null; BuildTexMatrix would then fail
-                // reading o.Function.
                 if (l <= 0)
                 {
                     continue;

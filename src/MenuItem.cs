@@ -1954,7 +1954,7 @@ public partial class MenuItem
 		paramn=GameUtils.ReadToken(text, ref SourcePos, true, false);
 		if(paramn.Length==0)
 		{
-			Debug.LogWarningFormat("Warning: no name specified after 'Image'{0}\n",DescribeLocation());
+			Debug.LogWarningFormat("Warning: no name specified after 'Object3d'{0}\n",DescribeLocation());
 			return SourcePos;
 		}
 		if(Display.NameSource!=null)
@@ -1998,12 +1998,12 @@ public partial class MenuItem
 			}
 			else
 			{
-				Debug.LogWarningFormat("Warning: no height specified after 'Image {0}'{1}\n",paramn,DescribeLocation());
+				Debug.LogWarningFormat("Warning: no height specified after 'Object3d {0}'{1}\n",paramn,DescribeLocation());
 			}
 		}
 		else
 		{
-			Debug.LogWarningFormat("Warning: no width specified after 'Image {0}'{1}\n",paramn,DescribeLocation());
+			Debug.LogWarningFormat("Warning: no width specified after 'Object3d {0}'{1}\n",paramn,DescribeLocation());
 		}
 		
 		// To compute later
@@ -3038,7 +3038,7 @@ public partial class MenuItem
 							Display.Flags |= MenuElement.MenuFlags.BlockRight;
 							break;
 						default:
-							Debug.LogWarningFormat("Warning: unknown specified direction '{0}' for 'SelectBlock'{1}\n", cmd, DescribeLocation());
+							Debug.LogWarningFormat("Warning: unknown specified direction '{0}' for 'SelectBlock'{1}\n", op, DescribeLocation());
 							break;
 					}
 				}
@@ -3357,7 +3357,8 @@ public partial class MenuItem
 			else
 			if(!MenuManager.IsSwitching)
 			{
-				Debug.LogWarningFormat("Can't find ConnectTo3dObject '{0}'", name, DescribeItem());
+				Debug.LogWarningFormat("Can't find ConnectTo3dObject '{0}'{1}", name, DescribeItem());
+				CGameSys.m_StringToSceneGameObject.Add(name, null);
 			}
 		}
 		return obj;

@@ -1270,6 +1270,7 @@ public partial class MenuManager {
                     if (item.SubMenu == owner) {
                         UnityEngine.Debug.LogWarningFormat("Error: recursion detected in Menus !!! (submenu: '{0}', in menu: '{1}')\n", new object[] {owner.ArrayFactory, menu.ArrayFactory});
                         CGameSys.m_pCurrent.ClearScreen(ClearMode.Error);
+                        return;
                     }
                     owner = owner.SlotOwners[1];
                 } while (owner != null);
@@ -1880,7 +1881,9 @@ public partial class MenuManager {
                     allowNone = (action.Parameters.GetNode(3).Payload.EvaluateRounded() != 0);
                     if (action.Parameters.NodeCount > 4) {
                         valueNode = (action.Parameters.GetNode(4).Payload as Evaluator.EntryNode);
-                        valueNode.Lookup.SetDouble(-1.0, -1);
+                        if (valueNode != null) {
+                            valueNode.Lookup.SetDouble(-1.0, -1);
+                        }
                     }
                 }
             }
@@ -2089,7 +2092,7 @@ public partial class MenuManager {
     }
 
     public static void SaveNetworkEntries(string section, string prefix, string value, bool isChat, int count) {
-        n.IniFile.CSection iniSection = GameUtils.Config.GetSection(section, false, true);
+        n.IniFile.CSection iniSection = GameUtils.Config.GetSection(section, true, true);
         // A prefix ending in "00" loses that suffix, and each key gets a two-digit index instead.
         if (GameUtils.EndsWithAt(prefix, "00")) {
             prefix = prefix.Substring(0, prefix.Length - 2);
@@ -2901,8 +2904,8 @@ public partial class MenuManager {
         if (CurrentMenu == null) {
             CurrentMenu = AllMenus[0];
         }
-        if (displayedMenu == null) {
-            displayedMenu = AllMenus[0];
+        if (DisplayedMenu == null) {
+            DisplayedMenu = AllMenus[0];
         }
         for (int i = 0; i < MenuCount; i++) {
             n.CMenu menu = AllMenus[i];
@@ -2980,14 +2983,13 @@ public partial class MenuManager {
         CursorRightTexture = MenuImage.GetImage("Menu/CursorRight", true, false);
         CursorUpTexture = MenuImage.GetImage("Menu/CursorUp", true, false);
         CursorDownTexture = MenuImage.GetImage("Menu/CursorDown", true, false);
-        // The mouse starts at the bottom centre of the 1280x720 layout. PanelRect is set only
-        // after this line, so the y value uses the earlier height.
-        LastMousePos.x = 640f;
-        LastMousePos.y = 720f - PanelRect.height;
+        // The mouse starts at the bottom centre of the 1280x720 layout.
         PanelRect.x = -16f;
         PanelRect.xMax = 16f;
         PanelRect.y = -16f;
         PanelRect.yMax = 16f;
+        LastMousePos.x = 640f;
+        LastMousePos.y = 720f - PanelRect.height;
         ArrowRightText = "▶";
         ArrowLeftText = "◀";
         ArrowDownText = "▼";
@@ -3671,7 +3673,7 @@ public partial class MenuManager {
         if (CrashMenu != null) {
             bool clearEditor = EditorItem == null || EditorItem.Display.TextOverride == null && EditorItem.Display.TextSource == null;
             CrashMenu.ProcessFrame(UnityEngine.Vector2.zero, false, true, false);
-            if (clearEditor) {
+            if (clearEditor && EditorItem != null) {
                 EditorItem.ClearPending();
             }
         }

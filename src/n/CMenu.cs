@@ -502,7 +502,7 @@ namespace n
 				if (depth < 10)
 				{
 					string includePath = ModFile.ReplaceFileName(path, "GetFullVersion.def");
-					if (this.ParseMenuScript(includePath, depth + 1, false, 0, 0) == 0)
+					if (this.ParseMenuScript(includePath, depth + 1, false, options, 0) == 0)
 					{
 						Debug.LogWarningFormat("Warning: can't open include file '{0}' in menu '{1}' ?!?\n", new object[]
 						{
@@ -521,6 +521,7 @@ namespace n
 					if (text.Length != 0)
 					{
 						MenuItem item = this.CreateItem(options);
+						item.ItemIndex = this.ItemCount++;
 						item.ParsePosition(line, ref position, this, false, "GetFullVersion");
 						item.Display.TextExtent = Vector2.zero;
 						item.Finish(true);
@@ -595,13 +596,10 @@ namespace n
 						// branch starts there.
 						return GameUtils.NextLineStart(script, index + 1);
 					}
-					if (text == "#elif")
+					if (text == "#elif" || text == "#elifnot")
 					{
-						return this.SkipConditionalBlock(script, ref position, nextLine, false);
-					}
-					if (text == "#elifnot")
-					{
-						return this.SkipConditionalBlock(script, ref position, nextLine, true);
+						// A kept '#elif' branch starts on the line after it.
+						return this.SkipConditionalBlock(script, ref position, GameUtils.NextLineStart(script, index + 1), text == "#elifnot");
 					}
 					Debug.LogWarningFormat("Warning: Unknown preprocessor command{0}", new object[]
 					{
@@ -632,11 +630,11 @@ namespace n
 			{
 				nextLine = this.SkipConditionalBlock(script, ref position, nextLine, true);
 			}
-			else if (text == "#else")
+			else if (text == "#else" || text == "#elif" || text == "#elifnot")
 			{
-				// The '#else' reached after a kept '#if' branch jumps straight to the line after
+				// The '#else' or '#elif' reached after a kept branch jumps straight to the line after
 				// '#endif'. If there is none, nextLine becomes -1 and parsing stops.
-				nextLine = script.IndexOf("\n#endif", position);
+				nextLine = script.IndexOf("\n#endif", position, StringComparison.OrdinalIgnoreCase);
 				if (nextLine >= 0)
 				{
 					nextLine++;
@@ -1409,12 +1407,18 @@ namespace n
 					word = GameUtils.ReadToken(text, ref start, true, false);
 					int count = (int)this.ParseNumber(word);
 					int bodyStart = next;
+					if (count <= 0)
+					{
+						// No pass: the body is skipped up to the line after its 'LoopEnd'.
+						int end = text.IndexOf("loopend", bodyStart, StringComparison.OrdinalIgnoreCase);
+						next = end < 0 ? -2 : GameUtils.NextLineStart(text, end);
+					}
 					for (int k = 0; k < count; k++)
 					{
 						// Each pass re-parses the text from the line after 'LoopMacro' as a macro.
 						// It returns the line after 'LoopEnd', or -2 when the text ran out without
 						// one.
-						next = this.ParseMenuScript(text, depth + 1, true, 0, bodyStart);
+						next = this.ParseMenuScript(text, depth + 1, true, options, bodyStart);
 					}
 					// -2 is the macro end-of-text result. Turning it into -1 makes the outer loop
 					// stop, because NextLineStart is then given a negative start.
@@ -1450,7 +1454,7 @@ namespace n
 					word = GameUtils.ReadToken(text, ref start, true, false);
 					if (word.Length > 0)
 					{
-						this.EnterParam = GameUtils.ParseLeadingInt(word, 0);
+						this.EnterParam = Mathf.Clamp(GameUtils.ParseLeadingInt(word, 0), 0, 5);
 					}
 					else
 					{
@@ -1625,6 +1629,7 @@ namespace n
 			if ((options & MenuOptions.KeepItems) == 0)
 			{
 				this.Items = null;
+				this.FirstItem = null;
 				this.ItemSlots[0] = null;
 			}
 			this.ItemCount = 0;
@@ -2153,9 +2158,9 @@ namespace n
 						MenuManager.EditorItem = MenuManager.SecondaryItem;
 					}
 				}
-				// Shrink values are cleared after the overlays, so this menu keeps no shrink range
-				// on the next frame.
-				GuiHelper.m_ShrinkLx = (GuiHelper.m_ShrinkRx = (this.ShrinkLeft = (this.ShrinkRight = 0f)));
+				// The shrink range is cleared after the overlays; the menu keeps its ShrinkTo for the
+				// next frame.
+				GuiHelper.m_ShrinkLx = (GuiHelper.m_ShrinkRx = 0f);
 				if (MenuManager.DrawFpsItem != null)
 				{
 					MenuManager.DrawFpsItem.Activate(this, Vector2.zero, false, true);
