@@ -2659,6 +2659,7 @@ public partial class MenuItem
 							// An explicit section and name bind the button straight to that ini
 							// entry.
 							ActionList.CurrentEntry=CGameSys.GetOrCreateIniEntry(section, MenuManager.PassThrough(cmd), 0d, true);
+							ActionList.SetDouble(1d, 1);	// checked at 1, as a ToggleCfg's second value
 						}
 					}
 					cmd=GameUtils.ReadToken(text, ref SourcePos, true, false);
