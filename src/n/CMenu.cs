@@ -522,6 +522,8 @@ namespace n
 					{
 						MenuItem item = this.CreateItem(options);
 						item.ItemIndex = this.ItemCount++;
+						item.Display.BaseStyle.CopyStyle(CMenu.Fonts[0]);
+						item.Display.ActiveStyle = CMenu.Fonts[0].FontStyle;
 						item.ParsePosition(line, ref position, this, false, "GetFullVersion");
 						item.Display.TextExtent = Vector2.zero;
 						item.Finish(true);

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -7,38 +6,8 @@ using Xunit;
 /// <summary>
 /// The game's start as the host runs it: the example's scene, CGameSys woken and started, frames run.
 /// </summary>
-public class StartTests : EngineTest, System.IDisposable
+public class StartTests : GameTest
 {
-	protected readonly string UserFolder = Path.Combine(Path.GetTempPath(), "GameTests", System.Guid.NewGuid().ToString("N"));
-
-	protected CGameSys StartGame(int frames = 2)
-	{
-		EngineHost.PersistentDataPath = UserFolder;
-		CGameSys game = Program.BuildScene();
-		EngineHost.Frames(frames);
-		return game;
-	}
-
-	/// <summary>Presses a key for one frame, as the example does, and lets the menus settle.</summary>
-	protected static void Press(KeyCode key, int frames = 30)
-	{
-		EngineHost.SetKey(key, true);
-		EngineHost.Frame();
-		EngineHost.SetKey(key, false);
-		EngineHost.Frames(frames);
-	}
-
-	protected static List<string> Screen()
-	{
-		return EngineHost.ScreenTexts.Select(text => text.text).ToList();
-	}
-
-	public void Dispose()
-	{
-		if (Directory.Exists(UserFolder))
-			Directory.Delete(UserFolder, true);
-	}
-
 	[Fact]
 	public void StartRunsToTheEndOfStartGame()
 	{

@@ -1,0 +1,227 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The menus as the game runs them from its start: the data's menus, and test menus in the extra menu folder.
+/// </summary>
+public class MenuTests : GameTest
+{
+	static string[] Labels(string menu)
+	{
+		n.CMenu found = MenuManager.FindMenu(menu);
+		return found.Items.Take(found.ItemCount).Select(item => item.Display.Label).ToArray();
+	}
+
+	[Fact]
+	public void EveryListedMenuLoads()
+	{
+		if (InFreshProgram())
+			return;
+		StartGame();
+		foreach (string file in File.ReadAllLines("Menu/MenuList").Where(line => line.Length > 0))
+			Assert.NotNull(MenuManager.FindMenu(Path.GetFileNameWithoutExtension(file)));
+		Assert.Equal(new[] { "Title", "Play", "Settings", "Quit", "GetFullVersion" }, Labels("Main"));
+	}
+
+	[Fact]
+	public void MainMenuDrawsCentredWithTheFocusInTheSelectedFont()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Assert.Equal(640f, Drawn("Main menu").rect.center.x, 0);
+		Assert.Equal(Color.white, Drawn("Settings").color);
+		Assert.Equal("Play", Focused());
+	}
+
+	[Fact]
+	public void ArrowsMoveTheFocus()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Press(KeyCode.DownArrow);
+		Assert.Equal("Settings", Focused());
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.UpArrow);
+		Assert.Equal("Settings", Focused());
+	}
+
+	[Fact]
+	public void SubmenuOpensWithItsParameterAndBackKeepsTheFocus()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Return);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Return);
+		Assert.Contains("Player 1", Screen());
+		Assert.Contains("Up: UpArrow", Screen());
+		Press(KeyCode.Escape);
+		Assert.Equal("Controls", Focused());
+	}
+
+	[Fact]
+	public void CheckButtonTogglesItsIniEntry()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Return);
+		Assert.Equal("On", Focused());
+		Press(KeyCode.Return);
+		Assert.Equal("Off", Focused());
+		EngineHost.Quit();
+		Assert.Contains("SoundOn = 0", File.ReadAllText(Path.Combine(UserFolder, "MyGame.ini")));
+	}
+
+	[Fact]
+	public void SliderStepsTheVolumeAndShowIfHidesIt()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Return);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Return);
+		Assert.Equal("Music volume90%", Focused());
+		Assert.Equal(0.9, GameUtils.Config.GetDouble("Sound", "MusicVolume", 0.0), 5);
+		Press(KeyCode.UpArrow);
+		Press(KeyCode.Return);
+		Assert.DoesNotContain("Music volume90%", Screen());
+	}
+
+	[Fact]
+	public void PreprocessorKeepsOneBranchAndLoopsRepeat()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Branches", @"Def Mode 2
+Item First
+{
+}
+#if Mode 1
+Item One
+{
+}
+#elif Mode 2
+Item Two
+{
+}
+#else
+Item Other
+{
+}
+#endif
+#if Mode 2
+Item Kept
+{
+}
+#elif Mode 2
+Item Again
+{
+}
+#EndIf
+#IfNot Mode 2
+#Else
+Item AfterElse
+{
+}
+#EndIf
+LoopMacro 0
+Item Never
+{
+}
+LoopEnd
+LoopMacro 2
+Item Twice
+{
+}
+LoopEnd
+GetFullVersion Buy 640 600
+Item Last
+{
+}
+");
+		string log = CaptureLog(() => StartGame());
+		Assert.Equal(new[] { "First", "Two", "Kept", "AfterElse", "Twice", "Twice", "GetFullVersion", "", "Last" }, Labels("Branches"));
+		Assert.DoesNotContain("LoopEnd", log);
+		Assert.DoesNotContain("Unknown", log);
+	}
+
+	[Fact]
+	public void ImagesTakeTheirStagesAndWrapModesFromImagesIni()
+	{
+		if (InFreshProgram())
+			return;
+		Texture2D stripes = new Texture2D(4, 4);
+		WriteUserFile("Menu/Art/Stripes.png", "");
+		File.WriteAllBytes(Path.Combine(UserFolder, "Menu/Art/Stripes.png"), stripes.EncodeToPNG());
+		WriteUserFile("Ini/Images.ini", @"[Scrolled]
+Texture = Stripes
+Texture2 = Stripes
+TcMod2 = Scroll 1 0;
+[Repeated]
+Texture = Stripes
+Texture_Repeat = 0
+TcMod = Rotate 10
+[Rotated]
+Texture = Stripes
+TcMod = Rotate 10
+[Missing]
+Texture = NoSuchFile
+[Looped]
+Texture = Stripes
+Before = Looped
+");
+		StartGame();
+		MenuImage scrolled = MenuImage.GetImage("Scrolled");
+		Assert.Equal(2, scrolled.Stages.Length);
+		Assert.Equal(TextureWrapMode.Clamp, scrolled.Stages[0].StageTexture.wrapMode);
+		Assert.Equal(TextureWrapMode.Repeat, scrolled.Stages[1].StageTexture.wrapMode);
+		Assert.Equal(TextureWrapMode.Repeat, MenuImage.GetImage("Repeated").Stages[0].StageTexture.wrapMode);
+		Assert.Equal(TextureWrapMode.Clamp, MenuImage.GetImage("Rotated").Stages[0].StageTexture.wrapMode);
+		MenuImage missing = MenuImage.GetImage("Missing");
+		Assert.Same(Texture2D.whiteTexture, missing.Stages[0].StageTexture);
+		Assert.True(missing.HasFlag(MenuImage.ImageFlags.jhq));
+		Matrix4x4 matrix = Matrix4x4.identity;
+		scrolled.Stages[1].BuildTexMatrix(1, ref matrix);
+		MenuImage looped = MenuImage.GetImage("Looped");
+		Assert.Same(looped, looped.BeforeImage);
+	}
+
+	[Fact]
+	public void ScreenModeSetsTheVirtualWidth()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Narrow", "FullScreen\nItem Middle\n{\n\tText Continue\n\tPos 480 300\n}\n");
+		StartAtMainMenu();
+		MenuManager.OpenMenu("Narrow");
+		EngineHost.Frames(2);
+		Assert.Equal(640f, Drawn("Continue").rect.center.x, 0);
+	}
+
+	[Fact]
+	public void MouseHoverFocusesAndClickRunsTheItem()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Rect settings = Drawn("Settings").rect;
+		EngineHost.SetMousePosition(new Vector2(settings.center.x, UnityEngine.Screen.height - settings.center.y));
+		EngineHost.Frames(10);
+		Assert.Equal("Settings", Focused());
+		Press(KeyCode.Mouse0);
+		Assert.Contains("Music volume80%", Screen());
+	}
+}
