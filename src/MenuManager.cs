@@ -1270,6 +1270,9 @@ public partial class MenuManager {
                     if (item.SubMenu == owner) {
                         UnityEngine.Debug.LogWarningFormat("Error: recursion detected in Menus !!! (submenu: '{0}', in menu: '{1}')\n", new object[] {owner.ArrayFactory, menu.ArrayFactory});
                         CGameSys.m_pCurrent.ClearScreen(ClearMode.Error);
+                        // The looping item is left a plain item, so nothing follows the loop.
+                        item.SubMenu = null;
+                        item.ControlType = MenuItem.ItemType.None;
                         return;
                     }
                     owner = owner.SlotOwners[1];
@@ -3129,6 +3132,9 @@ public partial class MenuManager {
         }
         StyleList = null;
         StyleCount = 0;
+        for (int i = 0; i < MenuCount; i++) {
+            AllMenus[i].Unload();
+        }
         MenuCount = 0;
         AllMenus = null;
         SavedText = null;

@@ -224,4 +224,97 @@ Before = Looped
 		Press(KeyCode.Mouse0);
 		Assert.Contains("Music volume80%", Screen());
 	}
+
+	[Fact]
+	public void InGameMenuRunsOverTheGameAndResumesIt()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Press(KeyCode.Return);
+		Assert.Equal(MenuScreen.gkg, CGameSys.m_Menu);
+		Assert.Empty(Screen());
+		CGameSys.OpenMenu();
+		Press(KeyCode.DownArrow, 2);
+		Assert.Equal("Settings", Focused());
+		Press(KeyCode.UpArrow, 2);
+		Press(KeyCode.Return);
+		Assert.Equal(MenuScreen.gkg, CGameSys.m_Menu);
+		Assert.Empty(Screen());
+	}
+
+	[Fact]
+	public void ScriptOptionsAndRangesHold()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Options", @"MenuEnterParam 9
+ShrinkTo 540 740
+Item Long
+{
+	Text ControlsTitle /Intern/GameNameVersion
+	Pos 640 300
+}
+Item Check
+{
+	CheckButton !NoFontCopy
+	OnAction
+	{
+		ToggleCfg /Test/Checked
+	}
+}
+");
+		WriteMenu("Host", "Item Inner\n{\n\tSubMenu Options 1 2\n}\n");
+		StartAtMainMenu();
+		MenuManager.OpenMenu("Options");
+		EngineHost.Frames(3);
+		Assert.InRange(EngineHost.ScreenTexts.First(drawn => drawn.text.StartsWith("Player")).rect.width, 1f, 200f);
+		Assert.NotEqual((MenuItem.ItemFlag)0, MenuManager.FindMenu("Options").FindItemByName("Check").Flags & MenuItem.ItemFlag.NoFontCopy);
+		string log = CaptureLog(() =>
+		{
+			MenuManager.OpenMenu("Host");
+			EngineHost.Frames(2);
+		});
+		Assert.DoesNotContain("Crashing", log);
+		Assert.Equal(2.0, MenuManager.FindMenu("Options").CurrentSlot.Entries[1].GetDouble(false));
+	}
+
+	[Fact]
+	public void AMenuActionCrashShowsTheCrashMenuAndTheMenusGoOn()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Broken", "Item Boom\n{\n\tText Continue\n\tOnAction\n\t{\n\t\tCrash\n\t}\n}\n");
+		StartAtMainMenu();
+		MenuManager.OpenMenu("Broken");
+		string log = CaptureLog(() => Press(KeyCode.Return));
+		Assert.Contains("Crashing in Menu Process", log);
+		Assert.DoesNotContain("Crashing in Menu Render", log);
+		Assert.Contains("An error happened: see the log", Screen());
+		Assert.Contains("Continue", Screen());
+	}
+
+	[Fact]
+	public void LanguageChangeWithNoMenuOpenLeavesNoMenuDisplayed()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		MenuManager.CloseAllMenus();
+		MenuManager.SetLanguage("English");
+		Assert.Null(MenuManager.DisplayedMenu);
+	}
+
+	[Fact]
+	public void ASubmenuInsideItselfIsCaughtAndEndsTheGame()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Loop", "Item Inner\n{\n\tSubMenu Loop\n}\n");
+		StartAtMainMenu();
+		string log = CaptureLog(() => MenuManager.SetActiveMenu(MenuManager.FindMenu("Loop"), MenuManager.OpenFlags.Relink));
+		Assert.Contains("recursion detected", log);
+		EngineHost.Frame();
+		Assert.True(EngineHost.HasQuit);
+	}
 }
