@@ -2654,8 +2654,8 @@ public class CGameSys : MonoBehaviour
             m_UserEmail = vKeyfile.Length > 1 ? vKeyfile[1] : string.Empty;
             m_UserCode = vKeyfile.Length > 2 ? vKeyfile[2] : string.Empty;
 
-            // Keyfile is marked as invalid ?
-            if (m_UserCode.Length < 16)
+            // Keyfile is marked as invalid ? The checksum below reads up to the 23rd character.
+            if (m_UserCode.Length < 23)
             {
                 m_InvalidKey = true;
                 return true;
@@ -2736,9 +2736,9 @@ public class CGameSys : MonoBehaviour
 
                 // When no check file is configured, the embedded checksum decides the status: 4
                 // base-62 digits starting at position 19, checked against the 19 digits before
-                // them with the salt 49.
+                // them with the salt 49. Only a passing checksum leaves the trial.
                 if (m_TrialCheckFile == null)
-                    SetRegistrationStatus(ValidateKeyChecksum(m_UserCode, 19, 49, 4));
+                    SetRegistrationStatus(!ValidateKeyChecksum(m_UserCode, 19, 49, 4));
             }
 
             // With a check file configured, the result depends only on whether ReadSecureText

@@ -5,9 +5,8 @@ using UnityEngine;
 /// parameters; index -1 of the parameters is the action's ini target).
 /// </summary>
 public partial class MenuManager {
-    /// <summary>An action that waits (a confirm box, a key capture) and runs again each frame until it ends.</summary>
+    /// <summary>An action that waits (a key capture) and runs again each frame until it ends.</summary>
     private static MenuItem.MenuAction WaitingAction;
-    private static n.CMenu WaitingMenu;
 
     /// <summary>
     /// Runs item.Actions[index]. Returns true to suspend: the run resumes at index + 1 on a later frame (an
@@ -30,25 +29,17 @@ public partial class MenuManager {
             }
             break;
         case MenuItem.ActionKind.ConfirmBox:
-            // The guarded action is the next one: it runs once the ConfirmBox menu closes with
-            // [Intern] Confirm set, and is skipped otherwise.
-            if (WaitingAction != action) {
-                GameUtils.Config.SetString("Intern", "ConfirmText", GetLocalizedString(p.GetString(0), true, false));
-                GameUtils.Config.SetDouble("Intern", "Confirm", 0.0);
-                if (!OpenMenu("ConfirmBox", 0f, 0f, 0f, 0f, 0f, OpenFlags.PlaySound)) {
-                    UnityEngine.Debug.LogWarningFormat("Warning: needed Menu '{0}' doesn't exist{1}\n", new object[] {"ConfirmBox", item.DescribeItem()});
-                    index++;
-                    break;
-                }
-                return Wait(action, CurrentMenu, ref index, ref sound);
-            }
-            if (IsInStack(WaitingMenu)) {
-                return Wait(action, WaitingMenu, ref index, ref sound);
-            }
-            WaitingAction = null;
-            if (GameUtils.Config.GetInt("Intern", "Confirm", 0, true) == 0) {
+            // The ConfirmBox menu asks; once it closes, the item's actions go on with the guarded
+            // next one when [Intern] Confirm was set, after it otherwise.
+            GameUtils.Config.SetString("Intern", "ConfirmText", GetLocalizedString(p.GetString(0), true, false));
+            GameUtils.Config.SetDouble("Intern", "Confirm", 0.0);
+            if (!OpenMenu("ConfirmBox", 0f, 0f, 0f, 0f, 0f, OpenFlags.PlaySound)) {
+                UnityEngine.Debug.LogWarningFormat("Warning: needed Menu '{0}' doesn't exist{1}\n", new object[] {"ConfirmBox", item.DescribeItem()});
                 index++;
+                break;
             }
+            GameUtils.StartRoutine(ConfirmRoutine(item, index + 1, step, context, CurrentMenu));
+            index = -1;
             sound = 0;
             break;
         case MenuItem.ActionKind.Exit:
@@ -148,10 +139,10 @@ public partial class MenuManager {
                     p.SetDouble((double) BindingMode.Any, 0);
                 }
                 GameUtils.StartRoutine(action.Kind == MenuItem.ActionKind.JoyCfg ? ControllerInputRoutine(action) : KeyboardInputRoutine(action));
-                return Wait(action, null, ref index, ref sound);
+                return Wait(action, ref index, ref sound);
             }
             if (IsWaitingInput) {
-                return Wait(action, null, ref index, ref sound);
+                return Wait(action, ref index, ref sound);
             }
             WaitingAction = null;
             sound = 0;
@@ -177,14 +168,12 @@ public partial class MenuManager {
             break;
         case MenuItem.ActionKind.SetStringFormat:
         case MenuItem.ActionKind.Print: {
-            // SetStringFormat takes its format from a text code, Print the format itself; the values
-            // after it fill {0}, {1}…
+            // The format is a text code; the values after it fill {0}, {1}…
             object[] values = new object[System.Math.Max(p.NodeCount - 1, 0)];
             for (int i = 0; i < values.Length; i++) {
                 values[i] = p.GetString(i + 1);
             }
-            string format = action.Kind == MenuItem.ActionKind.SetStringFormat ? GetLocalizedString(p.GetString(0), true, false) : p.GetString(0);
-            p.SetString(string.Format(format, values), -1, false);
+            p.SetString(string.Format(GetLocalizedString(p.GetString(0), true, false), values), -1, false);
             break;
         }
         case MenuItem.ActionKind.NamedUsedCfg:
@@ -527,10 +516,9 @@ public partial class MenuManager {
         return false;
     }
 
-    /// <summary>Suspends a waiting action so that it runs again next frame.</summary>
-    private static bool Wait(MenuItem.MenuAction action, n.CMenu menu, ref int index, ref int sound) {
+    /// <summary>Suspends a waiting action so that it runs again next frame; the menus wait with it.</summary>
+    private static bool Wait(MenuItem.MenuAction action, ref int index, ref int sound) {
         WaitingAction = action;
-        WaitingMenu = menu;
         index--;
         sound = 0;
         return true;
@@ -543,6 +531,13 @@ public partial class MenuManager {
             }
         }
         return false;
+    }
+
+    private static System.Collections.IEnumerator ConfirmRoutine(MenuItem item, int guarded, int step, MenuItem context, n.CMenu box) {
+        while (IsInStack(box)) {
+            yield return null;
+        }
+        ProcessItemActions(item, ItemSlot.Any, step, 0, context, GameUtils.Config.GetInt("Intern", "Confirm", 0, true) != 0 ? guarded : guarded + 1);
     }
 
     /// <summary>
@@ -607,6 +602,28 @@ public partial class MenuManager {
         return current;
     }
 
+    /// <summary>
+    /// The list of the files in the folder named (in the user folder and the mods): an entry per file, keyed by its
+    /// cleaned name; names numbered from 01 are the built-in entries, listed first. Null when there is no file.
+    /// </summary>
+    private static MenuList BuildFolderList(string name) {
+        string[] files = ModFile.FindFiles(name, "*.*", true, false, null, ModFile.FindMode.Files, false, false);
+        if (files == null || files.Length == 0) {
+            return null;
+        }
+        MenuList list = new MenuList(name);
+        int builtIns = 0;
+        foreach (string file in files) {
+            string key = MenuList.CEntry.CleanName(ModFile.EnsureExtension(ModFile.GetFileName(file), string.Empty));
+            if (!list.EntryMap.ContainsKey(key)) {
+                list.EntryMap.Add(key, new MenuList.CEntry(key, key, false, ModFile.GetFileName(file)));
+                builtIns += GameUtils.ParseLeadingInt(key, 0) > 0 ? 1 : 0;
+            }
+        }
+        list.BuildEntries(builtIns);
+        return list;
+    }
+
     /// <summary>Deletes a profile's ini and folder; deleting the current one goes back to Default.</summary>
     private static void DeleteProfile(string name) {
         string path = CGameSys.m_DataFolder + "Profiles/" + name;
@@ -625,10 +642,11 @@ public partial class MenuManager {
     /// into the section target numbered by the file (Key00, Key01…), with File00… the file's name.
     /// </summary>
     private static void GetIniInfo(string mask, string iniSection, string target, int count) {
-        string[] files = ModFile.GetFilesInDirectory(ModFile.ReplaceFileName(mask, string.Empty), ModFile.GetFileName(mask), true, false, true, false);
+        string folder = ModFile.ReplaceFileName(mask, string.Empty);
+        string[] files = ModFile.GetFilesInDirectory(folder, ModFile.GetFileName(mask), true, false, true, false);
         for (int i = 0; i < files.Length && i < count; i++) {
-            GameUtils.Config.SetString(target, PassThrough("File" + i.ToString("D2")), ModFile.EnsureExtension(ModFile.GetFileName(files[i]), string.Empty));
-            n.IniFile.CSection section = new n.IniFile(files[i], false, false).GetSection(iniSection, false, false);
+            GameUtils.Config.SetString(target, PassThrough("File" + i.ToString("D2")), ModFile.EnsureExtension(files[i], string.Empty));
+            n.IniFile.CSection section = new n.IniFile(folder + files[i], false, false).GetSection(iniSection, false, false);
             for (n.IniFile.CEntry entry = section != null ? section.FirstEntry : null; entry != null; entry = (n.IniFile.CEntry) entry.Next) {
                 GameUtils.Config.SetString(target, PassThrough(entry.Key + i.ToString("D2")), entry.GetString3(string.Empty, false));
             }
@@ -655,7 +673,7 @@ public partial class MenuManager {
                 target.OwnerMenu.CurrentSlot.SetEntryNumber(i, p.GetDouble(i + 2));
             }
         }
-        return ProcessItemActions(target, ItemSlot.Any, step, MenuItem.ItemFlag.KeepMenu, caller, 0);
+        return ProcessItemActions(target, ItemSlot.Any, step, 0, caller, 0);
     }
 
     /// <summary>SetColor: background, text and image colours; SetColorBg and SetColorImg one each.</summary>

@@ -1289,10 +1289,10 @@ public partial class MenuManager {
     public static void RestoreBackups() {
         for (int i = 0; i < BackupCount; i++) {
             if (BackupEntries[i].SavedValue != null) {
-                BackupEntries[i].SavedEntry.Value = BackupEntries[i].SavedValue;
+                BackupEntries[i].SavedEntry.SetString(BackupEntries[i].SavedValue);
                 if (!GameUtils.StartsWithAt(BackupEntries[i].SavedEntry.Value, BackupEntries[i].Text, 0)) {
                     DebugAssert.Assert(false, string.Empty);
-                    BackupEntries[i].SavedEntry.Value = BackupEntries[i].Text;
+                    BackupEntries[i].SavedEntry.SetString(BackupEntries[i].Text);
                 }
             } else {
                 BackupEntries[i].SavedEntry.SetDouble(BackupEntries[i].SavedNumber);
@@ -1846,13 +1846,13 @@ public partial class MenuManager {
     }
 
     /// <summary>
-    /// Unknown list names are logged once and cached as a one-entry placeholder list, so later
-    /// lookups stay quiet.
+    /// A list is the folder it names; unknown list names are logged once and cached as a one-entry
+    /// placeholder list, so later lookups stay quiet.
     /// </summary>
     public static MenuManager.MenuList GetList(string name, MenuItem item = null) {
         MenuManager.MenuList result = null;
         if (!ListCache.TryGetValue(name, out result)) {
-            result = Instance.CreateMissingList(name, item);
+            result = BuildFolderList(name) ?? Instance.CreateMissingList(name, item);
             ListCache.Add(name, result);
         }
         return result;

@@ -106,7 +106,7 @@ public partial class NetworkSession : NetworkServer {
 	public static string serverListUrl;
 	public static string chatUrl;
 	public static string keyCode;
-	public static string pendingMenuAction;
+	public static string pendingMenuAction = string.Empty;
 	public static ModFile chatLogFile;
 	public static double lastSessionUpdate;
 	public static double hostStartTime;
