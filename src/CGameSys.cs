@@ -412,7 +412,7 @@ public class CGameSys : MonoBehaviour
         b_StartOnDefaultProfile = GameUtils.Config.GetBool("Game", "ProfileStartUp", false);
 
         // An empty file name (a path ending in "/") gets the Default profile.
-        if (ModFile.GetFileName(m_Profile).Length == 0)
+        if (m_Profile.EndsWith("/"))
         {
             m_Profile += "Default";
         }
@@ -456,7 +456,7 @@ public class CGameSys : MonoBehaviour
         UnityEngine.Debug.LogFormat("\tLanguage = {0}\n", language);
 
 
-        int alternate = GameUtils.Config.GetInt(m_AlternateTextEntry, m_AlternateTextSection, 0, true);
+        int alternate = GameUtils.Config.GetInt(m_AlternateTextSection, m_AlternateTextEntry, 0, true);
 
         MenuManager.SetLanguage(language, alternate, "Text");
 

@@ -325,7 +325,8 @@ public partial class Evaluator
         }
         double value = Evaluator.EvaluateOperators(expression, 0);
         Evaluator.lastValue = value;
-        return value.ToString();
+        // Spliced back as invariant text without an exponent, as the parts are read back.
+        return value.ToString("0.#################", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -356,6 +357,13 @@ public partial class Evaluator
             if (level == 11 && i > 0)
             {
                 string previous = parts[i - 1].Trim();
+                // An empty part between two '-' makes the second a sign too: "3--2" is 3-(-2).
+                if (previous.Length == 0 && i > 1)
+                {
+                    i--;
+                    parts[i] = parts[i] + '-' + parts[i + 1];
+                }
+                else
                 for (int j = level + 1; j < Evaluator.operatorTokens.Length; j++)
                 {
                     if (GameUtils.EndsWithAt(previous, Evaluator.operatorTokens[j]))
@@ -627,6 +635,12 @@ public partial class Evaluator
         if (level == 11 && index > 0)
         {
             string previous = parts[index - 1].Trim();
+            if (previous.Length == 0 && index > 1)
+            {
+                index--;
+                parts[index] = parts[index] + '-' + parts[index + 1];
+            }
+            else
             for (int i = level + 1; i < Evaluator.operatorTokens.Length; i++)
             {
                 if (GameUtils.EndsWithAt(previous, Evaluator.operatorTokens[i]))
@@ -716,8 +730,8 @@ public partial class Evaluator
             node.Left = Evaluator.BuildOperatorNode(level, parts, index - 1);
             // When both sides are of Value kind the result cannot change, so it is folded into a
             // constant. Number and text nodes are of this kind; entries, variables, functions and
-            // binary nodes are not.
-            if (node.Left.GetKind() == NodeKind.Value && node.Right.GetKind() == NodeKind.Value)
+            // binary nodes are not. A join or a text side keeps its node, as its result is text.
+            if (node.Left.GetKind() == NodeKind.Value && node.Right.GetKind() == NodeKind.Value && !(node is Evaluator.ConcatenateNode) && !node.Left.IsText() && !node.Right.IsText())
             {
                 return new Evaluator.NumberNode(node.Evaluate());
             }
@@ -759,11 +773,11 @@ public partial class Evaluator
             string[] path = Evaluator.Context.SplitFullKey(text, out key);
             // A key with a section, or a single part that starts with '$', is read from settings.
             // A single plain part is a translation key.
-            if (path.Length >= 2 || (path.Length == 1 && path[0][0] == '$'))
+            if (path.Length >= 2 || (path.Length == 1 && path[0].Length > 0 && path[0][0] == '$'))
             {
                 return new Evaluator.EntryNode(path, key);
             }
-            if (path.Length >= 1)
+            if (path.Length >= 1 && path[0].Length > 0)
             {
                 return new Evaluator.LocalizedTextNode(path[0]);
             }

@@ -370,7 +370,7 @@ public class ConfigAccessor : CombineSource
 		if (!this.IsReadOnly)
 		{
 			this.IsReadOnly = true;
-			if (!this.CurrentEntry.Section.ima)
+			if (this.CurrentEntry.Section != null && !this.CurrentEntry.Section.ima)
 			{
 				this.CurrentEntry = CGameSys.GetOrCreateIniEntry(this.CurrentEntry.Section.Name, this.CurrentEntry.Key, 0, this.IsReadOnly);
 			}
@@ -443,6 +443,7 @@ public class ConfigAccessor : CombineSource
 		{
 			this.EnsureWritable();
 			DebugAssert.Assert(!object.ReferenceEquals(this.CurrentEntry, MenuItem.EmptyIniEntry), string.Empty);
+			this.ResolveVariables();
 			this.CurrentEntry.SetString(value);
 			MenuManager.SetMenuValue(this.CurrentEntry, value, 0);
 			return;

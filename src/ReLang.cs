@@ -437,7 +437,7 @@ public class Localization
 		{
 			for (int i = 0; i < Localization.Entries.Length; i++)
 			{
-				if (object.ReferenceEquals(Localization.Entries[i].Texts, Localization.Entries[i].EnglishTexts))
+				if (object.ReferenceEquals(Localization.Entries[i].Texts[0], Localization.Entries[i].EnglishTexts[0]))
 				{
 					Debug.Log("Info: TextCode '" + Localization.Entries[i].Code + "' is only in EnglishText\n");
 				}
@@ -447,7 +447,7 @@ public class Localization
 				var modded = Localization.ModdedEntries.ghe as LangEntry;
 				while (modded != null)
 				{
-					if (object.ReferenceEquals(modded.Texts, modded.EnglishTexts))
+					if (object.ReferenceEquals(modded.Texts[0], modded.EnglishTexts[0]))
 					{
 						Debug.Log("Info: Modded TextCode '" + modded.Code + "' is only in EnglishText\n");
 					}

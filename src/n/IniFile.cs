@@ -453,7 +453,7 @@ namespace n
 				int end = this.Content.IndexOf("*/", index + 1);
 				if (end >= 0)
 				{
-					index = end;
+					index = end + 2;
 				    return( this.ReadChar(ref index) );
 				}
 			}
@@ -590,8 +590,8 @@ namespace n
 								{
 									// A key with no '=' gets an empty value; when merging, it is
 									// also removed from lookup, which hides a key set by an
-									// earlier file.
-									pos = this.NextLineIndex(pos);
+									// earlier file. The next line starts after the key's delimiter.
+									pos = this.NextLineIndex(nextLine);
 									entry.Value = string.Empty;
 									if (merge)
 									{
@@ -1139,6 +1139,14 @@ namespace n
 							if (gap > 0)
 							{
 								file.WriteString(this.Content.Substring(entry.KeyStart + keyLength, gap));
+							}
+							else if (entry.ValueStart == 0)
+							{
+								// A bare key: a value set since follows an '='.
+								if (entry.Value == null || entry.Value.Length > 0)
+								{
+									file.WriteString(" = ");
+								}
 							}
 							else if (gap < 0)
 							{

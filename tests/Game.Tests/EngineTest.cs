@@ -47,23 +47,31 @@ public abstract class EngineTest
 	{
 		if (AssemblyLoadContext.GetLoadContext(GetType().Assembly) != AssemblyLoadContext.Default)
 			return false;
+		RunFresh(test);
+		return true;
+	}
+
+	/// <summary>Runs a method of this test class in a fresh load of the game (a new run of the program).</summary>
+	protected object RunFresh(string method, params object[] args)
+	{
 		FreshProgram program = new FreshProgram();
 		try
 		{
 			Type type = program.LoadFromAssemblyPath(GetType().Assembly.Location).GetType(GetType().FullName);
 			object instance = Activator.CreateInstance(type);
-			type.GetMethod(test).Invoke(instance, null);
+			object result = type.GetMethod(method).Invoke(instance, args);
 			(instance as IDisposable)?.Dispose();
+			return result;
 		}
 		catch (TargetInvocationException e)
 		{
 			ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+			return null;
 		}
 		finally
 		{
 			program.Unload();
 		}
-		return true;
 	}
 
 	/// <summary>The game and its host loaded anew; the runtime and the test framework stay shared.</summary>

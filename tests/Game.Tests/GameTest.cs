@@ -9,7 +9,7 @@ using UnityEngine;
 /// </summary>
 public abstract class GameTest : EngineTest, System.IDisposable
 {
-	protected readonly string UserFolder = Path.Combine(Path.GetTempPath(), "GameTests", System.Guid.NewGuid().ToString("N"));
+	protected string UserFolder = Path.Combine(Path.GetTempPath(), "GameTests", System.Guid.NewGuid().ToString("N"));
 
 	protected CGameSys StartGame(int frames = 2)
 	{
