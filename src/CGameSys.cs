@@ -502,6 +502,8 @@ public class CGameSys : MonoBehaviour
             return true;
 
         m_pCurrent = this;
+        // Controllers plugged in before the input slots exist are taken when the slots are built.
+        m_Initializing = InitState.Initializing;
 
         // Unity
         DontDestroyOnLoad(this);
@@ -805,6 +807,7 @@ public class CGameSys : MonoBehaviour
         // Hide all initially visible objects
         m_CameraMenu3D.gameObject.SetActive(false);
 
+        m_Initializing = InitState.Ready;
         return true;
     }
     void RequestSteamReviewCheck()
@@ -891,7 +894,7 @@ public class CGameSys : MonoBehaviour
         }
 
         bool cIsJoystick = (int)actionIndex >= 4 && (int)actionIndex <= 6;
-        bool cIsJoystickEx = (int)actionIndex > 6 && (int)actionIndex <= 21;
+        bool cIsJoystickEx = (int)actionIndex > 6 && (int)actionIndex < 21;
         bool cIsJoystickExEx = (int)actionIndex >= 21;
         bool cIsOrientedButton = (int)actionIndex >= 8 && (int)actionIndex <= 11;
 
@@ -911,6 +914,8 @@ public class CGameSys : MonoBehaviour
             stopIndex = aTable.Length;
         else
             stopIndex = 42;
+        // A shorter table (the base game's eight actions) ends the search at its end.
+        stopIndex = Math.Min(stopIndex, aTable.Length);
 
         for (int j = tableIndex; j < stopIndex; j += 2, ++cBegin)
         {

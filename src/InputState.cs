@@ -40,7 +40,8 @@ public static class InputState
 	static readonly string[] ModifierNames = { "", "Shift", "Ctrl", "Alt", "AltGr", "Cmd" };
 
 	/// <summary>
-	/// The modifier held this frame: 0 none, 1 Shift, 2 Ctrl, 3 Alt, 4 AltGr, 5 Cmd.
+	/// The modifier held with another key this frame: 0 none, 1 Shift, 2 Ctrl, 3 Alt, 4 AltGr, 5 Cmd. A modifier
+	/// held alone is a key of its own.
 	/// </summary>
 	public static int ModifierKey;
 
@@ -101,18 +102,24 @@ public static class InputState
 	public static void cuk()
 	{
 		s_KeyboardActive = false;
+		bool otherKey = false;
 		for (int i = 0; i < s_HeldFrames.Length; i++)
 		{
 			if (Input.GetKey((KeyCode)i))
 			{
 				s_HeldFrames[i]++;
 				if (i < (int)KeyCode.Mouse0)
+				{
 					s_KeyboardActive = true;
+					otherKey |= !IsModifier((KeyCode)i);
+				}
 			}
 			else
 				s_HeldFrames[i] = 0;
 		}
 		ModifierKey = 0;
+		if (!otherKey)
+			return;
 		if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
 			ModifierKey = 1;
 		else if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))

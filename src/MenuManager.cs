@@ -2600,6 +2600,8 @@ public partial class MenuManager {
         LastPressedButton = -1;
         LastInputTime = GameUtils.TotalTime + 0.5;
         GameUtils.Config.SetBool("Intern", "WaitingInput", false);
+        // The repeat delay was lowered for the capture and is restored here.
+        InputState.RepeatDelay = 60;
     }
 
     private static string GetAxisName(bool negative, int axis) {

@@ -86,9 +86,9 @@ namespace n
 				break;
 			}
 			}
-			// A source always wins: its button and axis arrays are shared by reference, so only
-			// the source reads hardware in Poll.
-			if (source != null)
+			// A source kept (not dropped for a joystick's own reader) shares its button and axis
+			// arrays by reference, so only the source reads hardware in Poll.
+			if (this.sourceInterface != null)
 			{
 				this.buttonStates = source.buttonStates;
 				this.buttonBase = source.buttonBase;
