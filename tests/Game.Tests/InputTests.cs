@@ -122,4 +122,17 @@ public class InputTests : GameTest
 		Assert.False(CGameSys.m_pAttachedInput[3].buttonStates[3]);
 		Assert.True(CGameSys.m_pAttachedInput[4].buttonStates[3]);
 	}
+
+	[Fact]
+	public void WithRewiredOffAPadIsReadThroughTheEngineInput()
+	{
+		if (InFreshProgram())
+			return;
+		WriteUserFile("MyGame.ini", "[Controller]\r\nRewired = 0\r\n");
+		EngineHost.JoystickNames.Add("Legacy Pad");
+		StartAtMainMenu();
+		Assert.False(CGameSys.m_pAttachedInput[3].isJoystick);
+		Press(KeyCode.Joystick1Button0);
+		Assert.Equal(MenuScreen.gkg, CGameSys.m_Menu);
+	}
 }
