@@ -118,7 +118,7 @@ public class CGameSys : MonoBehaviour
     public static int m_DemoRename = -1;
 
     public static MenuScreen m_Menu;
-    public static MusicTrack m_CurrentMusic;
+    public static MusicTrack m_CurrentMusic = MusicTrack.None;
 
     public static KeyboardHook m_KeyboardHook;
 

@@ -24,7 +24,7 @@ public static partial class SoundManager
 
 	public static float MusicVolume;
 
-	public static float AmbienceMix;
+	public static float AmbienceMix = 1f;
 
 	public static string[][] VoiceNames;
 
@@ -178,7 +178,7 @@ public static partial class SoundManager
 					}
 					if (clipName.Length > 0)
 					{
-						channel.Source.clip = LoadClip(ModFile.GetFileName(clipName));
+						channel.Source.clip = LoadClip(clipName);
 					}
 					else
 					{
@@ -528,20 +528,20 @@ public static partial class SoundManager
 	{
 		float targetVolume = SoundManager.GetCurrentVolume();
 		float fromStartVolume = from.volume;
-		targetVolume = targetVolume > 0f ? to.volume / targetVolume : 0f;
-		float toStep = (1f - targetVolume) / 3f;
+		float level = targetVolume > 0f ? to.volume / targetVolume : 0f;
+		float toStep = (1f - level) / 3f;
 		float fromStep = -fromStartVolume / 3f;
-		to.volume = targetVolume;
 		from.volume = fromStartVolume;
 		while (true)
 		{
-			to.volume += Time.unscaledDeltaTime * toStep;
-			// The loop ends only once `to` passes 1. At that point its real volume is set back to
-			// the target and the old source is stopped.
-			if (to.volume > 1f)
+			// The level rises on the normalised scale and `to` plays it at the music volume. The
+			// loop ends once the level reaches 1; then the old source is stopped.
+			level += Time.unscaledDeltaTime * toStep;
+			if (level >= 1f)
 			{
 				break;
 			}
+			to.volume = level * targetVolume;
 			from.volume += Time.unscaledDeltaTime * fromStep;
 			yield return null;
 		}
@@ -874,6 +874,7 @@ public static partial class SoundManager
 		{
 			name = folder + '/' + name;
 		}
+		string clipName = name;
 		if (isMusic)
 		{
 			name = SoundManager.MusicPath + name;
@@ -900,9 +901,9 @@ public static partial class SoundManager
 					AudioClip clip = SoundManager.PendingLoad.GetAudioClip(true, isMusic);
 					if (clip.loadState != AudioDataLoadState.Failed)
 					{
-						// The clip name is set to the full file path, which Save stores and Load
-						// passes back through GetFileName.
-						clip.name = filePath;
+						// The clip is named as it was asked for (folder and name, no extension),
+						// which Save stores and Load asks for again.
+						clip.name = clipName;
 						return clip;
 					}
 					Debug.LogWarningFormat("Could find {0} but couldn't load it!", filePath);

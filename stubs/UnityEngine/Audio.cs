@@ -110,6 +110,8 @@ namespace UnityEngine
             time = 0f;
             m_Paused = false;
             isPlaying = clip != null && clip.loadState != AudioDataLoadState.Failed;
+            if (isPlaying)
+                Debug.Log("Audio: " + gameObject.name + " plays " + clip.name + " (volume " + m_Volume.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ")");
         }
 
         public void Stop()

@@ -34,14 +34,21 @@ namespace UnityEngine
     {
         static readonly HttpClient s_Client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
+        /// <summary>The file a file:// URL names, with any number of slashes before the path, as the engine reads it.</summary>
+        internal static string LocalFile(string url)
+        {
+            string path = Uri.UnescapeDataString(url.Substring("file:".Length)).TrimStart('/');
+            return Path.IsPathRooted(path) ? path : "/" + path;
+        }
+
         /// <summary>The bytes at the URL; an error text instead when the request fails.</summary>
         internal static async Task<(byte[] data, string error, long code)> Fetch(string url)
         {
             try
             {
+                if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                    return File.Exists(LocalFile(url)) ? (File.ReadAllBytes(LocalFile(url)), null, 200L) : (null, "Cannot connect to destination host", 0L);
                 Uri uri = new Uri(url);
-                if (uri.IsFile)
-                    return File.Exists(uri.LocalPath) ? (File.ReadAllBytes(uri.LocalPath), null, 200L) : (null, "Cannot connect to destination host", 0L);
                 using (HttpResponseMessage response = await s_Client.GetAsync(uri).ConfigureAwait(false))
                 {
                     byte[] data = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
@@ -78,7 +85,7 @@ namespace UnityEngine
         {
             if (!isDone)
                 m_Task.Wait();
-            string file = Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(new Uri(url).AbsolutePath));
+            string file = Path.GetFileNameWithoutExtension(url.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? HttpGet.LocalFile(url) : Uri.UnescapeDataString(new Uri(url).AbsolutePath));
             return AudioClip.FromFile(m_Task.Result.data, file, stream);
         }
 
