@@ -367,8 +367,6 @@ public class CGameSys : MonoBehaviour
         MenuManager.SetCursorVisibility(MenuManager.CursorMode.System, true);
         Application.SetStackTraceLogType(LogType.Log, StackTraceLogType.None);
 
-        MenuImage.Initialize();
-
         GuiHelper.cph();
 
         // Set up the default font
@@ -390,6 +388,9 @@ public class CGameSys : MonoBehaviour
         string psProfileIni = iniFileName;
         m_pIniDft = iniFileName;
         string dftProfile = ModFile.LoadModConfig("Steam->");
+
+        // Images.ini is read once the mods are known, so their Images_Mod.ini can override it.
+        MenuImage.Initialize();
 
         GameUtils.Config = CreateIni(psProfileIni);
 
@@ -2313,6 +2314,10 @@ public class CGameSys : MonoBehaviour
 
         bool showTrialURLOnExit = GameUtils.Config.GetBool("Intern", "ShowPageOnExit", true);
 
+        // The trial order page opens once: the flag is cleared before the save below.
+        if (m_Trial && showTrialURLOnExit)
+            GameUtils.Config.SetBool("Intern", "ShowPageOnExit", false);
+
         InputState.cug(GameUtils.Config);
 
         GameUtils.Config.Save(null);
@@ -2329,11 +2334,8 @@ public class CGameSys : MonoBehaviour
             }
         }
 
-        // The trial order page opens once. The flag is cleared first, and the save above has
-        // already run, so the flag must be saved by a later write.
         if (m_Trial && showTrialURLOnExit == true)
         {
-            GameUtils.Config.SetBool("Intern", "ShowPageOnExit", false);
             string cTxtPage = string.Concat("Doc/", MenuManager.GetLocalizedString("Doc_Order", true, false), ".html");
             GameUtils.OpenPath(cTxtPage, true);
         }
@@ -2663,6 +2665,7 @@ public class CGameSys : MonoBehaviour
             if (m_UserCode.Length < 23)
             {
                 m_InvalidKey = true;
+                GameUtils.Config.SetBool("Intern", "InvalidKey", m_InvalidKey);
                 return true;
             }
 
@@ -2791,8 +2794,9 @@ public class CGameSys : MonoBehaviour
 
         if (!m_Steam)
         {
-            // The SteamAppId environment variable is set before SteamManager is added, so
-            // Steamworks can pick up the app id at start.
+            // The app id (and the SteamAppId environment variable) is set before SteamManager is
+            // added, so SteamManager and Steamworks read it at start.
+            m_SteamAppID = new Steamworks.AppId_t(m_SteamAppIdNum);
             System.Environment.SetEnvironmentVariable("SteamAppId", m_SteamAppIdNum.ToString());
 
             var steamManager = new GameObject("SteamManager");

@@ -287,10 +287,11 @@ public partial class ModFile
 		if (mod == null)
 		{
 			mod = new WorkshopItem2(path, true);
+			mod.LoadDescription(false);
 			ModList.Add(mod);
 			Debug.LogFormat("Mod Path added : {0}", new object[1] { path });
 		}
-		else if (moveToEnd && mod.Previous != null)
+		else if (moveToEnd && mod.Next != null)
 		{
 			ModList.Remove(mod);
 			ModList.Add(mod);
@@ -449,7 +450,12 @@ public partial class ModFile
 			{
 				try
 				{
-					GameUtils.LoadTga(texture2D, file, path, notReadable);
+					// A TGA that can't be read lets the search go on to the next place.
+					if (!GameUtils.LoadTga(texture2D, file, path, notReadable))
+					{
+						file.Close();
+						continue;
+					}
 				}
 				catch (Exception ex)
 				{
@@ -975,7 +981,7 @@ public partial class ModFile
 		MultiFindState = mode;
 		bool foundInMods = false;
 		bool lookInMods = searchMods;
-		if (searchMods)
+		if (searchMods && ModList != null)
 		{
 			WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
 			while (mod != null)
@@ -997,6 +1003,12 @@ public partial class ModFile
 		string[] localFiles = ((!directories) ? GetFilesInDirectory(path, pattern, searchMods, recursive, lookInMods, stripExtension) : GetDirectories(path, pattern, searchMods, recursive, lookInMods));
 		if (extraFiles == null && !foundInMods)
 		{
+			// A call that ends a sequence ends it here too.
+			if ((int)mode == 0 || mode == FindMode.byv)
+			{
+				foundFiles?.Clear();
+				MultiFindState = FindMode.Files;
+			}
 			return localFiles;
 		}
 		if (foundFiles == null)
@@ -1042,7 +1054,7 @@ public partial class ModFile
 			}
 			totalCount += localNames.Length;
 		}
-		if (searchMods)
+		if (searchMods && ModList != null)
 		{
 			for (WorkshopItem2 mod2 = ModList.ghe as WorkshopItem2; mod2 != null; mod2 = (mod2.Next as WorkshopItem2))
 			{
@@ -1067,7 +1079,7 @@ public partial class ModFile
 		{
 			index = CopyUnmarked(result, index, localFiles, localDuplicates);
 		}
-		if (searchMods)
+		if (searchMods && ModList != null)
 		{
 			for (WorkshopItem2 mod3 = ModList.ghe as WorkshopItem2; mod3 != null; mod3 = (mod3.Next as WorkshopItem2))
 			{
@@ -1078,7 +1090,7 @@ public partial class ModFile
 			}
 		}
 		DebugAssert.Assert(index == result.Length, string.Empty);
-		if (searchMods)
+		if (searchMods && ModList != null)
 		{
 			// The per-mod work arrays are cleared so the next call does not reuse stale results.
 			for (WorkshopItem2 mod4 = ModList.ghe as WorkshopItem2; mod4 != null; mod4 = (mod4.Next as WorkshopItem2))
@@ -1672,11 +1684,11 @@ public partial class ModFile
 				return null;
 			}
 			result = Encoding.UTF8.GetString(file.DecryptBody());
+			file.Close();
 			// When checkCode is set, text that does not end with CGameSys.m_TrialCheckCode is
 			// rejected as a whole.
 			if (checkCode && !GameUtils.EndsWithAt(result, CGameSys.m_TrialCheckCode))
 			{
-				file.Close();
 				return null;
 			}
 		}

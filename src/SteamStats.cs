@@ -252,7 +252,7 @@ public static partial class SteamStats
                 case StatType.Integer:
                     return info.IntValue;
                 default:
-                    Debug.LogError("Warning: Stat " + stat + " is Integer!");
+                    Debug.LogError("Warning: Stat " + stat + " isn't Integer!");
                     break;
             }
         }
@@ -272,7 +272,7 @@ public static partial class SteamStats
                     SteamUserStats.SetStat(info.StatName, info.IntValue);
                     break;
                 default:
-                    Debug.LogError("Warning: Stat " + stat + " is Integer!");
+                    Debug.LogError("Warning: Stat " + stat + " isn't Integer!");
                     break;
             }
 
@@ -293,7 +293,7 @@ public static partial class SteamStats
             switch (info.Kind)
             {
                 default:
-                    Debug.LogError("Warning: Stat" + stat + " is Float!");
+                    Debug.LogError("Warning: Stat " + stat + " isn't Float!");
                     break;
                 case StatType.Float:
                     info.FloatValue = value;
@@ -316,7 +316,7 @@ public static partial class SteamStats
             switch (info.Kind)
             {
                 default:
-                    Debug.LogError("Warning: Stat " + stat + " is Average!");
+                    Debug.LogError("Warning: Stat " + stat + " isn't Average!");
                     break;
                 case StatType.Average:
                     info.SessionCount = sessionCount;
@@ -351,7 +351,7 @@ public static partial class SteamStats
 
                     break;
                 default:
-                    Debug.LogError("Warning: Stat " + stat + " is Integer!");
+                    Debug.LogError("Warning: Stat " + stat + " isn't Integer!");
                     break;
             }
 
@@ -386,7 +386,7 @@ public static partial class SteamStats
 
                     break;
                 default:
-                    Debug.LogError("Warning: Stat " + stat + " is Integer!");
+                    Debug.LogError("Warning: Stat " + stat + " isn't Integer!");
                     break;
             }
 
@@ -405,7 +405,7 @@ public static partial class SteamStats
             switch (info.Kind)
             {
                 default:
-                    Debug.LogError("Warning: Stat " + stat + " is Float!");
+                    Debug.LogError("Warning: Stat " + stat + " isn't Float!");
                     break;
                 case StatType.Float:
                     info.FloatValue += amount;
@@ -495,6 +495,7 @@ public static partial class SteamStats
             // Works because the enum value of the version stat equals its index j in the name
             // list.
             SetIntStat((n.EAchievementStat)versionIndex, m_StatsVersion);
+            m_StatsReceived = false;
             RequestStats();
         }
     }

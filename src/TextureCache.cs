@@ -41,7 +41,9 @@ public class TextureCache
 		TextureCache.CacheSlot oldest = this.slots[oldestIndex];
 		// The evicted texture is freed before its slot is refilled, so one returned earlier by
 		// Load must not be kept once another path has claimed its slot.
-		GameUtils.Free(ref oldest.Texture, oldest.useMipmaps);
+		// The shared white fallback is never freed.
+		if (oldest.Texture != Texture2D.whiteTexture)
+			GameUtils.Free(ref oldest.Texture, oldest.useMipmaps);
 		oldest.Texture = ModFile.LoadTexture(path, flag, false, true, false);
 		// The flag for the next Free is read from ModFile right after the load, before any other
 		// load can change it.

@@ -141,6 +141,14 @@ public class WorkshopItem2 : CombineSource {
 						}
 						pos++;
 						num++;
+						// The literal text after '?' must follow at once.
+						for (num2 = num; num2 < b.Length && b[num2] != '*' && b[num2] != '?'; num2++) {
+						}
+						if (string.CompareOrdinal(a, pos, b, num, num2 - num) != 0) {
+							return false;
+						}
+						pos += num2 - num;
+						num = num2;
 					} else {
 						num++;
 						if (num == b.Length) {

@@ -1,7 +1,8 @@
 // Stand-in for Steamworks.NET: the Steam client is a host program and is not rebuilt. This stand-in "client" runs
-// in the process: it keeps the stats and achievements that the game sets, finds workshop items as the numbered
-// sub-folders of the folder named by the STEAM_WORKSHOP_FOLDER environment setting, delivers callbacks through
-// RunCallbacks, and answers every licence or ownership question with "no licence".
+// in the process and is an app store's: by default the game is not owned (the client asks to relaunch it, Init
+// fails, licence and ticket questions are refused); only a test's own call (SteamAPI.Owned) makes it owned. Owned,
+// it keeps the stats and achievements that the game sets, finds workshop items as the numbered sub-folders of the
+// folder named by the STEAM_WORKSHOP_FOLDER environment setting, and delivers callbacks through RunCallbacks.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,13 +47,16 @@ namespace Steamworks
         static ulong s_NextCall = 1;
         internal static bool s_Running;
 
-        /// <summary>The client never relaunches the game: ownership is never confirmed.</summary>
-        public static bool RestartAppIfNecessary(AppId_t unOwnAppID) { return false; }
+        /// <summary>Whether the user owns the game: false unless a test sets it.</summary>
+        internal static bool Owned;
+
+        /// <summary>A game that is not owned is relaunched through the client (which refuses it).</summary>
+        public static bool RestartAppIfNecessary(AppId_t unOwnAppID) { return !Owned; }
 
         public static bool Init()
         {
-            s_Running = true;
-            return true;
+            s_Running = Owned;
+            return Owned;
         }
 
         public static void Shutdown()
@@ -131,7 +135,7 @@ namespace Steamworks
 
         public static CSteamID GetSteamID() { return s_User; }
 
-        public static EUserHasLicenseForAppResult UserHasLicenseForApp(CSteamID steamID, AppId_t appID) { return EUserHasLicenseForAppResult.k_EUserHasLicenseResultDoesNotHaveLicense; }
+        public static EUserHasLicenseForAppResult UserHasLicenseForApp(CSteamID steamID, AppId_t appID) { return SteamAPI.Owned ? EUserHasLicenseForAppResult.k_EUserHasLicenseResultHasLicense : EUserHasLicenseForAppResult.k_EUserHasLicenseResultDoesNotHaveLicense; }
 
         public static HAuthTicket GetAuthSessionTicket(byte[] pTicket, int cbMaxTicket, out uint pcbTicket)
         {
@@ -142,12 +146,12 @@ namespace Steamworks
             return new HAuthTicket(id);
         }
 
-        /// <summary>The ticket is checked and the answer comes as a callback: no licence or expired.</summary>
+        /// <summary>The ticket is checked and the answer comes as a callback: OK when owned, else no licence.</summary>
         public static EBeginAuthSessionResult BeginAuthSession(byte[] pAuthTicket, int cbAuthTicket, CSteamID steamID)
         {
             if (cbAuthTicket < 8)
                 return EBeginAuthSessionResult.k_EBeginAuthSessionResultInvalidTicket;
-            SteamAPI.Post(new ValidateAuthTicketResponse_t { m_SteamID = steamID, m_OwnerSteamID = steamID, m_eAuthSessionResponse = EAuthSessionResponse.k_EAuthSessionResponseNoLicenseOrExpired });
+            SteamAPI.Post(new ValidateAuthTicketResponse_t { m_SteamID = steamID, m_OwnerSteamID = steamID, m_eAuthSessionResponse = SteamAPI.Owned ? EAuthSessionResponse.k_EAuthSessionResponseOK : EAuthSessionResponse.k_EAuthSessionResponseNoLicenseOrExpired });
             return EBeginAuthSessionResult.k_EBeginAuthSessionResultOK;
         }
 
