@@ -88,17 +88,32 @@ public class StoreTests : GameTest
 		Assert.Equal(480u, SteamUtils.GetAppID().m_AppId);
 		Assert.Single(CSteam.m_WorkshopItem);
 		Assert.NotNull(CSteam.FindWorkshopItem("4242"));
-		SteamStats.Initialize(0, new[] { "ACH_FIRST" }, new[] { "Wins" }, new[] { SteamStats.StatType.Integer });
+		SteamUserStats.SetStat("StatsVersion", 1);
+		int oldVersion = 0;
+		SteamStats.Initialize(2, new[] { "ACH_FIRST" }, new[] { "Wins", "StatsVersion" }, new[] { SteamStats.StatType.Integer, SteamStats.StatType.Integer }, version => oldVersion = version);
 		string log = CaptureLog(() =>
 		{
-			EngineHost.Frames(2);
+			EngineHost.Frames(4);
 			SteamStats.AddIntStat((n.EAchievementStat)0, 3);
 			SteamStats.UnlockAchievement((n.EAchievement)0);
 			EngineHost.Frames(2);
 		});
 		Assert.True(SteamUserStats.GetStat("Wins", out int wins) && wins == 3);
 		Assert.True(SteamUserStats.GetAchievement("ACH_FIRST", out bool unlocked) && unlocked);
-		Assert.Contains("Received stats and achievements from Steam", log);
+		Assert.Equal(1, oldVersion);
+		Assert.Equal(2, log.Split("Received stats and achievements from Steam").Length - 1);
+		Assert.True(SteamUserStats.GetStat("StatsVersion", out int version) && version == 2);
+	}
+
+	[Fact]
+	public void AProtectedMenuIsWithheldInTheTrial()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Secret", "TooDCex and what follows");
+		StartGame();
+		Assert.Equal(0, MenuManager.FindMenu("Secret").ItemCount);
+		Assert.NotEqual((n.CMenu.MenuFlags)0, MenuManager.FindMenu("Secret").Flags & n.CMenu.MenuFlags.Protected);
 	}
 
 	[Fact]
