@@ -377,13 +377,21 @@ public partial class MenuManager {
             break;
 
         case MenuItem.ActionKind.HostSession:
-            if (p.GetInt(4) > 0) {
-                NetworkSession.basePort = p.GetInt(4);
-            }
-            NetworkSession.StartHosting(p.GetString(0), p.GetBool(1), p.GetBool(2), p.GetInt(3), OnHostResult, action);
-            break;
         case MenuItem.ActionKind.JoinSession:
-            NetworkSession.ConnectToHost(p.GetInt(0), OnConnectResult, action);
+        case MenuItem.ActionKind.GetNbHostedGame:
+        case MenuItem.ActionKind.GetPings:
+        case MenuItem.ActionKind.GetServerList:
+        case MenuItem.ActionKind.PingServerList:
+        case MenuItem.ActionKind.ConnectionTest:
+        case MenuItem.ActionKind.GiveReputation:
+        case MenuItem.ActionKind.SetNetworkLag:
+        case MenuItem.ActionKind.AddChatMessage:
+            // These need the network, which starts with the first of them.
+            if (!NetworkSession.Ensure()) {
+                sound = -1;
+                break;
+            }
+            RunNetworkAction(action);
             break;
         case MenuItem.ActionKind.CloseSession:
             NetworkSession.CloseSession();
@@ -394,30 +402,8 @@ public partial class MenuManager {
         case MenuItem.ActionKind.GetNbNetworkProvider:
             p.SetDouble(NetworkSession.CountNetworkAddresses(), -1);
             break;
-        case MenuItem.ActionKind.GetNbHostedGame:
-            NetworkSession.hostCountListener = p;
-            NetworkSession.RefreshHostStatus(true, null, null);
-            break;
-        case MenuItem.ActionKind.GetPings:
-            NetworkSession.UpdateStatistics(action);
-            break;
-        case MenuItem.ActionKind.GetServerList:
-            NetworkSession.FetchServerList(p, p.GetBool(0), OnServerCount);
-            break;
-        case MenuItem.ActionKind.PingServerList:
-            NetworkSession.StartHostSweep(p, p.GetInt(0), p.GetBool(1));
-            break;
-        case MenuItem.ActionKind.ConnectionTest:
-            NetworkSession.ConnectionTest(p, p.GetNode(0).Payload as Evaluator.EntryNode, p.GetString(1), p.GetInt(2), p.GetString(3));
-            break;
-        case MenuItem.ActionKind.GiveReputation:
-            NetworkSession.ReportReputation(p, p.GetInt(0), -1, false);
-            break;
         case MenuItem.ActionKind.SetNetworkPort:
             NetworkSession.basePort = p.GetInt(0);
-            break;
-        case MenuItem.ActionKind.SetNetworkLag:
-            NetworkSession.maxLatencyFrames = p.GetInt(0);
             break;
         case MenuItem.ActionKind.GetHostInfo:
             NetworkSession.WriteSessionInfo(action);
@@ -426,8 +412,7 @@ public partial class MenuManager {
             NetworkSession.WriteServerInfo(p.GetInt(0), p.GetString(1), p.GetBool(2));
             break;
         case MenuItem.ActionKind.BanClient:
-            NetworkSession.BlockChat(true);
-            NetworkSession.CloseSession();
+            NetworkSession.FillPeerList();
             break;
         case MenuItem.ActionKind.StopAction:
             // Ends the item's actions, and the network work running in the background.
@@ -439,9 +424,6 @@ public partial class MenuManager {
             break;
         case MenuItem.ActionKind.SetMaxChatLine:
             NetworkSession.chatLineCount = Mathf.Clamp(p.GetInt(0), 0, 16);
-            break;
-        case MenuItem.ActionKind.AddChatMessage:
-            NetworkSession.SendChatMessage(null, 0, true, true, false);
             break;
         case MenuItem.ActionKind.Pause:
             CGameSys.m_pCurrent.SetPause(true, 1);
@@ -514,6 +496,55 @@ public partial class MenuManager {
             break;
         }
         return false;
+    }
+
+    /// <summary>
+    /// The actions on the network: HostSession name, no announce, public, max ping [, port]; JoinSession the found
+    /// host's slot; GetNbHostedGame asks the address (or ":port" for the local network) and counts the hosts
+    /// that answer into the target, their names into the numbered entries of the second value; GetPings, the
+    /// server list, its pings, the connection test and reputation go to NetworkSession; SetNetworkLag starts the
+    /// match with that latency; AddChatMessage sends [NW_Intern] Chat00.
+    /// </summary>
+    private static void RunNetworkAction(MenuItem.MenuAction action) {
+        ConfigAccessor p = action.Parameters;
+        switch (action.Kind) {
+        case MenuItem.ActionKind.HostSession:
+            if (p.GetInt(4) > 0) {
+                NetworkSession.basePort = p.GetInt(4);
+            }
+            NetworkSession.StartHosting(p.GetString(0), p.GetBool(1), p.GetBool(2), p.GetInt(3), OnHostResult, action);
+            break;
+        case MenuItem.ActionKind.JoinSession:
+            NetworkSession.ConnectToHost(p.GetInt(0), OnConnectResult, action);
+            break;
+        case MenuItem.ActionKind.GetNbHostedGame: {
+            Evaluator.EntryNode names = p.NodeCount > 1 ? p.GetNode(1).Payload as Evaluator.EntryNode : null;
+            p.SetDouble(0.0, -1);
+            NetworkSession.OpenConnection(p.GetString(0), -1, -1, true, p, names != null ? names.Lookup.CurrentEntry : null);
+            break;
+        }
+        case MenuItem.ActionKind.GetPings:
+            NetworkSession.UpdateStatistics(action);
+            break;
+        case MenuItem.ActionKind.GetServerList:
+            NetworkSession.FetchServerList(p, p.GetBool(0), OnServerCount);
+            break;
+        case MenuItem.ActionKind.PingServerList:
+            NetworkSession.StartHostSweep(p, p.GetInt(0), p.GetBool(1));
+            break;
+        case MenuItem.ActionKind.ConnectionTest:
+            NetworkSession.ConnectionTest(p, p.GetNode(0).Payload as Evaluator.EntryNode, p.GetString(1), p.GetInt(2), p.GetString(3));
+            break;
+        case MenuItem.ActionKind.GiveReputation:
+            NetworkSession.ReportReputation(p, p.GetInt(0), -1, false);
+            break;
+        case MenuItem.ActionKind.SetNetworkLag:
+            NetworkSession.SendLatencyProbe(p.GetInt(0));
+            break;
+        case MenuItem.ActionKind.AddChatMessage:
+            NetworkSession.SendChatMessage(GameUtils.Config.GetString2("NW_Intern", "Chat00", string.Empty), 0, true, true, false);
+            break;
+        }
     }
 
     /// <summary>Suspends a waiting action so that it runs again next frame; the menus wait with it.</summary>

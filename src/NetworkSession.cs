@@ -50,6 +50,43 @@ public partial class NetworkSession : NetworkServer {
 		kiw = 3,
 	}
 
+	/// <summary>The session the program runs: made and initialised when a network action first needs it.</summary>
+	public static NetworkSession Current;
+
+	/// <summary>
+	/// Starts the network once it is needed (a modded trial is refused): the service addresses are the [Network]
+	/// settings, and the queues are flushed every frame while it runs. False when the network can't run.
+	/// </summary>
+	public static bool Ensure() {
+		if (Host == null) {
+			NetworkSession session = Current ?? new NetworkSession();
+			if (!session.Initialize()) {
+				return false;
+			}
+			Current = session;
+			localGameInfo = localGameInfo ?? session.CreateGameInfo();
+			hostUrl = ServiceUrl("HostUrl");
+			statusUrl = ServiceUrl("StatusUrl");
+			serverListUrl = ServiceUrl("ServerListUrl");
+			chatUrl = ServiceUrl("ChatUrl");
+			GameUtils.StartRoutine(Pump(session));
+		}
+		return true;
+	}
+
+	/// <summary>A service's address: host, port and path in [Network] (an ini value can't hold "//").</summary>
+	static string ServiceUrl(string key) {
+		string address = GameUtils.Config.GetString2("Network", key, null);
+		return address == null ? null : "http://" + address;
+	}
+
+	static IEnumerator Pump(NetworkSession session) {
+		while (Host != null) {
+			session.FlushQueues(true);
+			yield return null;
+		}
+	}
+
 	public delegate void HostCallback(bool success, object state);
 
 	public delegate void ConnectCallback(bool success, object connection, object state);
@@ -1663,6 +1700,8 @@ public partial class NetworkSession : NetworkServer {
 				peer.Connection = null;
 				NetworkBase.ConnectedCount--;
 				if (NetworkBase.ConnectedCount < 0) Debug.LogErrorFormat("Bugged: m_NbPeer < 0 !!\n");
+				// The last peer gone ends the match: a host waits again, a guest has lost the host.
+				if (NetworkBase.ConnectedCount == 0) OnConnectionLost();
 				return;
 			}
 		}

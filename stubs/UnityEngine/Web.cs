@@ -91,7 +91,7 @@ namespace UnityEngine
 
         public AudioClip GetAudioClip(bool threeD, bool stream, AudioType audioType) { return GetAudioClip(threeD, stream); }
 
-        public static string EscapeURL(string s) { return Uri.EscapeDataString(s).Replace("%20", "+"); }
+        public static string EscapeURL(string s) { return s == null ? null : Uri.EscapeDataString(s).Replace("%20", "+"); }
     }
 }
 

@@ -74,6 +74,30 @@ public abstract class EngineTest
 		}
 	}
 
+	/// <summary>Another run of the program beside this one (a fresh load of the game): an instance of this test class.</summary>
+	protected object OtherProgram()
+	{
+		FreshProgram program = new FreshProgram();
+		m_OtherPrograms.Add(program);
+		return Activator.CreateInstance(program.LoadFromAssemblyPath(GetType().Assembly.Location).GetType(GetType().FullName));
+	}
+
+	readonly System.Collections.Generic.List<FreshProgram> m_OtherPrograms = new System.Collections.Generic.List<FreshProgram>();
+
+	/// <summary>Calls a method of a test instance of another program.</summary>
+	protected static object Call(object program, string method, params object[] args)
+	{
+		try
+		{
+			return program.GetType().GetMethod(method).Invoke(program, args);
+		}
+		catch (TargetInvocationException e)
+		{
+			ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+			return null;
+		}
+	}
+
 	/// <summary>The game and its host loaded anew; the runtime and the test framework stay shared.</summary>
 	class FreshProgram : AssemblyLoadContext
 	{
