@@ -22,9 +22,26 @@ public static class Program
 			EngineHost.PersistentDataPath = user;
 		BuildScene();
 		Run(90);
-		string line;
-		while ((line = Console.In.ReadLine()) != null && !EngineHost.HasQuit)
+		// The frames go on while the next line is awaited, as the engine's do (a network peer keeps being answered).
+		System.Threading.Tasks.Task<string> next = System.Threading.Tasks.Task.Run(Console.In.ReadLine);
+		while (!EngineHost.HasQuit)
 		{
+			if (!next.IsCompleted)
+			{
+				Run(1);
+				System.Threading.Thread.Sleep(16);
+				continue;
+			}
+			string line = next.Result;
+			if (line == null)
+				break;
+			next = System.Threading.Tasks.Task.Run(Console.In.ReadLine);
+			if (line.StartsWith("type "))
+			{
+				EngineHost.TypeText(line.Substring(5));
+				Run(30);
+				continue;
+			}
 			line = line.Trim();
 			KeyCode key;
 			if (line.Length == 0)

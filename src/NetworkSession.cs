@@ -55,7 +55,8 @@ public partial class NetworkSession : NetworkServer {
 
 	/// <summary>
 	/// Starts the network once it is needed (a modded trial is refused): the service addresses are the [Network]
-	/// settings, and the queues are flushed every frame while it runs. False when the network can't run.
+	/// settings; while it runs, the queues are flushed every frame and the host status is kept up to date (the
+	/// refresh waits its own interval). False when the network can't run.
 	/// </summary>
 	public static bool Ensure() {
 		if (Host == null) {
@@ -83,6 +84,7 @@ public partial class NetworkSession : NetworkServer {
 	static IEnumerator Pump(NetworkSession session) {
 		while (Host != null) {
 			session.FlushQueues(true);
+			RefreshHostStatus();
 			yield return null;
 		}
 	}
@@ -481,7 +483,7 @@ public partial class NetworkSession : NetworkServer {
 						break;
 
 					case MessageKind.kiw:
-						SetOtherBlockedChat(!otherChatBlocked);
+						SetOtherBlockedChat(packet.ReadBool());
 						if (!chatBlocked) SendPresetChat(40 + GameUtils.Index(otherChatBlocked), true);
 						break;
 
@@ -1562,7 +1564,7 @@ public partial class NetworkSession : NetworkServer {
 		if (chatUrl != null && !skipUpload) {
 			QueryParam[] queryParams = new QueryParam[] {
 				new QueryParam { hcq = "c", String = CGameSys.m_UserCode, Mode = ParamMode.idl },
-				new QueryParam { hcq = "t", gki = (int)(GameUtils.ScaledTime / 1000.0), Mode = ParamMode.idj },
+				new QueryParam { hcq = "t", gki = (int)GameUtils.ScaledTime, Mode = ParamMode.idj },
 				new QueryParam { hcq = "l", String = text, Mode = ParamMode.idl },
 				new QueryParam { hcq = "o", String = peerAddress, Mode = ParamMode.idl },
 				new QueryParam { hcq = "r", gki = source, Mode = ParamMode.idk }

@@ -5,42 +5,59 @@ using Xunit;
 
 /// <summary>
 /// Network sessions on this machine: two runs of the program side by side (each a fresh load of the game, as its
-/// session state is static), a host and a guest driven through the menu actions of a test menu, frame by frame.
+/// session state is static), a host and a guest driven frame by frame through the game's network menu and the
+/// actions of a test menu.
 /// </summary>
 public class NetworkTests : GameTest
 {
 	const string Menu = "Include Fonts.def\n"
-		+ "Item Host\n{\n\tOnAction\n\t{\n\t\tSetMaxChatLine 15\n\t\tClearCfg NW_Intern Line00 \"\" 1 16\n\t\tHostSession /Test/Hosted Match 1 0 200 /Test/Port\n\t}\n}\n"
-		+ "Item Search\n{\n\tOnAction\n\t{\n\t\tSetNetworkPort /Test/Port\n\t\tGetNbHostedGame /Test/Found /Test/Address /Test/Name00\n\t}\n}\n"
-		+ "Item Join\n{\n\tOnAction\n\t{\n\t\tSetMaxChatLine 15\n\t\tClearCfg NW_Intern Line00 \"\" 1 16\n\t\tJoinSession /Test/Joined 0\n\t}\n}\n"
+		+ "Item Host\n{\n\tOnAction\n\t{\n\t\tHostSession /Test/Hosted Match 1 0 200 /Network/Port\n\t}\n}\n"
+		+ "Item Search\n{\n\tOnAction\n\t{\n\t\tSetNetworkPort /Network/Port\n\t\tGetNbHostedGame /Test/Found /Network/Address /Test/Name00\n\t}\n}\n"
+		+ "Item Join\n{\n\tOnAction\n\t{\n\t\tJoinSession /Test/Joined 0\n\t}\n}\n"
 		+ "Item Start\n{\n\tOnAction\n\t{\n\t\tSetNetworkLag 3\n\t}\n}\n"
-		+ "Item Chat\n{\n\tOnAction\n\t{\n\t\tAddChatMessage\n\t}\n}\n"
-		+ "Item Close\n{\n\tOnAction\n\t{\n\t\tCloseSession\n\t\tGetSessionStatus /Test/Status\n\t}\n}\n"
-		+ "Item List\n{\n\tOnAction\n\t{\n\t\tSetNetworkPort /Test/Port\n\t\tGetServerList /Test/Servers 0\n\t}\n}\n"
+		+ "Item Close\n{\n\tOnAction\n\t{\n\t\tCloseSession\n\t}\n}\n"
+		+ "Item List\n{\n\tOnAction\n\t{\n\t\tSetNetworkPort /Network/Port\n\t\tGetServerList /Test/Servers 0\n\t}\n}\n"
 		+ "Item Ping\n{\n\tOnAction\n\t{\n\t\tPingServerList /Test/Visible -1 1\n\t}\n}\n"
+		+ "Item Pings\n{\n\tOnAction\n\t{\n\t\tGetPings /Test/Ping /Test/Latency /Test/Loss\n\t}\n}\n"
+		+ "Item HostInfo\n{\n\tOnAction\n\t{\n\t\tGetHostInfo 0 Host\n\t}\n}\n"
+		+ "Item Ban\n{\n\tOnAction\n\t{\n\t\tBanClient\n\t}\n}\n"
+		+ "Item Announce\n{\n\tOnAction\n\t{\n\t\tHostSession /Test/Hosted Match 0 1 200 /Network/Port\n\t}\n}\n"
+		+ "Item Reputation\n{\n\tOnAction\n\t{\n\t\tGiveReputation /Test/Reported 2\n\t}\n}\n"
+		+ "Item Chat\n{\n\tOnAction\n\t{\n\t\tSetMaxChatLine 3\n\t\tAddChatMessage\n\t}\n}\n"
 		+ "Item Info\n{\n\tOnAction\n\t{\n\t\tSetCfg /Server/SvName 0\n\t\tGetServerInfo 0 Server 0\n\t}\n}\n";
 
-	/// <summary>In the other program: starts with the test menu, the given settings in [Test].</summary>
+	/// <summary>In the other program: starts at the main menu with these [Network] settings and the test menu.</summary>
 	public void Boot(string userFolder, int port, string address)
 	{
 		UserFolder = userFolder;
-		WriteUserFile("MyGame.ini", "[Network]\r\nServerListUrl = " + address + "\r\n");
+		WriteUserFile("MyGame.ini", "[Network]\r\nPort = " + port + "\r\nAddress = " + address + "\r\nServerListUrl = " + address + "\r\n");
 		WriteMenu("Net", Menu);
 		StartAtMainMenu();
-		GameUtils.Config.SetDouble("Test", "Port", port);
-		GameUtils.Config.SetString("Test", "Address", address);
-		MenuManager.OpenMenu("Net");
+		CGameSys.m_GameBuild = 7;	// the game's build, which its own start sets
 	}
 
+	/// <summary>Runs an item of the test menu.</summary>
 	public void Run(string item)
 	{
 		MenuManager.ProcessItemActions(MenuManager.FindMenu("Net").FindItemByName(item), ItemSlot.Any, 1, 0, null, 0);
 	}
 
-	public void Say(string text)
+	/// <summary>Presses the keys named (KeyCode names, a space between), or types the text after "type ".</summary>
+	public void Keys(string keys)
 	{
-		GameUtils.Config.SetString("NW_Intern", "Chat00", text);
-		Run("Chat");
+		if (keys.StartsWith("type "))
+		{
+			EngineHost.TypeText(keys.Substring(5));
+			Step();
+			return;
+		}
+		foreach (string key in keys.Split(' '))
+			Press((KeyCode)System.Enum.Parse(typeof(KeyCode), key));
+	}
+
+	public bool Shows(string text)
+	{
+		return Screen().Any(line => line.Contains(text));
 	}
 
 	public void Step()
@@ -54,12 +71,6 @@ public class NetworkTests : GameTest
 		return GameUtils.Config.GetString2(section, key, null);
 	}
 
-	/// <summary>The chat lines the menus show ([NW_Intern] Line01 and Line02).</summary>
-	public string Chat()
-	{
-		return Ini("NW_Intern", "Line01") + "|" + Ini("NW_Intern", "Line02");
-	}
-
 	/// <summary>Connects with a key of its own to the host on that port: true once refused.</summary>
 	public bool RefusedWithKey(int port, string key)
 	{
@@ -67,6 +78,18 @@ public class NetworkTests : GameTest
 		for (int i = 0; i < 300 && NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.ids; i++)
 			Step();
 		return NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.idr;
+	}
+
+	/// <summary>Blocks the chat, or unblocks it, telling the other side.</summary>
+	public void Block()
+	{
+		NetworkSession.SendPresetChat(-1);
+	}
+
+	/// <summary>A block notice left from an earlier session.</summary>
+	public void KeepOldBlock()
+	{
+		NetworkSession.otherChatBlocked = true;
 	}
 
 	public int Connected()
@@ -95,31 +118,46 @@ public class NetworkTests : GameTest
 		Assert.True(condition());
 	}
 
+	/// <summary>Boots both programs (the guest on the next port), hosts a session and searches it at the address.</summary>
+	void HostAndSearch(object host, object guest, int port, string address)
+	{
+		Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), port, "");
+		Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), port + 1, address);
+		Call(host, nameof(Run), "Host");
+		Call(guest, nameof(Run), "Search");
+		Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Found") != "0");
+	}
+
 	[Fact]
-	public void AHostAndAGuestJoinExchangeGameInfoAndChatThenClose()
+	public void TheNetworkMenuHostsAGuestFindsAndJoinsByAddressTheyStartAndChatThenClose()
 	{
 		object host = OtherProgram(), guest = OtherProgram();
 		try
 		{
 			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 47421, "");
 			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 47422, "127.0.0.1:47421");
-			Call(host, nameof(Run), "Host");
-			Assert.Equal("1", Call(host, nameof(Ini), "Test", "Hosted"));
-			Call(guest, nameof(Run), "Search");
-			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Found") == "1");
-			Assert.Equal("Match", Call(guest, nameof(Ini), "Test", "Name00"));
-			Call(guest, nameof(Run), "Join");
-			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Joined") == "1");
-			Until(host, guest, () => (int)Call(host, nameof(Connected)) == 1);
+			Call(host, nameof(Keys), "DownArrow DownArrow DownArrow Return DownArrow Return");
+			Assert.True((bool)Call(host, nameof(Shows), "Waiting on port 47421"));
+			Call(guest, nameof(Keys), "DownArrow DownArrow DownArrow Return DownArrow DownArrow Return");
+			Until(host, guest, () => (bool)Call(guest, nameof(Shows), "Join Default"));
+			Call(guest, nameof(Keys), "DownArrow Return");
+			Until(host, guest, () => (int)Call(host, nameof(Connected)) == 1 && (string)Call(guest, nameof(Ini), "NW_Intern", "Joined") == "1");
 			Call(host, nameof(Run), "Start");
 			Until(host, guest, () => (int)Call(guest, nameof(Status)) == (int)NetworkSession.EStatus.bww && (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.bww);
 			Assert.Equal(Call(host, nameof(RandomState)), Call(guest, nameof(RandomState)));
-			Call(host, nameof(Say), "Hello guest");
-			Call(guest, nameof(Say), "Hello host");
-			Until(host, guest, () => ((string)Call(guest, nameof(Chat))).Contains("> Hello guest") && ((string)Call(host, nameof(Chat))).Contains("> Hello host"));
-			Call(guest, nameof(Run), "Close");
+			Call(host, nameof(Keys), "DownArrow DownArrow Return");
+			Call(host, nameof(Keys), "type Hello guest");
+			Call(host, nameof(Keys), "Return");
+			Call(guest, nameof(Keys), "DownArrow Return");
+			Call(guest, nameof(Keys), "type Hello host");
+			Call(guest, nameof(Keys), "Return");
+			Until(host, guest, () => (bool)Call(guest, nameof(Shows), "> Hello guest") && (bool)Call(host, nameof(Shows), "> Hello host"));
+			Call(guest, nameof(Keys), "DownArrow Return");
 			Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.kir);
-			Assert.Equal(((int)NetworkSession.EStatus.kip).ToString(), Call(guest, nameof(Ini), "Test", "Status"));
+			Assert.Equal((int)NetworkSession.EStatus.kip, Call(guest, nameof(Status)));
+			string log = File.ReadAllText(Directory.GetFiles(Path.Combine(UserFolder, "Host"), "*.txt", SearchOption.AllDirectories).Single(file => file.Contains("ChatLog")));
+			Assert.Contains("] >>>> Hello guest\r\n", log);
+			Assert.Contains("] << Hello host\r\n", log);
 		}
 		finally
 		{
@@ -128,14 +166,12 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void AGuestWithTheWrongKeyIsRefused()
+	public void AGuestFindsTheHostByBroadcastButWithTheWrongKeyIsRefused()
 	{
 		object host = OtherProgram(), guest = OtherProgram();
-		Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 47425, "");
-		Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 47426, "127.0.0.1:47425");
-		Call(host, nameof(Run), "Host");
-		Call(guest, nameof(Run), "Search");
-		Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Found") == "1");
+		// The broadcast is answered from each address of the host's machine.
+		HostAndSearch(host, guest, 47425, ":47425");
+		Assert.Equal("Match", Call(guest, nameof(Ini), "Test", "Name00"));
 		System.Threading.Tasks.Task<bool> refused = System.Threading.Tasks.Task.Run(() => (bool)Call(guest, nameof(RefusedWithKey), 47425, "Wrong"));
 		while (!refused.IsCompleted)
 			Call(host, nameof(Step));
@@ -171,6 +207,81 @@ public class NetworkTests : GameTest
 			Call(guest, nameof(Run), "Info");
 			Assert.Equal("Match", Call(guest, nameof(Ini), "Server", "SvName"));
 			Call(host, nameof(Run), "Close");
+		}
+	}
+
+	[Fact]
+	public void TheGuestMeasuresTheRoundTripReadsTheSessionAndSeesTheBlockSentThenTheHostBansIt()
+	{
+		object host = OtherProgram(), guest = OtherProgram();
+		HostAndSearch(host, guest, 47431, "127.0.0.1:47431");
+		Call(guest, nameof(Run), "HostInfo");
+		Assert.Equal(new[] { "Match", "7", "0" }, new[] { "SessionName", "GameBuild", "Full" }.Select(key => Call(guest, nameof(Ini), "Host", key)));
+		Call(guest, nameof(Run), "Join");
+		Until(host, guest, () => (int)Call(host, nameof(Connected)) == 1 && (string)Call(guest, nameof(Ini), "Test", "Joined") == "1");
+		Call(guest, nameof(Run), "Pings");
+		Until(host, guest, () => { Call(guest, nameof(Run), "Pings"); return (string)Call(guest, nameof(Ini), "Test", "Latency") != "0"; });
+		Call(host, nameof(Run), "Start");
+		Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.bww);
+		Call(guest, nameof(KeepOldBlock));
+		Call(host, nameof(Block));
+		Until(host, guest, () => (string)Call(guest, nameof(Ini), "NW_Intern", "OtherBlockedChat") == "1");
+		Call(host, nameof(Run), "Ban");
+		Call(guest, nameof(Run), "Search");
+		for (int i = 0; i < 60; i++) { Call(host, nameof(Step)); Call(guest, nameof(Step)); }
+		Assert.Equal("0", Call(guest, nameof(Ini), "Test", "Found"));
+		Call(host, nameof(Run), "Close");
+	}
+
+	[Fact]
+	public void AnAnnouncedHostReportsToTheHostServerEveryMinuteChatIsUploadedAndReputationGoesToTheStatusServer()
+	{
+		if (InFreshProgram())
+			return;
+		System.Collections.Concurrent.ConcurrentQueue<string> asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+		using (System.Net.HttpListener server = new System.Net.HttpListener())
+		{
+			server.Prefixes.Add("http://127.0.0.1:47435/");
+			server.Start();
+			System.AsyncCallback answer = null;
+			answer = result =>
+			{
+				System.Net.HttpListenerContext context = server.EndGetContext(result);
+				server.BeginGetContext(answer, null);
+				asked.Enqueue(context.Request.Url.PathAndQuery);
+				// The host server: the client id, then the status numbers (hex); the status server: a session id.
+				string text = context.Request.Url.AbsolutePath == "/host" ? "1A 2 3 4 0 0 0 5 6 7 8 9 A B C D E F\nMG-on" : "42\nMG-on";
+				byte[] reply = System.Text.Encoding.UTF8.GetBytes(text);
+				context.Response.OutputStream.Write(reply, 0, reply.Length);
+				context.Response.Close();
+			};
+			server.BeginGetContext(answer, null);
+			Boot(UserFolder, 47436, "");
+			GameUtils.Config.SetString("Network", "HostUrl", "127.0.0.1:47435/host");
+			GameUtils.Config.SetString("Network", "StatusUrl", "127.0.0.1:47435/status");
+			GameUtils.Config.SetString("Network", "ChatUrl", "127.0.0.1:47435/chat");
+			Run("Announce");
+			for (int i = 0; i < 300 && Ini("Test", "Hosted") != "1"; i++)
+				Step();
+			Assert.Equal(new[] { "26", "2", "0:15:00", "15" }, new[] { "PublicId", "NbRunningGame", "AvrWait", "NbConnectedPlayers" }.Select(key => Ini("NW_Intern", key)));
+			Assert.StartsWith("/host?id=0&oid=0&s=0&p=B94C&n=Match&", asked.Single());
+			for (int i = 0; i < 61 * 60; i++)
+				EngineHost.Frame();
+			for (int i = 0; i < 100 && asked.Count < 2; i++)
+				Step();
+			Assert.StartsWith("/host?id=1A&", asked.Last());
+			// A chat line is uploaded with the time of the game in seconds (hex).
+			GameUtils.Config.SetString("NW_Intern", "Chat00", "Hello");
+			Run("Chat");
+			for (int i = 0; i < 100 && !asked.Last().StartsWith("/chat"); i++)
+				Step();
+			Assert.InRange(System.Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(asked.Last(), "&t=([0-9A-F]+)&l=Hello&").Groups[1].Value, 16), 61, 70);
+			Run("Reputation");
+			for (int i = 0; i < 300 && Ini("Test", "Reported") != "1"; i++)
+				Step();
+			Assert.Matches("^/status\\?sid=0&.*&p=[0-9A-F]+&o=", asked.Last());
+			Assert.Equal(42, NetworkSession.sessionId);
+			Run("Close");
 		}
 	}
 }

@@ -30,7 +30,7 @@ public class StartTests : GameTest
 		StartGame(30);
 		Assert.Contains("Trial version", Screen());
 		Press(KeyCode.Return);
-		Assert.Equal(new[] { "Main menu", "Play", "Settings", "Profile", "Quit" }, Screen().Take(5));
+		Assert.Equal(new[] { "Main menu", "Play", "Settings", "Profile", "Network game", "Quit" }, Screen().Take(6));
 		EngineHost.Quit();
 		Assert.Contains("[Menu]", File.ReadAllText(Path.Combine(UserFolder, "MyGame.ini")));
 	}
