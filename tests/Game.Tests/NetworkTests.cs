@@ -32,6 +32,7 @@ public class NetworkTests : GameTest
 		UserFolder = userFolder;
 		WriteUserFile("MyGame.ini", "[Network]\r\nPort = " + port + "\r\nAddress = " + address + "\r\nServerListUrl = " + address + "\r\n");
 		WriteMenu("Net", Menu);
+		WriteMenu("HudChat", "Include Fonts.def\nItem ChatTyping\n{\n\tOnAction\n\t{\n\t\tEditCfg /NW_Intern/Chat00 60\n\t}\n}\n");
 		StartAtMainMenu();
 		CGameSys.m_GameBuild = 7;	// the game's build, which its own start sets
 	}
@@ -78,6 +79,27 @@ public class NetworkTests : GameTest
 		for (int i = 0; i < 300 && NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.ids; i++)
 			Step();
 		return NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.idr;
+	}
+
+	/// <summary>What the relay server sends a host: open the way to the target.</summary>
+	public void Relay(string host, string target)
+	{
+		WriterExtensions.Start(NetworkSession.sendWriter, NetworkBase.ChannelOption.ido);
+		NetworkSession.sendWriter.WriteString(target);
+		NetworkSession.sendWriter.SendToEndpoint(host, true);
+	}
+
+	/// <summary>Types into the chat of the match's HUD, the typing noticed each frame as the match does.</summary>
+	public void TypeInHud(string text)
+	{
+		NetworkSession.SetChatTyping(true);
+		Step();
+		EngineHost.TypeText(text);
+		for (int i = 0; i < 3; i++)
+		{
+			Step();
+			NetworkSession.SetChatTyping(true);
+		}
 	}
 
 	/// <summary>Blocks the chat, or unblocks it, telling the other side.</summary>
@@ -181,7 +203,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void TheServerListIsReadFromTheListServerThenPingedAndSorted()
+	public void TheServerListIsReadFromTheListServerThenPingedThroughTheRelay()
 	{
 		using (System.Net.HttpListener list = new System.Net.HttpListener())
 		{
@@ -198,11 +220,17 @@ public class NetworkTests : GameTest
 			object host = OtherProgram(), guest = OtherProgram();
 			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 47427, "");
 			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 47428, "127.0.0.1:47430/list");
-			Call(host, nameof(Run), "Host");
 			Call(guest, nameof(Run), "List");
 			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Servers") == "2");
 			Assert.Equal(new[] { "1", "4" }, new[] { Call(guest, nameof(Ini), "NW_Intern", "NbServerAll"), Call(guest, nameof(Ini), "NW_Intern", "TotalRequest") });
+			// The host is not up yet: the pings and their retries go unanswered.
 			Call(guest, nameof(Run), "Ping");
+			for (int i = 0; i < 240; i++)
+				Call(guest, nameof(Step));
+			Assert.Equal("0", Call(guest, nameof(Ini), "Test", "Visible"));
+			// Once it hosts, a relay asks it to open the way to the guest, whose waiting ping then goes through.
+			Call(host, nameof(Run), "Host");
+			Call(guest, nameof(Relay), "127.0.0.1:47427", "127.0.0.1:47428");
 			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Visible") == "1");
 			Call(guest, nameof(Run), "Info");
 			Assert.Equal("Match", Call(guest, nameof(Ini), "Server", "SvName"));
@@ -211,7 +239,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void TheGuestMeasuresTheRoundTripReadsTheSessionAndSeesTheBlockSentThenTheHostBansIt()
+	public void AJoinedGuestMeasuresTheRoundTripReadsTheSessionShowsItsTypingSeesTheBlockAndIsBanned()
 	{
 		object host = OtherProgram(), guest = OtherProgram();
 		HostAndSearch(host, guest, 47431, "127.0.0.1:47431");
@@ -223,6 +251,8 @@ public class NetworkTests : GameTest
 		Until(host, guest, () => { Call(guest, nameof(Run), "Pings"); return (string)Call(guest, nameof(Ini), "Test", "Latency") != "0"; });
 		Call(host, nameof(Run), "Start");
 		Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.bww);
+		Call(guest, nameof(TypeInHud), "Hel");
+		Until(host, guest, () => (string)Call(host, nameof(Ini), "NW_Intern", "ChatOtherTyping") == ">>Hel");
 		Call(guest, nameof(KeepOldBlock));
 		Call(host, nameof(Block));
 		Until(host, guest, () => (string)Call(guest, nameof(Ini), "NW_Intern", "OtherBlockedChat") == "1");
