@@ -86,9 +86,8 @@ public class CCombineChildren : MonoBehaviour {
 			GameObject childGO = childList[i];
 			// don't include this gameobject!
 			if(childGO != gameObject) {
-				// Looks up the combiner on this object, not on the child, so this branch and the
-				// fallback below both resolve to this same component.
-				var cc=gameObject.GetComponent<CCombineChildren>();
+				// A child with a combiner of its own is combined with its settings.
+				var cc=childGO.GetComponent<CCombineChildren>();
 				if(cc!=null && cc.enabled) {
 					// Passing true marks each child as combined under its own root, so each direct
 					// child gets its own merged mesh.

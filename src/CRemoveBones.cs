@@ -326,7 +326,7 @@ public class CRemoveBones : MonoBehaviour
 
 			for (int i = 0; i < 4; i++)
 				if (i != index)
-					_SetWeight(ref weights, bone, i, _GetWeight(ref weights, i) * (1f - weight) / weightOther, false);
+					_SetWeight(ref weights, _GetBone(ref weights, i), i, _GetWeight(ref weights, i) * (1f - weight) / weightOther, false);
 		}
 
 		switch (index)
@@ -628,8 +628,8 @@ public class CRemoveBones : MonoBehaviour
 
 				for (int i = 0; i < newBones.Length; i++)
 				{
-					// Bind poses taken from the current pose, matching the baked vertices.
-					bindPoses[i] = newBones[i].worldToLocalMatrix * transform.localToWorldMatrix;
+					// Bind poses taken from the current pose, matching the baked vertices (in the skin's space).
+					bindPoses[i] = newBones[i].worldToLocalMatrix * skin.transform.localToWorldMatrix;
 				}
 
 				meshNew.RecalculateSmoothNormals(60f);

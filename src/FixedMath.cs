@@ -73,6 +73,7 @@ public class FixedMath
             {
                 Debug.LogErrorFormat("Error: Cannot find '{0}'", tableName);
                 CGameSys.m_pCurrent.ClearScreen(ClearMode.ihv);
+                return;
             }
             // Reads one raw long per entry; the file must hold at least as many as the table
             // length.
@@ -91,6 +92,7 @@ public class FixedMath
             {
                 Debug.LogErrorFormat("Error: Cannot find '{0}'", tableName);
                 CGameSys.m_pCurrent.ClearScreen(ClearMode.ihv);
+                return;
             }
             for (int d = 0; d < AcosTable.Length; d++)
             {

@@ -87,7 +87,7 @@ public static partial class LoopGuard
             m_InLoop[(int)loop] = false;
             // Out of memory overrides the exit mode every time. Other aborts set it only for the
             // first abort, because ExitAllowed is cleared.
-            if (exception != null && exception.GetType().IsAssignableFrom(typeof(OutOfMemoryException)))
+            if (exception is OutOfMemoryException)
             {
                 m_ExitMode = LoopExitMode.OutOfMemory;
             }

@@ -1217,6 +1217,7 @@ public partial class ModFile
 		path = ResolvePath(path, resolve);
 		ModFile target = CreateBinaryFile(path + ".gz");
 		CompressStream(path, target, false);
+		target.Close();
 	}
 
 	public static byte[] CompressToBytes(string path, bool resolve = true, int sizeKb = 1024)
@@ -1240,11 +1241,11 @@ public partial class ModFile
 		FileStream source = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		long sourceLength = source.Length;
 		long compressedLength = 0L;
-		using (GZipStream destination = new GZipStream(target.Stream, CompressionMode.Compress))
+		using (GZipStream destination = new GZipStream(target.Stream, CompressionMode.Compress, true))
 		{
 			StreamExtensions.CopyTo(source, destination, -1);
-			compressedLength = target.GetLength();
 		}
+		compressedLength = target.GetLength();
 		source.Close();
 		Debug.LogFormat("Compressed {0} from {1}KB to {2}KB", new object[3]
 		{

@@ -347,9 +347,7 @@ public static class ReflectionCopier
 
                     if (typeName != "String")
                     {
-                        // This checks the array type, not the element type, so plain arrays take
-                        // the compare path.
-                        bool elementCopyable = IsCopyableType(fieldType, false);
+                        bool elementCopyable = IsCopyableType(elementType, false);
 
                         for (int element = 0; element < array.Length; ++element)
                         {

@@ -40,13 +40,14 @@ public static class TextureScaler
     {
         int width = texture.width >> mipLevel;
         int height = texture.height >> mipLevel;
-        int newWidth = Mathf.RoundToInt((float)width * scale);
-        int newHeight = Mathf.RoundToInt((float)height * scale);
+        // A target array is the next mip level of the texture, whose sides are this level's halved and rounded down.
+        int newWidth = target != null ? width >> 1 : Mathf.RoundToInt((float)width * scale);
+        int newHeight = target != null ? height >> 1 : Mathf.RoundToInt((float)height * scale);
         // Example: 3 px at 0.25 rounds to 1 px, but 1 px at 0.25 rounds to 0, which is rejected
         // with null.
         if (newWidth < 1 || newHeight < 1)
         {
-            Debug.LogWarningFormat("Warning: Texture2D.Scale => size should be greater than 1 (got {0}x{1})\n", new object[] { newHeight, newWidth });
+            Debug.LogWarningFormat("Warning: Texture2D.Scale => size should be greater than 1 (got {0}x{1})\n", new object[] { newWidth, newHeight });
             return null;
         }
 

@@ -131,7 +131,7 @@ namespace UnityEngine
         public static int processorFrequency { get { return 0; } }
         public static int processorCount { get { return Environment.ProcessorCount; } }
         public static int systemMemorySize { get { return (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024)); } }
-        public static DeviceType deviceType { get { return DeviceType.Desktop; } }
+        public static DeviceType deviceType { get { return EngineHost.DeviceType; } }
         // The stand-in renders nothing: it reports the engine's null graphics device.
         public static string graphicsDeviceName { get { return "Null Device"; } }
         public static string graphicsDeviceVersion { get { return "NULL 1.0"; } }

@@ -55,6 +55,7 @@ namespace UnityEngine
             s_SceneName = "";
             Time.Reset();
             Input.Reset();
+            DeviceType = DeviceType.Desktop;
             GUI.Reset();
             Application.dataPath = null;
         }
@@ -140,6 +141,23 @@ namespace UnityEngine
         public static void SetMousePosition(Vector2 position) { Input.s_MousePosition = position; }
 
         public static void Scroll(float delta) { Input.s_ScrollDelta.y += delta; }
+
+        /// <summary>The kind of device the player runs on (SystemInfo.deviceType).</summary>
+        public static DeviceType DeviceType = DeviceType.Desktop;
+
+        /// <summary>
+        /// A pointer (a mouse button's or a touch's id) goes down or up on an object, as the UI event system tells
+        /// that object's pointer handlers.
+        /// </summary>
+        public static void Pointer(GameObject target, int pointerId, bool down)
+        {
+            EventSystems.PointerEventData data = new EventSystems.PointerEventData { pointerId = pointerId };
+            foreach (Component component in target.GetComponents<Component>())
+                if (down && component is EventSystems.IPointerDownHandler press)
+                    press.OnPointerDown(data);
+                else if (!down && component is EventSystems.IPointerUpHandler release)
+                    release.OnPointerUp(data);
+        }
 
         /// <summary>Sets a named input axis (legacy joystick axes).</summary>
         public static void SetAxis(string axisName, float value) { Input.s_Axes[axisName] = value; }

@@ -249,4 +249,106 @@ public class ComponentTests : EngineTest
 		Assert.Equal(new Vector3(1f, 1.5f, 0f), onBox.m_ClosestPoint);
 		Assert.Equal(new Vector3(0f, 0f, -2f), onSphere.m_ClosestPoint);
 	}
+
+	/// <summary>A quad with a renderer and a material, under the parent.</summary>
+	static GameObject Piece(Transform parent, Material material, float x, bool active = true)
+	{
+		GameObject piece = new GameObject("Piece");
+		piece.transform.SetParent(parent, false);
+		piece.transform.localPosition = new Vector3(x, 0f, 0f);
+		piece.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
+		piece.AddComponent<MeshRenderer>().sharedMaterial = material;
+		piece.SetActive(active);
+		return piece;
+	}
+
+	[Fact]
+	public void CombineChildrenMergesOnStartAndEachChildKeepsItsOwnSettings()
+	{
+		Material wood = new Material((Shader)null) { name = "Wood" };
+		CCombineChildren combiner = new GameObject("Table").AddComponent<CCombineChildren>();
+		combiner.combineOnStart = true;
+		Piece(combiner.transform, wood, 0f);
+		Piece(combiner.transform, wood, 5f);
+		EngineHost.Frame();
+		Mesh table = combiner.GetComponent<MeshFilter>().sharedMesh;
+		Assert.Equal(6, table.vertexCount);
+		Assert.Equal(new Vector3(6f, 0f, 0f), table.vertices[4]);
+
+		// Combined from the editor's menu, child by child: a child with a combiner of its own uses its settings.
+		GameObject room = new GameObject("Room");
+		CCombineChildren roomCombiner = room.AddComponent<CCombineChildren>();
+		GameObject shelf = new GameObject("Shelf");
+		shelf.transform.SetParent(room.transform, false);
+		CCombineChildren shelfCombiner = shelf.AddComponent<CCombineChildren>();
+		shelfCombiner.m_AddInactiveChildren = false;
+		Piece(shelf.transform, wood, 0f);
+		Piece(shelf.transform, wood, 1f, false);
+		EngineHost.Frame();
+		shelfCombiner.enabled = true;	// its Start switched it off, as it does not combine on start
+		EngineHost.InvokeContextMenu(roomCombiner, "Combine Now on Children");
+		Assert.Equal(3, shelf.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+	}
+
+	static Transform Bone(string name, Transform parent, float y)
+	{
+		Transform bone = new GameObject(name).transform;
+		bone.SetParent(parent, false);
+		bone.localPosition = new Vector3(0f, y, 0f);
+		return bone;
+	}
+
+	[Fact]
+	public void RemoveBonesFoldsABoneIntoItsTargetBakesTheSkinAndDeletesUnusedBones()
+	{
+		CRemoveBones tool = new GameObject("Tool").AddComponent<CRemoveBones>();
+		Transform root = Bone("Root", null, 0f), arm = Bone("Arm", root, 1f), hand = Bone("Hand", arm, 1f);
+		SkinnedMeshRenderer skin = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+		skin.transform.position = new Vector3(5f, 0f, 0f);
+		// The arm is listed twice, so the remapped mesh is baked from the current pose.
+		skin.bones = new[] { root, arm, hand, arm };
+		skin.sharedMesh = new Mesh
+		{
+			name = "Body",
+			vertices = new[] { new Vector3(0f, 1.5f, 0f) },
+			boneWeights = new[] { new BoneWeight { boneIndex0 = 2, weight0 = 0.5f, boneIndex1 = 1, weight1 = 0.5f } },
+			bindposes = System.Array.ConvertAll(skin.bones, bone => bone.worldToLocalMatrix * skin.transform.localToWorldMatrix),
+		};
+		tool.m_RootBone = root;
+		tool.m_Remap = new CRemoveBones.CRemapBone[0];
+		tool.m_Renderer = new[] { new CRemoveBones.CSkinMesh { m_Skin = skin } };
+		EngineHost.InvokeContextMenu(tool, "Auto-Populate Bones");
+		Assert.Equal(new[] { "Root", "Arm", "Hand" }, System.Array.ConvertAll(tool.m_Remap, bone => bone.ToString()));
+		tool.m_Remap[2].m_To = arm;
+		EngineHost.InvokeContextMenu(tool, "Remap Bones");
+		Assert.Equal(new[] { root, arm }, skin.bones);
+		BoneWeight weight = skin.sharedMesh.boneWeights[0];
+		Assert.Equal((1, 1f, 0f), (weight.boneIndex0, weight.weight0, weight.weight1));
+		Assert.Equal(arm.worldToLocalMatrix * skin.transform.localToWorldMatrix, skin.sharedMesh.bindposes[1]);
+		Assert.Contains("Removed 1 bones in Remap : from 3 to 2", CaptureLog(() => EngineHost.InvokeContextMenu(tool, "Delete Unused Bones")));
+
+		// Setting a weight with the others normalised keeps each slot's own bone.
+		BoneWeight spread = new BoneWeight { boneIndex0 = 4, weight0 = 0.5f, boneIndex1 = 5, weight1 = 0.3f, boneIndex2 = 6, weight2 = 0.2f };
+		object[] args = { spread, 7, 3, 0.5f, true };
+		typeof(CRemoveBones).GetMethod("_SetWeight", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tool, args);
+		spread = (BoneWeight)args[0];
+		Assert.Equal(new[] { 4, 5, 6, 7 }, new[] { spread.boneIndex0, spread.boneIndex1, spread.boneIndex2, spread.boneIndex3 });
+		Assert.Equal(0.25f, spread.weight0, 5);
+	}
+
+	[Fact]
+	public void TouchButtonIsPressedWhileAPointerIsDownAndIgnoresTheMouseOnHandhelds()
+	{
+		Rewired.Demos.TouchButtonExample button = new GameObject("Fire").AddComponent<Rewired.Demos.TouchButtonExample>();
+		EngineHost.Pointer(button.gameObject, UnityEngine.EventSystems.PointerInputModule.kMouseLeftId, true);
+		Assert.True(button.isPressed);
+		EngineHost.Pointer(button.gameObject, UnityEngine.EventSystems.PointerInputModule.kMouseLeftId, false);
+		Assert.False(button.isPressed);
+		EngineHost.DeviceType = DeviceType.Handheld;
+		Rewired.Demos.TouchButtonExample touch = new GameObject("Jump").AddComponent<Rewired.Demos.TouchButtonExample>();
+		EngineHost.Pointer(touch.gameObject, UnityEngine.EventSystems.PointerInputModule.kMouseRightId, true);
+		Assert.False(touch.isPressed);
+		EngineHost.Pointer(touch.gameObject, 3, true);
+		Assert.True(touch.isPressed);
+	}
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -122,5 +123,157 @@ public class LibraryTests : EngineTest
 		byte[] held = new byte[8 * 1024 * 1024];
 		Assert.InRange(MemoryUsage.GetMemoryMegabytes(), 8f, 100000f);
 		System.GC.KeepAlive(held);
+	}
+
+	[Fact]
+	public void FixedPointParsesComputesAndConvertsWhateverTheCulture()
+	{
+		System.Globalization.CultureInfo saved = System.Globalization.CultureInfo.CurrentCulture;
+		System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+		try
+		{
+			FixedPoint a = new FixedPoint("-1.25"), b = new FixedPoint("0.5");
+			Assert.Equal(new[] { -0.625, -2.5, -0.75 }, new[] { (a * b).ToDouble(), (a / b).ToDouble(), (a + b).ToDouble() });
+			Assert.Equal(-1, a.RoundToInt());
+			Assert.Equal(1.414214, MathHelper.SqrtFixed(2).ToDouble(), 5);
+			Assert.Equal(0.25, MathHelper.ParseDouble("0.25"));
+			Assert.Equal("0.25", MathHelper.FormatInvariant(0.25));
+			FixedRect rect = new FixedRect(0, 0, 10, 10);
+			Assert.True(rect.Contains(0, new FixedPoint("9.9")) && !rect.Contains(10, 5));
+		}
+		finally
+		{
+			System.Globalization.CultureInfo.CurrentCulture = saved;
+		}
+	}
+
+	[Fact]
+	public void FixedMathReadsItsSineAndArcCosineTables()
+	{
+		FixedMath.LoadTables();
+		Assert.Equal(1.0, FixedMath.Sin(1024).ToDouble(), 6);
+		Assert.Equal(-1.0, FixedMath.Cos(2048).ToDouble(), 6);
+		Assert.Equal(System.Math.Sin(System.Math.PI * 2 * 100.5 / 4096), MathHelper.InterpolateSin(new FixedPoint("100.5")).ToDouble(), 5);
+		Assert.Equal(System.Math.PI / 2, MathHelper.LookupAcosInterpolated(0).ToDouble(), 5);
+		Assert.Equal(System.Math.Acos(0.5), MathHelper.LookupAcosNearest(new FixedPoint("0.5")).ToDouble(), 5);
+	}
+
+	[Fact]
+	public void XorShiftRandomReplaysFromItsSavedStateAndItsFile()
+	{
+		XorShiftRandom random = new XorShiftRandom();
+		random.Configure(1, 2, 3);
+		random.SaveState();
+		uint[] first = { random.NextUInt(), random.NextUInt(), random.NextUInt() };
+		random.RestoreState();
+		Assert.Equal(first, new[] { random.NextUInt(), random.NextUInt(), random.NextUInt() });
+		Assert.NotEqual(first[0], first[1]);
+		Assert.Equal(6, random.Counter);
+		string path = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N") + ".rnd");
+		ModFile file = ModFile.CreateBinaryFile(path);
+		random.WriteTo(file);
+		file.Close();
+		XorShiftRandom loaded = new XorShiftRandom();
+		file = ModFile.OpenFile(path, FileAccess.Read, false);
+		loaded.Load(file, 1);
+		file.Close();
+		File.Delete(path);
+		Assert.Equal(random.NextUInt(), loaded.NextUInt());
+		Assert.Equal(7, loaded.Counter);
+		Assert.InRange(Enumerable.Range(0, 100).Select(i => random.NextInt(10)).Distinct().Count(), 9, 10);
+	}
+
+	[Fact]
+	public void ElapsedTimerAddsUpUnlessReset()
+	{
+		ElapsedTimer timer = new ElapsedTimer();
+		timer.Start();
+		System.Threading.Thread.Sleep(20);
+		timer.Stop();
+		double first = timer.ElapsedMilliseconds();
+		Assert.InRange(first, 15, 1000);
+		timer.Start(false);
+		System.Threading.Thread.Sleep(20);
+		Assert.True(timer.IsTimerRunning() && timer.ElapsedMilliseconds() > first + 15);
+		timer.Start();
+		Assert.True(timer.ElapsedMilliseconds() < first);
+	}
+
+	public struct SPoint
+	{
+		public int Value;
+		public override string ToString() { return "Point" + Value; }
+	}
+
+	public class CSnapshot
+	{
+		public int Count;
+		public SPoint[] Points = new SPoint[1];
+		public CSnapshot Inner;
+	}
+
+	[Fact]
+	public void ReflectionCopierWritesCopyCodeAndReportsWhatChangedSinceASnapshot()
+	{
+		string code = ReflectionCopier.GenerateCopyCode(typeof(CSnapshot));
+		Assert.Contains("static internal void Copy(this LibraryTests.CSnapshot Dst, LibraryTests.CSnapshot Src)", code);
+		Assert.Contains("Dst.Inner.Copy(Src.Inner);", code);
+		CSnapshot snapshot = new CSnapshot { Inner = new CSnapshot() };
+		System.Collections.Generic.List<object> values = ReflectionCopier.CollectFields(snapshot);
+		Assert.Equal("", CaptureLog(() => ReflectionCopier.CollectFields(snapshot, values)));
+		snapshot.Inner.Count = 2;
+		snapshot.Points[0].Value = 3;
+		string log = CaptureLog(() => ReflectionCopier.CollectFields(snapshot, values));
+		Assert.Contains(".CSnapshot.CSnapshot->Count : '2' isn't '0'", log);
+		// The elements of an array of structs are compared, not walked.
+		Assert.Contains(".CSnapshot->Points[0] : 'Point3' isn't 'Point0'", log);
+	}
+
+	[Fact]
+	public void LookupBenchmarkTimesItsFourSearches()
+	{
+		string log = CaptureLog(LookupBenchmark.RunBenchmark);
+		Assert.Equal(4, log.Split('\n').Count(line => line.Contains("100000")));
+	}
+
+	[Fact]
+	public void TextureScalerResizesBicubicallyAndMakesEveryMipLevel()
+	{
+		Texture2D texture = new Texture2D(6, 6, TextureFormat.RGBA32, true);
+		texture.SetPixels(Enumerable.Repeat(new Color(0.5f, 0.25f, 1f, 1f), 36).ToArray());
+		Texture2D half = texture.Scale(0.5f);
+		Assert.Equal((3, 3), (half.width, half.height));
+		Assert.Equal(0.25f, half.GetPixel(1, 1).g, 3);
+		// 6, 3 then 1 pixel wide: the odd level halves to one pixel.
+		texture.GenerateMipMaps(false);
+		Assert.Equal(0.5f, texture.GetPixels(2)[0].r, 3);
+		Assert.Contains("(got 2x0)", CaptureLog(() => new Texture2D(8, 1).Scale(0.25f)));
+	}
+
+	[Fact]
+	public void ModFileWritesAndReadsBinaryFilesAndCompressesThem()
+	{
+		string path = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N") + ".bin");
+		ModFile file = ModFile.CreateBinaryFile(path);
+		file.WriteInt(-7);
+		file.WriteString("text");
+		file.WriteQuaternion(new Quaternion(1f, 2f, 3f, 4f));
+		for (int i = 0; i < 5000; i++)
+			file.WriteLong(i % 7);
+		file.Close();
+		file = ModFile.OpenFile(path, FileAccess.Read, false);
+		Assert.Equal((-7, "text", new Quaternion(1f, 2f, 3f, 4f)), (file.ReadInt(), file.ReadString(), file.ReadQuaternion()));
+		file.Close();
+		string log = CaptureLog(() => ModFile.CompressFile(path, false));
+		using (MemoryStream unzipped = new MemoryStream())
+		{
+			using (System.IO.Compression.GZipStream gzip = new System.IO.Compression.GZipStream(File.OpenRead(path + ".gz"), System.IO.Compression.CompressionMode.Decompress))
+				gzip.CopyTo(unzipped);
+			Assert.Equal(File.ReadAllBytes(path), unzipped.ToArray());
+		}
+		Assert.Contains("from 39KB to " + (new FileInfo(path + ".gz").Length + 512) / 1024 + "KB", log);
+		File.Delete(path);
+		File.Delete(path + ".gz");
+		Assert.Equal(new[] { ".png", "", "a.b/c.bak", "a/b.txt", "b/", "a/" }, new[] { ModFile.GetExtension("a/b.png"), ModFile.GetExtension("a.b/c"), ModFile.EnsureExtension("a.b/c", ".bak"), ModFile.ReplaceFileName("a\\c.png", "b.txt"), ModFile.GetFileName("a/b/"), ModFile.EnsureTrailingSlash("a") });
 	}
 }
