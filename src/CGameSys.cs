@@ -603,7 +603,7 @@ public class CGameSys : MonoBehaviour
         // Mod Download
         m_Modded = ModFile.ModList != null && ModFile.ModList.Count > 0 || ModFile.ModFolders != null && ModFile.ModFolders.Length > 0;
 
-        if (ModFile.FileExists(m_DataFolder + "Menu", true))
+        if (ModFile.DirectoryExists(m_DataFolder + "Menu", true))
         {
             UnityEngine.Debug.Log("'Menu' folder exists");
 
@@ -797,7 +797,7 @@ public class CGameSys : MonoBehaviour
         if (keyboardHook != KeyboardHookState.Crashed)
             m_KeyboardHook = new KeyboardHook(KeyboardHookMode.hjp);
         else
-            UnityEngine.Debug.Log("KeyboardHook crashed so skipping it this launch. Set [Controller] KeyboardHook to 0 in your Tennis.ini to retry.\n");
+            UnityEngine.Debug.Log("KeyboardHook crashed so skipping it this launch. Set [Controller] KeyboardHook to 0 in your " + m_DefaultIni + " to retry.\n");
 
         if (keyboardHook == 0)
         {
@@ -2197,6 +2197,13 @@ public class CGameSys : MonoBehaviour
             m_FpsEntry.SetString(m_Fps.GetFps().ToString("f1"));
 
         ProcessInputs();
+
+        // A screenshot asked for from another thread is taken here, on the main thread.
+        if (m_DoScreenShot)
+        {
+            m_DoScreenShot = false;
+            SaveScreenshot(m_ScreenShotFileName, m_ScreenShotForCrashLog);
+        }
 
         GameUtils.UpdateTimers( m_Active );
 

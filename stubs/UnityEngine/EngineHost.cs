@@ -179,6 +179,14 @@ namespace UnityEngine
             HasQuit = true;
         }
 
+        /// <summary>The window gains or loses the focus: OnApplicationFocus to every behaviour, disabled ones too.</summary>
+        public static void SetFocus(bool hasFocus)
+        {
+            foreach (MonoBehaviour mb in Live<MonoBehaviour>())
+                if (mb.gameObject.activeInHierarchy)
+                    Send(mb, "OnApplicationFocus", hasFocus);
+        }
+
         /// <summary>Runs a component's context-menu entry, as the editor does when it is picked.</summary>
         public static void InvokeContextMenu(Component component, string menuItem)
         {

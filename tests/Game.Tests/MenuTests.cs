@@ -22,7 +22,7 @@ public class MenuTests : GameTest
 		StartGame();
 		foreach (string file in File.ReadAllLines("Menu/MenuList").Where(line => line.Length > 0))
 			Assert.NotNull(MenuManager.FindMenu(Path.GetFileNameWithoutExtension(file)));
-		Assert.Equal(new[] { "Title", "Play", "Settings", "Profile", "Network", "Quit", "GetFullVersion" }, Labels("Main"));
+		Assert.Equal(new[] { "Title", "Play", "Settings", "Profile", "Network", "Showroom", "Quit", "GetFullVersion" }, Labels("Main"));
 	}
 
 	[Fact]

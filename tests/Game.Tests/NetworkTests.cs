@@ -156,10 +156,10 @@ public class NetworkTests : GameTest
 		object host = OtherProgram(), guest = OtherProgram();
 		try
 		{
-			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 47421, "");
-			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 47422, "127.0.0.1:47421");
+			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 27421, "");
+			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 27422, "127.0.0.1:27421");
 			Call(host, nameof(Keys), "DownArrow DownArrow DownArrow Return DownArrow Return");
-			Assert.True((bool)Call(host, nameof(Shows), "Waiting on port 47421"));
+			Assert.True((bool)Call(host, nameof(Shows), "Waiting on port 27421"));
 			Call(guest, nameof(Keys), "DownArrow DownArrow DownArrow Return DownArrow DownArrow Return");
 			Until(host, guest, () => (bool)Call(guest, nameof(Shows), "Join Default"));
 			Call(guest, nameof(Keys), "DownArrow Return");
@@ -192,9 +192,9 @@ public class NetworkTests : GameTest
 	{
 		object host = OtherProgram(), guest = OtherProgram();
 		// The broadcast is answered from each address of the host's machine.
-		HostAndSearch(host, guest, 47425, ":47425");
+		HostAndSearch(host, guest, 27425, ":27425");
 		Assert.Equal("Match", Call(guest, nameof(Ini), "Test", "Name00"));
-		System.Threading.Tasks.Task<bool> refused = System.Threading.Tasks.Task.Run(() => (bool)Call(guest, nameof(RefusedWithKey), 47425, "Wrong"));
+		System.Threading.Tasks.Task<bool> refused = System.Threading.Tasks.Task.Run(() => (bool)Call(guest, nameof(RefusedWithKey), 27425, "Wrong"));
 		while (!refused.IsCompleted)
 			Call(host, nameof(Step));
 		Assert.True(refused.Result);
@@ -207,19 +207,19 @@ public class NetworkTests : GameTest
 	{
 		using (System.Net.HttpListener list = new System.Net.HttpListener())
 		{
-			list.Prefixes.Add("http://127.0.0.1:47430/");
+			list.Prefixes.Add("http://127.0.0.1:27430/");
 			list.Start();
 			list.BeginGetContext(result =>
 			{
 				System.Net.HttpListenerContext context = list.EndGetContext(result);
 				// One server line (numbers in hex, as the list server writes them), one empty slot, the list statistics.
-				byte[] reply = System.Text.Encoding.UTF8.GetBytes("127.0.0.1 B943 Match 0 1F4 3E8 3 Tag 0 0 0 0 1\n0 0 Empty 0 0 0 0 - - 0 0 0 2\n* 1 2 3 4 5 6 7 8 9 10 11 12 13 14 15 16\nMG-on");
+				byte[] reply = System.Text.Encoding.UTF8.GetBytes("127.0.0.1 6B23 Match 0 1F4 3E8 3 Tag 0 0 0 0 1\n0 0 Empty 0 0 0 0 - - 0 0 0 2\n* 1 2 3 4 5 6 7 8 9 10 11 12 13 14 15 16\nMG-on");
 				context.Response.OutputStream.Write(reply, 0, reply.Length);
 				context.Response.Close();
 			}, null);
 			object host = OtherProgram(), guest = OtherProgram();
-			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 47427, "");
-			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 47428, "127.0.0.1:47430/list");
+			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 27427, "");
+			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 27428, "127.0.0.1:27430/list");
 			Call(guest, nameof(Run), "List");
 			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Servers") == "2");
 			Assert.Equal(new[] { "1", "4" }, new[] { Call(guest, nameof(Ini), "NW_Intern", "NbServerAll"), Call(guest, nameof(Ini), "NW_Intern", "TotalRequest") });
@@ -230,7 +230,7 @@ public class NetworkTests : GameTest
 			Assert.Equal("0", Call(guest, nameof(Ini), "Test", "Visible"));
 			// Once it hosts, a relay asks it to open the way to the guest, whose waiting ping then goes through.
 			Call(host, nameof(Run), "Host");
-			Call(guest, nameof(Relay), "127.0.0.1:47427", "127.0.0.1:47428");
+			Call(guest, nameof(Relay), "127.0.0.1:27427", "127.0.0.1:27428");
 			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Visible") == "1");
 			Call(guest, nameof(Run), "Info");
 			Assert.Equal("Match", Call(guest, nameof(Ini), "Server", "SvName"));
@@ -242,7 +242,7 @@ public class NetworkTests : GameTest
 	public void AJoinedGuestMeasuresTheRoundTripReadsTheSessionShowsItsTypingSeesTheBlockAndIsBanned()
 	{
 		object host = OtherProgram(), guest = OtherProgram();
-		HostAndSearch(host, guest, 47431, "127.0.0.1:47431");
+		HostAndSearch(host, guest, 27431, "127.0.0.1:27431");
 		Call(guest, nameof(Run), "HostInfo");
 		Assert.Equal(new[] { "Match", "7", "0" }, new[] { "SessionName", "GameBuild", "Full" }.Select(key => Call(guest, nameof(Ini), "Host", key)));
 		Call(guest, nameof(Run), "Join");
@@ -271,7 +271,7 @@ public class NetworkTests : GameTest
 		System.Collections.Concurrent.ConcurrentQueue<string> asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
 		using (System.Net.HttpListener server = new System.Net.HttpListener())
 		{
-			server.Prefixes.Add("http://127.0.0.1:47435/");
+			server.Prefixes.Add("http://127.0.0.1:27435/");
 			server.Start();
 			System.AsyncCallback answer = null;
 			answer = result =>
@@ -286,15 +286,15 @@ public class NetworkTests : GameTest
 				context.Response.Close();
 			};
 			server.BeginGetContext(answer, null);
-			Boot(UserFolder, 47436, "");
-			GameUtils.Config.SetString("Network", "HostUrl", "127.0.0.1:47435/host");
-			GameUtils.Config.SetString("Network", "StatusUrl", "127.0.0.1:47435/status");
-			GameUtils.Config.SetString("Network", "ChatUrl", "127.0.0.1:47435/chat");
+			Boot(UserFolder, 27436, "");
+			GameUtils.Config.SetString("Network", "HostUrl", "127.0.0.1:27435/host");
+			GameUtils.Config.SetString("Network", "StatusUrl", "127.0.0.1:27435/status");
+			GameUtils.Config.SetString("Network", "ChatUrl", "127.0.0.1:27435/chat");
 			Run("Announce");
 			for (int i = 0; i < 300 && Ini("Test", "Hosted") != "1"; i++)
 				Step();
 			Assert.Equal(new[] { "26", "2", "0:15:00", "15" }, new[] { "PublicId", "NbRunningGame", "AvrWait", "NbConnectedPlayers" }.Select(key => Ini("NW_Intern", key)));
-			Assert.StartsWith("/host?id=0&oid=0&s=0&p=B94C&n=Match&", asked.Single());
+			Assert.StartsWith("/host?id=0&oid=0&s=0&p=6B2C&n=Match&", asked.Single());
 			for (int i = 0; i < 61 * 60; i++)
 				EngineHost.Frame();
 			for (int i = 0; i < 100 && asked.Count < 2; i++)

@@ -30,7 +30,7 @@ public class StartTests : GameTest
 		StartGame(30);
 		Assert.Contains("Trial version", Screen());
 		Press(KeyCode.Return);
-		Assert.Equal(new[] { "Main menu", "Play", "Settings", "Profile", "Network game", "Quit" }, Screen().Take(6));
+		Assert.Equal(new[] { "Main menu", "Play", "Settings", "Profile", "Network game", "Showroom", "Quit" }, Screen().Take(7));
 		EngineHost.Quit();
 		Assert.Contains("[Menu]", File.ReadAllText(Path.Combine(UserFolder, "MyGame.ini")));
 	}
