@@ -40,6 +40,22 @@ public class GameSystemTests : GameTest
 	}
 
 	[Fact]
+	public void BeforeAnySceneChangeAnItemShowsItsSceneObjectWhileItHasTheFocus()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Stage", "Include Fonts.def\nBackground #none\nItem A\n{\n\tText Yes\n\tPos 640 300\n\tConnectTo3dObject LampA\n\tOnAction\n\t{\n\t\tLog A\n\t}\n}\n"
+			+ "Item B\n{\n\tText No\n\tPos 640 360\n\tConnectTo3dObject LampB\n\tOnAction\n\t{\n\t\tLog B\n\t}\n}\n");
+		StartAtMainMenu();
+		GameObject first = new GameObject("LampA"), second = new GameObject("LampB");
+		MenuManager.OpenMenu("Stage");
+		EngineHost.Frames(30);
+		Press(KeyCode.DownArrow);
+		Assert.Equal((false, true), (first.activeSelf, second.activeSelf));
+		Assert.NotNull(second.GetComponent<C3dMenuObject>());
+	}
+
+	[Fact]
 	public void ScreenshotsAreWrittenAsJpegAlsoWhenAskedFromAnotherThread()
 	{
 		if (InFreshProgram())
