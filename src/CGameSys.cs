@@ -2198,11 +2198,17 @@ public class CGameSys : MonoBehaviour
 
         ProcessInputs();
 
-        // A screenshot asked for from another thread is taken here, on the main thread.
+        // A screenshot or a sound asked for from another thread is taken here, on the main thread.
         if (m_DoScreenShot)
         {
             m_DoScreenShot = false;
             SaveScreenshot(m_ScreenShotFileName, m_ScreenShotForCrashLog);
+        }
+        if (m_BufferedSound != null)
+        {
+            string sound = m_BufferedSound;
+            m_BufferedSound = null;
+            PlaySoundInternal(sound, -1, m_BufferedSoundSubPath, m_BufferSoundAllowDuplicate);
         }
 
         GameUtils.UpdateTimers( m_Active );

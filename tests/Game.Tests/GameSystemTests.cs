@@ -56,7 +56,7 @@ public class GameSystemTests : GameTest
 	}
 
 	[Fact]
-	public void ScreenshotsAreWrittenAsJpegAlsoWhenAskedFromAnotherThread()
+	public void ScreenshotsAreWrittenAsJpegAndAScreenshotOrSoundAskedFromAnotherThreadIsTakenNextFrame()
 	{
 		if (InFreshProgram())
 			return;
@@ -69,6 +69,11 @@ public class GameSystemTests : GameTest
 		EngineHost.Frames(3);
 		Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(shot).Take(2));
 		Assert.True(File.Exists(later));
+		// A sound asked for from another thread plays in the next frame.
+		CGameSys.m_OnAnotherThread = true;
+		CGameSys.PlaySoundEffect(SoundEffect.Move);
+		CGameSys.m_OnAnotherThread = false;
+		Assert.Contains("plays MenuMove", CaptureLog(EngineHost.Frame));
 	}
 
 	[Fact]
