@@ -140,6 +140,26 @@ public class NetworkTests : GameTest
 		Assert.True(condition());
 	}
 
+	/// <summary>A web service on this machine's port: each request gets the text given for its address, which is queued.</summary>
+	static System.Net.HttpListener Serve(int port, System.Func<System.Uri, string> reply, System.Collections.Concurrent.ConcurrentQueue<string> asked = null)
+	{
+		System.Net.HttpListener server = new System.Net.HttpListener();
+		server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+		server.Start();
+		System.AsyncCallback answer = null;
+		answer = result =>
+		{
+			System.Net.HttpListenerContext context = server.EndGetContext(result);
+			server.BeginGetContext(answer, null);
+			asked?.Enqueue(context.Request.Url.PathAndQuery);
+			byte[] text = System.Text.Encoding.UTF8.GetBytes(reply(context.Request.Url));
+			context.Response.OutputStream.Write(text, 0, text.Length);
+			context.Response.Close();
+		};
+		server.BeginGetContext(answer, null);
+		return server;
+	}
+
 	/// <summary>Boots both programs (the guest on the next port), hosts a session and searches it at the address.</summary>
 	void HostAndSearch(object host, object guest, int port, string address)
 	{
@@ -205,18 +225,9 @@ public class NetworkTests : GameTest
 	[Fact]
 	public void TheServerListIsReadFromTheListServerThenPingedThroughTheRelay()
 	{
-		using (System.Net.HttpListener list = new System.Net.HttpListener())
+		// One server line (numbers in hex, as the list server writes them), one empty slot, the list statistics.
+		using (Serve(27430, url => "127.0.0.1 6B23 Match 0 1F4 3E8 3 Tag 0 0 0 0 1\n0 0 Empty 0 0 0 0 - - 0 0 0 2\n* 1 2 3 4 5 6 7 8 9 10 11 12 13 14 15 16\nMG-on"))
 		{
-			list.Prefixes.Add("http://127.0.0.1:27430/");
-			list.Start();
-			list.BeginGetContext(result =>
-			{
-				System.Net.HttpListenerContext context = list.EndGetContext(result);
-				// One server line (numbers in hex, as the list server writes them), one empty slot, the list statistics.
-				byte[] reply = System.Text.Encoding.UTF8.GetBytes("127.0.0.1 6B23 Match 0 1F4 3E8 3 Tag 0 0 0 0 1\n0 0 Empty 0 0 0 0 - - 0 0 0 2\n* 1 2 3 4 5 6 7 8 9 10 11 12 13 14 15 16\nMG-on");
-				context.Response.OutputStream.Write(reply, 0, reply.Length);
-				context.Response.Close();
-			}, null);
 			object host = OtherProgram(), guest = OtherProgram();
 			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 27427, "");
 			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 27428, "127.0.0.1:27430/list");
@@ -269,23 +280,9 @@ public class NetworkTests : GameTest
 		if (InFreshProgram())
 			return;
 		System.Collections.Concurrent.ConcurrentQueue<string> asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
-		using (System.Net.HttpListener server = new System.Net.HttpListener())
+		// The host server: the client id, then the status numbers (hex); the status server: a session id.
+		using (Serve(27435, url => url.AbsolutePath == "/host" ? "1A 2 3 4 0 0 0 5 6 7 8 9 A B C D E F\nMG-on" : "42\nMG-on", asked))
 		{
-			server.Prefixes.Add("http://127.0.0.1:27435/");
-			server.Start();
-			System.AsyncCallback answer = null;
-			answer = result =>
-			{
-				System.Net.HttpListenerContext context = server.EndGetContext(result);
-				server.BeginGetContext(answer, null);
-				asked.Enqueue(context.Request.Url.PathAndQuery);
-				// The host server: the client id, then the status numbers (hex); the status server: a session id.
-				string text = context.Request.Url.AbsolutePath == "/host" ? "1A 2 3 4 0 0 0 5 6 7 8 9 A B C D E F\nMG-on" : "42\nMG-on";
-				byte[] reply = System.Text.Encoding.UTF8.GetBytes(text);
-				context.Response.OutputStream.Write(reply, 0, reply.Length);
-				context.Response.Close();
-			};
-			server.BeginGetContext(answer, null);
 			Boot(UserFolder, 27436, "");
 			GameUtils.Config.SetString("Network", "HostUrl", "127.0.0.1:27435/host");
 			GameUtils.Config.SetString("Network", "StatusUrl", "127.0.0.1:27435/status");
