@@ -1818,6 +1818,9 @@ public class CGameSys : MonoBehaviour
         m_1stTimeRun = true;
         GameUtils.Config.SetBool("3dEngine", "1stTime", false);
         GameUtils.Config.SetBool("Intern", "1stLaunch", true);
+        // The trial's days count from the first launch on this machine, which no new profile starts again.
+        if (UnityEngine.PlayerPrefs.GetInt("FirstLaunchDay", -1) < 0)
+            UnityEngine.PlayerPrefs.SetInt("FirstLaunchDay", (int)DateTime.Today.ToOADate());
     }
 
     public virtual void OnStart()
@@ -2042,6 +2045,8 @@ public class CGameSys : MonoBehaviour
 
                 if (m_Trial && m_MaxDayTrial != -1)
                 {
+                    int today = (int)DateTime.Today.ToOADate();
+                    m_DayLeft = m_MaxDayTrial - (today - UnityEngine.PlayerPrefs.GetInt("FirstLaunchDay", today));
                     // A non-negative m_DayLeft shows the days-left nag; a negative one shows the
                     // trial-over menu. A MaxDayTrial of -1 disables both.
                     if (m_DayLeft >= 0)
@@ -2088,7 +2093,7 @@ public class CGameSys : MonoBehaviour
                             MenuItem aFctn = MenuManager.FindItemByName(menuFunctionInitCall);
 
                             if (aFctn != null)
-                                MenuManager.ProcessItemActions(aFctn, ItemSlot.Any, 0, MenuItem.ItemFlag.OnEnter, null, 0);
+                                MenuManager.ProcessItemActions(aFctn, ItemSlot.None, 0, MenuItem.ItemFlag.OnEnter, null, 0);
                             else
                                 UnityEngine.Debug.LogWarningFormat("Warning: cannot find item '{0}' to init menus of Mod '{1}'\n", menuFunctionInitCall, ModFile.GetFileName(ModDir.RootPath));
                         }
@@ -2197,6 +2202,11 @@ public class CGameSys : MonoBehaviour
             m_FpsEntry.SetString(m_Fps.GetFps().ToString("f1"));
 
         ProcessInputs();
+
+        // While the game runs, a player's Menu button opens the in-game menu.
+        for (int i = 0; m_Menu == MenuScreen.gkg && i < m_NbPlayer; i++)
+            if (m_pInput[i].GetButtonState((int)ButtonId.Select) == InputSlot.ControlState.Pressed)
+                OpenMenu();
 
         // A screenshot or a sound asked for from another thread is taken here, on the main thread.
         if (m_DoScreenShot)

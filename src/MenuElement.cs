@@ -1113,7 +1113,7 @@ public partial class MenuElement
 			bool hovered = rect.Contains(MenuManager.LastMousePos);
 			if (!hovered)
 			{
-				C3dMenuObject connected = MenuItem.CurrentItem.GetConnected3dObject(ItemSlot.Any);
+				C3dMenuObject connected = MenuItem.CurrentItem.GetConnected3dObject(ItemSlot.None);
 				if ((bool)connected)
 				{
 					hovered = connected.m_MouseIn;

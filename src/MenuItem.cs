@@ -1044,7 +1044,7 @@ public partial class MenuItem
 						ConfigNode l=action.Parameters.AddNode();
 						l.Payload=new Evaluator.ColorNode(n.CMenu.ParseColorValue(t));
 						SourcePos=bp;
-						ColorRead=true;
+						ColorRead=ConfigAccessor.ParseSucceeded=true;
 					}
 				}
 				if(!ColorRead)

@@ -284,7 +284,6 @@ public partial class MenuManager {
             Instance.Refresh();
             CGameSys.InitMenus(0.0, true);
             index = -1;
-            result = false;
             break;
 
         case MenuItem.ActionKind.SelectNext:
@@ -466,7 +465,7 @@ public partial class MenuManager {
             // The first keyboard gets the default keys; the other sets and the controllers fall back to theirs.
             for (int i = 0; i + 1 < CGameSys.m_pKeyIniString.Length; i += 2) {
                 GameUtils.Config.SetString(CGameSys.es_KeyboardSection + "1", CGameSys.m_pKeyIniString[i], CGameSys.m_pKeyIniString[i + 1]);
-                GameUtils.Config.SetString(CGameSys.es_KeyboardSection + "2", CGameSys.m_pKeyIniString[i], "0");
+                GameUtils.Config.SetString(CGameSys.es_KeyboardSection + "2", CGameSys.m_pKeyIniString[i], "None");
             }
             for (int joy = 1; joy <= 6; joy++) {
                 for (int i = 0; i + 1 < CGameSys.m_pJoyIniString.Length; i += 2) {
@@ -568,7 +567,7 @@ public partial class MenuManager {
         while (IsInStack(box)) {
             yield return null;
         }
-        ProcessItemActions(item, ItemSlot.Any, step, 0, context, GameUtils.Config.GetInt("Intern", "Confirm", 0, true) != 0 ? guarded : guarded + 1);
+        ProcessItemActions(item, ItemSlot.None, step, 0, context, GameUtils.Config.GetInt("Intern", "Confirm", 0, true) != 0 ? guarded : guarded + 1);
     }
 
     /// <summary>
@@ -704,7 +703,7 @@ public partial class MenuManager {
                 target.OwnerMenu.CurrentSlot.SetEntryNumber(i, p.GetDouble(i + 2));
             }
         }
-        return ProcessItemActions(target, ItemSlot.Any, step, 0, caller, 0);
+        return ProcessItemActions(target, ItemSlot.None, step, 0, caller, 0);
     }
 
     /// <summary>SetColor: background, text and image colours; SetColorBg and SetColorImg one each.</summary>

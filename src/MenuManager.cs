@@ -3138,6 +3138,8 @@ public partial class MenuManager {
             AllMenus[i].Unload();
         }
         MenuCount = 0;
+        n.CMenu.TotalItemCount = 0;
+        MenuItem.CreatedActionCount = 0;
         AllMenus = null;
         SavedText = null;
         SavedPath = null;

@@ -142,4 +142,48 @@ public class GameSystemTests : GameTest
 		Assert.True(CGameSys.m_Modded);
 		Assert.Equal(("0-2022.3.15", "1", "60.0"), (GameUtils.Config.GetString2("Intern", "GameBuild", null), GameUtils.Config.GetString2("Intern", "1stLaunch", null), GameUtils.Config.GetString2("Intern", "Fps", null)));
 	}
+
+	[Fact]
+	public void RestartLoadsTheMenusOnceAgainAndShowsTheFirstMenu()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Again", "Include Fonts.def\nItem Restart\n{\n\tText Yes\n\tPos 640 300\n\tOnAction\n\t{\n\t\tRestart\n\t}\n}\n");
+		string start = CaptureLog(() => StartAtMainMenu());
+		MenuManager.OpenMenu("Again");
+		EngineHost.Frames(30);
+		string log = CaptureLog(() => Press(KeyCode.Return));
+		string counts = System.Text.RegularExpressions.Regex.Match(start, "Menus loaded.*; (\\d+ Items; \\d+ Actions)").Groups[1].Value;
+		Assert.Contains(counts, log);
+		Assert.Contains("Trial version", Screen());
+	}
+
+	[Fact]
+	public void WhileTheGameRunsTheMenuButtonOpensTheInGameMenuWhichResumesOrQuits()
+	{
+		if (InFreshProgram())
+			return;
+		StartAtMainMenu();
+		Press(KeyCode.Return);
+		Assert.Empty(Screen());
+		Press(KeyCode.Return);
+		Assert.Equal("Resume", Focused());
+		Press(KeyCode.Return);
+		Assert.Empty(Screen());
+		Press(KeyCode.Return);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Return);
+		Assert.Contains("Main menu", Screen());
+	}
+
+	[Fact]
+	public void TheTrialIsOverMaxDayTrialDaysAfterTheFirstLaunchEvenInANewProfile()
+	{
+		if (InFreshProgram())
+			return;
+		WriteUserFile("PlayerPrefs.txt", "FirstLaunchDay=" + ((int)System.DateTime.Today.ToOADate() - 11));
+		StartGame(30);
+		Assert.Contains("The trial is over", Screen());
+	}
 }
