@@ -1151,6 +1151,14 @@ public class CGameSys : MonoBehaviour
 
                             if (i == 0)
                             {
+                                // A binding with no valid token falls back to the default one, as "0" does.
+                                if (btn == 0 && axis == 0 && tButton != m_pJoyIniString[tKi * 2 + 1])
+                                {
+                                    tButton = m_pJoyIniString[tKi * 2 + 1];
+                                    separateButton = GameUtils.SplitTokens(tButton, '+');
+                                    i = -1;
+                                    continue;
+                                }
                                 if (btn > 0)
                                     kiz.keyCodes = new int[btn];
                                 if (axis > 0)

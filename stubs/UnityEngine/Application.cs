@@ -94,8 +94,9 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; internal set; } = 1280;
-        public static int height { get; internal set; } = 720;
+        // As the engine does, the last resolution set is kept between runs in the player prefs.
+        public static int width { get { return PlayerPrefs.GetInt("Screenmanager Resolution Width", 1280); } }
+        public static int height { get { return PlayerPrefs.GetInt("Screenmanager Resolution Height", 720); } }
         public static bool fullScreen;
 
         public static Resolution[] resolutions
@@ -115,8 +116,8 @@ namespace UnityEngine
 
         public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
         {
-            Screen.width = width;
-            Screen.height = height;
+            PlayerPrefs.SetInt("Screenmanager Resolution Width", width);
+            PlayerPrefs.SetInt("Screenmanager Resolution Height", height);
             fullScreen = fullscreen;
         }
 
@@ -143,16 +144,15 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        static int s_Level = 3;
-
         public static string[] names { get { return new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" }; } }
         public static int vSyncCount = 1;
         public static int maxQueuedFrames = 2;
         public static float shadowDistance = 150f;
 
-        public static int GetQualityLevel() { return s_Level; }
+        // The level is kept between runs in the player prefs, as the engine does.
+        public static int GetQualityLevel() { return PlayerPrefs.GetInt("UnityGraphicsQuality", 3); }
 
-        public static void SetQualityLevel(int index) { s_Level = Mathf.Clamp(index, 0, names.Length - 1); }
+        public static void SetQualityLevel(int index) { PlayerPrefs.SetInt("UnityGraphicsQuality", Mathf.Clamp(index, 0, names.Length - 1)); }
     }
 
     /// <summary>Kept in PlayerPrefs.txt in the persistent data folder, one "key=value" line each, written at each change.</summary>
@@ -187,7 +187,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) { Values[key] = value; Save(); }
         public static int GetInt(string key, int defaultValue = 0) { return int.TryParse(GetString(key, null), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : defaultValue; }
         public static void SetInt(string key, int value) { SetString(key, value.ToString(CultureInfo.InvariantCulture)); }
-        public static bool HasKey(string key) { return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { if (Values.Remove(key)) Save(); }
 
         public static void Save()

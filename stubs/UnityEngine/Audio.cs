@@ -16,15 +16,11 @@ namespace UnityEngine
     public struct AudioConfiguration
     {
         public AudioSpeakerMode speakerMode;
-        public int dspBufferSize;
-        public int sampleRate;
-        public int numRealVoices;
-        public int numVirtualVoices;
     }
 
     public static class AudioSettings
     {
-        static AudioConfiguration s_Configuration = new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo, dspBufferSize = 1024, sampleRate = 48000, numRealVoices = 32, numVirtualVoices = 512 };
+        static AudioConfiguration s_Configuration = new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo };
 
         /// <summary>The output device's widest mode: the stand-in's device is stereo.</summary>
         public static AudioSpeakerMode driverCapabilities { get { return AudioSpeakerMode.Stereo; } }
@@ -92,12 +88,13 @@ namespace UnityEngine
         float m_Volume = 1f;
         bool m_Paused;
 
-        public AudioClip clip;
+        AudioClip m_Clip;
+
+        /// <summary>A source whose clip is taken away stops playing.</summary>
+        public AudioClip clip { get { return m_Clip; } set { m_Clip = value; if (value == null) Stop(); } }
         public float time;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
-        public bool playOnAwake = true;
         public int priority = 128;
         public float spatialBlend;
         public float panStereo;

@@ -22,19 +22,4 @@ namespace UnityEngine
             return transform.TransformPoint(new Bounds(center, size).ClosestPoint(local));
         }
     }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-
-        internal override Vector3 ClosestPointOnShape(Vector3 position)
-        {
-            Vector3 scale = transform.lossyScale;
-            float r = radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
-            Vector3 c = transform.TransformPoint(center);
-            Vector3 offset = position - c;
-            return offset.magnitude <= r ? position : c + offset.normalized * r;
-        }
-    }
 }

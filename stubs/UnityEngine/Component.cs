@@ -15,7 +15,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return m_GameObject.GetComponentsInChildren<T>(includeInactive); }
         public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
-        public bool CompareTag(string tag) { return m_GameObject.CompareTag(tag); }
         public void SendMessage(string methodName, object value = null) { m_GameObject.SendMessage(methodName, value); }
     }
 
@@ -36,6 +35,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled { get { return m_Enabled && m_GameObject.activeInHierarchy; } }
+        internal bool isActiveAndEnabled { get { return m_Enabled && m_GameObject.activeInHierarchy; } }
     }
 }

@@ -119,9 +119,6 @@ namespace UnityEngine
             Event.current = null;
         }
 
-        /// <summary>The data folder (Application.dataPath).</summary>
-        public static string DataPath { get { return Application.dataPath; } set { Application.dataPath = value; } }
-
         /// <summary>The user's folder (Application.persistentDataPath).</summary>
         public static string PersistentDataPath { get { return Application.persistentDataPath; } set { Application.persistentDataPath = value; } }
 
@@ -134,7 +131,7 @@ namespace UnityEngine
                 Input.s_Held.Remove(key);
         }
 
-        /// <summary>Types text: Input.inputString and one KeyDown event per character in the next frame.</summary>
+        /// <summary>Types text: one KeyDown event per character in the next frame.</summary>
         public static void TypeText(string text) { Input.s_Typed += text; }
 
         /// <summary>Moves the mouse to a screen position (pixels, origin at the bottom left, as the engine's).</summary>
@@ -207,12 +204,17 @@ namespace UnityEngine
             Broadcast("OnDrawGizmos");
         }
 
-        /// <summary>Hands an interleaved sample buffer to the filters on each listener's object, as the audio device does.</summary>
+        /// <summary>
+        /// Hands an interleaved sample buffer to the audio filters, as the audio device does: first those beside each
+        /// playing source (the buffer stands for its samples), then those on each listener's object (the mix).
+        /// </summary>
         public static void MixAudio(float[] data, int channels)
         {
-            foreach (AudioListener listener in Live<AudioListener>())
-                if (listener.isActiveAndEnabled)
-                    foreach (MonoBehaviour mb in listener.GetComponents<MonoBehaviour>())
+            List<Behaviour> owners = new List<Behaviour>(Live<AudioSource>().FindAll(source => source.isPlaying));
+            owners.AddRange(Live<AudioListener>());
+            foreach (Behaviour owner in owners)
+                if (owner.isActiveAndEnabled)
+                    foreach (MonoBehaviour mb in owner.GetComponents<MonoBehaviour>())
                         if (mb.enabled)
                             Send(mb, "OnAudioFilterRead", data, channels);
         }

@@ -9,8 +9,6 @@ namespace UnityEngine
 
     public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
 
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-
     public class Font : Object {}
 
     public class RectOffset
@@ -40,16 +38,12 @@ namespace UnityEngine
     {
         public string name = "";
         public int fontSize;
-        public FontStyle fontStyle;
         public Font font;
         public TextAnchor alignment;
         public bool wordWrap;
-        public bool richText;
         public RectOffset padding = new RectOffset();
         public RectOffset margin = new RectOffset();
         public RectOffset border = new RectOffset();
-        public Vector2 contentOffset;
-        public float fixedWidth, fixedHeight;
         public GUIStyleState normal = new GUIStyleState();
         public GUIStyleState hover = new GUIStyleState();
         public GUIStyleState active = new GUIStyleState();
@@ -59,36 +53,9 @@ namespace UnityEngine
 
         public GUIStyle(GUIStyle other)
         {
-            name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; font = other.font; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; padding = other.padding; margin = other.margin; border = other.border;
-            contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            name = other.name; fontSize = other.fontSize; font = other.font; alignment = other.alignment;
+            wordWrap = other.wordWrap; padding = other.padding; margin = other.margin; border = other.border;
             normal = other.normal; hover = other.hover; active = other.active; focused = other.focused;
-        }
-
-        /// <summary>The font size in pixels: the engine's default of 13 when the style sets none.</summary>
-        internal float Size { get { return fontSize > 0 ? fontSize : 13; } }
-
-        public float lineHeight { get { return Size * 1.2f; } }
-
-        /// <summary>Each character advances half the font size; each line is lineHeight high.</summary>
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string[] lines = (content.text ?? "").Split('\n');
-            int longest = 0;
-            foreach (string line in lines)
-                longest = Math.Max(longest, line.Length);
-            return new Vector2(longest * Size * 0.5f + padding.horizontal, lines.Length * lineHeight + padding.vertical);
-        }
-
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (!wordWrap)
-                return CalcSize(content).y;
-            int perLine = Math.Max(1, (int)((width - padding.horizontal) / (Size * 0.5f)));
-            int count = 0;
-            foreach (string line in (content.text ?? "").Split('\n'))
-                count += Math.Max(1, (line.Length + perLine - 1) / perLine);
-            return count * lineHeight + padding.vertical;
         }
 
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
@@ -114,8 +81,6 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle { name = "label" };
         public GUIStyle box = new GUIStyle { name = "box" };
         public GUIStyle button = new GUIStyle { name = "button" };
-        public GUIStyle textField = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea = new GUIStyle { name = "textarea" };
         public GUIStyle[] customStyles = new GUIStyle[0];
         public GUISettings settings = new GUISettings();
         public Font font;
@@ -134,7 +99,7 @@ namespace UnityEngine
             foreach (GUIStyle style in customStyles)
                 if (style != null && string.Equals(style.name, styleName, StringComparison.OrdinalIgnoreCase))
                     return style;
-            foreach (GUIStyle style in new[] { label, box, button, textField, textArea })
+            foreach (GUIStyle style in new[] { label, box, button })
                 if (string.Equals(style.name, styleName, StringComparison.OrdinalIgnoreCase))
                     return style;
             return null;
@@ -144,9 +109,8 @@ namespace UnityEngine
     public class TextEditor
     {
         public string text = "";
-        public int cursorIndex;
-        public int selectIndex;
-        public bool hasSelection { get { return cursorIndex != selectIndex; } }
+        // Text is only typed into the stand-in's fields, never selected in them.
+        public bool hasSelection { get { return false; } }
     }
 
     public static class GUI

@@ -62,7 +62,6 @@ namespace UnityEngine
                 EngineHost.ActivationChanged(this, activeInHierarchy);
         }
 
-        public bool CompareTag(string tag) { return this.tag == tag; }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 

@@ -17,17 +17,9 @@ namespace UnityEngine
         static bool Blocked { get { return s_ResetFrame == Time.frameCount; } }
 
         public static Vector3 mousePosition { get { return s_MousePosition; } }
-        public static Vector2 mouseScrollDelta { get { return Blocked ? Vector2.zero : s_ScrollDelta; } }
-        public static string inputString { get { return Blocked ? "" : s_Typed; } }
-        public static bool anyKey { get { return !Blocked && s_Held.Count > 0; } }
-        public static bool anyKeyDown { get { foreach (KeyCode k in s_Held) if (GetKeyDown(k)) return true; return false; } }
 
         public static bool GetKey(KeyCode key) { return !Blocked && s_Held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return GetKey(key) && !s_HeldBefore.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return !Blocked && !s_Held.Contains(key) && s_HeldBefore.Contains(key); }
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
 
         /// <summary>A named axis: "Mouse X"/"Mouse Y" follow the mouse, "Mouse ScrollWheel" the wheel, others the host's values.</summary>
         public static float GetAxis(string axisName)
@@ -42,8 +34,6 @@ namespace UnityEngine
             }
             return s_Axes.TryGetValue(axisName, out float value) ? value : 0f;
         }
-
-        public static float GetAxisRaw(string axisName) { return GetAxis(axisName); }
 
         public static string[] GetJoystickNames() { return s_Joysticks.ToArray(); }
 

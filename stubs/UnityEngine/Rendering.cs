@@ -83,10 +83,8 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) { m_Properties[nameID] = value; }
         public Texture GetTexture(string name) { return Get<Texture>(Shader.PropertyToID(name)); }
         public void SetMatrix(string name, Matrix4x4 value) { m_Properties[Shader.PropertyToID(name)] = value; }
-        public Matrix4x4 GetMatrix(string name) { return Get<Matrix4x4>(Shader.PropertyToID(name)); }
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         /// <summary>Readies the material for drawing; the stand-in draws nothing, so every pass is ready.</summary>
         public bool SetPass(int pass) { return true; }
@@ -96,7 +94,6 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        public float intensity = 1f;
         public Color color = Color.white;
     }
 
@@ -106,7 +103,6 @@ namespace UnityEngine
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
         public float depth;
-        public int cullingMask = -1;
         public Rect pixelRect = new Rect(0f, 0f, Screen.width, Screen.height);
     }
 
@@ -126,12 +122,6 @@ namespace UnityEngine
         bool m_OwnMaterials;
 
         public bool isVisible { get; internal set; }
-
-        public Material sharedMaterial
-        {
-            get { return sharedMaterials.Length > 0 ? sharedMaterials[0] : null; }
-            set { sharedMaterials = new[] { value }; }
-        }
 
         /// <summary>The renderer's own copies of its materials, made on first use, as the engine does.</summary>
         public Material[] materials
@@ -183,7 +173,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
-        public Transform rootBone;
 
         public override Bounds bounds { get { return WorldBounds(sharedMesh); } }
 

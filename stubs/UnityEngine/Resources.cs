@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: Resources, TextAsset and AssetBundle. Resources load the files under
 // <data folder>/Resources by path without extension: text gives a TextAsset, an image a Texture2D, a sound an
 // AudioClip, ".mat" a blank Material, ".prefab" a GameObject whose components are the type names listed in it,
-// one per line.
+// one per line ("MeshFilter Cube.fbx" gives the filter the engine's built-in unit cube).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -109,15 +109,30 @@ namespace UnityEngine
             GameObject prefab = new GameObject(Path.GetFileNameWithoutExtension(file), true);
             foreach (string line in File.ReadAllLines(file))
             {
-                string typeName = line.Trim();
+                string[] words = line.Trim().Split(' ');
+                string typeName = words[0];
                 if (typeName.Length == 0 || typeName.StartsWith("//"))
                     continue;
                 Type type = Type.GetType("UnityEngine." + typeName) ?? Type.GetType(typeName);
                 if (type == null || !typeof(Component).IsAssignableFrom(type))
                     throw new InvalidDataException("Prefab " + file + ": unknown component '" + typeName + "'");
-                prefab.AddComponent(type);
+                Component component = prefab.AddComponent(type);
+                if (component is MeshFilter filter && words.Length > 1 && words[1] == "Cube.fbx")
+                    filter.sharedMesh = BuiltinCube();
             }
             return prefab;
+        }
+
+        /// <summary>The engine's built-in cube: eight corners at ±0.5, two triangles a face.</summary>
+        static Mesh BuiltinCube()
+        {
+            Mesh cube = new Mesh { name = "Cube" };
+            Vector3[] corners = new Vector3[8];
+            for (int i = 0; i < 8; i++)
+                corners[i] = new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f);
+            cube.vertices = corners;
+            cube.SetTriangles(new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }, 0);
+            return cube;
         }
     }
 

@@ -81,7 +81,6 @@ namespace UnityEngine
             m_Mips[miplevel] = (Color[])colors.Clone();
         }
 
-        public Color32[] GetPixels32() { return Array.ConvertAll(m_Mips[0], c => (Color32)c); }
         public void SetPixels32(Color32[] colors) { SetPixels(Array.ConvertAll(colors, c => (Color)c)); }
         public Color GetPixel(int x, int y) { return m_Mips[0][Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_Mips[0][y * width + x] = color; }

@@ -9,9 +9,8 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get { return unscaledTime; } }
-        public static int frameCount { get; private set; }
+        internal static int frameCount { get; private set; }
         public static float fixedDeltaTime = 0.02f;
-        public static float fixedTime { get { return time; } }
 
         internal static void Advance(float step)
         {

@@ -101,7 +101,7 @@ namespace UnityEngine.Networking
     {
         internal byte[] m_Data;
         public byte[] data { get { return m_Data; } }
-        public string text { get { return m_Data == null ? null : System.Text.Encoding.UTF8.GetString(m_Data); } }
+        public string text { get { return m_Data == null ? string.Empty : System.Text.Encoding.UTF8.GetString(m_Data); } }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation

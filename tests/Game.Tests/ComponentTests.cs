@@ -234,20 +234,15 @@ public class ComponentTests : EngineTest
 	}
 
 	[Fact]
-	public void ShowClosestPointFindsThePointOnBoxOrSphere()
+	public void ShowClosestPointCopiesTheCollidersClosestPoint()
 	{
 		GameObject box = new GameObject();
 		box.transform.position = new Vector3(0f, 1f, 0f);
 		box.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
 		CShowClosestPoint onBox = box.AddComponent<CShowClosestPoint>();
 		onBox.m_Location = new Vector3(5f, 1.5f, 0f);
-		GameObject sphere = new GameObject();
-		sphere.AddComponent<SphereCollider>().radius = 2f;
-		CShowClosestPoint onSphere = sphere.AddComponent<CShowClosestPoint>();
-		onSphere.m_Location = new Vector3(0f, 0f, -10f);
 		EngineHost.DrawGizmos();
 		Assert.Equal(new Vector3(1f, 1.5f, 0f), onBox.m_ClosestPoint);
-		Assert.Equal(new Vector3(0f, 0f, -2f), onSphere.m_ClosestPoint);
 	}
 
 	/// <summary>A quad with a renderer and a material, under the parent.</summary>
@@ -257,7 +252,7 @@ public class ComponentTests : EngineTest
 		piece.transform.SetParent(parent, false);
 		piece.transform.localPosition = new Vector3(x, 0f, 0f);
 		piece.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
-		piece.AddComponent<MeshRenderer>().sharedMaterial = material;
+		piece.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
 		piece.SetActive(active);
 		return piece;
 	}

@@ -108,6 +108,24 @@ public class InputTests : GameTest
 	}
 
 	[Fact]
+	public void APadBindingWithNoValidTokenFallsBackToTheDefault()
+	{
+		if (InFreshProgram())
+			return;
+		WriteUserFile("MyGame.ini", "[JoyN1]\r\nMenuBack = Foo 2\r\n");
+		StartAtMainMenu();
+		Joystick pad = new Joystick("Pad", 6, 12, true);
+		ReInput.Plug(pad);
+		EngineHost.Frames(30);
+		Assert.Contains("A controller was plugged in", Screen());
+		pad.SetButton(1, true);
+		EngineHost.Frame();
+		pad.SetButton(1, false);
+		EngineHost.Frames(30);
+		Assert.Equal("Play", Focused());
+	}
+
+	[Fact]
 	public void EachPadReadsItsOwnButtons()
 	{
 		if (InFreshProgram())

@@ -105,14 +105,14 @@ public class LibraryTests : EngineTest
 		counted.Release();
 		Assert.Equal(1, counted.Dropped);
 		string log = CaptureLog(() => counted.Release());
-		Assert.StartsWith("Warning: Failed Assert: ", log);
+		Assert.StartsWith("Failed Assert: ", log);
 	}
 
 	[Fact]
 	public void DebugAssertNamesTheCaller()
 	{
 		string log = CaptureLog(() => DebugAssert.Assert(false, "lost"));
-		Assert.StartsWith("Warning: Failed Assert: lost\n", log);
+		Assert.StartsWith("Failed Assert: lost\n", log);
 		Assert.Contains("DebugAssertNamesTheCaller", log);
 		Assert.Equal("", CaptureLog(() => DebugAssert.Assert(true, "kept")));
 	}
