@@ -2319,6 +2319,10 @@ public class CGameSys : MonoBehaviour
 
         Application.runInBackground = true;
 
+        // A running network session is closed as leaving it does, so the chat log keeps its lines.
+        if (NetworkSession.Host != null)
+            NetworkSession.CloseSession();
+
         if (m_DifficultyLevel >= 0)
             SteamStats.SetIntStat(EAchievementStat.goa, m_DifficultyLevel, true);
 

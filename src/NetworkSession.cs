@@ -159,6 +159,7 @@ public partial class NetworkSession : NetworkServer {
 	public static PlayerStats localStats = new PlayerStats(0u);
 	public static HostSlot[] hostSlots = ObjectPool.CreateArray<HostSlot>(150, true);
 	public static ServerEntry[] servers = ObjectPool.CreateArray<ServerEntry>(300, true);
+	static readonly ServerEntry emptyServer = new ServerEntry { Address = "0", TagLine = "", Score = "" };
 	public static NodeList outgoingQueue = new NodeList();
 	public static NodeList incomingQueue = new NodeList();
 	public static PeerEntry[] peers = ObjectPool.CreateArray<PeerEntry>(3, true);
@@ -1297,8 +1298,8 @@ public partial class NetworkSession : NetworkServer {
 
 	public static void WriteServerInfo(int index, string section, bool hideFiltered) {
 		if (index == -1) return;
-		index = ResolveSlotIndex(index, hideFiltered);
-		ServerEntry server = servers[index];
+		// A row past the servers found is written as an empty server.
+		ServerEntry server = index < (hideFiltered ? visibleCount : serverCount) ? servers[ResolveSlotIndex(index, hideFiltered)] : emptyServer;
 		global::n.IniFile.CSection entries = GameUtils.Config.GetSection(section, false, false);
 		if (server.IsEmpty()) {
 			entries.SetDouble("SvMaxPing", -1.0, GameUtils.Config);

@@ -311,4 +311,30 @@ public class NetworkTests : GameTest
 			Run("Close");
 		}
 	}
+
+	[Fact]
+	public void ARowPastTheServersFoundIsWrittenAsAnEmptyServer()
+	{
+		if (InFreshProgram())
+			return;
+		Boot(UserFolder, 27437, "");
+		Run("Info");
+		Assert.Equal(("-1", "-1"), (Ini("Server", "SvMaxPing"), Ini("Server", "SvTagLine")));
+	}
+
+	[Fact]
+	public void QuittingWithASessionOpenClosesItAndTheChatLogKeepsItsLines()
+	{
+		if (InFreshProgram())
+			return;
+		Boot(UserFolder, 27438, "");
+		Run("Host");
+		for (int i = 0; i < 300 && Ini("Test", "Hosted") != "1"; i++)
+			Step();
+		GameUtils.Config.SetString("NW_Intern", "Chat00", "Hello");
+		Run("Chat");
+		EngineHost.Quit();
+		string log = File.ReadAllText(Directory.GetFiles(UserFolder, "*.txt", SearchOption.AllDirectories).Single(file => file.Contains("ChatLog")));
+		Assert.Contains("] >>>> Hello\r\n", log);
+	}
 }
