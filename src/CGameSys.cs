@@ -2380,11 +2380,12 @@ public class CGameSys : MonoBehaviour
 
     void OnDestroy()
     {
-        // When the object is destroyed without OnApplicationQuit, the stats are still written.
-        // Here the difficulty stat is written even when it is -1.
+        // When the object is destroyed without OnApplicationQuit, the stats are still written; the
+        // difficulty stat only when it is set.
         if (!m_Quitted)
         {
-            SteamStats.SetIntStat( EAchievementStat.goa, m_DifficultyLevel, true );
+            if (m_DifficultyLevel >= 0)
+                SteamStats.SetIntStat( EAchievementStat.goa, m_DifficultyLevel, true );
 			
             SaveSessionStats();
         }

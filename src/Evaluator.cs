@@ -42,9 +42,8 @@ public partial class Evaluator
     }
 
     /// <summary>
-    /// Shared by every evaluation and by compiled trees at evaluation time. It stays set after
-    /// EvaluateWithVariables returns, so a later Evaluate call still sees the old dictionary. While
-    /// it is null, EvaluateLeaf treats every leaf as a number literal.
+    /// Shared by every evaluation and by compiled trees at evaluation time; EvaluateWithVariables
+    /// clears it on the way out. While it is null, EvaluateLeaf treats every leaf as a number literal.
     /// </summary>
     public static Dictionary<string, double> Variables;
     public static IniFile Context;
@@ -64,13 +63,15 @@ public partial class Evaluator
     static double lastValue;
 
     /// <summary>
-    /// Sets the shared Variables and Context before evaluating. Both stay set after this returns.
+    /// Sets the shared Variables and Context before evaluating; the Context stays set after this returns.
     /// </summary>
     public static double EvaluateWithVariables(string expression, Dictionary<string, double> variables, IniFile context = null)
     {
         Evaluator.Variables = variables;
         Evaluator.Context = ((context != null) ? context : GameUtils.Config);
-        return Evaluator.Evaluate(expression, null);
+        double result = Evaluator.Evaluate(expression, null);
+        Evaluator.Variables = null;
+        return result;
     }
 
     /// <summary>
@@ -466,9 +467,8 @@ public partial class Evaluator
                         result = global::System.Math.Pow(operand, result);
                         break;
                     case Operator.Concatenate:
-                        // In immediate mode ":" adds the two values as numbers. Only trees join
-                        // them as text.
-                        result += operand;
+                        // ":" joins the two values as text, as trees do; the number is read from the joined text.
+                        MathHelper.TryParseDouble(operand.ToString() + result.ToString(), out result);
                         break;
                     case Operator.And:
                         result = ((operand != 0.0 && result != 0.0) ? 1.0 : 0.0);
@@ -907,7 +907,9 @@ public partial class Evaluator
         {
             Evaluator.Variables = variables;
             Evaluator.Context = ((context != null) ? context : GameUtils.Config);
-            return Evaluate();
+            double result = Evaluate();
+            Evaluator.Variables = null;
+            return result;
         }
 
         /// <summary>

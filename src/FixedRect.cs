@@ -131,11 +131,11 @@ public class FixedRect
     }
 
     /// <summary>
-    /// True when Min does not exceed Max on either axis, so zero-size rectangles count as true.
+    /// True when the rectangle has an area: the intersection of rectangles that only touch is false.
     /// </summary>
     public static implicit operator bool(FixedRect rect)
     {
-        if (rect.MinX <= rect.MaxX && rect.MinY <= rect.MaxY)
+        if (rect.MinX < rect.MaxX && rect.MinY < rect.MaxY)
             return (true);
         return (false);
     }
@@ -247,10 +247,10 @@ public class FixedRect
     }
 
     /// <summary>
-    /// Identity hash while equality is by value, so equal rectangles may hash differently.
+    /// The hash comes from the fields that equality compares.
     /// </summary>
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return System.HashCode.Combine(MinX, MinY, MaxX, MaxY);
     }
 }

@@ -133,12 +133,11 @@ public class FloatRect
     }
 
     /// <summary>
-    /// True when the rectangle is non-inverted. Zero width or height still counts as true, so an
-    /// empty intersection of touching edges passes.
+    /// True when the rectangle has an area: the intersection of rectangles that only touch is false.
     /// </summary>
     public static implicit operator bool(FloatRect rect)
     {
-        if (rect.MinX <= rect.MaxX && rect.MinY <= rect.MaxY)
+        if (rect.MinX < rect.MaxX && rect.MinY < rect.MaxY)
             return (true);
         return (false);
     }
@@ -219,11 +218,10 @@ public class FloatRect
     }
 
     /// <summary>
-    /// The hash is identity-based while equality is value-based, so equal rectangles can hash
-    /// differently in dictionaries.
+    /// The hash comes from the fields that equality compares.
     /// </summary>
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return System.HashCode.Combine(MinX, MinY, MaxX, MaxY);
     }
 }

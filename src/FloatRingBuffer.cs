@@ -3,6 +3,7 @@ using UnityEngine;
 public struct FloatRingBuffer
 {
 	int		m_nCurIndex;
+	int		m_nFilled;
 	float[]	m_History;
 
 
@@ -13,6 +14,7 @@ public struct FloatRingBuffer
 	{
 		m_History = new float[nHistorySize];
 		m_nCurIndex = 0;
+		m_nFilled = 0;
 	}
 
 
@@ -22,15 +24,16 @@ public struct FloatRingBuffer
 		for (int i = 0; i < m_History.Length; i++)
 			sum += m_History[i];
 
-		// Returns frames per second from stored frame times; until the buffer fills, zeros lower
-		// the sum and inflate the rate, and all zeros give infinity.
-		return m_History.Length / sum;
+		// Returns frames per second from the frame times stored so far.
+		return m_nFilled / sum;
 	}
 
 
 	public void Update(float fDeltaTime)
 	{
 		m_History[m_nCurIndex++] = fDeltaTime;
+		if (m_nFilled < m_History.Length)
+			m_nFilled++;
 		if (m_nCurIndex >= m_History.Length)
 			m_nCurIndex = 0;
 	}

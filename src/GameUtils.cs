@@ -957,13 +957,13 @@ public static string StripComments( this string text , bool filterEmptyLines , b
                         }
                         else // KEEP COMMENT !
                         {
-                            // Keeping a comment copies it up to the line break. A kept comment on
-                            // the last line without a break is dropped by the break below.
+                            // Keeping a comment copies it up to the line break, or to the end of the
+                            // last line.
                             int lineEnd = text.IndexOfAny( LineBreakChars , pos );
 
                             if( lineEnd < 0 )
                             {
-                                break;
+                                lineEnd = text.Length;
                             }
 
                             if( lineEmpty && ( builder.Length > 0 ) )
@@ -1342,8 +1342,7 @@ public static string[] SplitTrimmed( this string text , char[] separators )
 }
 
 /// <summary>
-/// Empty entries are removed before trimming, so a token that is only whitespace survives as an
-/// empty string after the trim.
+/// Tokens are trimmed, then the empty ones are dropped.
 /// </summary>
 public static string[] SplitTrimmedBy( this string text , char separator ) // WARNING => Remove empty entries !!
 {
@@ -1357,7 +1356,7 @@ public static string[] SplitTrimmedBy( this string text , char separator ) // WA
         }
     }
 
-    return tokens;
+    return Array.FindAll( tokens , token => token.Length > 0 );
 }
 
 /// <summary>

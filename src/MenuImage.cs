@@ -570,12 +570,10 @@ public partial class MenuImage : RefCounted
             var m = 0;
             a = i[j];
             var o = GameUtils.ReadToken(a, ref m, true, false);
-            // An empty function name stops parsing the whole list, not just this entry.
+            // An entry without a function name (as after a trailing ';') is skipped.
             if (o.Length == 0)
             {
-                Debug.LogWarningFormat(
-                    "Warning: no Function specified after DeformVertex of Image '{0}')\n", ImageName);
-                return;
+                continue;
             }
 
             var p = new DeformVertex();
@@ -1026,6 +1024,8 @@ public partial class MenuImage : RefCounted
     public static float EvaluateWave(WaveKind a, float b, float c, float d, float e)
     {
         var i = (b + currentTime * c) * 6.2831855f;
+        // The angle is wrapped into one period first, so negative time or phase stays in [0,1].
+        i -= Mathf.Floor(i / 6.2831855f) * 6.2831855f;
         var j = 0f;
         switch (a)
         {
@@ -1033,8 +1033,6 @@ public partial class MenuImage : RefCounted
                 j = (Mathf.Sin(i - 1.5707964f) + 1f) * 0.5f;
                 break;
             case WaveKind.jhv:
-                // C# % keeps the sign, so negative time or phase gives a negative angle and these
-                // shapes then fall outside [0,1].
                 i %= 6.2831855f;
                 j = i < 3.1415927f ? i / 3.1415927f : 1f - (i - 3.1415927f) / 3.1415927f;
                 break;

@@ -484,8 +484,8 @@ public class ConfigAccessor : CombineSource
 		if (index == -1)
 		{
 			this.ResolveVariables();
-			// Inverted: an entry counts as having a value when IsParsed returns false.
-			return !this.CurrentEntry.IsParsed();
+			// An entry has a value once it is parsed.
+			return this.CurrentEntry.IsParsed();
 		}
 		return this.GetNode(index).AsBool();
 	}

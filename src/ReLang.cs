@@ -66,12 +66,11 @@ public class LangEntry : CombineSource
 		for (int slot = 0; slot < 2; slot++)
 		{
 			string text = this.Texts[slot];
-			// Throws if a slot text is null. A slot without references stops the loop, so slot 1
-			// is skipped when slot 0 has none.
+			// Throws if a slot text is null. A slot without references is left as it is.
 			int start = text.IndexOf("[>");
 			if (start < 0)
 			{
-				break;
+				continue;
 			}
 			string result = string.Empty;
 			int end = 0;
@@ -105,9 +104,9 @@ public class LangEntry : CombineSource
 			int firstSlot = slot;
 			if (referenced != null)
 			{
-				// When the referenced entry's two slots are the same string, slot 1 receives the
-				// same result and is skipped.
-				while (slot < 1 && object.ReferenceEquals(referenced.Texts[slot], referenced.Texts[slot + 1]))
+				// When the referenced entry's two slots are the same string, and so are this text's own,
+				// slot 1 receives the same result and is skipped.
+				while (slot < 1 && object.ReferenceEquals(referenced.Texts[slot], referenced.Texts[slot + 1]) && this.Texts[slot] == this.Texts[slot + 1])
 				{
 					slot++;
 					this.Texts[slot] = result;

@@ -149,9 +149,12 @@ public static class ReflectionCopier
                 builder += String.Format("\n");
             }
 
-            // Every field gets a reference assignment first; array handling below adds element
-            // copies after it.
-            builder += String.Format("\t\tDst.{0} = Src.{0};\n", field.Name);
+            // Arrays and copyable fields keep the destination's own array or object, which the copies
+            // below fill; the other fields are assigned.
+            if (!fieldType.IsArray && !IsCopyableType(fieldType, false))
+            {
+                builder += String.Format("\t\tDst.{0} = Src.{0};\n", field.Name);
+            }
 
             string typeName = fieldType.Name;
             bool copyDirectly = true;
@@ -166,6 +169,8 @@ public static class ReflectionCopier
                 {
                     if (!typeAliases.ContainsKey(innermostType))
                     {
+                        // An array of other types is not copied element by element: it is assigned.
+                        builder += String.Format("\t\tDst.{0} = Src.{0};\n", field.Name);
                         continue;
                     }
                 }
@@ -310,7 +315,10 @@ public static class ReflectionCopier
 
                 if (!IsCopyableType(innermostType, true))
                 {
-                    continue;
+                    if (!typeAliases.ContainsKey(innermostType))
+                    {
+                        continue;
+                    }
                 }
 
                 Type elementType = fieldType.GetElementType();

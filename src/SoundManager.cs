@@ -221,9 +221,6 @@ public static partial class SoundManager
 				channel.Source.loop = file.ReadBool();
 				if (isMusic)
 				{
-					// The saved kind is read above to keep the stream aligned, but it is then
-					// overridden to Ambience, so the volume below uses the ambience mix.
-					MusicKind = SoundManager.SoundKind.Ambience;
 					channel.Source.volume = GetCurrentVolume();
 					active = !MathHelper.IsZero(channel.Source.volume);
 					if (active && channel.Key.Length > 0 && restart)
@@ -1083,8 +1080,8 @@ public static partial class SoundManager
 		}
 
 		/// <summary>
-		/// Weighted pick with weights 1000 and 3000: a roll of 0 to 1000 picks entry 0 and a roll
-		/// of 1001 to 3999 picks entry 1. This assumes RandomInt returns less than TotalWeight.
+		/// Weighted pick with weights 1000 and 3000: a roll of 0 to 999 picks entry 0 and a roll
+		/// of 1000 to 3999 picks entry 1. This assumes RandomInt returns less than TotalWeight.
 		/// </summary>
 		public AudioClip PickClip(ref float volume, out int index)
 		{
@@ -1096,7 +1093,7 @@ public static partial class SoundManager
 			int entry;
 			float roll = GameUtils.RandomInt(this.TotalWeight);
 			entry = 0;
-			for (; roll > this.Entries[entry].Weight; roll -= this.Entries[entry].Weight, entry++)
+			for (; roll >= this.Entries[entry].Weight; roll -= this.Entries[entry].Weight, entry++)
 			{
 			}
 			index = entry;

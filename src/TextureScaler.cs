@@ -21,8 +21,8 @@ public static class TextureScaler
 
     public static Color CubicInterpolateColor(Color c0, Color c1, Color c2, Color c3, float t, bool withAlpha)
     {
-        Color result = default(Color);
-        // Without alpha the result's alpha is left at default (0).
+        // Without alpha the result is opaque.
+        Color result = new Color(0f, 0f, 0f, 1f);
         int channels = (withAlpha ? 4 : 3);
         for (int i = 0; i < channels; i++)
         {
