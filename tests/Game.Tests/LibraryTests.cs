@@ -66,6 +66,11 @@ public class LibraryTests : EngineTest
 		Assert.Equal(new[] { 5f, 0f, 10f, 5f }, new[] { a[0], a[1], a[2], a[3] });
 		Assert.False(new FloatRect(0f, 0f, 1f, 1f).IntersectWith(new FloatRect(2f, 2f, 3f, 3f)));
 		Assert.Throws<System.InvalidOperationException>(() => a[4]);
+		// Rectangles that only touch don't overlap; equal rectangles are the same key.
+		Assert.False(new FloatRect(0f, 0f, 1f, 1f) & new FloatRect(1f, 0f, 2f, 1f));
+		Assert.False(new FixedRect(0, 0, 1, 1) & new FixedRect(1, 0, 2, 1));
+		Assert.Contains(new FloatRect(1f, 2f, 3f, 4f), new System.Collections.Generic.HashSet<FloatRect> { new FloatRect(1f, 2f, 3f, 4f) });
+		Assert.Contains(new FixedRect(1, 2, 3, 4), new System.Collections.Generic.HashSet<FixedRect> { new FixedRect(1, 2, 3, 4) });
 	}
 
 	[Fact]
@@ -84,6 +89,8 @@ public class LibraryTests : EngineTest
 	{
 		FloatRingBuffer buffer = new FloatRingBuffer();
 		buffer.Initialize(4);
+		buffer.Update(0.25f);
+		Assert.Equal(4f, buffer.GetAverageRate());
 		foreach (float delta in new[] { 1f, 0.5f, 0.5f, 0.5f, 0.5f })
 			buffer.Update(delta);
 		Assert.Equal(2f, buffer.GetAverageRate());
@@ -209,6 +216,7 @@ public class LibraryTests : EngineTest
 	{
 		public int Count;
 		public SPoint[] Points = new SPoint[1];
+		public float[] Weights = new float[1];
 		public CSnapshot Inner;
 	}
 
@@ -218,15 +226,28 @@ public class LibraryTests : EngineTest
 		string code = ReflectionCopier.GenerateCopyCode(typeof(CSnapshot));
 		Assert.Contains("static internal void Copy(this LibraryTests.CSnapshot Dst, LibraryTests.CSnapshot Src)", code);
 		Assert.Contains("Dst.Inner.Copy(Src.Inner);", code);
+		// The copy fills the destination's own array and object.
+		Assert.DoesNotContain("Dst.Inner = Src.Inner;", code);
+		Assert.DoesNotContain("Dst.Weights = Src.Weights;", code);
+		Assert.Contains("Dst.Count = Src.Count;", code);
 		CSnapshot snapshot = new CSnapshot { Inner = new CSnapshot() };
 		System.Collections.Generic.List<object> values = ReflectionCopier.CollectFields(snapshot);
 		Assert.Equal("", CaptureLog(() => ReflectionCopier.CollectFields(snapshot, values)));
 		snapshot.Inner.Count = 2;
 		snapshot.Points[0].Value = 3;
+		snapshot.Weights[0] = 0.5f;
 		string log = CaptureLog(() => ReflectionCopier.CollectFields(snapshot, values));
 		Assert.Contains(".CSnapshot.CSnapshot->Count : '2' isn't '0'", log);
 		// The elements of an array of structs are compared, not walked.
 		Assert.Contains(".CSnapshot->Points[0] : 'Point3' isn't 'Point0'", log);
+		Assert.Contains(".CSnapshot->Weights[0] : '0.5' isn't '0'", log);
+	}
+
+	[Fact]
+	public void TextHelpersKeepALastCommentAndDropBlankTokens()
+	{
+		Assert.EndsWith("// last", "a = 1\n// last".StripComments(true, true, false));
+		Assert.Equal(new[] { "a", "b" }, "a, ,b".SplitTrimmedBy(','));
 	}
 
 	[Fact]
@@ -244,6 +265,7 @@ public class LibraryTests : EngineTest
 		Texture2D half = texture.Scale(0.5f);
 		Assert.Equal((3, 3), (half.width, half.height));
 		Assert.Equal(0.25f, half.GetPixel(1, 1).g, 3);
+		Assert.Equal(1f, half.GetPixel(1, 1).a, 3);
 		// 6, 3 then 1 pixel wide: the odd level halves to one pixel.
 		texture.GenerateMipMaps(false);
 		Assert.Equal(0.5f, texture.GetPixels(2)[0].r, 3);

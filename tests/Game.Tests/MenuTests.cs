@@ -182,6 +182,9 @@ Texture = NoSuchFile
 [Looped]
 Texture = Stripes
 Before = Looped
+[Deformed]
+Texture = Stripes
+DeformVertexes = Rotate 0 0 1 1;;Skew Sin 0 1 0 1 2 3;
 ");
 		StartGame();
 		MenuImage scrolled = MenuImage.GetImage("Scrolled");
@@ -197,6 +200,9 @@ Before = Looped
 		scrolled.Stages[1].BuildTexMatrix(1, ref matrix);
 		MenuImage looped = MenuImage.GetImage("Looped");
 		Assert.Same(looped, looped.BeforeImage);
+		// An empty entry of the list is skipped; a wave stays in [0,1] for a negative phase.
+		Assert.NotNull(MenuImage.GetImage("Deformed").DeformChain.Next);
+		Assert.Equal(0.5f, MenuImage.EvaluateWave(MenuImage.WaveKind.jhv, -0.25f, 0f, 0f, 1f), 3);
 	}
 
 	[Fact]

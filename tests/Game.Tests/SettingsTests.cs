@@ -118,6 +118,12 @@ public class SettingsTests : GameTest
 		Assert.Equal("Player1", Evaluator.Compile("Player:1", null).ToText());
 		Assert.Equal("Player 4", Evaluator.Compile("\"Player \":{Test.A}", null).ToText());
 		Assert.Equal("", Evaluator.Compile("{}", null).ToText());
+		Assert.Equal(12.0, Evaluator.Evaluate("1:2", null));
+		Assert.Equal(6.0, Evaluator.EvaluateWithVariables("x*2", new System.Collections.Generic.Dictionary<string, double> { { "x", 3.0 } }));
+		Assert.Null(Evaluator.Variables);
+		// An entry has a value once it is parsed as a number; a text is not one.
+		GameUtils.Config.SetString("Test", "Word", "abc");
+		Assert.Equal((true, false), (new ConfigAccessor(CGameSys.GetOrCreateIniEntry("Test", "A", 0)).HasValue(), new ConfigAccessor(CGameSys.GetOrCreateIniEntry("Test", "Word", 0)).HasValue()));
 		CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 		try
 		{
@@ -144,5 +150,16 @@ public class SettingsTests : GameTest
 		Assert.Equal("one", MenuManager.GetLocalizedString("Both"));
 		Assert.Equal("two", MenuManager.GetLocalizedString("Both", true, true));
 		Assert.Equal("Hallo again", MenuManager.GetLocalizedString("Ref"));
+		// References are resolved in each variant: the second too, and each from its own text.
+		LangEntry entry = new LangEntry();
+		entry.AllocateTexts();
+		entry.Texts[0] = "plain";
+		entry.Texts[1] = "see [>Hello]";
+		entry.ResolveReferences();
+		Assert.Equal("see Hallo", entry.Texts[1]);
+		entry.Texts[0] = "a [>Hello]";
+		entry.Texts[1] = "b [>Hello]";
+		entry.ResolveReferences();
+		Assert.Equal(new[] { "a Hallo", "b Hallo" }, entry.Texts);
 	}
 }

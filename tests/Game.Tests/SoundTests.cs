@@ -36,7 +36,7 @@ public class SoundTests : GameTest
 	{
 		if (InFreshProgram())
 			return;
-		WriteUserFile("Specifics/Ini/Sound.ini", "[SoundFxAc]\r\nMenuMove = MenuMove\r\n[Test]\r\nBeep = MenuIn 0.5\r\nBoth = MenuIn, MenuOut\r\n[Other]\r\nRedir = Test\r\n");
+		WriteUserFile("Specifics/Ini/Sound.ini", "[SoundFxAc]\r\nMenuMove = MenuMove\r\n[Test]\r\nBeep = MenuIn 0.5\r\nBoth = MenuIn, MenuOut\r\nPair = MenuIn . 0.001, MenuOut . 0.001\r\n[Other]\r\nRedir = Test\r\n");
 		StartGame();
 		SoundManager.StopUnattached();
 		SoundManager.PlaySound("Other", "Beep");
@@ -44,6 +44,15 @@ public class SoundTests : GameTest
 		SoundManager.StopUnattached();
 		SoundManager.PlaySound("Test", "Both");
 		Assert.Contains(SoundManager.Channels, channel => channel.Source.isPlaying && (channel.Source.clip.name == "MenuIn" || channel.Source.clip.name == "MenuOut"));
+		// Two entries of weight 1: each has its turn.
+		bool second = false;
+		for (int i = 0; i < 40 && !second; i++)
+		{
+			SoundManager.StopUnattached();
+			SoundManager.PlaySound("Test", "Pair");
+			second = SoundManager.Channels.Any(channel => channel.Source.isPlaying && channel.Source.clip.name == "MenuOut");
+		}
+		Assert.True(second);
 	}
 
 	[Fact]
