@@ -311,7 +311,7 @@ public partial class MenuManager {
             break;
         }
         case MenuItem.ActionKind.ActivateNext:
-            result &= ProcessItemActions((MenuItem) ((Evaluator.ObjectNode) p.GetNode(0).Payload).Payload, ItemSlot.Any, step, 0, item, 0);
+            result &= ProcessItemActions((MenuItem) ((Evaluator.ObjectNode) p.GetNode(0).Payload).Payload, ItemSlot.None, step, 0, item, 0);
             sound = 0;
             break;
         case MenuItem.ActionKind.SelectFromPrevious:

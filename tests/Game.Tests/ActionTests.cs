@@ -20,7 +20,7 @@ public class ActionTests : GameTest
 
 	static bool Run(string item, int step = 1)
 	{
-		return MenuManager.ProcessItemActions(MenuManager.FindMenu("Actions").FindItemByName(item), ItemSlot.Any, step, 0, null, 0);
+		return MenuManager.ProcessItemActions(MenuManager.FindMenu("Actions").FindItemByName(item), ItemSlot.None, step, 0, null, 0);
 	}
 
 	static string Ini(string section, string key)
@@ -94,10 +94,10 @@ public class ActionTests : GameTest
 		MenuItem guarded = MenuManager.FindMenu("Actions").FindItemByName("Guarded");
 		Run("Guarded");
 		Assert.Equal(new[] { "1", "0" }, new[] { Ini("Test", "On"), Ini("Test", "Off") });
-		MenuManager.ProcessItemActions(guarded, ItemSlot.Any, 1, MenuItem.ItemFlag.OnEnter, null, 0);
+		MenuManager.ProcessItemActions(guarded, ItemSlot.None, 1, MenuItem.ItemFlag.OnEnter, null, 0);
 		Assert.Equal("0", Ini("Test", "Entered"));
 		GameUtils.Config.SetDouble("Sound", "SoundOn", 0);
-		MenuManager.ProcessItemActions(guarded, ItemSlot.Any, 1, MenuItem.ItemFlag.OnEnter, null, 0);
+		MenuManager.ProcessItemActions(guarded, ItemSlot.None, 1, MenuItem.ItemFlag.OnEnter, null, 0);
 		Assert.Equal("1", Ini("Test", "Entered"));
 	}
 

@@ -40,7 +40,7 @@ public class NetworkTests : GameTest
 	/// <summary>Runs an item of the test menu.</summary>
 	public void Run(string item)
 	{
-		MenuManager.ProcessItemActions(MenuManager.FindMenu("Net").FindItemByName(item), ItemSlot.Any, 1, 0, null, 0);
+		MenuManager.ProcessItemActions(MenuManager.FindMenu("Net").FindItemByName(item), ItemSlot.None, 1, 0, null, 0);
 	}
 
 	/// <summary>Presses the keys named (KeyCode names, a space between), or types the text after "type ".</summary>
