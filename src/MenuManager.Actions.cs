@@ -384,7 +384,6 @@ public partial class MenuManager {
         case MenuItem.ActionKind.ConnectionTest:
         case MenuItem.ActionKind.GiveReputation:
         case MenuItem.ActionKind.SetNetworkLag:
-        case MenuItem.ActionKind.AddChatMessage:
             // These need the network, which starts with the first of them.
             if (!NetworkSession.Ensure()) {
                 sound = -1;
@@ -392,6 +391,16 @@ public partial class MenuManager {
             }
             RunNetworkAction(action);
             break;
+        case MenuItem.ActionKind.AddChatMessage: {
+            // The line is read before the network starts, as its start clears the entry.
+            string line = GameUtils.Config.GetString2("NW_Intern", "Chat00", string.Empty);
+            if (!NetworkSession.Ensure()) {
+                sound = -1;
+                break;
+            }
+            NetworkSession.SendChatMessage(line, 0, true, true, false);
+            break;
+        }
         case MenuItem.ActionKind.CloseSession:
             NetworkSession.CloseSession();
             break;
@@ -502,7 +511,7 @@ public partial class MenuManager {
     /// host's slot; GetNbHostedGame asks the address (or ":port" for the local network) and counts the hosts
     /// that answer into the target, their names into the numbered entries of the second value; GetPings, the
     /// server list, its pings, the connection test and reputation go to NetworkSession; SetNetworkLag starts the
-    /// match with that latency; AddChatMessage sends [NW_Intern] Chat00.
+    /// match with that latency.
     /// </summary>
     private static void RunNetworkAction(MenuItem.MenuAction action) {
         ConfigAccessor p = action.Parameters;
@@ -539,9 +548,6 @@ public partial class MenuManager {
             break;
         case MenuItem.ActionKind.SetNetworkLag:
             NetworkSession.SendLatencyProbe(p.GetInt(0));
-            break;
-        case MenuItem.ActionKind.AddChatMessage:
-            NetworkSession.SendChatMessage(GameUtils.Config.GetString2("NW_Intern", "Chat00", string.Empty), 0, true, true, false);
             break;
         }
     }
