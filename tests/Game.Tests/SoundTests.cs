@@ -103,10 +103,13 @@ public class SoundTests : GameTest
 		SoundManager.Save(file);
 		ModFile.Close(ref file);
 		Channel("Loose/TestClick").clip = null;
+		SoundManager.MusicKind = SoundManager.SoundKind.Ambience;
 		file = ModFile.OpenFile("Sound.sav");
 		SoundManager.Load(file);
 		ModFile.Close(ref file);
 		Assert.NotNull(Channel("Loose/TestClick"));
+		// The menu music comes back as music.
+		Assert.Equal(SoundManager.SoundKind.Music, SoundManager.MusicKind);
 	}
 
 	[Fact]
