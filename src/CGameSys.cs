@@ -1996,6 +1996,9 @@ public class CGameSys : MonoBehaviour
                 m_DemoMode = DemoMode.gjt;
                 m_Menu = MenuScreen.None;
                 MenuManager.ProcessMenus();
+                // Inside a menu action (Restart) ProcessMenus returns at once; the main menu opens here as it would there.
+                if (MenuManager.CurrentMenu == null)
+                    MenuManager.SetActiveMenu(MenuManager.FindMenu(MenuManager.MainMenuName), (MenuManager.OpenFlags)6);
                 m_Active = true;
                 bool startOnDefaultProfile = GameUtils.Config.GetBool("Game", "ProfileStartUp", false);
 

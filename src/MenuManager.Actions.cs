@@ -443,7 +443,9 @@ public partial class MenuManager {
             SetItemColors(item, action);
             break;
         case MenuItem.ActionKind.SetImage:
-            item.Display.Skin = (MenuImage) ((Evaluator.ObjectNode) p.GetNode(0).Payload).Payload;
+            // The skin holds its own reference; the action's own is released when the item is cleared.
+            item.Display.Skin?.Release();
+            item.Display.Skin = (MenuImage) ((RefCounted) ((Evaluator.ObjectNode) p.GetNode(0).Payload).Payload).AddRef();
             break;
         case MenuItem.ActionKind.BuzzSound:
             sound = -1;

@@ -148,14 +148,16 @@ public class GameSystemTests : GameTest
 	{
 		if (InFreshProgram())
 			return;
-		WriteMenu("Again", "Include Fonts.def\nItem Restart\n{\n\tText Yes\n\tPos 640 300\n\tOnAction\n\t{\n\t\tRestart\n\t}\n}\n");
+		WriteMenu("Again", "Include Fonts.def\nItem Restart\n{\n\tText Yes\n\tPos 640 300\n\tOnAction\n\t{\n\t\tSetImage RectangleBlend\n\t\tRestart\n\t}\n}\n");
 		string start = CaptureLog(() => StartAtMainMenu());
 		MenuManager.OpenMenu("Again");
 		EngineHost.Frames(30);
 		string log = CaptureLog(() => Press(KeyCode.Return));
 		string counts = System.Text.RegularExpressions.Regex.Match(start, "Menus loaded.*; (\\d+ Items; \\d+ Actions)").Groups[1].Value;
-		Assert.Contains(counts, log);
+		Assert.Contains(counts, log); Assert.DoesNotContain("Failed Assert", log);
 		Assert.Contains("Trial version", Screen());
+		Press(KeyCode.Return);
+		Assert.Contains("Main menu", Screen());
 	}
 
 	[Fact]
