@@ -682,9 +682,10 @@ public partial class MenuManager {
         n.CMenu newMenu = replacement.SubMenu;
         DebugAssert.Assert(newMenu != null, string.Empty);
         item = oldMenu.ItemSlots[0];
-        // Carries the relative position into the replacement submenu, rounded. Example: index 2 of 4
-        // items mapped to 8 items gives 2*8/4 = 4.
-        newMenu.FocusedItemIndex = UnityEngine.Mathf.RoundToInt((float) oldMenu.FocusedItemIndex * newMenu.ItemCount / oldMenu.ItemCount);
+        // Carries the relative position into the replacement submenu. Example: index 2 of 4 items
+        // mapped to 8 items gives 2*8/4 = 4. The division is integer, so the result is already
+        // truncated before rounding.
+        newMenu.FocusedItemIndex = UnityEngine.Mathf.RoundToInt((float) (oldMenu.FocusedItemIndex * newMenu.ItemCount / oldMenu.ItemCount));
         newMenu.SlotOwners[0] = oldMenu.SlotOwners[0];
         if (NavigationMenu == oldMenu) {
             NavigationMenu = newMenu;
