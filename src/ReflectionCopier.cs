@@ -178,17 +178,19 @@ public static class ReflectionCopier
                 copyDirectly = false;
                 Type elementType = fieldType.GetElementType();
 
-                // Jagged arrays are handled one level deep; deeper nesting is skipped.
+                // Jagged arrays are handled one level deep; deeper nesting is assigned.
                 if (elementType.IsArray)
                 {
                     Type innerType = elementType.GetElementType();
 
                     if (innerType.IsArray)
                     {
+                        builder += String.Format("\t\tDst.{0} = Src.{0};\n", field.Name);
                         continue;
                     }
 
-                    if (elementType.Name != "String")
+                    // Rows whose elements are copied one by one below are not also copied whole.
+                    if (elementType.Name != "String" && !IsCopyableType(innerType, false))
                     {
                         builder += String.Format("\t\tfor (int j = 0; j < Dst.{0}.Length; ++j)\n\t\t{{\n\t\t\tArray.Copy(Src.{0}[j], Dst.{0}[j], Dst.{0}[j].Length);\n\t\t}}\n", field.Name, GetTypeName(innerType));
                     }
@@ -213,7 +215,8 @@ public static class ReflectionCopier
                     fieldType = innerType;
                 } else {
 
-                    if (typeName != "String")
+                    // Elements copied one by one below are not also copied whole.
+                    if (typeName != "String" && !IsCopyableType(elementType, false))
                     {
                         builder += String.Format("\t\tArray.Copy(Src.{0}, Dst.{0}, Dst.{0}.Length);\n", field.Name);
                     }

@@ -218,6 +218,8 @@ public class LibraryTests : EngineTest
 		public SPoint[] Points = new SPoint[1];
 		public float[] Weights = new float[1];
 		public CSnapshot Inner;
+		public int[][][] Cube;
+		public CSnapshot[] Children = new CSnapshot[0];
 	}
 
 	[Fact]
@@ -230,6 +232,9 @@ public class LibraryTests : EngineTest
 		Assert.DoesNotContain("Dst.Inner = Src.Inner;", code);
 		Assert.DoesNotContain("Dst.Weights = Src.Weights;", code);
 		Assert.Contains("Dst.Count = Src.Count;", code);
+		Assert.Contains("Dst.Cube = Src.Cube;", code);
+		// Copied one by one, the elements are not first shared by Array.Copy.
+		Assert.DoesNotContain("Array.Copy(Src.Children", code);
 		CSnapshot snapshot = new CSnapshot { Inner = new CSnapshot() };
 		System.Collections.Generic.List<object> values = ReflectionCopier.CollectFields(snapshot);
 		Assert.Equal("", CaptureLog(() => ReflectionCopier.CollectFields(snapshot, values)));
