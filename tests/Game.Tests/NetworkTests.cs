@@ -24,6 +24,7 @@ public class NetworkTests : GameTest
 		+ "Item Announce\n{\n\tOnAction\n\t{\n\t\tHostSession /Test/Hosted Match 0 1 200 /Network/Port\n\t}\n}\n"
 		+ "Item Reputation\n{\n\tOnAction\n\t{\n\t\tGiveReputation /Test/Reported 2\n\t}\n}\n"
 		+ "Item Chat\n{\n\tOnAction\n\t{\n\t\tSetMaxChatLine 3\n\t\tAddChatMessage\n\t}\n}\n"
+		+ "Item Servers\n{\n\tOnAction\n\t{\n\t\tMenu ServerList\n\t}\n}\n"
 		+ "Item Info\n{\n\tOnAction\n\t{\n\t\tSetCfg /Server/SvName 0\n\t\tGetServerInfo 0 Server 0\n\t}\n}\n";
 
 	/// <summary>In the other program: starts at the main menu with these [Network] settings and the test menu.</summary>
@@ -54,6 +55,11 @@ public class NetworkTests : GameTest
 		}
 		foreach (string key in keys.Split(' '))
 			Press((KeyCode)System.Enum.Parse(typeof(KeyCode), key));
+	}
+
+	public string FocusedText()
+	{
+		return Focused();
 	}
 
 	public bool Shows(string text)
@@ -226,14 +232,14 @@ public class NetworkTests : GameTest
 	public void TheServerListIsReadFromTheListServerThenPingedThroughTheRelay()
 	{
 		// One server line (numbers in hex, as the list server writes them), one empty slot, the list statistics.
-		using (Serve(27430, url => "127.0.0.1 6B23 Match 0 1F4 3E8 3 Tag 0 0 0 0 1\n0 0 Empty 0 0 0 0 - - 0 0 0 2\n* 1 2 3 4 5 6 7 8 9 10 11 12 13 14 15 16\nMG-on"))
+		using (Serve(27430, url => "127.0.0.1 6B23 Match 0 1F4 3E8 3 Tag 0 0 0 0 1\n127.0.0.1 6B3F Ghost 0 1F4 3E8 3 Tag 0 0 0 0 3\n0 0 Empty 0 0 0 0 - - 0 0 0 2\n* 1 2 3 4 5 6 7 8 9 10 11 12 13 14 15 16\nMG-on"))
 		{
 			object host = OtherProgram(), guest = OtherProgram();
 			Call(host, nameof(Boot), Path.Combine(UserFolder, "Host"), 27427, "");
 			Call(guest, nameof(Boot), Path.Combine(UserFolder, "Guest"), 27428, "127.0.0.1:27430/list");
 			Call(guest, nameof(Run), "List");
-			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Servers") == "2");
-			Assert.Equal(new[] { "1", "4" }, new[] { Call(guest, nameof(Ini), "NW_Intern", "NbServerAll"), Call(guest, nameof(Ini), "NW_Intern", "TotalRequest") });
+			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Servers") == "3");
+			Assert.Equal(new[] { "2", "4" }, new[] { Call(guest, nameof(Ini), "NW_Intern", "NbServerAll"), Call(guest, nameof(Ini), "NW_Intern", "TotalRequest") });
 			// The host is not up yet: the pings and their retries go unanswered.
 			Call(guest, nameof(Run), "Ping");
 			for (int i = 0; i < 240; i++)
@@ -245,6 +251,11 @@ public class NetworkTests : GameTest
 			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Test", "Visible") == "1");
 			Call(guest, nameof(Run), "Info");
 			Assert.Equal("Match", Call(guest, nameof(Ini), "Server", "SvName"));
+			// In the Server list, the listed game that doesn't answer can't be chosen: its row would join another.
+			Call(guest, nameof(Run), "Servers");
+			Until(host, guest, () => (string)Call(guest, nameof(Ini), "Server0", "SvPing") != "-1" && (string)Call(guest, nameof(Ini), "Server1", "SvName") == "Ghost");
+			Call(guest, nameof(Keys), "DownArrow");
+			Assert.Equal("Back", Call(guest, nameof(FocusedText)));
 			Call(host, nameof(Run), "Close");
 		}
 	}
