@@ -1406,6 +1406,7 @@ public partial class NetworkSession : NetworkServer {
 		OnSessionClosed();
 		NetworkServer.CloseSession();
 		NetworkBase.ConnectedCount = 0;
+		GameUtils.Config.SetBool("NW_Intern", "Joined", false);
 		kio = EStatus.kip;
 		if (isHosting) {
 			RefreshHostStatus(true, null, null);
@@ -1688,6 +1689,9 @@ public partial class NetworkSession : NetworkServer {
 				peer.Address = address;
 				peer.Connection = connection;
 				NetworkBase.ConnectedCount++;
+				// A host is in session with its guest from here (its ping is measured); both sides show it as joined.
+				if (isHosting && kio == EStatus.kiq) kio = EStatus.idt;
+				GameUtils.Config.SetBool("NW_Intern", "Joined", true);
 				return;
 			}
 		}
@@ -1705,6 +1709,7 @@ public partial class NetworkSession : NetworkServer {
 				if (NetworkBase.ConnectedCount < 0) Debug.LogErrorFormat("Bugged: m_NbPeer < 0 !!\n");
 				// The last peer gone ends the match: a host waits again, a guest has lost the host.
 				if (NetworkBase.ConnectedCount == 0) OnConnectionLost();
+				GameUtils.Config.SetBool("NW_Intern", "Joined", NetworkBase.ConnectedCount > 0);
 				return;
 			}
 		}

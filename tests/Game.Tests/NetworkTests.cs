@@ -271,6 +271,9 @@ public class NetworkTests : GameTest
 		Until(host, guest, () => (int)Call(host, nameof(Connected)) == 1 && (string)Call(guest, nameof(Ini), "Test", "Joined") == "1");
 		Call(guest, nameof(Run), "Pings");
 		Until(host, guest, () => { Call(guest, nameof(Run), "Pings"); return (string)Call(guest, nameof(Ini), "Test", "Latency") != "0"; });
+		// The host measures its own, and both sides show the session as joined.
+		Until(host, guest, () => { Call(host, nameof(Run), "Pings"); return (string)Call(host, nameof(Ini), "Test", "Latency") != "0"; });
+		Assert.Equal("1", Call(host, nameof(Ini), "NW_Intern", "Joined"));
 		Call(host, nameof(Run), "Start");
 		Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.bww);
 		Call(guest, nameof(TypeInHud), "Hel");
