@@ -1826,9 +1826,6 @@ public class CGameSys : MonoBehaviour
         m_1stTimeRun = true;
         GameUtils.Config.SetBool("3dEngine", "1stTime", false);
         GameUtils.Config.SetBool("Intern", "1stLaunch", true);
-        // The trial's days count from the first launch on this machine, which no new profile starts again.
-        if (UnityEngine.PlayerPrefs.GetInt("FirstLaunchDay", -1) < 0)
-            UnityEngine.PlayerPrefs.SetInt("FirstLaunchDay", (int)DateTime.Today.ToOADate());
     }
 
     public virtual void OnStart()
@@ -2057,6 +2054,10 @@ public class CGameSys : MonoBehaviour
                 if (m_Trial && m_MaxDayTrial != -1)
                 {
                     int today = (int)DateTime.Today.ToOADate();
+                    // The trial's days count from the first start that finds no mark on this machine, which no
+                    // new profile starts again.
+                    if (UnityEngine.PlayerPrefs.GetInt("FirstLaunchDay", -1) < 0)
+                        UnityEngine.PlayerPrefs.SetInt("FirstLaunchDay", today);
                     m_DayLeft = m_MaxDayTrial - (today - UnityEngine.PlayerPrefs.GetInt("FirstLaunchDay", today));
                     // A non-negative m_DayLeft shows the days-left nag; a negative one shows the
                     // trial-over menu. A MaxDayTrial of -1 disables both.

@@ -188,4 +188,14 @@ public class GameSystemTests : GameTest
 		StartGame(30);
 		Assert.Contains("The trial is over", Screen());
 	}
+
+	[Fact]
+	public void AStartPastTheFirstRunThatFindsNoTrialMarkCountsFromToday()
+	{
+		if (InFreshProgram())
+			return;
+		WriteUserFile("MyGame.ini", "[3dEngine]\r\n1stTime = 0\r\n");
+		StartGame(30);
+		Assert.Equal((int)System.DateTime.Today.ToOADate(), PlayerPrefs.GetInt("FirstLaunchDay", -1));
+	}
 }
