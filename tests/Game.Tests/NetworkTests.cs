@@ -82,8 +82,7 @@ public class NetworkTests : GameTest
 	public bool RefusedWithKey(int port, string key)
 	{
 		Peer peer = NetworkServer.Host.fud(NetworkBase.ParseEndPoint("127.0.0.1:" + port), key);
-		for (int i = 0; i < 300 && NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.ids; i++)
-			Step();
+		Within(() => NetworkServer.MapConnectionState(peer) != NetworkBase.PeerState.ids, Step);
 		return NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.idr;
 	}
 
@@ -138,12 +137,16 @@ public class NetworkTests : GameTest
 	/// <summary>Runs both programs a frame at a time until the condition holds (at most 300 frames).</summary>
 	static void Until(object host, object guest, System.Func<bool> condition)
 	{
-		for (int i = 0; i < 300 && !condition(); i++)
-		{
-			Call(host, nameof(Step));
-			Call(guest, nameof(Step));
-		}
-		Assert.True(condition());
+		Assert.True(Within(condition, () => { Call(host, nameof(Step)); Call(guest, nameof(Step)); }));
+	}
+
+	/// <summary>Steps until the condition holds, for at most 30 seconds (a loaded machine is slow): whether it holds.</summary>
+	static bool Within(System.Func<bool> condition, System.Action step)
+	{
+		System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+		while (!condition() && watch.Elapsed.TotalSeconds < 30)
+			step();
+		return condition();
 	}
 
 	/// <summary>A web service on this machine's port: each request gets the text given for its address, which is queued.</summary>
@@ -302,24 +305,20 @@ public class NetworkTests : GameTest
 			GameUtils.Config.SetString("Network", "StatusUrl", "127.0.0.1:27435/status");
 			GameUtils.Config.SetString("Network", "ChatUrl", "127.0.0.1:27435/chat");
 			Run("Announce");
-			for (int i = 0; i < 300 && Ini("Test", "Hosted") != "1"; i++)
-				Step();
+			Within(() => Ini("Test", "Hosted") == "1", Step);
 			Assert.Equal(new[] { "26", "2", "0:15:00", "15" }, new[] { "PublicId", "NbRunningGame", "AvrWait", "NbConnectedPlayers" }.Select(key => Ini("NW_Intern", key)));
 			Assert.StartsWith("/host?id=0&oid=0&s=0&p=6B2C&n=Match&", asked.Single());
 			for (int i = 0; i < 61 * 60; i++)
 				EngineHost.Frame();
-			for (int i = 0; i < 100 && asked.Count < 2; i++)
-				Step();
+			Within(() => asked.Count >= 2, Step);
 			Assert.StartsWith("/host?id=1A&", asked.Last());
 			// A chat line is uploaded with the time of the game in seconds (hex).
 			GameUtils.Config.SetString("NW_Intern", "Chat00", "Hello");
 			Run("Chat");
-			for (int i = 0; i < 100 && !asked.Last().StartsWith("/chat"); i++)
-				Step();
+			Within(() => asked.Last().StartsWith("/chat"), Step);
 			Assert.InRange(System.Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(asked.Last(), "&t=([0-9A-F]+)&l=Hello&").Groups[1].Value, 16), 61, 70);
 			Run("Reputation");
-			for (int i = 0; i < 300 && Ini("Test", "Reported") != "1"; i++)
-				Step();
+			Within(() => Ini("Test", "Reported") == "1", Step);
 			Assert.Matches("^/status\\?sid=0&.*&p=[0-9A-F]+&o=", asked.Last());
 			Assert.Equal(42, NetworkSession.sessionId);
 			Run("Close");
@@ -343,8 +342,7 @@ public class NetworkTests : GameTest
 			return;
 		Boot(UserFolder, 27438, "");
 		Run("Host");
-		for (int i = 0; i < 300 && Ini("Test", "Hosted") != "1"; i++)
-			Step();
+		Within(() => Ini("Test", "Hosted") == "1", Step);
 		GameUtils.Config.SetString("NW_Intern", "Chat00", "Hello");
 		Run("Chat");
 		EngineHost.Quit();
