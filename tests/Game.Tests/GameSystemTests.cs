@@ -154,7 +154,9 @@ public class GameSystemTests : GameTest
 		EngineHost.Frames(30);
 		string log = CaptureLog(() => Press(KeyCode.Return));
 		string counts = System.Text.RegularExpressions.Regex.Match(start, "Menus loaded.*; (\\d+ Items; \\d+ Actions)").Groups[1].Value;
-		Assert.Contains(counts, log); Assert.DoesNotContain("Failed Assert", log);
+		Assert.Contains(counts, log);
+		// The image set before the restart is released no more often than it was taken.
+		Assert.DoesNotContain("Failed Assert", log);
 		Assert.Contains("Trial version", Screen());
 		Press(KeyCode.Return);
 		Assert.Contains("Main menu", Screen());
