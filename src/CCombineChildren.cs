@@ -162,6 +162,7 @@ public class CCombineChildren : MonoBehaviour {
 		// This running total decides between one multi-material mesh and one mesh per material
 		// further down.
 		int totalVertexCountAfterCombine = 0;
+		List<GameObject> toDestroy = new List<GameObject>();
 		for(int i = 0; i < meshChildes.Length; i++) {
 			MeshFilter meshFilter = meshChildes[i];
 			MeshCombiner.MeshSource ci = new MeshCombiner.MeshSource();
@@ -220,15 +221,22 @@ public class CCombineChildren : MonoBehaviour {
 				// help next rendering frame; but instantitation may be a problem
 				if(destroyAfterOptimized) {
 					// Deferred Destroy is only used at play time during an automatic combine;
-					// editor and manual runs destroy at once.
+					// editor and manual runs destroy at once once the loop is done, as a source
+					// may hold others still to be read.
 					if(Application.isPlaying && combineOnStart) {
 						Destroy(ren.gameObject);
 					}else{
-						DestroyImmediate(ren.gameObject);
+						toDestroy.Add(ren.gameObject);
 					}
 				}else if(m_DesactivateCombinedGameObject) {
 					ren.gameObject.SetActive(false);
 				}
+			}
+		}
+
+		foreach(GameObject go in toDestroy) {
+			if(go != null) {
+				DestroyImmediate(go);
 			}
 		}
 

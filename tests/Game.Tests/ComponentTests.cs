@@ -283,6 +283,14 @@ public class ComponentTests : EngineTest
 		shelfCombiner.enabled = true;	// its Start switched it off, as it does not combine on start
 		EngineHost.InvokeContextMenu(roomCombiner, "Combine Now on Children");
 		Assert.Equal(3, shelf.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+
+		// Combined now with the sources destroyed: a piece inside another piece is merged before either goes.
+		CCombineChildren lamp = new GameObject("Lamp").AddComponent<CCombineChildren>();
+		lamp.destroyAfterOptimized = true;
+		Piece(Piece(lamp.transform, wood, 0f).transform, wood, 1f);
+		EngineHost.InvokeContextMenu(lamp, "Combine Now");
+		Assert.Equal(6, lamp.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+		Assert.Equal(0, lamp.transform.childCount);
 	}
 
 	static Transform Bone(string name, Transform parent, float y)
