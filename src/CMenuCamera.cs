@@ -92,7 +92,6 @@ public class CMenuCamera : MonoBehaviour
 		if (m_SkyboxMaterial != null)
 		{
 			RenderSettings.skybox = savedSkybox;
-			DynamicGI.UpdateEnvironment();
 		}
 
 		if (m_AmbientIntensity >= 0.0f)
@@ -108,6 +107,11 @@ public class CMenuCamera : MonoBehaviour
 		RenderSettings.ambientMode = savedAmbientMode;
 		RenderSettings.defaultReflectionMode = savedReflectionMode;
 		RenderSettings.customReflection = savedCustomReflection;
+
+		if (m_SkyboxMaterial != null)
+		{
+			DynamicGI.UpdateEnvironment();
+		}
 	}
 
 	// ###########################################################################
