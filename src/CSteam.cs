@@ -190,6 +190,8 @@ public class CSteam : MonoBehaviour
     {
         if (result.m_eResult != EResult.k_EResultOK)
         {
+            SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
+            m_WorkshopItemInit = true;
             return;
         }
 
