@@ -2498,7 +2498,7 @@ public static void CopyMembers( object source , object target , string excluded 
                 continue;
             }
 
-            if( targetProperty.CanWrite && sourceProperty.CanRead )
+            if( targetProperty.CanWrite && sourceProperty.CanRead && targetProperty.GetIndexParameters().Length == 0 && sourceProperty.GetIndexParameters().Length == 0 )
             {
                 object targetValue = targetProperty.GetValue( target , null );
                 object sourceValue = sourceProperty.GetValue( source , null );
@@ -2554,7 +2554,12 @@ static void CopyPropertyValue( object source , object target , BindingFlags flag
         }
         else
         {
-            CopyMembers( targetProperty , target , string.Empty , flags );
+            if( targetValue != null )
+            {
+                CopyMembers( sourceValue , targetValue , string.Empty , flags );
+
+                targetProperty.SetValue( target , targetValue , null );
+            }
         }
     }
 }
@@ -2570,6 +2575,13 @@ static void CopyArrayProperty( object source , object target , BindingFlags flag
     for( int index = 0 ; index < items.Length ; index++ )
     {
         object item = items.GetValue( index );
+
+        if( targetProperty.PropertyType.GetElementType().IsPrimitive || targetProperty.PropertyType.GetElementType() == typeof( string ) )
+        {
+            copy.SetValue( item , index );
+            continue;
+        }
+
         object itemCopy = Activator.CreateInstance( targetProperty.PropertyType.GetElementType() );
 
         CopyMembers( item , itemCopy , string.Empty , flags );
