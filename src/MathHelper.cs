@@ -582,9 +582,9 @@ public static partial class MathHelper
         {
             return FixedMath.Zero;
         }
-        if ((value < 0) && ((exponent.RawValue & FixedMath.ToRaw(2)) != 0))
+        if ((value < 0) && ((exponent.RawValue & FixedMath.ToRaw(1)) != 0))
         {
-            return ExpFixed(exponent * NaturalLogFixed(-value));
+            return -ExpFixed(exponent * NaturalLogFixed(-value));
         }
 
         return ExpFixed(exponent * NaturalLogFixed(AbsFixed(value)));
@@ -789,33 +789,33 @@ public static partial class MathHelper
 
         FixedPoint x = FixedPoint.FromCenti(50);
 
-        FixedPoint nz = (value >> 2);
-        FixedPoint ny = (value >> 1);
+        FixedPoint nz = FixedMath.Quarter;
+        FixedPoint ny = FixedPoint.FromCenti(50);
 
         // Tries adding each bit from 1/4 down, keeping it while the square of the result stays at
-        // or below a quarter of the normalised value.
+        // or below the normalised value.
         for (int i = 1; i < 16; i++)
         {
             FixedPoint t;
 
-            t = nz + (ny >> i) + (value >> ((2 * i) + 2));
+            t = nz + (ny >> i) + (FixedMath.One >> ((2 * i) + 2));
 
-            if (t <= FixedMath.Quarter)
+            if (t <= value)
             {
                 x += (FixedMath.One >> (i + 1));
 
                 nz = t;
 
-                ny += (value >> (i + 1));
+                ny += (FixedMath.One >> (i + 1));
             }
         }
 
         if (n > 0)
         {
-            return (x >> (n - 1));
+            return (x << n);
         }
 
-        return (x << ((-n) + 1));
+        return (x >> (-n));
     }
 
     public static FixedPoint DeadZoneFixed(FixedPoint value, FixedPoint center, FixedPoint width)
