@@ -68,8 +68,8 @@ public class MeshCombiner
 				if (ni.Mesh){
 					if (ni.SubMeshIndex==0 || make_submeshes){
 						Matrix4x4 transf = ni.LocalMatrix;
-						// Normals and tangents need the inverse transpose so that non-uniform
-						// scale keeps them perpendicular to the surface.
+						// Normals need the inverse transpose so that non-uniform scale keeps them
+						// perpendicular to the surface; tangents lie in it and take the matrix itself.
 						transf = transf.inverse.transpose;
 						PutNormals( ni.Mesh.vertexCount, ni.Mesh.normals, m_normals, ref p, transf );
 					}
@@ -83,7 +83,6 @@ public class MeshCombiner
 				if (ni.Mesh){
 					if (ni.SubMeshIndex==0 || make_submeshes){
 						Matrix4x4 transf = ni.LocalMatrix;
-						transf = transf.inverse.transpose;
 						PutTangents( ni.Mesh.vertexCount, ni.Mesh.tangents, m_tangents, ref p, transf );
 					}
 				}

@@ -38,6 +38,12 @@ public class MeshTests : EngineTest
 		Assert.Equal(new Vector3(11f, 1f, 0f), combined.vertices[6]);
 		Assert.Equal(new[] { 0, 1, 2, 4, 6, 5, 4, 7, 6 }, combined.GetTriangles(0));
 		Assert.Equal(new[] { 0, 2, 3 }, combined.GetTriangles(1));
+		// A tangent lies in the surface, so a stretch along x turns it toward x.
+		Mesh slanted = Quad(1);
+		Vector4 diagonal = new Vector4(1f, 1f, 0f, 1f);
+		slanted.tangents = new[] { diagonal, diagonal, diagonal, diagonal };
+		Vector4 tangent = MeshCombiner.CombineToMesh(Sources(new MeshCombiner.MeshSource { Mesh = slanted, LocalMatrix = Matrix4x4.Scale(new Vector3(2f, 1f, 1f)), Materials = new[] { red } }), "Wide", new[] { red }).tangents[0];
+		Assert.Equal(2f * tangent.y, tangent.x, 4);
 	}
 
 	[Fact]
