@@ -344,6 +344,7 @@ public partial class NetworkSession : NetworkServer {
 						string source = (pass == 0) ? packet.Endpoint : StripPort(packet.Endpoint);
 						for (index = 0; index < servers.Length; index++) {
 							ServerEntry candidate = servers[index];
+							if (candidate.Address == null) continue;
 							string candidateAddress = (pass == 0) ? candidate.Address : StripPort(candidate.Address);
 							if (candidateAddress == source) {
 								serverIndex = index;
@@ -973,6 +974,7 @@ public partial class NetworkSession : NetworkServer {
 		string responseText = GameUtils.GetDownloadText(lastWebRequest);
 		if (WebRequestHelper.HasError(lastWebRequest) || responseText == null || !responseText.Contains("\nMG-on")) {
 			serverCount = -1;
+			serverListRoutine = null;
 			yield break;
 		}
 		visibleCount = 0;
