@@ -131,9 +131,9 @@ public class PlantHeels : MonoBehaviour {
 		public void CalibrateHeights(bool init = true, float lerpAmount = 1f) {
 			Transform heelBone = solver.bone3.transform;
 			
-			// lerpAmount scales the measurement: heel 0.08 above root with 0.5 stores 0.04.
-			heelOffset = (heelBone.position.y - root.position.y) * lerpAmount;
-			toeOffset = (toe.position.y - root.position.y) * lerpAmount;
+			// lerpAmount blends the measurement with the stored offset: heel 0.08 above root, stored 0.04, with 0.5 stores 0.06.
+			heelOffset = Mathf.Lerp(heelOffset, heelBone.position.y - root.position.y, lerpAmount);
+			toeOffset = Mathf.Lerp(toeOffset, toe.position.y - root.position.y, lerpAmount);
 
 			if (init) {
 				solver.Initiate (root);
