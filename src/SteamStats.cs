@@ -444,7 +444,7 @@ public static partial class SteamStats
         Debug.Log("Received stats and achievements from Steam\n");
         // Set before reading values, so StoreStats becomes allowed from here on.
         m_StatsReceived = true;
-        AchievementInfo[] achievements = m_Achievements;
+        AchievementInfo[] achievements = m_Achievements ?? new AchievementInfo[0];
         foreach (AchievementInfo achievement in achievements)
         {
             bool found = SteamUserStats.GetAchievement(achievement.ApiName, out achievement.Unlocked);
