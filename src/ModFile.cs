@@ -644,7 +644,14 @@ public partial class ModFile
 
 	~ModFile()
 	{
-		Close();
+		// The stream beneath may be finalized first, so a failed flush is let go.
+		try
+		{
+			Close();
+		}
+		catch
+		{
+		}
 	}
 
 	/// <summary>

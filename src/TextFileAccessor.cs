@@ -16,12 +16,18 @@ public class TextFileAccessor : ModFile
     }
 
     /// <summary>
-    /// The finalizer calls Close so that buffered text is flushed even if the owner never closed
-    /// the file.
+    /// The finalizer calls Close so that buffered text is flushed, where the underlying stream still
+    /// allows it, even if the owner never closed the file.
     /// </summary>
     ~TextFileAccessor()
     {
-        Close();
+        try
+        {
+            Close();
+        }
+        catch
+        {
+        }
     }
 
     public override void Close()
