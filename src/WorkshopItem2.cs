@@ -141,14 +141,6 @@ public class WorkshopItem2 : CombineSource {
 						}
 						pos++;
 						num++;
-						// The literal text after '?' must follow at once.
-						for (num2 = num; num2 < b.Length && b[num2] != '*' && b[num2] != '?'; num2++) {
-						}
-						if (string.CompareOrdinal(a, pos, b, num, num2 - num) != 0) {
-							return false;
-						}
-						pos += num2 - num;
-						num = num2;
 					} else {
 						num++;
 						if (num == b.Length) {
@@ -179,6 +171,8 @@ public class WorkshopItem2 : CombineSource {
 					if (string.CompareOrdinal(a, pos, b, num, num2 - num) == 0) {
 						pos += num2 - num;
 						num = num2;
+					} else {
+						return false;
 					}
 				}
 				if (num >= b.Length && pos >= a.Length) {
