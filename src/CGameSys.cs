@@ -1371,7 +1371,7 @@ public class CGameSys : MonoBehaviour
     {
         // Walks the tracked-entry list and rebinds each entry to the current config. This must run
         // after a config reload, or the entries keep pointing at the old file's entries.
-        CIniEntry c = m_pTrackEntryStack.ghe as CIniEntry;
+        CIniEntry c = m_pTrackEntryStack.First as CIniEntry;
 
         while ( c != null)
         {
@@ -2089,7 +2089,7 @@ public class CGameSys : MonoBehaviour
             //
             if (ModFile.ModList != null )
             {
-                WorkshopItem2 ModDir = ModFile.ModList.cjb() as WorkshopItem2;
+                WorkshopItem2 ModDir = ModFile.ModList.Last() as WorkshopItem2;
 
                 while (ModDir != null)
                 {
@@ -2337,7 +2337,7 @@ public class CGameSys : MonoBehaviour
 
         SteamStats.StoreStats();
 
-        WorkshopItem2 ModDir = ModFile.ModList != null ? ModFile.ModList.ghe as WorkshopItem2 : null;
+        WorkshopItem2 ModDir = ModFile.ModList != null ? ModFile.ModList.First as WorkshopItem2 : null;
         while (ModDir != null)
         {
             ModDir.SaveDescription();

@@ -37,7 +37,7 @@ public class CombineSource
 	/// <summary>
 	/// Links this node just before the other one in its chain.
 	/// </summary>
-	public void cis(CombineSource other)
+	public void InsertBefore(CombineSource other)
 	{
 		Previous = other.Previous;
 		Next = other;
@@ -49,7 +49,7 @@ public class CombineSource
 	/// <summary>
 	/// Links this node just after the other one in its chain.
 	/// </summary>
-	public void ciq(CombineSource other)
+	public void InsertAfter(CombineSource other)
 	{
 		Next = other.Next;
 		Previous = other;
@@ -67,6 +67,6 @@ public class CombineSource
 		CombineSource last = head;
 		while (last.Next != null)
 			last = last.Next;
-		ciq(last);
+		InsertAfter(last);
 	}
 }

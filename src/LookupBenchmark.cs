@@ -165,7 +165,7 @@ public class LookupBenchmark
                         for (int lookup = 0; lookup < 100000; ++lookup)
                         {
                             string key = keys[lookup % 80];
-                            for (KeyNode node = list.ghe as KeyNode; node != null; node = node.Next as KeyNode)
+                            for (KeyNode node = list.First as KeyNode; node != null; node = node.Next as KeyNode)
                             {
                                 if (node.Key == key)
                                 {

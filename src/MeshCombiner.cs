@@ -16,7 +16,7 @@ public class MeshCombiner
 			// or more indexes will not fit in a default mesh.
 			uint indexcount = 0;
 			int p = 0;
-			MeshSource ni = sources.ghe as MeshSource;
+			MeshSource ni = sources.First as MeshSource;
 			while (ni != null){
 				indexcount += (uint)ni.Mesh.GetIndexCount(ni.SubMeshIndex);
 				cis[p].mesh = ni.Mesh;
@@ -35,7 +35,7 @@ public class MeshCombiner
 			// vertices below.
 			bool make_submeshes = mesh==null;
 			int vertexcount = 0;
-			MeshSource ni = sources.ghe as MeshSource;
+			MeshSource ni = sources.First as MeshSource;
 			while (ni != null){
 				// Each mesh's vertices are counted once, through its SubMeshIndex 0 entry; further
 				// entries for other submeshes of the same mesh would otherwise duplicate vertices.
@@ -52,7 +52,7 @@ public class MeshCombiner
 			Color[] m_colors = new Color[vertexcount];
 
 			int p=0;
-			ni = sources.ghe as MeshSource;
+			ni = sources.First as MeshSource;
 			while (ni != null){
 				if (ni.Mesh){
 					if (ni.SubMeshIndex==0 || make_submeshes){
@@ -63,7 +63,7 @@ public class MeshCombiner
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
-			ni = sources.ghe as MeshSource;
+			ni = sources.First as MeshSource;
 			while (ni != null){
 				if (ni.Mesh){
 					if (ni.SubMeshIndex==0 || make_submeshes){
@@ -78,7 +78,7 @@ public class MeshCombiner
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
-			ni = sources.ghe as MeshSource;
+			ni = sources.First as MeshSource;
 			while (ni != null){
 				if (ni.Mesh){
 					if (ni.SubMeshIndex==0 || make_submeshes){
@@ -90,7 +90,7 @@ public class MeshCombiner
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
-			// Enumerating the list must visit sources in the same order as the ghe/Next walk, or
+			// Enumerating the list must visit sources in the same order as the First/Next walk, or
 			// the UVs would land on the wrong vertices.
 			foreach( MeshSource nie in sources) {
 				if (nie.Mesh){
@@ -100,7 +100,7 @@ public class MeshCombiner
 				}
 			}
 			p=0;
-			ni = sources.ghe as MeshSource;
+			ni = sources.First as MeshSource;
 			while (ni != null){
 				if (ni.Mesh){
 					if (ni.SubMeshIndex==0 || make_submeshes){
@@ -111,7 +111,7 @@ public class MeshCombiner
 			}
 			DebugAssert.Assert( p==vertexcount, "" );
 			p=0;
-			ni = sources.ghe as MeshSource;
+			ni = sources.First as MeshSource;
 			while (ni != null){
 				if (ni.Mesh){
 					if (ni.SubMeshIndex==0 || make_submeshes){
@@ -144,7 +144,7 @@ public class MeshCombiner
 					for (int pass=0;pass<2;pass++){
 						int tc=0;
 						int vc=0;
-						ni = sources.ghe as MeshSource;
+						ni = sources.First as MeshSource;
 						while (ni != null){
 							if (ni.Mesh && ni.SubMeshIndex==0){
 								if (ni.Materials==null){
@@ -189,7 +189,7 @@ public class MeshCombiner
 				}
 			}else{
 				int indexcount=0;
-				ni = sources.ghe as MeshSource;
+				ni = sources.First as MeshSource;
 				while (ni != null){
 					if (ni.Mesh){
 						indexcount += ni.Mesh.GetTriangles(ni.SubMeshIndex).Length;
@@ -199,7 +199,7 @@ public class MeshCombiner
 				int[] triangles = new int[indexcount];
 				int ti=0;
 				int vo=0;
-				ni = sources.ghe as MeshSource;
+				ni = sources.First as MeshSource;
 				while (ni != null){
 					if (ni.Mesh){
 						int[] tris = ni.Mesh.GetTriangles(ni.SubMeshIndex);

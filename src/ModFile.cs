@@ -241,7 +241,7 @@ public partial class ModFile
 		// Bundles are loaded only after the list order is final, walking the list front to back.
 		if (ModList != null)
 		{
-			WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
+			WorkshopItem2 mod = ModList.First as WorkshopItem2;
 			while (mod != null)
 			{
 				mod.LoadAllBundles();
@@ -277,7 +277,7 @@ public partial class ModFile
 		{
 			path = basePath + path;
 		}
-		WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
+		WorkshopItem2 mod = ModList.First as WorkshopItem2;
 		// Matching ignores case, so the same folder listed twice with different case is added
 		// once.
 		while (mod != null && string.Compare(mod.RootPath, path, ignoreCase: true) != 0)
@@ -335,7 +335,7 @@ public partial class ModFile
 		UnityEngine.Object[] original = Resources.LoadAll(path, typeof(Texture2D));
 		if (IsRelativePath(path) && ModList != null)
 		{
-			WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
+			WorkshopItem2 mod = ModList.First as WorkshopItem2;
 			while (mod != null)
 			{
 				string folder = mod.RootPath + path;
@@ -376,7 +376,7 @@ public partial class ModFile
 						// first mod in list order wins.
 						if (i >= original.Length)
 						{
-							CachedTexture cached = moddedTextures.ghe as CachedTexture;
+							CachedTexture cached = moddedTextures.First as CachedTexture;
 							while (cached != null && cached.ArrayUtil != textureName)
 							{
 								cached = (cached.Next as CachedTexture);
@@ -415,14 +415,14 @@ public partial class ModFile
 		if (moddedTextures.Count > 0)
 		{
 			int index = original.Length;
-			CachedTexture entry = moddedTextures.ghe as CachedTexture;
+			CachedTexture entry = moddedTextures.First as CachedTexture;
 			while (entry != null)
 			{
 				textures[index++] = entry.Texture;
 				entry = (entry.Next as CachedTexture);
 			}
 			// The cache is emptied after each call, so it removes duplicates only within one call.
-			moddedTextures.cjc();
+			moddedTextures.Clear();
 		}
 		return textures;
 	}
@@ -539,7 +539,7 @@ public partial class ModFile
 		}
 		if (ModList != null && IsRelativePath(path))
 		{
-			WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
+			WorkshopItem2 mod = ModList.First as WorkshopItem2;
 			while (mod != null)
 			{
 				texture2D = LoadTextureFile(mod.RootPath + path, mipChain, notReadable, linear);
@@ -748,7 +748,7 @@ public partial class ModFile
 		}
 		if (isRelative && ModList != null)
 		{
-			WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
+			WorkshopItem2 mod = ModList.First as WorkshopItem2;
 			while (mod != null)
 			{
 				string modPath = mod.RootPath + path;
@@ -791,7 +791,7 @@ public partial class ModFile
 			LastFileInfo = GetFileInfo(path);
 			if ((LastFileInfo == null || !LastFileInfo.Exists) && isRelative && searchMods && ModList != null)
 			{
-				WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
+				WorkshopItem2 mod = ModList.First as WorkshopItem2;
 				while (mod != null)
 				{
 					LastFileInfo = GetFileInfo(mod.RootPath + path);
@@ -990,7 +990,7 @@ public partial class ModFile
 		bool lookInMods = searchMods;
 		if (searchMods && ModList != null)
 		{
-			WorkshopItem2 mod = ModList.ghe as WorkshopItem2;
+			WorkshopItem2 mod = ModList.First as WorkshopItem2;
 			while (mod != null)
 			{
 				// lookInMods is passed as trimPrefix, so mod results are relative to the mod root
@@ -1063,7 +1063,7 @@ public partial class ModFile
 		}
 		if (searchMods && ModList != null)
 		{
-			for (WorkshopItem2 mod2 = ModList.ghe as WorkshopItem2; mod2 != null; mod2 = (mod2.Next as WorkshopItem2))
+			for (WorkshopItem2 mod2 = ModList.First as WorkshopItem2; mod2 != null; mod2 = (mod2.Next as WorkshopItem2))
 			{
 				if (mod2.AuxiliaryNames != null)
 				{
@@ -1088,7 +1088,7 @@ public partial class ModFile
 		}
 		if (searchMods && ModList != null)
 		{
-			for (WorkshopItem2 mod3 = ModList.ghe as WorkshopItem2; mod3 != null; mod3 = (mod3.Next as WorkshopItem2))
+			for (WorkshopItem2 mod3 = ModList.First as WorkshopItem2; mod3 != null; mod3 = (mod3.Next as WorkshopItem2))
 			{
 				if (mod3.AuxiliaryPaths != null)
 				{
@@ -1100,7 +1100,7 @@ public partial class ModFile
 		if (searchMods && ModList != null)
 		{
 			// The per-mod work arrays are cleared so the next call does not reuse stale results.
-			for (WorkshopItem2 mod4 = ModList.ghe as WorkshopItem2; mod4 != null; mod4 = (mod4.Next as WorkshopItem2))
+			for (WorkshopItem2 mod4 = ModList.First as WorkshopItem2; mod4 != null; mod4 = (mod4.Next as WorkshopItem2))
 			{
 				mod4.AuxiliaryPaths = (mod4.AuxiliaryNames = null);
 				mod4.EnabledFlags = null;

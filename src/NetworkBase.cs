@@ -50,7 +50,7 @@ public class NetworkBase {
 	public static bool NameExists( string n )
 	{
 		if (ReservedNames==null) return false;
-		NameEntry entry = ReservedNames.ghe as NameEntry;
+		NameEntry entry = ReservedNames.First as NameEntry;
 		while (entry != null) {
 			if (entry.Name == n ) return true;
 			entry = entry.Next as NameEntry;

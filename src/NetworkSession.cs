@@ -506,33 +506,33 @@ public partial class NetworkSession : NetworkServer {
 	public void FlushQueues(bool flush = true) {
 		NetworkServer.PollEvents();
 		lock (outgoingQueue) {
-			PooledPacket packet = outgoingQueue.cjb() as PooledPacket;
+			PooledPacket packet = outgoingQueue.Last() as PooledPacket;
 			while (packet != null) {
 				ProcessPacket(packet, -9);
 				packet = packet.Previous as PooledPacket;
 			}
-			PooledPacket pending = outgoingQueue.cjb() as PooledPacket;
+			PooledPacket pending = outgoingQueue.Last() as PooledPacket;
 			while (pending != null) {
 				ProcessPacket(pending, 8);
 				pending = pending.Previous as PooledPacket;
 			}
-			outgoingQueue.cjc();
+			outgoingQueue.Clear();
 		}
 		lock (receivedMessages) {
-			SessionMessage message = receivedMessages.cjb() as SessionMessage;
+			SessionMessage message = receivedMessages.Last() as SessionMessage;
 			while (message != null) {
 				ProcessMessage(message);
 				message = message.Previous as SessionMessage;
 			}
-			receivedMessages.cjc();
+			receivedMessages.Clear();
 		}
 		lock (incomingQueue) {
-			PooledPacket incoming = incomingQueue.cjb() as PooledPacket;
+			PooledPacket incoming = incomingQueue.Last() as PooledPacket;
 			while (incoming != null) {
 				HandleIncomingPacket(incoming);
 				incoming = incoming.Previous as PooledPacket;
 			}
-			incomingQueue.cjc();
+			incomingQueue.Clear();
 		}
 		if (chatDirty) {
 			chatDirty = false;

@@ -1,16 +1,16 @@
 using System.Collections;
 
 /// <summary>
-/// Intrusive doubly linked list of CombineSource nodes: ghe is the first node and cjb() the last; walks and
-/// enumeration go from ghe along Next, in the order the nodes were added.
+/// Intrusive doubly linked list of CombineSource nodes: First is the first node and Last() the last; walks and
+/// enumeration go from First along Next, in the order the nodes were added.
 /// </summary>
 public class NodeList : IEnumerable
 {
-	public CombineSource ghe { get; private set; }
+	public CombineSource First { get; private set; }
 	public int Count { get; private set; }
 	CombineSource m_Last;
 
-	public CombineSource cjb()
+	public CombineSource Last()
 	{
 		return m_Last;
 	}
@@ -24,7 +24,7 @@ public class NodeList : IEnumerable
 		if (m_Last != null)
 			m_Last.Next = node;
 		else
-			ghe = node;
+			First = node;
 		m_Last = node;
 		Count++;
 	}
@@ -34,8 +34,8 @@ public class NodeList : IEnumerable
 	/// </summary>
 	public void Add(NodeList list)
 	{
-		while (list.ghe != null)
-			Add(list.ghe);
+		while (list.First != null)
+			Add(list.First);
 	}
 
 	public void Remove(CombineSource node)
@@ -45,7 +45,7 @@ public class NodeList : IEnumerable
 		if (node.Previous != null)
 			node.Previous.Next = node.Next;
 		else
-			ghe = node.Next;
+			First = node.Next;
 		if (node.Next != null)
 			node.Next.Previous = node.Previous;
 		else
@@ -58,15 +58,15 @@ public class NodeList : IEnumerable
 	/// <summary>
 	/// Removes every node.
 	/// </summary>
-	public void cjc()
+	public void Clear()
 	{
-		while (ghe != null)
-			Remove(ghe);
+		while (First != null)
+			Remove(First);
 	}
 
 	public IEnumerator GetEnumerator()
 	{
-		for (CombineSource node = ghe; node != null; node = node.Next)
+		for (CombineSource node = First; node != null; node = node.Next)
 			yield return node;
 	}
 }

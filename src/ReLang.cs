@@ -147,7 +147,7 @@ public class Localization
 		}
 		if (Localization.ModdedEntries != null)
 		{
-			var entry = Localization.ModdedEntries.ghe as LangEntry;
+			var entry = Localization.ModdedEntries.First as LangEntry;
 			while (entry != null)
 			{
 				entry.ResolveReferences();
@@ -443,7 +443,7 @@ public class Localization
 			}
 			if (Localization.ModdedEntries != null)
 			{
-				var modded = Localization.ModdedEntries.ghe as LangEntry;
+				var modded = Localization.ModdedEntries.First as LangEntry;
 				while (modded != null)
 				{
 					if (object.ReferenceEquals(modded.Texts[0], modded.EnglishTexts[0]))
@@ -460,7 +460,7 @@ public class Localization
 			// or overriding codes.
 			lanName += "_Mod";
 			string modFile = baseDir + "/lang_" + lanName + ".Txt";
-			var mod = ModFile.ModList.cjb() as WorkshopItem2;
+			var mod = ModFile.ModList.Last() as WorkshopItem2;
 			while (mod != null)
 			{
 				string modPath = mod.RootPath + modFile;
@@ -486,7 +486,7 @@ public class Localization
 		}
 		if (Localization.ModdedEntries != null)
 		{
-			var entry = Localization.ModdedEntries.ghe as LangEntry;
+			var entry = Localization.ModdedEntries.First as LangEntry;
 			while (entry != null)
 			{
 				entry.Reset();

@@ -882,7 +882,7 @@ public static partial class SoundManager
 		}
 		// Mod folders are searched along the ghd chain before the built-in Resources, so mods can
 		// override a sound by path.
-		WorkshopItem2 mod = ModFile.ModList != null ? ModFile.ModList.ghe as WorkshopItem2 : null;
+		WorkshopItem2 mod = ModFile.ModList != null ? ModFile.ModList.First as WorkshopItem2 : null;
 		while (true)
 		{
 			string basePath = mod != null ? mod.RootPath : ModFile.GetPersistentPath();

@@ -408,7 +408,7 @@ namespace n
 				if (ModFile.ModList != null)
 				{
 					string modPath = ModFile.AddModSuffix( path );
-					for( WorkshopItem2 item = ModFile.ModList.cjb() as WorkshopItem2; item != null; item = item.Previous as WorkshopItem2 )
+					for( WorkshopItem2 item = ModFile.ModList.Last() as WorkshopItem2; item != null; item = item.Previous as WorkshopItem2 )
 					{
 						string text = item.RootPath + modPath;
 						if( ModFile.FileExists(text, false) )
@@ -701,7 +701,7 @@ namespace n
 			if (prepend || section.IsReplaced)
 			{
 				if (section.FirstEntry != null)
-			        entry.cis(section.FirstEntry);
+			        entry.InsertBefore(section.FirstEntry);
 			    section.FirstEntry = entry;
 			}
 			else
@@ -717,12 +717,12 @@ namespace n
 					IniFile.CEntry next = (IniFile.CEntry)(current.Next);
 					if (next == null)
 					{
-						entry.ciq(current);
+						entry.InsertAfter(current);
 						return;
 					}
 					current = next;
 				}
-				entry.cis(current);
+				entry.InsertBefore(current);
 				if (current == section.FirstEntry)
 				{
 					section.FirstEntry = entry;
@@ -845,7 +845,7 @@ namespace n
 		// ************************************************************************
 		public IniFile.CSection FirstSection()
 		{
-			return (this.SectionList.ghe as IniFile.CSection);
+			return (this.SectionList.First as IniFile.CSection);
 		}
 
 		// ************************************************************************
@@ -853,7 +853,7 @@ namespace n
 		// ************************************************************************
 		public IniFile.CSection LastSection()
 		{
-			return (this.SectionList.cjb() as IniFile.CSection);
+			return (this.SectionList.Last() as IniFile.CSection);
 		}
 
 		// ************************************************************************
@@ -936,7 +936,7 @@ namespace n
 			bool separatorWritten = false;
 			while (true)
 			{
-				CSection section = this.SectionList.ghe as CSection;
+				CSection section = this.SectionList.First as CSection;
 				CSection next = null;
 				
 				// 普通节点
@@ -958,7 +958,7 @@ namespace n
 				}
 				if (next == null)
 				{	// 特殊节点（新的需要写入）
-					section = this.SectionList.ghe as CSection;
+					section = this.SectionList.First as CSection;
 					if (lastAppended == null && !skipping)
 					{
 						// Once no original sections remain, the rest of the original text is
