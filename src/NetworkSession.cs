@@ -817,8 +817,8 @@ public partial class NetworkSession : NetworkServer {
 
 	public static string AppendQueryParam(string url, QueryParam param, bool first) {
 		url += (first ? '?' : '&');
-		string value = (param.Mode == ParamMode.idl) ? GameUtils.EscapeUrl(param.String) : param.gki.ToString(queryFormats[(int)param.Mode]);
-		return url + string.Format("{0}={1}", param.hcq, value);
+		string value = (param.Mode == ParamMode.String) ? GameUtils.EscapeUrl(param.String) : param.Int.ToString(queryFormats[(int)param.Mode]);
+		return url + string.Format("{0}={1}", param.Name, value);
 	}
 
 
@@ -849,26 +849,26 @@ public partial class NetworkSession : NetworkServer {
 		if (overrideIp.Equals("-1")) overrideIp = string.Empty;
 		if (tagLine.Equals("-1")) tagLine = string.Empty;
 		QueryParam[] queryParams = new QueryParam[] {
-			new QueryParam { hcq = "id", gki = clientId, Mode = ParamMode.idj },
-			new QueryParam { hcq = "oid", gki = ownerId, Mode = ParamMode.idj },
-			new QueryParam { hcq = "s", gki = sessionState, Mode = ParamMode.idk },
-			new QueryParam { hcq = "p", gki = activePort, Mode = ParamMode.idj },
-			new QueryParam { hcq = "n", String = sessionName, Mode = ParamMode.idl },
-			new QueryParam { hcq = "g", gki = (int)localStats.Flags, Mode = ParamMode.idj },
-			new QueryParam { hcq = "mp", gki = maxPlayerPing, Mode = ParamMode.idj },
-			new QueryParam { hcq = "sid", gki = sessionId, Mode = ParamMode.idj },
-			new QueryParam { hcq = "kc", String = keyCode, Mode = ParamMode.idl },
-			new QueryParam { hcq = "emc", gki = (int)machineCode, Mode = ParamMode.idj },
-			new QueryParam { hcq = "elo", gki = localStats.Elo, Mode = ParamMode.idj },
-			new QueryParam { hcq = "nbg", gki = localStats.NbGame, Mode = ParamMode.idj },
-			new QueryParam { hcq = "gur", gki = localStats.Grade, Mode = ParamMode.idj },
-			new QueryParam { hcq = "ip", String = overrideIp, Mode = ParamMode.idl },
-			new QueryParam { hcq = "tl", String = tagLine, Mode = ParamMode.idl },
-			new QueryParam { hcq = "sc", String = statusNote, Mode = ParamMode.idl },
-			new QueryParam { hcq = "oe", gki = opponentEvents, Mode = ParamMode.idj },
-			new QueryParam { hcq = "oi", String = NetworkServer.GetPeerAddress(), Mode = ParamMode.idl },
-			new QueryParam { hcq = "od", gki = opponentDisconnects, Mode = ParamMode.idj },
-			new QueryParam { hcq = "nd", gki = nbDisconnects, Mode = ParamMode.idj }
+			new QueryParam { Name = "id", Int = clientId, Mode = ParamMode.Hex },
+			new QueryParam { Name = "oid", Int = ownerId, Mode = ParamMode.Hex },
+			new QueryParam { Name = "s", Int = sessionState, Mode = ParamMode.Decimal },
+			new QueryParam { Name = "p", Int = activePort, Mode = ParamMode.Hex },
+			new QueryParam { Name = "n", String = sessionName, Mode = ParamMode.String },
+			new QueryParam { Name = "g", Int = (int)localStats.Flags, Mode = ParamMode.Hex },
+			new QueryParam { Name = "mp", Int = maxPlayerPing, Mode = ParamMode.Hex },
+			new QueryParam { Name = "sid", Int = sessionId, Mode = ParamMode.Hex },
+			new QueryParam { Name = "kc", String = keyCode, Mode = ParamMode.String },
+			new QueryParam { Name = "emc", Int = (int)machineCode, Mode = ParamMode.Hex },
+			new QueryParam { Name = "elo", Int = localStats.Elo, Mode = ParamMode.Hex },
+			new QueryParam { Name = "nbg", Int = localStats.NbGame, Mode = ParamMode.Hex },
+			new QueryParam { Name = "gur", Int = localStats.Grade, Mode = ParamMode.Hex },
+			new QueryParam { Name = "ip", String = overrideIp, Mode = ParamMode.String },
+			new QueryParam { Name = "tl", String = tagLine, Mode = ParamMode.String },
+			new QueryParam { Name = "sc", String = statusNote, Mode = ParamMode.String },
+			new QueryParam { Name = "oe", Int = opponentEvents, Mode = ParamMode.Hex },
+			new QueryParam { Name = "oi", String = NetworkServer.GetPeerAddress(), Mode = ParamMode.String },
+			new QueryParam { Name = "od", Int = opponentDisconnects, Mode = ParamMode.Hex },
+			new QueryParam { Name = "nd", Int = nbDisconnects, Mode = ParamMode.Hex }
 		};
 		string requestUrl = hostUrl;
 		for (int pass = 0; pass < 2; pass++) {
@@ -964,10 +964,10 @@ public partial class NetworkSession : NetworkServer {
 			serverCountListener.SetDouble(0.0, -1);
 		}
 		QueryParam[] queryParams = new QueryParam[] {
-			new QueryParam { hcq = "ip", String = GameUtils.Config.GetString2("Network", "OverrideIp", string.Empty), Mode = ParamMode.idl },
-			new QueryParam { hcq = "p", gki = activePort, Mode = ParamMode.idj },
-			new QueryParam { hcq = "kc", String = keyCode, Mode = ParamMode.idl },
-			new QueryParam { hcq = "emc", gki = (int)machineCode, Mode = ParamMode.idj }
+			new QueryParam { Name = "ip", String = GameUtils.Config.GetString2("Network", "OverrideIp", string.Empty), Mode = ParamMode.String },
+			new QueryParam { Name = "p", Int = activePort, Mode = ParamMode.Hex },
+			new QueryParam { Name = "kc", String = keyCode, Mode = ParamMode.String },
+			new QueryParam { Name = "emc", Int = (int)machineCode, Mode = ParamMode.Hex }
 		};
 		yield return WebRequestHelper.dgd(serverListUrl, StoreWebRequest, queryParams, false);
 
@@ -1567,11 +1567,11 @@ public partial class NetworkSession : NetworkServer {
 		string peerAddress = NetworkServer.GetPeerAddress();
 		if (chatUrl != null && !skipUpload) {
 			QueryParam[] queryParams = new QueryParam[] {
-				new QueryParam { hcq = "c", String = CGameSys.m_UserCode, Mode = ParamMode.idl },
-				new QueryParam { hcq = "t", gki = (int)GameUtils.ScaledTime, Mode = ParamMode.idj },
-				new QueryParam { hcq = "l", String = text, Mode = ParamMode.idl },
-				new QueryParam { hcq = "o", String = peerAddress, Mode = ParamMode.idl },
-				new QueryParam { hcq = "r", gki = source, Mode = ParamMode.idk }
+				new QueryParam { Name = "c", String = CGameSys.m_UserCode, Mode = ParamMode.String },
+				new QueryParam { Name = "t", Int = (int)GameUtils.ScaledTime, Mode = ParamMode.Hex },
+				new QueryParam { Name = "l", String = text, Mode = ParamMode.String },
+				new QueryParam { Name = "o", String = peerAddress, Mode = ParamMode.String },
+				new QueryParam { Name = "r", Int = source, Mode = ParamMode.Decimal }
 			};
 			string url = chatUrl;
 			WebRequestHelper.dgd(url, null, queryParams, false);

@@ -4,7 +4,7 @@
 /// </summary>
 public enum ParamMode
 {
-	idj = 0,
-	idk = 1,
-	idl = 2,
+	Hex = 0,
+	Decimal = 1,
+	String = 2,
 }

@@ -3,8 +3,8 @@
 /// </summary>
 public class QueryParam
 {
-	public string hcq;
-	public int gki;
+	public string Name;
+	public int Int;
 	public string String;
 	public ParamMode Mode;
 }
