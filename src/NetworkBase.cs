@@ -23,9 +23,9 @@ public class NetworkBase {
 	/// </summary>
 	public enum PeerState
 	{
-		idr,
-		ids,
-		idt,
+		None,
+		Connecting,
+		Connected,
 	}
 
 	public class NameEntry : CombineSource

@@ -104,17 +104,17 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 	public static NetworkBase.PeerState MapConnectionState(object a)
 	{
 		Peer peer = a as Peer;
-		if (peer==null) return NetworkBase.PeerState.idr;
+		if (peer==null) return NetworkBase.PeerState.None;
 		switch (peer.ConnectionState){
 		case ConnectionState.irl:
 		case ConnectionState.irm:
-			return NetworkBase.PeerState.idr;
+			return NetworkBase.PeerState.None;
 		case ConnectionState.irj:
-			return NetworkBase.PeerState.ids;
+			return NetworkBase.PeerState.Connecting;
 		case ConnectionState.irk:
-			return NetworkBase.PeerState.idt;
+			return NetworkBase.PeerState.Connected;
 		default:
-			return NetworkBase.PeerState.idr;
+			return NetworkBase.PeerState.None;
 		}
 	}
 

@@ -10,20 +10,19 @@ using UnityEngine.Networking;
 
 public partial class NetworkSession : NetworkServer {
 	/// <summary>
-	/// Session status: kis host status refresh failed, kip closed or failed, ve none, kiq hosting and waiting for
-	/// a player, ids connecting, idt connected, bww match running, kir connection lost. A value of 0 or less is
-	/// "not in a session".
+	/// Session status: the host status refresh failed, closed or failed, none, hosting and waiting for a player,
+	/// connecting, connected, match running, connection lost. A value of 0 or less is "not in a session".
 	/// </summary>
 	public enum EStatus
 	{
-		kis = -2,
-		kip = -1,
-		ve = 0,
-		kiq = 1,
-		ids = 2,
-		idt = 3,
-		bww = 4,
-		kir = 5,
+		RefreshFailed = -2,
+		Closed = -1,
+		None = 0,
+		Waiting = 1,
+		Connecting = 2,
+		Connected = 3,
+		Running = 4,
+		ConnectionLost = 5,
 	}
 
 	public enum ClientMode
@@ -95,7 +94,7 @@ public partial class NetworkSession : NetworkServer {
 
 	public delegate void ServerListCallback(int count);
 
-	public static EStatus kio;
+	public static EStatus Status;
 	public static ClientMode kpd;
 	public static PingLevel koj;
 
@@ -235,7 +234,7 @@ public partial class NetworkSession : NetworkServer {
 		ownerId = 0;
 		if (closeConnection) CloseSession();
 		NetworkServer.ResetServer();
-		kio = EStatus.ve;
+		Status = EStatus.None;
 	}
 
 
@@ -447,7 +446,7 @@ public partial class NetworkSession : NetworkServer {
 	public override bool TryEnqueuePacketWithSender(PooledPacket packet) {
 		PacketHeader header = new PacketHeader(packet.ReadRawUInt16());
 		if (header.Id == MessageKind.kit) {
-			if (kio != EStatus.bww) {
+			if (Status != EStatus.Running) {
 				packet.Timestamp = GameUtils.NowMilliseconds();
 				if (header.Count < 1) {
 					lock (chatWriter) {
@@ -469,7 +468,7 @@ public partial class NetworkSession : NetworkServer {
 			case MessageKind.kiu:
 				latencyFrames = packet.ReadByte();
 				CGameSys.m_Random.ReadFrom(packet);
-				kio = EStatus.bww;
+				Status = EStatus.Running;
 				break;
 
 			case MessageKind.kiw:
@@ -496,7 +495,7 @@ public partial class NetworkSession : NetworkServer {
 				break;
 
 			case MessageKind.kit:
-				if (kio != EStatus.bww && header.Count == 1) RecordPing((int)(packet.Timestamp - lastStatsTime + 0.5));
+				if (Status != EStatus.Running && header.Count == 1) RecordPing((int)(packet.Timestamp - lastStatsTime + 0.5));
 				break;
 		}
 		packet.Free();
@@ -543,7 +542,7 @@ public partial class NetworkSession : NetworkServer {
 
 
 	static void OnHostStatusRefreshed(bool success, object state) {
-		if (!success) kio = EStatus.kis;
+		if (!success) Status = EStatus.RefreshFailed;
 		if (hostCallback != null) hostCallback(success, hostCallbackState);
 	}
 
@@ -576,7 +575,7 @@ public partial class NetworkSession : NetworkServer {
 			Debug.LogFormat("\tHosting session started on port {0} (with OverRide IP = {1})\n", activePort, GameUtils.Config.GetString2("Network", "OverrideIp", string.Empty));
 
 			GameUtils.Config.SetString("NW_Intern", "Other", "...");
-			kio = EStatus.kiq;
+			Status = EStatus.Waiting;
 			isHosting = true;
 			announceHost = !noAnnounce;
 			hostPublic = isPublic;
@@ -700,7 +699,7 @@ public partial class NetworkSession : NetworkServer {
 	}
 
 	public static void UpdateStatistics(MenuItem.MenuAction action) {
-		if (pingSampling && GameUtils.NowMilliseconds() < lastStatsTime + 3000L || NetworkBase.ConnectedCount <= 0 || kio != EStatus.idt) return;
+		if (pingSampling && GameUtils.NowMilliseconds() < lastStatsTime + 3000L || NetworkBase.ConnectedCount <= 0 || Status != EStatus.Connected) return;
 		pingSampling = true;
 		lastStatsTime = GameUtils.NowMilliseconds();
 		action.Parameters.SetDouble(lastPing, -1);
@@ -782,7 +781,7 @@ public partial class NetworkSession : NetworkServer {
 
 
 	public static void FillPeerList() {
-		if (kio < EStatus.idt) return;
+		if (Status < EStatus.Connected) return;
 		if (NetworkBase.ReservedNames == null) NetworkBase.ReservedNames = new NodeList();
 		for (int i = 0; i < peers.Length; i++) {
 			if (peers[i].IsConnected()) {
@@ -806,7 +805,7 @@ public partial class NetworkSession : NetworkServer {
 
 
 	public static void SetStatusReady(SessionMessage message) {
-		kio = EStatus.bww;
+		Status = EStatus.Running;
 	}
 
 
@@ -823,7 +822,7 @@ public partial class NetworkSession : NetworkServer {
 
 
 	public static void RefreshHostStatus(bool force = false, HostCallback callback = null, QueryParam[] extraParams = null) {
-		if (kio == EStatus.kiq) SendPushThrough(false, true);
+		if (Status == EStatus.Waiting) SendPushThrough(false, true);
 		if (!isHosting || !announceHost) {
 			if (sessionId != 0) StartSessionUpdate(true, force);
 			return;
@@ -833,7 +832,7 @@ public partial class NetworkSession : NetworkServer {
 
 
 	static IEnumerator CreateStatusRequestRoutine(bool force = false, HostCallback callback = null, QueryParam[] extraParams = null) {
-		int sessionState = ((kio == EStatus.bww || kio == EStatus.ids || kio == EStatus.idt) ? 1 : ((kio == EStatus.kiq) ? 0 : -1));
+		int sessionState = ((Status == EStatus.Running || Status == EStatus.Connecting || Status == EStatus.Connected) ? 1 : ((Status == EStatus.Waiting) ? 0 : -1));
 		if (sessionState == -1 && clientId <= 0) {
 			if (callback != null) callback(true, null);
 			yield break;
@@ -1358,7 +1357,7 @@ public partial class NetworkSession : NetworkServer {
 		slotIndex = Mathf.Clamp(slotIndex, 0, usedSlotCount - 1);
 		string hostAddress = hostSlots[slotIndex].Address;
 		GameUtils.Config.SetString("NW_Intern", "Other", "...");
-		kio = EStatus.ids;
+		Status = EStatus.Connecting;
 		yield return null;
 
 		ResetPingStats();
@@ -1372,14 +1371,14 @@ public partial class NetworkSession : NetworkServer {
 		while (true) {
 			int connectResult = -1;
 			switch (NetworkServer.MapConnectionState(connection)) {
-			case NetworkBase.PeerState.idr:
+			case NetworkBase.PeerState.None:
 				Debug.LogFormat("Error: connection to host '{0}' failed\n", hostSlots[slotIndex].SessionName);
-				kio = EStatus.kip;
+				Status = EStatus.Closed;
 				connectResult = 0;
 				break;
 
-			case NetworkBase.PeerState.idt:
-				kio = EStatus.idt;
+			case NetworkBase.PeerState.Connected:
+				Status = EStatus.Connected;
 				connectResult = 1;
 				break;
 			}
@@ -1409,7 +1408,7 @@ public partial class NetworkSession : NetworkServer {
 		NetworkServer.CloseSession();
 		NetworkBase.ConnectedCount = 0;
 		GameUtils.Config.SetBool("NW_Intern", "Joined", false);
-		kio = EStatus.kip;
+		Status = EStatus.Closed;
 		if (isHosting) {
 			RefreshHostStatus(true, null, null);
 			isHosting = false;
@@ -1418,15 +1417,15 @@ public partial class NetworkSession : NetworkServer {
 
 
 	public static void OnConnectionLost() {
-		Debug.LogFormat("ConnectionLost: Hosting = {0} ; Current Status = {1} ; NbPeer = {2}", isHosting, kio, NetworkBase.ConnectedCount);
-		if (kio <= 0 || kio == EStatus.kir) return;
+		Debug.LogFormat("ConnectionLost: Hosting = {0} ; Current Status = {1} ; NbPeer = {2}", isHosting, Status, NetworkBase.ConnectedCount);
+		if (Status <= 0 || Status == EStatus.ConnectionLost) return;
 		chatLines[0] = string.Empty;
-		if (kio <= EStatus.idt && isHosting) {
-			kio = EStatus.kiq;
+		if (Status <= EStatus.Connected && isHosting) {
+			Status = EStatus.Waiting;
 			opponentDisconnects = 0;
 			RefreshHostStatus(true, null, null);
 		} else {
-			kio = EStatus.kir;
+			Status = EStatus.ConnectionLost;
 		}
 		CloseChatLog();
 	}
@@ -1470,7 +1469,7 @@ public partial class NetworkSession : NetworkServer {
 
 	public static EStatus GetSessionStatus() {
 		if (isHosting) GameUtils.Config.SetString("NW_Intern", "WaitedTime", FormatDuration((int)(GameUtils.TotalTime - hostStartTime)));
-		return kio;
+		return Status;
 	}
 
 
@@ -1692,7 +1691,7 @@ public partial class NetworkSession : NetworkServer {
 				peer.Connection = connection;
 				NetworkBase.ConnectedCount++;
 				// A host is in session with its guest from here (its ping is measured); both sides show it as joined.
-				if (isHosting && kio == EStatus.kiq) kio = EStatus.idt;
+				if (isHosting && Status == EStatus.Waiting) Status = EStatus.Connected;
 				GameUtils.Config.SetBool("NW_Intern", "Joined", true);
 				return;
 			}

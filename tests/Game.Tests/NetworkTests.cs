@@ -82,8 +82,8 @@ public class NetworkTests : GameTest
 	public bool RefusedWithKey(int port, string key)
 	{
 		Peer peer = NetworkServer.Host.fud(NetworkBase.ParseEndPoint("127.0.0.1:" + port), key);
-		Within(() => NetworkServer.MapConnectionState(peer) != NetworkBase.PeerState.ids, Step);
-		return NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.idr;
+		Within(() => NetworkServer.MapConnectionState(peer) != NetworkBase.PeerState.Connecting, Step);
+		return NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.None;
 	}
 
 	/// <summary>What the relay server sends a host: open the way to the target.</summary>
@@ -126,7 +126,7 @@ public class NetworkTests : GameTest
 
 	public int Status()
 	{
-		return (int)NetworkSession.kio;
+		return (int)NetworkSession.Status;
 	}
 
 	public uint RandomState()
@@ -194,7 +194,7 @@ public class NetworkTests : GameTest
 			Call(guest, nameof(Keys), "DownArrow Return");
 			Until(host, guest, () => (int)Call(host, nameof(Connected)) == 1 && (string)Call(guest, nameof(Ini), "NW_Intern", "Joined") == "1");
 			Call(host, nameof(Run), "Start");
-			Until(host, guest, () => (int)Call(guest, nameof(Status)) == (int)NetworkSession.EStatus.bww && (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.bww);
+			Until(host, guest, () => (int)Call(guest, nameof(Status)) == (int)NetworkSession.EStatus.Running && (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.Running);
 			Assert.Equal(Call(host, nameof(RandomState)), Call(guest, nameof(RandomState)));
 			Call(host, nameof(Keys), "DownArrow DownArrow Return");
 			Call(host, nameof(Keys), "type Hello guest");
@@ -204,8 +204,8 @@ public class NetworkTests : GameTest
 			Call(guest, nameof(Keys), "Return");
 			Until(host, guest, () => (bool)Call(guest, nameof(Shows), "> Hello guest") && (bool)Call(host, nameof(Shows), "> Hello host"));
 			Call(guest, nameof(Keys), "DownArrow Return");
-			Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.kir);
-			Assert.Equal((int)NetworkSession.EStatus.kip, Call(guest, nameof(Status)));
+			Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.ConnectionLost);
+			Assert.Equal((int)NetworkSession.EStatus.Closed, Call(guest, nameof(Status)));
 			string log = File.ReadAllText(Directory.GetFiles(Path.Combine(UserFolder, "Host"), "*.txt", SearchOption.AllDirectories).Single(file => file.Contains("ChatLog")));
 			Assert.Contains("] >>>> Hello guest\r\n", log);
 			Assert.Contains("] << Hello host\r\n", log);
@@ -278,7 +278,7 @@ public class NetworkTests : GameTest
 		Until(host, guest, () => { Call(host, nameof(Run), "Pings"); return (string)Call(host, nameof(Ini), "Test", "Latency") != "0"; });
 		Assert.Equal("1", Call(host, nameof(Ini), "NW_Intern", "Joined"));
 		Call(host, nameof(Run), "Start");
-		Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.bww);
+		Until(host, guest, () => (int)Call(host, nameof(Status)) == (int)NetworkSession.EStatus.Running);
 		Call(guest, nameof(TypeInHud), "Hel");
 		Until(host, guest, () => (string)Call(host, nameof(Ini), "NW_Intern", "ChatOtherTyping") == ">>Hel");
 		Call(guest, nameof(KeepOldBlock));
