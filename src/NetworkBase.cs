@@ -10,12 +10,12 @@ public class NetworkBase {
 	/// </summary>
 	public enum ChannelOption : byte
 	{
-		idm = 0,
-		idn = 1,
-		ido = 2,
-		idp = 3,
-		idq = 4,
-		hox = 5,
+		Query = 0,
+		QueryReply = 1,
+		PunchTo = 2,
+		Punch = 3,
+		KeepAlive = 4,
+		OtherQuery = 5,
 	}
 
 	/// <summary>

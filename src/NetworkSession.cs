@@ -285,10 +285,10 @@ public partial class NetworkSession : NetworkServer {
 		int position = packet.GetPosition();
 		switch ((NetworkBase.ChannelOption)packet.ReadByte()) {
 
-			case NetworkBase.ChannelOption.idm:
-			case NetworkBase.ChannelOption.hox:
+			case NetworkBase.ChannelOption.Query:
+			case NetworkBase.ChannelOption.OtherQuery:
 				lock (chatWriter) {
-					WriterExtensions.Start(chatWriter, NetworkBase.ChannelOption.idn);
+					WriterExtensions.Start(chatWriter, NetworkBase.ChannelOption.QueryReply);
 					chatWriter.WriteByte(packet.ReadByte());
 					chatWriter.WriteString(sessionName);
 					chatWriter.WriteBool(localGameInfo != null);
@@ -301,9 +301,9 @@ public partial class NetworkSession : NetworkServer {
 				packet.Timestamp = GameUtils.NowMilliseconds();
 				break;
 
-			case NetworkBase.ChannelOption.ido:
+			case NetworkBase.ChannelOption.PunchTo:
 				lock (chatWriter) {
-					WriterExtensions.Start(chatWriter, NetworkBase.ChannelOption.idp);
+					WriterExtensions.Start(chatWriter, NetworkBase.ChannelOption.Punch);
 					string target = packet.ReadString();
 					chatWriter.SendToEndpoint(target, true);
 				}
@@ -328,11 +328,11 @@ public partial class NetworkSession : NetworkServer {
 		int index;
 		switch (kind) {
 
-			case NetworkBase.ChannelOption.idm:
+			case NetworkBase.ChannelOption.Query:
 				if (GameUtils.Config != null && GameUtils.Config.GetInt("NW_Intern", "Connection", 0, true) != -2) GameUtils.Config.SetDouble("NW_Intern", "HostQueryTime", GameUtils.TotalTime);
 				break;
 
-			case NetworkBase.ChannelOption.idn:
+			case NetworkBase.ChannelOption.QueryReply:
 				int serverIndex = -1;
 				byte requestId = packet.ReadByte();
 				bool sift = false;
@@ -398,7 +398,7 @@ public partial class NetworkSession : NetworkServer {
 				if (sift) SiftSlot(index, serverIndex, false);
 				break;
 
-			case NetworkBase.ChannelOption.idp:
+			case NetworkBase.ChannelOption.Punch:
 				for (int pass = 0; pass < 2; pass++) {
 					string source = (pass == 0) ? packet.Endpoint : StripPort(packet.Endpoint);
 					for (index = 0; index < servers.Length; index++) {
@@ -409,7 +409,7 @@ public partial class NetworkSession : NetworkServer {
 						if (candidateAddress == source) {
 							if (candidate.LastRequestTime > 0.0) {
 								candidate.LastRequestTime = GameUtils.NowMilliseconds();
-								WriterExtensions.Start(sendWriter, NetworkBase.ChannelOption.idm);
+								WriterExtensions.Start(sendWriter, NetworkBase.ChannelOption.Query);
 								sendWriter.WriteByte(requestCounter);
 								sendWriter.SendToEndpoint(packet.Endpoint, true);
 							}
@@ -680,7 +680,7 @@ public partial class NetworkSession : NetworkServer {
 						attempt++;
 						continue;
 					} else {
-						WriterExtensions.Start(sendWriter, NetworkBase.ChannelOption.idq);
+						WriterExtensions.Start(sendWriter, NetworkBase.ChannelOption.KeepAlive);
 						sendWriter.WriteInt32(clientId);
 						string host = (attempt == 0 ? "www.solrovia.example" : (attempt == 1 ? "203.0.113.72" : "2001:db8::72"));
 						bool sent = sendWriter.SendToEndpoint(host + ":" + pushThroughPort, true);
@@ -1235,7 +1235,7 @@ public partial class NetworkSession : NetworkServer {
 			}
 			ReopenPort();
 		}
-		WriterExtensions.Start(sendWriter, NetworkBase.ChannelOption.idm);
+		WriterExtensions.Start(sendWriter, NetworkBase.ChannelOption.Query);
 		sendWriter.WriteByte(requestCounter);
 		sendWriter.SendToEndpoint(address, true);
 	}

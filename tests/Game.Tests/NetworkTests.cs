@@ -89,7 +89,7 @@ public class NetworkTests : GameTest
 	/// <summary>What the relay server sends a host: open the way to the target.</summary>
 	public void Relay(string host, string target)
 	{
-		WriterExtensions.Start(NetworkSession.sendWriter, NetworkBase.ChannelOption.ido);
+		WriterExtensions.Start(NetworkSession.sendWriter, NetworkBase.ChannelOption.PunchTo);
 		NetworkSession.sendWriter.WriteString(target);
 		NetworkSession.sendWriter.SendToEndpoint(host, true);
 	}
