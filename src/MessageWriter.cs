@@ -25,26 +25,26 @@ public class MessageWriter
 		// With MaxConnections of 2 there is at most one peer, so messages go to it and the target
 		// argument is ignored.
 		if (NetworkBase.MaxConnections == 2){
-			if (NetworkServer.Peer!=null) NetworkServer.Peer.ebl( Buffer, (DeliveryMethod)(byte)v );
+			if (NetworkServer.Peer!=null) NetworkServer.Peer.Send( Buffer, (DeliveryMethod)(byte)v );
 		}else if (o==null){
-			NetworkServer.Host.fte( Buffer, (DeliveryMethod)(byte)v );
+			NetworkServer.Host.SendToAll( Buffer, (DeliveryMethod)(byte)v );
 		}else{
-			(o as Peer).ebl( Buffer, (DeliveryMethod)(byte)v );
+			(o as Peer).Send( Buffer, (DeliveryMethod)(byte)v );
 		}
-		if (flush) NetworkServer.Host.ftz();
+		if (flush) NetworkServer.Host.TriggerUpdate();
 	}
 
 	public void SendData( MessageId v, object obj, object o=null, bool flush=false )
 	{
 		EnsureInitialized();
 		if (NetworkBase.MaxConnections == 2 && NetworkServer.Peer!=null){
-			NetworkServer.Peer.ebj( Buffer, 0, (DeliveryMethod)(byte)v, obj );
+			NetworkServer.Peer.SendWithDeliveryEvent( Buffer, 0, (DeliveryMethod)(byte)v, obj );
 		}else if (o==null){
 			Debug.LogError("Not Implemented !");
 		}else{
-			(o as Peer).ebj( Buffer, 0, (DeliveryMethod)(byte)v, obj );
+			(o as Peer).SendWithDeliveryEvent( Buffer, 0, (DeliveryMethod)(byte)v, obj );
 		}
-		if (flush) NetworkServer.Host.ftz();
+		if (flush) NetworkServer.Host.TriggerUpdate();
 	}
 
 	public bool SendToEndpoint(string hostpoint, bool reliable=true )
@@ -55,11 +55,11 @@ public class MessageWriter
 		// anything else is parsed as host:port.
 		if (hostpoint.StartsWith ("0:")) {
 			int id = GameUtils.ParseLeadingInt (hostpoint, 2);
-			ok = NetworkServer.Host.ftw (Buffer, id); 
+			ok = NetworkServer.Host.SendBroadcast (Buffer, id); 
 		}else {
 			System.Net.IPEndPoint ip = NetworkBase.ParseEndPoint (hostpoint); 
 			if (ip!=null) {
-				ok = NetworkServer.Host.ftu (Buffer, ip);
+				ok = NetworkServer.Host.SendUnconnectedMessage (Buffer, ip);
 			}
 		}
 		if (!ok){
@@ -75,46 +75,46 @@ public class MessageWriter
 
 	public void WriteBool( bool v )
 	{
-		Buffer.ehf( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteSByte( sbyte v )
 	{
-		Buffer.egx( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteByte( byte v )
 	{
-		Buffer.egy( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteInt16( short v )
 	{
-		Buffer.egw( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteUInt16( ushort v )
 	{
-		Buffer.egv( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteInt32( int v )
 	{
-		Buffer.egs( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteUInt32( uint v )
 	{
-		Buffer.egt( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteInt64( long v )
 	{
-		Buffer.egq( v );
+		Buffer.Put( v );
 	}
 
 	public void WriteString( string v )
 	{
-		Buffer.eht( v );
+		Buffer.Put( v );
 	}
 }

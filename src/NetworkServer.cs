@@ -19,7 +19,7 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 	public static void CloseSession()
 	{
 		if (IsRunning()){
-			Host.fuh();
+			Host.DisconnectAll();
 			Host.Stop();
 		}
 	}
@@ -30,7 +30,7 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 			// With no peer, the last known server address is returned with a "0-" prefix.
 			return("0-"+ServerAddress);
 		}else{
-			return Peer.itl.Address.ToString();
+			return Peer.EndPoint.Address.ToString();
 		}
 	}
 
@@ -38,15 +38,15 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 	//  Init & Run
 	public void InitializeServer()
 	{
-		ju.ipv = this;
+		NetDebug.Logger = this;
 		Host = new NetManager( this, null );
-		Host.jrt = true;
-		Host.jrg = true;
-		Host.jrr = Host.jrs = true;
-		Host.jrz = false;
+		Host.BroadcastReceiveEnabled = true;
+		Host.UnconnectedMessagesEnabled = true;
+		Host.UnsyncedReceiveEvent = Host.UnsyncedDeliveryEvent = true;
+		Host.AutoRecycle = false;
 		// 100 and 12000 are passed as settings of the net manager.
-		Host.jri = 100;
-		Host.jrk = 12000;
+		Host.UpdateTime = 100;
+		Host.DisconnectTimeout = 12000;
 		// A fixed ring of 64 slots; a slot is reused after 64 further packets, so it must be freed
 		// by then.
 		packetPool = ObjectPool.CreateArray<PooledPacket>( 64 );
@@ -75,12 +75,12 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 
 	public static void PollEvents()
 	{
-		Host.fua();
+		Host.PollEvents();
 	}
 
 	public static void FlushOutgoing()
 	{
-		Host.ftz();
+		Host.TriggerUpdate();
 	}
 
 	public static bool IsRunning()
@@ -98,7 +98,7 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 
 	public static object ConnectTo(string a)
 	{
-		return Host.fud( NetworkBase.ParseEndPoint(a), NetworkBase.ConnectionKey );
+		return Host.Connect( NetworkBase.ParseEndPoint(a), NetworkBase.ConnectionKey );
 	}
 
 	public static NetworkBase.PeerState MapConnectionState(object a)
@@ -106,12 +106,12 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 		Peer peer = a as Peer;
 		if (peer==null) return NetworkBase.PeerState.None;
 		switch (peer.ConnectionState){
-		case ConnectionState.irl:
-		case ConnectionState.irm:
+		case ConnectionState.ShutdownRequested:
+		case ConnectionState.Disconnected:
 			return NetworkBase.PeerState.None;
-		case ConnectionState.irj:
+		case ConnectionState.Outgoing:
 			return NetworkBase.PeerState.Connecting;
-		case ConnectionState.irk:
+		case ConnectionState.Connected:
 			return NetworkBase.PeerState.Connected;
 		default:
 			return NetworkBase.PeerState.None;
@@ -120,10 +120,10 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 
 	public void OnPeerConnected( Peer peer )
 	{
-		UnityEngine.Debug.Log("[SERVER] We have new peer " + peer.itl);
+		UnityEngine.Debug.Log("[SERVER] We have new peer " + peer.EndPoint);
 		Peer=peer;
-		OnPeerAdded( peer.itl.ToString(), peer );
-		ServerAddress = Peer.itl.Address.ToString();
+		OnPeerAdded( peer.EndPoint.ToString(), peer );
+		ServerAddress = Peer.EndPoint.Address.ToString();
 	}
 
 	public void OnConnectionRequest( ConnectionRequest request )
@@ -135,9 +135,9 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 
 	public void OnPeerDisconnected( Peer peer, DisconnectInfo info )
 	{
-		UnityEngine.Debug.Log("[SERVER] peer disconnected " + peer.itl + ", info: " + info.Reason);
+		UnityEngine.Debug.Log("[SERVER] peer disconnected " + peer.EndPoint + ", info: " + info.Reason);
 		if (peer == Peer) Peer = null;
-		OnPeerRemoved( peer.itl.ToString(), peer );
+		OnPeerRemoved( peer.EndPoint.ToString(), peer );
 	}
 
 	public void OnNetworkError( System.Net.IPEndPoint endPoint, System.Net.Sockets.SocketError error )
@@ -153,8 +153,8 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 	{
 		Peer peer = obj as Peer;
 		if (peer != null) {
-			sent = peer.itp.PacketsSent;
-			loss = peer.itp.PacketLoss;
+			sent = peer.Statistics.PacketsSent;
+			loss = peer.Statistics.PacketLoss;
 		} else {
 			sent = loss = 0;
 			Debug.LogWarningFormat ("Warning: '{0}' isn't a NetPeer !\n", obj);
@@ -210,6 +210,6 @@ public class NetworkServer : NetworkBase, INetListener, INetRequestListener, IDa
 	public static int GetPeerRoundTrip( object a)
 	{
 		Peer peer = a as Peer;
-		return peer.eba();
+		return peer.RoundTripTime;
 	}
 }

@@ -19,7 +19,7 @@ public class PooledPacket : CombineSource
 	{
 		// Releases the packet before the fields are cleared; the slot counts as free again once
 		// Packet is null.
-		Packet.fsf();
+		Packet.Recycle();
 		Source = null;
 		Packet = null;
 		Endpoint = null;
@@ -39,7 +39,7 @@ public class PooledPacket : CombineSource
 	{
 		// The packet only moves relatively, so the target position is turned into an offset from
 		// the current one.
-		Packet.edt(pos-Packet.Position);
+		Packet.SkipBytes(pos-Packet.Position);
 	}
 
 	public int GetAvailableBytes()
@@ -49,54 +49,54 @@ public class PooledPacket : CombineSource
 
 	public long ReadInt64()
 	{
-		return Packet.eeq();
+		return Packet.GetLong();
 	}
 
 	public int ReadInt32()
 	{
-		return Packet.ees();
+		return Packet.GetInt();
 	}
 
 	public uint ReadUInt32()
 	{
-		return Packet.eet();
+		return Packet.GetUInt();
 	}
 
 	public short ReadInt16()
 	{
-		return Packet.eep();
+		return Packet.GetShort();
 	}
 
 	public ushort ReadUInt16()
 	{
-		return Packet.eeo();
+		return Packet.GetUShort();
 	}
 
 	public byte ReadByte()
 	{
-		return Packet.edz();
+		return Packet.GetByte();
 	}
 
 	public sbyte ReadSByte()
 	{
-		return Packet.eea();
+		return Packet.GetSByte();
 	}
 
 	public bool ReadBool()
 	{
-		return Packet.eem();
+		return Packet.GetBool();
 	}
 
 	public string ReadString()
 	{
-		return Packet.eex();
+		return Packet.GetString();
 	}
 	
 	public byte ReadRawByte(){
-		return Packet.eff();
+		return Packet.PeekByte();
 	}
 	
 	public ushort ReadRawUInt16(){
-		return Packet.efj();
+		return Packet.PeekUShort();
 	}
 }

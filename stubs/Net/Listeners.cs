@@ -27,7 +27,7 @@ public interface IDataListener
 }
 
 /// <summary>The library's logger.</summary>
-public static class ju
+public static class NetDebug
 {
     sealed class Bridge : LiteNetLib.INetLogger
     {
@@ -37,7 +37,7 @@ public static class ju
 
     static readonly Bridge s_Bridge = new Bridge();
 
-    public static IDataListener ipv
+    public static IDataListener Logger
     {
         get { return s_Bridge.m_Target; }
         set
@@ -52,8 +52,8 @@ public static class Logger
 {
     public static void LogWarning(string message)
     {
-        if (ju.ipv != null)
-            ju.ipv.LogMessage(LogLevel.Warning, message);
+        if (NetDebug.Logger != null)
+            NetDebug.Logger.LogMessage(LogLevel.Warning, message);
         else
             UnityEngine.Debug.LogWarning(message);
     }

@@ -81,7 +81,7 @@ public class NetworkTests : GameTest
 	/// <summary>Connects with a key of its own to the host on that port: true once refused.</summary>
 	public bool RefusedWithKey(int port, string key)
 	{
-		Peer peer = NetworkServer.Host.fud(NetworkBase.ParseEndPoint("127.0.0.1:" + port), key);
+		Peer peer = NetworkServer.Host.Connect(NetworkBase.ParseEndPoint("127.0.0.1:" + port), key);
 		Within(() => NetworkServer.MapConnectionState(peer) != NetworkBase.PeerState.Connecting, Step);
 		return NetworkServer.MapConnectionState(peer) == NetworkBase.PeerState.None;
 	}
