@@ -957,12 +957,12 @@ public class CGameSys : MonoBehaviour
 
         if (aActionIndex == ButtonId.Left || aActionIndex == ButtonId.Right)
         {
-            value |= InputSlot.ButtonFlags.gxz;
+            value |= InputSlot.ButtonFlags.ExcludedFromDevice;
         }
 
         if ((int)aActionIndex <= 3)    // Mouse stuff
         {
-            value |= InputSlot.ButtonFlags.blo;
+            value |= InputSlot.ButtonFlags.Mouse;
         }
 
         return value;
@@ -1025,7 +1025,7 @@ public class CGameSys : MonoBehaviour
                             ++j;
 
                         ButtonId index = (ButtonId)(4 + i);
-                        aCTI.SetBinding((int)index, new InputBinding(j), GetButtonFlags(index) | InputSlot.ButtonFlags.gxz, 0);
+                        aCTI.SetBinding((int)index, new InputBinding(j), GetButtonFlags(index) | InputSlot.ButtonFlags.ExcludedFromDevice, 0);
                     }
 
                     // The three extra actions after GetButtonCount() are bound to mouse buttons
@@ -1033,7 +1033,7 @@ public class CGameSys : MonoBehaviour
                     for (int i = 0, bid = GetButtonCount(); i < 3; ++i)
                     {
                         ButtonId index = (ButtonId)(bid + i);
-                        aCTI.SetBinding((int)index, new InputBinding(i), GetButtonFlags(index) | InputSlot.ButtonFlags.gxz, 0);
+                        aCTI.SetBinding((int)index, new InputBinding(i), GetButtonFlags(index) | InputSlot.ButtonFlags.ExcludedFromDevice, 0);
                     }
                 }
                 break;

@@ -22,11 +22,11 @@ public partial class InputSlot
 	{
 		// Flags only accumulate here; RemoveFlags is the only way to clear them.
 		this.grf |= flags;
-		// Any gxz flag also turns on gyb, so such a slot is tested against the all-buttons and
+		// Any ExcludedFromDevice flag also turns on AllButtons, so such a slot is tested against the all-buttons and
 		// all-axes masks in Poll.
-		if ((flags & InputSlot.ButtonFlags.gxz) != 0)
+		if ((flags & InputSlot.ButtonFlags.ExcludedFromDevice) != 0)
 		{
-			this.grf |= InputSlot.ButtonFlags.gyb;
+			this.grf |= InputSlot.ButtonFlags.AllButtons;
 		}
 	}
 
@@ -67,27 +67,27 @@ public partial class InputSlot
 	public InputSlot.ButtonFlags grf;
 
 	/// <summary>
-	/// gxy: analog, reads the axis value; blo: mouse movement (implies gxy); gxz: excluded from its device's own
-	/// mask (implies gyb); gyb: tested against the all-buttons masks; gyc: claims exclusive buttons; gyd: shares a
-	/// gyc slot's button (worked out by BuildStates).
+	/// Analog reads the axis value; Mouse: mouse movement (implies Analog); ExcludedFromDevice: left out of its
+	/// device's own mask (implies AllButtons); AllButtons: tested against the all-buttons masks; Exclusive: claims
+	/// exclusive buttons; SharedExclusive: shares an Exclusive slot's button (worked out by BuildStates).
 	/// </summary>
 	[System.Flags]
 	public enum ButtonFlags
 	{
-		gxy = 1,
-		blo = 2,
-		gxz = 4,
-		gyb = 8,
-		gyc = 16,
-		gyd = 32,
+		Analog = 1,
+		Mouse = 2,
+		ExcludedFromDevice = 4,
+		AllButtons = 8,
+		Exclusive = 16,
+		SharedExclusive = 32,
 	}
 
 	/// <summary>
-	/// A button's state, worked out as state * 2 + previous state: idle (gxv), released, pressed, held.
+	/// A button's state, worked out as state * 2 + previous state: idle, released, pressed, held.
 	/// </summary>
 	public enum ControlState
 	{
-		gxv = 0,
+		Idle = 0,
 		Released = 1,
 		Pressed = 2,
 		Held = 3,

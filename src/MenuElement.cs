@@ -356,9 +356,9 @@ public partial class MenuElement
 			inDirection = rect.xMax > SearchBounds.xMax + 1f && rect.center.x > SearchBounds.center.x + 1f;
 			break;
 		}
-		// Elements flagged gpz may still be considered off-axis, but only if a block rule applies
+		// Elements flagged Blocks may still be considered off-axis, but only if a block rule applies
 		// to them (checked below).
-		if (!inDirection && (Flags & MenuFlags.gpz) == 0)
+		if (!inDirection && (Flags & MenuFlags.Blocks) == 0)
 		{
 			return;
 		}
@@ -443,7 +443,7 @@ public partial class MenuElement
 
 	public bool IsBlocked(Vector2 from, Vector2 to)
 	{
-		if ((Flags & MenuFlags.gpz) != 0)
+		if ((Flags & MenuFlags.Blocks) != 0)
 		{
 			switch (PendingAxis)
 			{
@@ -479,11 +479,11 @@ public partial class MenuElement
 
 	/// <summary>
 	/// Copies the block flag for the current axis from the other element onto this one. It only
-	/// applies when the other element takes part in blocking (gpz).
+	/// applies when the other element takes part in blocking (Blocks).
 	/// </summary>
 	public void PropagateBlock(MenuElement other)
 	{
-		if ((other.Flags & MenuFlags.gpz) == 0)
+		if ((other.Flags & MenuFlags.Blocks) == 0)
 		{
 			return;
 		}
@@ -539,7 +539,7 @@ public partial class MenuElement
 			}
 		}
 		UpdateAnchors();
-		ChildLink link = SelectLink((flags & MenuFlags.gpy) != 0);
+		ChildLink link = SelectLink((flags & MenuFlags.AnyFocus) != 0);
 		if (link != null)
 		{
 			MenuElement child = link.Element;
@@ -553,7 +553,7 @@ public partial class MenuElement
 		TextLabel selectedLabel = MenuContext ?? (menu?.SelectedStyle);
 		// Selected state borrows the menu's selected-label style. Elements flagged gov or gox, or
 		// renders flagged gpl, keep their own style.
-		if ((flags & MenuFlags.gpy) != 0 && selectedLabel != null && (Flags & (MenuFlags.NoFontChange | MenuFlags.OnlyBgChange)) == 0 && (flags & MenuFlags.gpl) == 0)
+		if ((flags & MenuFlags.AnyFocus) != 0 && selectedLabel != null && (Flags & (MenuFlags.NoFontChange | MenuFlags.OnlyBgChange)) == 0 && (flags & MenuFlags.gpl) == 0)
 		{
 			selectedLabel.FontStyle.CopyStyle(selectedLabel);
 			selectedLabel.FontStyle.CachedTexture = selectedLabel.Texture;
@@ -579,7 +579,7 @@ public partial class MenuElement
 		else
 		{
 			ActiveStyle.CopyStyle(BaseStyle);
-			if ((flags & MenuFlags.gpy) != 0 && (Flags & MenuFlags.OnlyBgChange) != 0 && selectedLabel != null && selectedLabel.Texture != null)
+			if ((flags & MenuFlags.AnyFocus) != 0 && (Flags & MenuFlags.OnlyBgChange) != 0 && selectedLabel != null && selectedLabel.Texture != null)
 			{
 				ActiveStyle.CachedTexture = selectedLabel.Texture;
 			}
@@ -627,7 +627,7 @@ public partial class MenuElement
 		if (Skin != null)
 		{
 			image = Skin;
-			if ((flags & MenuFlags.gpy) != 0 || (HoverSkin != null && MenuManager.IsCurrentRender && 0 == (flags & MenuFlags.Selectable) && 0 == (Flags & MenuFlags.gpr) && rect.Contains(MenuManager.LastMousePos)))
+			if ((flags & MenuFlags.AnyFocus) != 0 || (HoverSkin != null && MenuManager.IsCurrentRender && 0 == (flags & MenuFlags.Selectable) && 0 == (Flags & MenuFlags.gpr) && rect.Contains(MenuManager.LastMousePos)))
 			{
 				if (HoverSkin != null)
 				{
@@ -669,7 +669,7 @@ public partial class MenuElement
 				position.y -= rect.height;
 			}
 		}
-		if ((flags & MenuFlags.gpy) != 0 && 0 == (flags & MenuFlags.gpq))
+		if ((flags & MenuFlags.AnyFocus) != 0 && 0 == (flags & MenuFlags.gpq))
 		{
 			if ((Flags & MenuFlags.Vertical) != 0)
 			{
@@ -690,7 +690,7 @@ public partial class MenuElement
 			}
 		}
 		bool hasText = HasText();
-		if (hasText || ((flags & MenuFlags.gpy) != 0 && (Skin != null || (!hasText && (Flags & MenuFlags.NoImageSelected) != 0))))
+		if (hasText || ((flags & MenuFlags.AnyFocus) != 0 && (Skin != null || (!hasText && (Flags & MenuFlags.NoImageSelected) != 0))))
 		{
 			float fontWidth = GuiHelper.m_Font.Width;
 			bool autoShrink = GuiHelper.m_AutoShrinkText;
@@ -724,7 +724,7 @@ public partial class MenuElement
 					rect.yMax = position.y + textSize.y + GuiHelper.m_Font.Layout.MaxY;
 				}
 			}
-			if ((flags & MenuFlags.gpy) != 0 && (hasText || !usesHoverTexture || (flags & MenuFlags.FocusedAlt) != 0) && SecondaryLink == null && 0 == (Flags & MenuFlags.NoSymbolSelected))
+			if ((flags & MenuFlags.AnyFocus) != 0 && (hasText || !usesHoverTexture || (flags & MenuFlags.FocusedAlt) != 0) && SecondaryLink == null && 0 == (Flags & MenuFlags.NoSymbolSelected))
 			{
 				float fontHeight = GuiHelper.m_Font.Height;
 				float left = rect.x;
@@ -802,7 +802,7 @@ public partial class MenuElement
 			GuiHelper.m_AutoShrinkText = autoShrink;
 			GuiHelper.m_Font.Width = fontWidth;
 		}
-		if ((Flags & MenuFlags.gpp) != 0 && (flags & MenuFlags.Selectable) != 0)
+		if ((Flags & MenuFlags.Arrows) != 0 && (flags & MenuFlags.Selectable) != 0)
 		{
 			// -8 clears the three low flag bits before the arrow-specific flags are added. gpq
 			// stops the arrows from writing the analog value.
@@ -843,11 +843,11 @@ public partial class MenuElement
 					if (upRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowForward) == 0 || MenuManager.LastMousePos.y < rect.y + rect.height * 0.5f)))
 					{
 						MenuManager.HoverRect = upRect;
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
-					else if (!insideRect && (flags & MenuFlags.gpy) != 0)
+					else if (!insideRect && (flags & MenuFlags.AnyFocus) != 0)
 					{
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
 					upArrow.Render(menu, upAnchor, arrowFlags);
 				}
@@ -861,11 +861,11 @@ public partial class MenuElement
 					if (downRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowBack) == 0 || MenuManager.LastMousePos.y > rect.y + rect.height * 0.5f)))
 					{
 						MenuManager.FocusRect = downRect;
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
-					else if (!insideRect && (flags & MenuFlags.gpy) != 0)
+					else if (!insideRect && (flags & MenuFlags.AnyFocus) != 0)
 					{
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
 					else
 					{
@@ -910,11 +910,11 @@ public partial class MenuElement
 					if (leftRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowForward) == 0 || MenuManager.LastMousePos.x < rect.x + rect.width * 0.5f)))
 					{
 						MenuManager.HoverRect = leftRect;
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
-					else if (!insideRect && (flags & MenuFlags.gpy) != 0)
+					else if (!insideRect && (flags & MenuFlags.AnyFocus) != 0)
 					{
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
 					InputAxis savedAxis = PendingAxis;
 					// Axis il disables neighbour search while drawing arrow widgets; the real axis
@@ -933,11 +933,11 @@ public partial class MenuElement
 					if (rightRect.Contains(MenuManager.LastMousePos) || (insideRect && ((Flags & MenuFlags.ArrowBack) == 0 || MenuManager.LastMousePos.x > rect.x + rect.width * 0.5f)))
 					{
 						MenuManager.FocusRect = rightRect;
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
-					else if (!insideRect && (flags & MenuFlags.gpy) != 0)
+					else if (!insideRect && (flags & MenuFlags.AnyFocus) != 0)
 					{
-						arrowFlags |= MenuFlags.gpy;
+						arrowFlags |= MenuFlags.AnyFocus;
 					}
 					else
 					{
@@ -963,7 +963,7 @@ public partial class MenuElement
 			rect.yMax -= inset;
 		}
 		// Selected elements grow the search origin. Other elements compete as navigation targets.
-		if ((flags & MenuFlags.gpy) != 0)
+		if ((flags & MenuFlags.AnyFocus) != 0)
 		{
 			if (HasSearchBounds)
 			{
@@ -1216,7 +1216,7 @@ public partial class MenuElement
 			}
 		}
 		MenuElement display = target ?? source;
-		if ((display.Flags & MenuFlags.gpf) != 0)
+		if ((display.Flags & MenuFlags.HelpFormatText) != 0)
 		{
 			TextOverride = string.Format(display.GetSecondaryFormat(), display.FormatValue.AsDouble());
 			return TextOverride;
@@ -1267,16 +1267,16 @@ public partial class MenuElement
 	public static InputAxis PendingAxis;
 
 	/// <summary>
-	/// Element and render bits. gpy tests either focus bit; gpf is the help text's FormatText bit (FormatText
+	/// Element and render bits. AnyFocus tests either focus bit; HelpFormatText is the help text's FormatText bit (FormatText
 	/// shifted by TextTarget.HelpText) and the next bit is the value list's; bit 19 (0x80000) marks a child
-	/// link's render; gpp and gpz are the masks of the arrows and of the select blocks.
+	/// link's render; Arrows and Blocks are the masks of the arrows and of the select blocks.
 	/// </summary>
 	[Flags]
 	public enum MenuFlags : long
 	{
 		Focused = 1L << 0,
 		FocusedAlt = 1L << 1,
-		gpy = Focused | FocusedAlt,
+		AnyFocus = Focused | FocusedAlt,
 		Forced = 1L << 2,
 		NoFontChange = 1L << 3,
 		NoFontSizeChange = 1L << 4,
@@ -1288,7 +1288,7 @@ public partial class MenuElement
 		HeightPercent = 1L << 10,
 		ShowIfUnselectable = 1L << 11,
 		FormatText = 1L << 12,
-		gpf = FormatText << 1,
+		HelpFormatText = FormatText << 1,
 		TimeAlpha = 1L << 15,
 		NoSymbolSelected = 1L << 16,
 		Vertical = 1L << 17,
@@ -1298,14 +1298,14 @@ public partial class MenuElement
 		NoRenderPosUpdate = 1L << 22,
 		ArrowBack = 1L << 23,
 		ArrowForward = 1L << 24,
-		gpp = ArrowBack | ArrowForward,
+		Arrows = ArrowBack | ArrowForward,
 		gpq = 1L << 25,
 		gpr = 1L << 26,
 		BlockUp = 1L << 27,
 		BlockDown = 1L << 28,
 		BlockLeft = 1L << 29,
 		BlockRight = 1L << 30,
-		gpz = BlockUp | BlockDown | BlockLeft | BlockRight,
+		Blocks = BlockUp | BlockDown | BlockLeft | BlockRight,
 		UseOwnSize = 1L << 31,
 		SelectableIf = 1L << 32,
 		Uppercase = 1L << 33,

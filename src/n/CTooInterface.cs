@@ -177,7 +177,7 @@ namespace n
 					global::ObjectPool.cib<CTooInterface.a>(state.gyu);
 				}
 				state.count = 0;
-				// Resets the list of buttons claimed by gyc slots; it holds 8 entries, so more
+				// Resets the list of buttons claimed by Exclusive slots; it holds 8 entries, so more
 				// than 8 such buttons per device overflow it.
 				global::ObjectPool.chv<int>(state.indices, -1, -1);
 			}
@@ -188,8 +188,8 @@ namespace n
 				{
 					CTooInterface.DeviceState device = this.deviceStates[slot.deviceIndex];
 					InputBinding binding = slot.binding;
-					// gyd is recomputed below for each slot, depending on binding order.
-					slot.RemoveFlags(InputSlot.ButtonFlags.gyd);
+					// SharedExclusive is recomputed below for each slot, depending on binding order.
+					slot.RemoveFlags(InputSlot.ButtonFlags.SharedExclusive);
 					if (binding.keyCodes != null)
 					{
 						if (binding.buttonMask == null || binding.buttonMask.Length != device.buttonBits.Length)
@@ -209,17 +209,17 @@ namespace n
 							bool ignored = false;
 							if (button < device.gyu.Length)
 							{
-								// gxz slots mark their buttons as gyl and leave them out of their
+								// ExcludedFromDevice slots mark their buttons as gyl and leave them out of their
 								// own mask.
-								if (slot.HasFlag(InputSlot.ButtonFlags.gxz))
+								if (slot.HasFlag(InputSlot.ButtonFlags.ExcludedFromDevice))
 								{
 									device.gyu[button] = CTooInterface.a.gyl;
 									ignored = true;
 								}
-								if (slot.HasFlag(InputSlot.ButtonFlags.gyc))
+								if (slot.HasFlag(InputSlot.ButtonFlags.Exclusive))
 								{
-									// gyc claims a button as gyn unless a gxz slot already set
-									// gyl; later slots sharing a gyn button get gyd so they are
+									// Exclusive claims a button as gyn unless an ExcludedFromDevice slot already set
+									// gyl; later slots sharing a gyn button get SharedExclusive so they are
 									// matched against buttonBits.
 									if (device.gyu[button] != CTooInterface.a.gyl)
 									{
@@ -229,7 +229,7 @@ namespace n
 								}
 								else if (device.gyu[button] == CTooInterface.a.gyn)
 								{
-									slot.Set(InputSlot.ButtonFlags.gyd);
+									slot.Set(InputSlot.ButtonFlags.SharedExclusive);
 								}
 								if (device.gyu[button] == 0)
 								{
@@ -256,7 +256,7 @@ namespace n
 							binding.axisMask |= 1 << axis;
 							if (axis < device.gyt.Length)
 							{
-								if (slot.HasFlag(InputSlot.ButtonFlags.gxz))
+								if (slot.HasFlag(InputSlot.ButtonFlags.ExcludedFromDevice))
 								{
 									device.gyt[axis] = CTooInterface.a.gyl;
 								}
@@ -348,10 +348,10 @@ namespace n
 				{
 					this.bindings[index] = new InputSlot(0);
 				}
-				if ((flags & InputSlot.ButtonFlags.blo) != 0)
+				if ((flags & InputSlot.ButtonFlags.Mouse) != 0)
 				{
-					// A blo slot is also treated as analog (gxy), reporting the raw axis value.
-					flags |= InputSlot.ButtonFlags.gxy;
+					// A Mouse slot is also treated as Analog, reporting the raw axis value.
+					flags |= InputSlot.ButtonFlags.Analog;
 				}
 				this.bindings[index].Set(flags);
 				this.bindings[index].binding = binding;
@@ -376,9 +376,9 @@ namespace n
 				{
 					this.bindings[index] = new InputSlot(0);
 				}
-				if ((flags & InputSlot.ButtonFlags.blo) != 0)
+				if ((flags & InputSlot.ButtonFlags.Mouse) != 0)
 				{
-					flags |= InputSlot.ButtonFlags.gxy;
+					flags |= InputSlot.ButtonFlags.Analog;
 				}
 				this.bindings[index].Set(flags);
 				this.bindings[index].binding = new InputBinding(this.GetAxisIndex(axisName), negative);
@@ -408,12 +408,12 @@ namespace n
 		{
 			if ((uint)index >= (uint)this.bindings.Length)
 			{
-				return InputSlot.ControlState.gxv;
+				return InputSlot.ControlState.Idle;
 			}
 			InputSlot slot = this.bindings[index];
 			if (slot == null)
 			{
-				return InputSlot.ControlState.gxv;
+				return InputSlot.ControlState.Idle;
 			}
 			DebugAssert.Assert(slot.state == 1 || slot.state == 0, string.Empty);
 			// State combines current and previous press as a two-bit value: current * 2 +
@@ -513,17 +513,17 @@ namespace n
 					InputBinding binding = slot.binding;
 					CTooInterface.DeviceState device = this.deviceStates[slot.deviceIndex];
 					long pressedMask = 0L;
-					long activeAxes = (!slot.HasFlag(InputSlot.ButtonFlags.gyb)) ? device.axisBits : device.allAxisBits;
+					long activeAxes = (!slot.HasFlag(InputSlot.ButtonFlags.AllButtons)) ? device.axisBits : device.allAxisBits;
 					// An axis binding matches only if all its axes are active, unless it is analog
-					// (gxy), which always passes to report its value.
-					if (binding.axisIndices == null || (slot.HasFlag(InputSlot.ButtonFlags.gxy) || (binding.axisMask & activeAxes) == binding.axisMask) && this.axisValues != null)
+					// (Analog), which always passes to report its value.
+					if (binding.axisIndices == null || (slot.HasFlag(InputSlot.ButtonFlags.Analog) || (binding.axisMask & activeAxes) == binding.axisMask) && this.axisValues != null)
 					{
-						if (slot.HasFlag(InputSlot.ButtonFlags.blo | InputSlot.ButtonFlags.gxz))
+						if (slot.HasFlag(InputSlot.ButtonFlags.Mouse | InputSlot.ButtonFlags.ExcludedFromDevice))
 						{
 							if (binding.keyCodes != null)
 							{
 								int k = 0;
-								// blo and gxz slots require every bound key to be held at once.
+								// Mouse and ExcludedFromDevice slots require every bound key to be held at once.
 								while (k < binding.keyCodes.Length && this.buttonStates[binding.keyCodes[k] - (int)this.buttonBase])
 								{
 									k++;
@@ -538,7 +538,7 @@ namespace n
 						{
 							if (useMasks)
 							{
-								pressedMask = ((!slot.HasFlag(InputSlot.ButtonFlags.gyb)) ? ((!slot.HasFlag(InputSlot.ButtonFlags.gyc | InputSlot.ButtonFlags.gyd)) ? device.heldBits : device.allButtonBits) : device.allButtonsDown);
+								pressedMask = ((!slot.HasFlag(InputSlot.ButtonFlags.AllButtons)) ? ((!slot.HasFlag(InputSlot.ButtonFlags.Exclusive | InputSlot.ButtonFlags.SharedExclusive)) ? device.heldBits : device.allButtonBits) : device.allButtonsDown);
 								if ((binding.buttonMask64 & pressedMask) != binding.buttonMask64)
 								{
 									continue;
@@ -546,7 +546,7 @@ namespace n
 							}
 							else
 							{
-								int[] array = (!slot.HasFlag(InputSlot.ButtonFlags.gyb)) ? ((!slot.HasFlag(InputSlot.ButtonFlags.gyc | InputSlot.ButtonFlags.gyd)) ? device.upBits : device.buttonBits) : device.downBits;
+								int[] array = (!slot.HasFlag(InputSlot.ButtonFlags.AllButtons)) ? ((!slot.HasFlag(InputSlot.ButtonFlags.Exclusive | InputSlot.ButtonFlags.SharedExclusive)) ? device.upBits : device.buttonBits) : device.downBits;
 								// Without 64-bit masks the pressed set must equal the binding
 								// exactly, so any extra button rejects the match.
 								if (!GameUtils.SequenceEquals(binding.buttonMask, array))
@@ -556,7 +556,7 @@ namespace n
 							}
 						}
 						slot.conflictCount = 0;
-						if (this.axisValues != null && !slot.HasFlag(InputSlot.ButtonFlags.gxz))
+						if (this.axisValues != null && !slot.HasFlag(InputSlot.ButtonFlags.ExcludedFromDevice))
 						{
 							int axisConflicts = 0;
 							for (int axis = 0; axis < this.axisValues.Length; axis++)
@@ -584,7 +584,7 @@ namespace n
 								slot.conflictCount = axisConflicts;
 							}
 						}
-						if (binding.keyCodes != null && !slot.HasFlag(InputSlot.ButtonFlags.blo | InputSlot.ButtonFlags.gxz))
+						if (binding.keyCodes != null && !slot.HasFlag(InputSlot.ButtonFlags.Mouse | InputSlot.ButtonFlags.ExcludedFromDevice))
 						{
 							if (useMasks)
 							{
@@ -608,7 +608,7 @@ namespace n
 									slot.conflictCount = buttonConflicts;
 								}
 							}
-							else if (!slot.HasFlag(InputSlot.ButtonFlags.gyc | InputSlot.ButtonFlags.gyd))
+							else if (!slot.HasFlag(InputSlot.ButtonFlags.Exclusive | InputSlot.ButtonFlags.SharedExclusive))
 							{
 								int exclusiveConflicts = 0;
 								for (int e = 0; e < device.count; e++)
@@ -618,7 +618,7 @@ namespace n
 										exclusiveConflicts++;
 									}
 								}
-								// Exclusive (gyc) buttons held while this slot matches: above 2
+								// Exclusive buttons held while this slot matches: above 2
 								// cancel it, fewer block it.
 								if (exclusiveConflicts > 2)
 								{
@@ -631,7 +631,7 @@ namespace n
 								}
 							}
 						}
-						if (!slot.HasFlag(InputSlot.ButtonFlags.blo | InputSlot.ButtonFlags.gxz) && !slot.blocked)
+						if (!slot.HasFlag(InputSlot.ButtonFlags.Mouse | InputSlot.ButtonFlags.ExcludedFromDevice) && !slot.blocked)
 						{
 							// Set when any ordinary slot fired unblocked this frame.
 							this.isAwaitingInput = true;
@@ -643,11 +643,11 @@ namespace n
 							float axisValue = (axisIndex >= this.axisValues.Length) ? 0f : this.axisValues[axisIndex];
 							if (axisCode < 0)
 							{
-								if (slot.HasFlag(InputSlot.ButtonFlags.gxy))
+								if (slot.HasFlag(InputSlot.ButtonFlags.Analog))
 								{
-									// Outside the dpz menu a blo analog slot stays pressed
+									// Outside the dpz menu a Mouse analog slot stays pressed
 									// regardless of the axis value.
-									if (axisValue <= -this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.blo) && CGameSys.m_Menu != MenuScreen.None))
+									if (axisValue <= -this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.Mouse) && CGameSys.m_Menu != MenuScreen.None))
 									{
 										slot.state = 1;
 									}
@@ -661,9 +661,9 @@ namespace n
 									slot.analogValue = 1f;
 								}
 							}
-							else if (slot.HasFlag(InputSlot.ButtonFlags.gxy))
+							else if (slot.HasFlag(InputSlot.ButtonFlags.Analog))
 							{
-								if (axisValue >= this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.blo) && CGameSys.m_Menu != MenuScreen.None))
+								if (axisValue >= this.deadZone || (slot.HasFlag(InputSlot.ButtonFlags.Mouse) && CGameSys.m_Menu != MenuScreen.None))
 								{
 									slot.state = 1;
 								}
@@ -839,8 +839,8 @@ namespace n
 		}
 
 		/// <summary>
-		/// How a button or axis is marked for conflicts, in increasing order: unbound, excluded by a gxz slot,
-		/// bound, claimed by a gyc slot, bound as an axis in the positive, the negative, or both directions.
+		/// How a button or axis is marked for conflicts, in increasing order: unbound, excluded by an ExcludedFromDevice slot,
+		/// bound, claimed by an Exclusive slot, bound as an axis in the positive, the negative, or both directions.
 		/// </summary>
 		public enum a
 		{
