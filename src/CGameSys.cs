@@ -815,7 +815,7 @@ public class CGameSys : MonoBehaviour
     {
         string s = string.Format("https://steamcommunity.com/profiles/{0}/recommended/{1}/", Steamworks.SteamUser.GetSteamID(), m_SteamAppID);
 
-        WebRequestHelper.dgd(s, OnSteamReviewPageLoaded, null, false);
+        WebRequestHelper.Get(s, OnSteamReviewPageLoaded, null, false);
     }
     void OnSteamReviewPageLoaded(UnityEngine.Networking.UnityWebRequest aWWW)
     {
@@ -859,15 +859,15 @@ public class CGameSys : MonoBehaviour
         // and reported.
         if (section == "Keys0") // LOOP for all contextual keys
         {
-            for (int k = 0; k < InputState.hda.Length; k++)
+            for (int k = 0; k < InputState.ContextualNames.Length; k++)
             {
-                string tmpVal = GameUtils.Config.GetString2(section, InputState.hda[k], InputState.hdb[k * 2]);
+                string tmpVal = GameUtils.Config.GetString2(section, InputState.ContextualNames[k], InputState.ContextualDefaults[k * 2]);
 
                 if (tmpVal.Equals(lookVal, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (forceReset || !InputState.hda[k].Equals(entry, StringComparison.OrdinalIgnoreCase)) // conflicting keys must be cleared
+                    if (forceReset || !InputState.ContextualNames[k].Equals(entry, StringComparison.OrdinalIgnoreCase)) // conflicting keys must be cleared
                     {
-                        GameUtils.Config.SetString(section, InputState.hda[k], setVal);
+                        GameUtils.Config.SetString(section, InputState.ContextualNames[k], setVal);
                         return true;
                     }
                 }

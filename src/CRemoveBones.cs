@@ -520,7 +520,7 @@ public class CRemoveBones : MonoBehaviour
 					newBoneIndices = new int[srcBones.Length];
 					newBonesOldIndices = new int[curNewBone];
 
-					ObjectPool.chv<int>(newBoneIndices, -1, -1);
+					ObjectPool.Fill<int>(newBoneIndices, -1, -1);
 
 					Debug.LogFormat("Remapping {0} : from {1} old bones to {2} new\n", skin.name, srcBones.Length, curNewBone);
 				}

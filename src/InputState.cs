@@ -28,8 +28,8 @@ public static class InputState
 	/// The contextual keys of [Keys0]: their entry names, their defaults (key, then alternate key), and the
 	/// slot of DefaultKeys each one sets.
 	/// </summary>
-	public static readonly string[] hda = { "Cancel", "Pause" };
-	public static readonly string[] hdb = { "Escape", "", "P", "" };
+	public static readonly string[] ContextualNames = { "Cancel", "Pause" };
+	public static readonly string[] ContextualDefaults = { "Escape", "", "P", "" };
 	static readonly int[] ContextualSlots = { (int)InputAction.Cancel, 25 };
 
 	/// <summary>
@@ -69,10 +69,10 @@ public static class InputState
 	/// </summary>
 	public static void cue(n.IniFile config)
 	{
-		for (int k = 0; k < hda.Length; k++)
+		for (int k = 0; k < ContextualNames.Length; k++)
 		{
 			KeyCode key;
-			KeyCodesByName.TryGetValue(config.GetString2("Keys0", hda[k], hdb[k * 2]), out key);
+			KeyCodesByName.TryGetValue(config.GetString2("Keys0", ContextualNames[k], ContextualDefaults[k * 2]), out key);
 			DefaultKeys[ContextualSlots[k]].Key = key;
 		}
 	}
@@ -91,8 +91,8 @@ public static class InputState
 	/// </summary>
 	public static void cug(n.IniFile config)
 	{
-		for (int k = 0; k < hda.Length; k++)
-			config.SetString("Keys0", hda[k], NamesByKeyCode[DefaultKeys[ContextualSlots[k]].Key]);
+		for (int k = 0; k < ContextualNames.Length; k++)
+			config.SetString("Keys0", ContextualNames[k], NamesByKeyCode[DefaultKeys[ContextualSlots[k]].Key]);
 	}
 
 	/// <summary>

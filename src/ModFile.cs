@@ -1080,7 +1080,7 @@ public partial class ModFile
 		int index = ((extraFiles != null) ? extraFiles.Length : 0);
 		if (originalExtra != null)
 		{
-			ObjectPool.cih<string>(result, originalExtra, 0);
+			ObjectPool.CopyInto<string>(result, originalExtra, 0);
 		}
 		if (localFiles != null && localFiles.Length != 0)
 		{
@@ -1946,7 +1946,7 @@ public partial class ModFile
 
 	public int[][] ReadIntMatrix(int rows, int columns)
 	{
-		return ReadIntJaggedInto(ObjectPool.chr<int>(rows, columns, true));
+		return ReadIntJaggedInto(ObjectPool.CreateJagged<int>(rows, columns, true));
 	}
 
 	public void WriteIntMatrix(int[][] values)

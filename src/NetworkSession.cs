@@ -632,7 +632,7 @@ public partial class NetworkSession : NetworkServer {
 			yield return null;
 		}
 		string requestUrl = (pushThroughId == 0 && pushThroughPort != 0) ? (urlFormat + string.Format("&fp={0:X}", pushThroughPort - 1)) : urlFormat;
-		yield return WebRequestHelper.dgd(requestUrl, StoreWebRequest, null, false);
+		yield return WebRequestHelper.Get(requestUrl, StoreWebRequest, null, false);
 
 		if (keepAlive != null) {
 			GameUtils.StopRoutine(keepAlive);
@@ -968,7 +968,7 @@ public partial class NetworkSession : NetworkServer {
 			new QueryParam { Name = "kc", String = keyCode, Mode = ParamMode.String },
 			new QueryParam { Name = "emc", Int = (int)machineCode, Mode = ParamMode.Hex }
 		};
-		yield return WebRequestHelper.dgd(serverListUrl, StoreWebRequest, queryParams, false);
+		yield return WebRequestHelper.Get(serverListUrl, StoreWebRequest, queryParams, false);
 
 		string responseText = GameUtils.GetDownloadText(lastWebRequest);
 		if (WebRequestHelper.HasError(lastWebRequest) || responseText == null || !responseText.Contains("\nMG-on")) {
@@ -1397,7 +1397,7 @@ public partial class NetworkSession : NetworkServer {
 	public static void ResetPingStats() {
 		pingSampling = false;
 		latencyEstimate = averagePing = lastPing = 0;
-		ObjectPool.chv<int>(pingSamples, -1, -1);
+		ObjectPool.Fill<int>(pingSamples, -1, -1);
 		baseLostPackets = -1L;
 	}
 
@@ -1491,7 +1491,7 @@ public partial class NetworkSession : NetworkServer {
 			opponentDisconnects ^ 324508639,
 			lost
 		});
-		yield return WebRequestHelper.dgd(requestUrl, StoreWebRequest, null, false);
+		yield return WebRequestHelper.Get(requestUrl, StoreWebRequest, null, false);
 
 		string responseText = GameUtils.GetDownloadText(lastWebRequest);
 		if (WebRequestHelper.HasError(lastWebRequest) || string.IsNullOrEmpty(responseText) || !responseText.Contains("\nMG-on")) {
@@ -1573,7 +1573,7 @@ public partial class NetworkSession : NetworkServer {
 				new QueryParam { Name = "r", Int = source, Mode = ParamMode.Decimal }
 			};
 			string url = chatUrl;
-			WebRequestHelper.dgd(url, null, queryParams, false);
+			WebRequestHelper.Get(url, null, queryParams, false);
 		}
 
 		if (source >= 0 && GameUtils.Config.GetBool("Network", "LogChat", true)) {

@@ -30,7 +30,7 @@ public static class ObjectPool
 	/// <summary>
 	/// Sets the first count slots to value; a count of -1 sets them all.
 	/// </summary>
-	public static void chv<T>(T[] array, T value, int count)
+	public static void Fill<T>(T[] array, T value, int count)
 	{
 		System.Array.Fill(array, value, 0, count < 0 ? array.Length : count);
 	}
@@ -38,7 +38,7 @@ public static class ObjectPool
 	/// <summary>
 	/// Sets every slot back to its default value.
 	/// </summary>
-	public static void cib<T>(T[] array)
+	public static void Clear<T>(T[] array)
 	{
 		System.Array.Clear(array, 0, array.Length);
 	}
@@ -46,7 +46,7 @@ public static class ObjectPool
 	/// <summary>
 	/// Copies all of source into destination from destinationIndex.
 	/// </summary>
-	public static void cih<T>(T[] destination, T[] source, int destinationIndex)
+	public static void CopyInto<T>(T[] destination, T[] source, int destinationIndex)
 	{
 		System.Array.Copy(source, 0, destination, destinationIndex, source.Length);
 	}
@@ -54,7 +54,7 @@ public static class ObjectPool
 	/// <summary>
 	/// A jagged array of rows; with allocateRows, each row holds columns elements.
 	/// </summary>
-	public static T[][] chr<T>(int rows, int columns, bool allocateRows)
+	public static T[][] CreateJagged<T>(int rows, int columns, bool allocateRows)
 	{
 		T[][] array = new T[rows][];
 		if (allocateRows)

@@ -27,7 +27,7 @@ public static class WebRequestHelper
 	/// Starts a GET of the url with the extra parameters, and calls onDone with the request when it is done,
 	/// failed or not. The returned coroutine can be yielded.
 	/// </summary>
-	public static Coroutine dgd(string url, Action<UnityWebRequest> onDone, QueryParam[] extraParams, bool flag)
+	public static Coroutine Get(string url, Action<UnityWebRequest> onDone, QueryParam[] extraParams, bool flag)
 	{
 		if (extraParams != null)
 		{

@@ -160,7 +160,7 @@ namespace n
 					}
 					else
 					{
-						global::ObjectPool.cib<CTooInterface.a>(state.gyt);
+						global::ObjectPool.Clear<CTooInterface.a>(state.gyt);
 					}
 				}
 				if (state.buttonBits == null || state.gyu.Length != this.buttonStates.Length)
@@ -174,12 +174,12 @@ namespace n
 				}
 				else
 				{
-					global::ObjectPool.cib<CTooInterface.a>(state.gyu);
+					global::ObjectPool.Clear<CTooInterface.a>(state.gyu);
 				}
 				state.count = 0;
 				// Resets the list of buttons claimed by Exclusive slots; it holds 8 entries, so more
 				// than 8 such buttons per device overflow it.
-				global::ObjectPool.chv<int>(state.indices, -1, -1);
+				global::ObjectPool.Fill<int>(state.indices, -1, -1);
 			}
 			for (int j = 0; j < this.bindings.Length; j++)
 			{
@@ -198,7 +198,7 @@ namespace n
 						}
 						else
 						{
-							global::ObjectPool.cib<int>(binding.buttonMask);
+							global::ObjectPool.Clear<int>(binding.buttonMask);
 						}
 						binding.buttonMask64 = 0L;
 						for (int k = 0; k < binding.keyCodes.Length; k++)
@@ -426,9 +426,9 @@ namespace n
 			for (int i = 0; i < this.deviceStates.Length; i++)
 			{
 				CTooInterface.DeviceState state = this.deviceStates[i];
-				global::ObjectPool.cib<int>(state.buttonBits);
-				global::ObjectPool.cib<int>(state.downBits);
-				global::ObjectPool.cib<int>(state.upBits);
+				global::ObjectPool.Clear<int>(state.buttonBits);
+				global::ObjectPool.Clear<int>(state.downBits);
+				global::ObjectPool.Clear<int>(state.upBits);
 				// Per-frame masks are cleared before reading so stale presses never carry over.
 				state.axisBits = (state.allAxisBits = 0L);
 				state.allButtonBits = (state.allButtonsDown = (state.heldBits = 0L));
