@@ -154,27 +154,27 @@ namespace n
 				CTooInterface.DeviceState state = this.deviceStates[i];
 				if (this.axisValues != null)
 				{
-					if (state.gyt == null || state.gyt.Length != this.axisValues.Length)
+					if (state.AxisMarks == null || state.AxisMarks.Length != this.axisValues.Length)
 					{
-						state.gyt = new CTooInterface.a[this.axisValues.Length];
+						state.AxisMarks = new CTooInterface.ConflictMark[this.axisValues.Length];
 					}
 					else
 					{
-						global::ObjectPool.Clear<CTooInterface.a>(state.gyt);
+						global::ObjectPool.Clear<CTooInterface.ConflictMark>(state.AxisMarks);
 					}
 				}
-				if (state.buttonBits == null || state.gyu.Length != this.buttonStates.Length)
+				if (state.buttonBits == null || state.ButtonMarks.Length != this.buttonStates.Length)
 				{
 					// One int per 32 buttons, rounded up: 320 keyboard buttons give 10 words, 7
 					// mouse buttons give 1.
 					state.buttonBits = new int[(this.buttonStates.Length + 31) / 32];
 					state.downBits = new int[state.buttonBits.Length];
 					state.upBits = new int[state.buttonBits.Length];
-					state.gyu = new CTooInterface.a[this.buttonStates.Length];
+					state.ButtonMarks = new CTooInterface.ConflictMark[this.buttonStates.Length];
 				}
 				else
 				{
-					global::ObjectPool.Clear<CTooInterface.a>(state.gyu);
+					global::ObjectPool.Clear<CTooInterface.ConflictMark>(state.ButtonMarks);
 				}
 				state.count = 0;
 				// Resets the list of buttons claimed by Exclusive slots; it holds 8 entries, so more
@@ -207,33 +207,33 @@ namespace n
 							// subtracting it gives this device's button index.
 							int button = binding.keyCodes[k] - (int)this.buttonBase;
 							bool ignored = false;
-							if (button < device.gyu.Length)
+							if (button < device.ButtonMarks.Length)
 							{
-								// ExcludedFromDevice slots mark their buttons as gyl and leave them out of their
+								// ExcludedFromDevice slots mark their buttons as Excluded and leave them out of their
 								// own mask.
 								if (slot.HasFlag(InputSlot.ButtonFlags.ExcludedFromDevice))
 								{
-									device.gyu[button] = CTooInterface.a.gyl;
+									device.ButtonMarks[button] = CTooInterface.ConflictMark.Excluded;
 									ignored = true;
 								}
 								if (slot.HasFlag(InputSlot.ButtonFlags.Exclusive))
 								{
-									// Exclusive claims a button as gyn unless an ExcludedFromDevice slot already set
-									// gyl; later slots sharing a gyn button get SharedExclusive so they are
+									// Exclusive claims a button as Claimed unless an ExcludedFromDevice slot already set
+									// Excluded; later slots sharing a Claimed button get SharedExclusive so they are
 									// matched against buttonBits.
-									if (device.gyu[button] != CTooInterface.a.gyl)
+									if (device.ButtonMarks[button] != CTooInterface.ConflictMark.Excluded)
 									{
-										device.gyu[button] = CTooInterface.a.gyn;
+										device.ButtonMarks[button] = CTooInterface.ConflictMark.Claimed;
 									}
 									device.indices[device.count++] = button;
 								}
-								else if (device.gyu[button] == CTooInterface.a.gyn)
+								else if (device.ButtonMarks[button] == CTooInterface.ConflictMark.Claimed)
 								{
 									slot.Set(InputSlot.ButtonFlags.SharedExclusive);
 								}
-								if (device.gyu[button] == 0)
+								if (device.ButtonMarks[button] == 0)
 								{
-									device.gyu[button] = CTooInterface.a.gym;
+									device.ButtonMarks[button] = CTooInterface.ConflictMark.Bound;
 								}
 								if (!ignored)
 								{
@@ -254,23 +254,23 @@ namespace n
 							// Undo the one-based signed storage from InputBinding.SetAxis.
 							int axis = Mathf.Abs(binding.axisIndices[l]) - 1;
 							binding.axisMask |= 1 << axis;
-							if (axis < device.gyt.Length)
+							if (axis < device.AxisMarks.Length)
 							{
 								if (slot.HasFlag(InputSlot.ButtonFlags.ExcludedFromDevice))
 								{
-									device.gyt[axis] = CTooInterface.a.gyl;
+									device.AxisMarks[axis] = CTooInterface.ConflictMark.Excluded;
 								}
-								else if (device.gyt[axis] != CTooInterface.a.gyl)
+								else if (device.AxisMarks[axis] != CTooInterface.ConflictMark.Excluded)
 								{
-									// Both directions bound by different slots make the axis gyq;
-									// a gyl mark is never overwritten.
+									// Both directions bound by different slots make the axis BothDirections;
+									// an Excluded mark is never overwritten.
 									if (binding.axisIndices[l] > 0)
 									{
-										device.gyt[axis] = ((device.gyt[axis] != CTooInterface.a.gyp) ? CTooInterface.a.gyo : CTooInterface.a.gyq);
+										device.AxisMarks[axis] = ((device.AxisMarks[axis] != CTooInterface.ConflictMark.Negative) ? CTooInterface.ConflictMark.Positive : CTooInterface.ConflictMark.BothDirections);
 									}
 									else
 									{
-										device.gyt[axis] = ((device.gyt[axis] != CTooInterface.a.gyo) ? CTooInterface.a.gyp : CTooInterface.a.gyq);
+										device.AxisMarks[axis] = ((device.AxisMarks[axis] != CTooInterface.ConflictMark.Positive) ? CTooInterface.ConflictMark.Negative : CTooInterface.ConflictMark.BothDirections);
 									}
 								}
 							}
@@ -450,14 +450,14 @@ namespace n
 					for (int k = 0; k < this.deviceStates.Length; k++)
 					{
 						CTooInterface.DeviceState device = this.deviceStates[k];
-						if (device.gyu[j] != 0)
+						if (device.ButtonMarks[j] != 0)
 						{
 							if (useMasks)
 							{
-								if (device.gyu[j] != CTooInterface.a.gyl)
+								if (device.ButtonMarks[j] != CTooInterface.ConflictMark.Excluded)
 								{
 									device.allButtonBits |= 1L << j;
-									if (device.gyu[j] != CTooInterface.a.gyn)
+									if (device.ButtonMarks[j] != CTooInterface.ConflictMark.Claimed)
 									{
 										device.heldBits |= 1L << j;
 									}
@@ -466,10 +466,10 @@ namespace n
 							}
 							else
 							{
-								if (device.gyu[j] != CTooInterface.a.gyl)
+								if (device.ButtonMarks[j] != CTooInterface.ConflictMark.Excluded)
 								{
 									device.buttonBits[j >> 5] |= 1 << (j & 31);
-									if (device.gyu[j] != CTooInterface.a.gyn)
+									if (device.ButtonMarks[j] != CTooInterface.ConflictMark.Claimed)
 									{
 										device.upBits[j >> 5] |= 1 << (j & 31);
 									}
@@ -490,7 +490,7 @@ namespace n
 						for (int m = 0; m < this.deviceStates.Length; m++)
 						{
 							CTooInterface.DeviceState device = this.deviceStates[m];
-							if (device.gyt[l] != CTooInterface.a.gyl)
+							if (device.AxisMarks[l] != CTooInterface.ConflictMark.Excluded)
 							{
 								device.axisBits |= 1L << l;
 							}
@@ -561,7 +561,7 @@ namespace n
 							int axisConflicts = 0;
 							for (int axis = 0; axis < this.axisValues.Length; axis++)
 							{
-								if (device.gyt[axis] >= CTooInterface.a.gym && ((device.gyt[axis] != CTooInterface.a.gyo || this.axisValues[axis] >= 0f) && (device.gyt[axis] != CTooInterface.a.gyp || this.axisValues[axis] <= 0f)))
+								if (device.AxisMarks[axis] >= CTooInterface.ConflictMark.Bound && ((device.AxisMarks[axis] != CTooInterface.ConflictMark.Positive || this.axisValues[axis] >= 0f) && (device.AxisMarks[axis] != CTooInterface.ConflictMark.Negative || this.axisValues[axis] <= 0f)))
 								{
 									// Counts active axes bound elsewhere that this binding does
 									// not use, skipping axes whose bound direction is not the one
@@ -591,7 +591,7 @@ namespace n
 								int buttonConflicts = 0;
 								for (int button = 0; button < this.buttonStates.Length; button++)
 								{
-									if (device.gyu[button] >= CTooInterface.a.gym && ((binding.buttonMask64 & 1L << button) == 0L && (pressedMask & 1L << button) != 0L))
+									if (device.ButtonMarks[button] >= CTooInterface.ConflictMark.Bound && ((binding.buttonMask64 & 1L << button) == 0L && (pressedMask & 1L << button) != 0L))
 									{
 										buttonConflicts++;
 									}
@@ -842,14 +842,14 @@ namespace n
 		/// How a button or axis is marked for conflicts, in increasing order: unbound, excluded by an ExcludedFromDevice slot,
 		/// bound, claimed by an Exclusive slot, bound as an axis in the positive, the negative, or both directions.
 		/// </summary>
-		public enum a
+		public enum ConflictMark
 		{
-			gyl = 1,
-			gym,
-			gyn,
-			gyo,
-			gyp,
-			gyq,
+			Excluded = 1,
+			Bound,
+			Claimed,
+			Positive,
+			Negative,
+			BothDirections,
 		}
 
 		public partial class DeviceState
@@ -858,9 +858,9 @@ namespace n
 			{
 			}
 
-			public CTooInterface.a[] gyt;
+			public CTooInterface.ConflictMark[] AxisMarks;
 
-			public CTooInterface.a[] gyu;
+			public CTooInterface.ConflictMark[] ButtonMarks;
 
 			public int[] buttonBits;
 
