@@ -684,7 +684,7 @@ public class CGameSys : MonoBehaviour
             CTooInterface aliasJoy = null;
             InputIndex tooInterfaceIndex = (InputIndex)t;
 
-            if (tooInterfaceIndex == InputIndex.gjh)
+            if (tooInterfaceIndex == InputIndex.Keyboard2)
             {
                 aliasJoy = m_pAttachedInput[1];
             }
@@ -982,16 +982,16 @@ public class CGameSys : MonoBehaviour
     {
         switch (aIndex)
         {
-            case InputIndex.gjf:  // Mouse
+            case InputIndex.Mouse:  // Mouse
                 {
                     return "Mouse";
                 }
-            case InputIndex.gjg:
-	        case InputIndex.gjh:  // Keys
+            case InputIndex.Keyboard1:
+	        case InputIndex.Keyboard2:  // Keys
                 {
                     // Keyboard slots map to KeysN1 and KeysN2 by offset from the first keyboard
                     // index.
-                    return es_KeyboardSection + (char)('1' + (aIndex - InputIndex.gjg));
+                    return es_KeyboardSection + (char)('1' + (aIndex - InputIndex.Keyboard1));
                 }
             default:
                 {
@@ -1010,7 +1010,7 @@ public class CGameSys : MonoBehaviour
 
         switch (aInterfaceIndex)
         {
-            case InputIndex.gjf:      // Mouse
+            case InputIndex.Mouse:      // Mouse
                 {
                     aCTI.SetAxisBinding(0, "Mouse Y",  true, GetButtonFlags(ButtonId.Up), 0);   // Up
                     aCTI.SetAxisBinding(1, "Mouse Y",  false, GetButtonFlags(ButtonId.Down), 0);   // Down
@@ -1037,8 +1037,8 @@ public class CGameSys : MonoBehaviour
                     }
                 }
                 break;
-            case InputIndex.gjg:
-	        case InputIndex.gjh:
+            case InputIndex.Keyboard1:
+	        case InputIndex.Keyboard2:
                 {
                     for (int tKi = 0; tKi < m_NbInputButtons; tKi++)
                     {
@@ -1179,11 +1179,11 @@ public class CGameSys : MonoBehaviour
     public static void ApplyDeadZones(float deadZone = -1f)
     {
         // Only joystick slots get dead zones. INI values are percentages, so 35 gives 0.35.
-        for (InputIndex gki = InputIndex.gji; (int)gki < 9; gki = (InputIndex)((int)gki + 1))
+        for (InputIndex gki = InputIndex.Joystick1; (int)gki < 9; gki = (InputIndex)((int)gki + 1))
         {
             if (deadZone < 0f)
             {
-                string cIniGroup = "Joy" + ((int)gki - (int)InputIndex.gji + 1) + "X";
+                string cIniGroup = "Joy" + ((int)gki - (int)InputIndex.Joystick1 + 1) + "X";
 
                 m_pAttachedInput[(int)gki].deadZone = GameUtils.Config.GetFloat(cIniGroup, "DeadZone", 35.0f) * 0.01f;
                 m_pAttachedInput[(int)gki].sensitivity = GameUtils.Config.GetFloat(cIniGroup, "AimDeadZone", 50.0f) * 0.01f;
@@ -1203,7 +1203,7 @@ public class CGameSys : MonoBehaviour
 
         string[] xi = Input.GetJoystickNames();
 
-        for (InputIndex i = InputIndex.gji; (int)i < 9; i = (InputIndex)((int)i + 1))
+        for (InputIndex i = InputIndex.Joystick1; (int)i < 9; i = (InputIndex)((int)i + 1))
         {
             CTooInterface aliasJoy = null;
 
@@ -1344,7 +1344,7 @@ public class CGameSys : MonoBehaviour
         if (!m_CanInitInterface)
             return;
 
-        for(InputIndex i = InputIndex.gjf; (int)i < 9; i = (InputIndex)((int)i + 1))
+        for(InputIndex i = InputIndex.Mouse; (int)i < 9; i = (InputIndex)((int)i + 1))
             ConfigureInterface(m_pAttachedInput[(int)i], i);
 
         // Finally SWITCH controller
@@ -1526,7 +1526,7 @@ public class CGameSys : MonoBehaviour
 
         InputState.cuk();
 
-        for(InputIndex i = InputIndex.gjf; (int)i < 9; i = (InputIndex)((int)i + 1))
+        for(InputIndex i = InputIndex.Mouse; (int)i < 9; i = (InputIndex)((int)i + 1))
         {
             CTooInterface lAttachedController = m_pAttachedInput[(int)i];
 

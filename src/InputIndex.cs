@@ -1,11 +1,11 @@
 /// <summary>
-/// The nine input interfaces: the mouse, two keyboards, then six joysticks (gji and the five after it).
+/// The nine input interfaces: the mouse, two keyboards, then six joysticks (Joystick1 and the five after it).
 /// </summary>
 public enum InputIndex
 {
 	None = -1,
-	gjf = 0,
-	gjg = 1,
-	gjh = 2,
-	gji = 3,
+	Mouse = 0,
+	Keyboard1 = 1,
+	Keyboard2 = 2,
+	Joystick1 = 3,
 }

@@ -12,7 +12,7 @@ namespace n
 		{
 			this.enabled = true;
 			this.sensitivity = 0.5f;
-			this.gzm = index;
+			this.Index = index;
 			this.bindings = new InputSlot[bindingCount];
 			this.deviceStates = global::ObjectPool.CreateArray<CTooInterface.DeviceState>(deviceCount, true);
 			this.Configure(source);
@@ -21,10 +21,10 @@ namespace n
 		public void Configure(CTooInterface source)
 		{
 			this.sourceInterface = source;
-			switch (this.gzm)
+			switch (this.Index)
 			{
-			case InputIndex.gjf:
-				this.Kind = CTooInterface.DeviceKind.gjf;
+			case InputIndex.Mouse:
+				this.Kind = CTooInterface.DeviceKind.Mouse;
 				this.axisNames = new string[]
 				{
 					"Mouse X",
@@ -33,8 +33,8 @@ namespace n
 				this.buttonStates = new bool[7];
 				this.buttonBase = KeyCode.Mouse0;
 				break;
-			case InputIndex.gjg:
-			case InputIndex.gjh:
+			case InputIndex.Keyboard1:
+			case InputIndex.Keyboard2:
 				this.Kind = CTooInterface.DeviceKind.Keyboard;
 				if (this.sourceInterface == null)
 				{
@@ -46,8 +46,8 @@ namespace n
 			{
 				// Joystick indices start after the three non-joystick values of InputIndex, so the
 				// first joystick value gives index 0.
-				int joystickIndex = (int)this.gzm - 3;
-				this.Kind = CTooInterface.DeviceKind.gzd;
+				int joystickIndex = (int)this.Index - (int)InputIndex.Joystick1;
+				this.Kind = CTooInterface.DeviceKind.Joystick;
 				if (CTooInterface.JoystickEnabled && ReInput.controllers.Joysticks.Count > 0)
 				{
 					this.isJoystick = true;
@@ -319,7 +319,7 @@ namespace n
 			{
 				Debug.LogWarningFormat("Interface {0} doesn't have any axis (asked for '{1}')\n", new object[]
 				{
-					this.gzm,
+					this.Index,
 					axisName
 				});
 				// An unknown axis resolves to index 0 after a warning rather than failing.
@@ -334,7 +334,7 @@ namespace n
 			}
 			Debug.LogWarningFormat("Interface {0} doesn't have the axis '{1}'\n", new object[]
 			{
-				this.gzm,
+				this.Index,
 				axisName
 			});
 			return 0;
@@ -827,15 +827,15 @@ namespace n
 			public bool[] buttons;
 		}
 
-		public InputIndex gzm;
+		public InputIndex Index;
 
 		public CTooInterface.DeviceKind Kind;
 
 		public enum DeviceKind
 		{
-			gjf,
+			Mouse,
 			Keyboard,
-			gzd,
+			Joystick,
 		}
 
 		/// <summary>
