@@ -107,19 +107,19 @@ public class FixedMath
         return value << FixedPoint.FractionBits;
     }
 
-    public static gs ToFloatTriple(ref VectorValue vector)
+    public static FloatTriple ToFloatTriple(ref VectorValue vector)
     {
-        return new gs(vector.x.ToFloat(), vector.y.ToFloat(), vector.bn.ToFloat());
+        return new FloatTriple(vector.x.ToFloat(), vector.y.ToFloat(), vector.z.ToFloat());
     }
 
     public static Vector3 ToVector3(ref VectorValue vector)
     {
-        return new Vector3(vector.x.ToFloat(), vector.y.ToFloat(), vector.bn.ToFloat());
+        return new Vector3(vector.x.ToFloat(), vector.y.ToFloat(), vector.z.ToFloat());
     }
 
-    public static VectorValue ToFixedVector(ref gs vector)
+    public static VectorValue ToFixedVector(ref FloatTriple vector)
     {
-        return new VectorValue(FixedPoint.FromFloat(vector.x), FixedPoint.FromFloat(vector.y), FixedPoint.FromFloat(vector.bn));
+        return new VectorValue(FixedPoint.FromFloat(vector.x), FixedPoint.FromFloat(vector.y), FixedPoint.FromFloat(vector.z));
     }
 
     public static VectorValue FromVector3(ref Vector3 vector)

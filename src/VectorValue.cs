@@ -1,17 +1,17 @@
 /// <summary>
-/// Three fixed-point numbers (bn is the third), indexed 0 to 2.
+/// Three fixed-point numbers, indexed 0 to 2.
 /// </summary>
 public struct VectorValue
 {
 	public FixedPoint x;
 	public FixedPoint y;
-	public FixedPoint bn;
+	public FixedPoint z;
 
-	public VectorValue(FixedPoint x, FixedPoint y, FixedPoint bn)
+	public VectorValue(FixedPoint x, FixedPoint y, FixedPoint z)
 	{
 		this.x = x;
 		this.y = y;
-		this.bn = bn;
+		this.z = z;
 	}
 
 	public FixedPoint this[int index]
@@ -25,7 +25,7 @@ public struct VectorValue
 			case 1:
 				return y;
 			case 2:
-				return bn;
+				return z;
 			}
 			throw new System.IndexOutOfRangeException("Index " + index + " for VectorValue is out of range");
 		}
@@ -40,7 +40,7 @@ public struct VectorValue
 				y = value;
 				break;
 			case 2:
-				bn = value;
+				z = value;
 				break;
 			default:
 				throw new System.IndexOutOfRangeException("Index " + index + " for VectorValue is out of range");

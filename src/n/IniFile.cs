@@ -19,7 +19,7 @@ namespace n
 			Text
 		}
 
-		public ValueKind ga;
+		public ValueKind Kind;
 		public string Key;	// 變數名字(去掉前面的空白)
 		public string Value;	// dat内容(去掉后面的空白)
 		public string RawValue;	// origin : 初始的dat内容，用于存盘时判断这一项是否改变
@@ -31,7 +31,7 @@ namespace n
 		public CEntry():base()
 		{
 			// New entries start as Number; Parse sets its own entries to Text.
-			ga = ValueKind.Number;	// type = 0
+			Kind = ValueKind.Number;	// type = 0
 		    KeyStart = -1;
 		}
 		
@@ -45,14 +45,14 @@ namespace n
 		    RawValue = Value = Key = null;
 			NumericValue = 0.0;
 			Section = null;
-			ga = ValueKind.Number;	// type = 0
+			Kind = ValueKind.Number;	// type = 0
 		}
 		    
 		public void CopyFrom(CEntry other)
 		{
 			Value = other.Value;
 			NumericValue = other.NumericValue;
-			ga = other.ga;
+			Kind = other.Kind;
 		}
 
 		/// <summary>
@@ -60,7 +60,7 @@ namespace n
 		/// </summary>
 		public bool IsParsed()
 		{
-			return ga != ValueKind.Text;
+			return Kind != ValueKind.Text;
 		}
 
 		/// <summary>
@@ -69,13 +69,13 @@ namespace n
 		/// </summary>
 		public double GetDouble(bool warn = false)
 		{
-			if (ga != ValueKind.Text)
+			if (Kind != ValueKind.Text)
 			{
 				return NumericValue;
 			}
 			if (MathHelper.TryParseDouble(Value, out NumericValue))
 			{
-				ga = ValueKind.Parsed;
+				Kind = ValueKind.Parsed;
 				return NumericValue;
 			}
 			// If the value starts with a digit, GameUtils.ParseDouble is tried as a fallback;
@@ -86,7 +86,7 @@ namespace n
 				if (first >= '0' && first <= '9')
 				{
 					NumericValue = GameUtils.ParseDouble(Value, 0);
-					ga = ValueKind.Parsed;
+					Kind = ValueKind.Parsed;
 				}
 				else if (warn)
 				{
@@ -116,7 +116,7 @@ namespace n
 		/// </summary>
 		public long GetLong(bool warn = true)
 		{
-			if (this.ga == ValueKind.Number)
+			if (this.Kind == ValueKind.Number)
 			{
 				return (long)this.NumericValue;
 			}
@@ -153,7 +153,7 @@ namespace n
 		/// </summary>
 		public string GetString3(string defaultValue = "", bool useDefaultIfEmpty = false)
 		{
-			if (this.ga == ValueKind.Number)
+			if (this.Kind == ValueKind.Number)
 			{
 				return MathHelper.FormatInvariant(NumericValue);
 			}
@@ -167,7 +167,7 @@ namespace n
 		public void SetString(string value)
 		{
 			this.Value = value;
-			this.ga = ValueKind.Text;
+			this.Kind = ValueKind.Text;
 		}
 
 		public void SetDouble(double value)
@@ -175,7 +175,7 @@ namespace n
 			this.NumericValue = value;
 			// Value is nulled so that WriteValue saves the formatted number and not the old text.
 			this.Value = null;
-			this.ga = ValueKind.Number;
+			this.Kind = ValueKind.Number;
 		}
 
 		public void SetBool(bool value)
@@ -533,7 +533,7 @@ namespace n
 									entry = new CEntry();
 									entry.Key = text;
 									entry.KeyStart = keyStart;
-									entry.ga = CEntry.ValueKind.Text;
+									entry.Kind = CEntry.ValueKind.Text;
 									this.AddEntry(section, entry, true);
 								}
 								int nextLine = pos - 1;
