@@ -4,7 +4,7 @@
 /// </summary>
 public enum MessageId : byte
 {
-	idd = 4,
-	idf = 1,
-	idg = 2,
+	Unreliable = 4,
+	Sequenced = 1,
+	ReliableOrdered = 2,
 }

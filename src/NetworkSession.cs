@@ -451,7 +451,7 @@ public partial class NetworkSession : NetworkServer {
 				if (header.Count < 1) {
 					lock (chatWriter) {
 						WriterExtensions.Start(chatWriter, MessageKind.kit, header.Count + 1);
-						chatWriter.SendMessage(MessageId.idd, null, true);
+						chatWriter.SendMessage(MessageId.Unreliable, null, true);
 					}
 					return false;
 				}
@@ -726,7 +726,7 @@ public partial class NetworkSession : NetworkServer {
 			}
 		}
 		WriterExtensions.Start(sendWriter, MessageKind.kit, 0);
-		sendWriter.SendMessage(MessageId.idd, null, true);
+		sendWriter.SendMessage(MessageId.Unreliable, null, true);
 	}
 
 
@@ -800,7 +800,7 @@ public partial class NetworkSession : NetworkServer {
 		WriterExtensions.Start(sendWriter, MessageKind.kiu, -1);
 		sendWriter.WriteByte((byte)latencyFrames);
 		CGameSys.m_Random.WriteStateTo(sendWriter);
-		sendWriter.SendData(MessageId.idg, new SessionMessage(MessageKind.kiu), null, false);
+		sendWriter.SendData(MessageId.ReliableOrdered, new SessionMessage(MessageKind.kiu), null, false);
 	}
 
 
@@ -1517,7 +1517,7 @@ public partial class NetworkSession : NetworkServer {
 			WriterExtensions.Start(sendWriter, MessageKind.kiw, -1);
 			sendWriter.WriteByte(3);
 			sendWriter.WriteBool(chatBlocked);
-			sendWriter.SendMessage(MessageId.idf, null, false);
+			sendWriter.SendMessage(MessageId.Sequenced, null, false);
 			presetIndex = 40 + GameUtils.Index(chatBlocked);
 			toggled = true;
 		}
@@ -1529,7 +1529,7 @@ public partial class NetworkSession : NetworkServer {
 				WriterExtensions.Start(sendWriter, MessageKind.kiw, -1);
 				sendWriter.WriteByte(1);
 				sendWriter.WriteByte((byte)presetIndex);
-				sendWriter.SendMessage(MessageId.idf, null, false);
+				sendWriter.SendMessage(MessageId.Sequenced, null, false);
 			}
 			return true;
 		}
@@ -1603,7 +1603,7 @@ public partial class NetworkSession : NetworkServer {
 			WriterExtensions.Start(sendWriter, MessageKind.kiw, -1);
 			sendWriter.WriteByte(0);
 			sendWriter.WriteString(text);
-			sendWriter.SendMessage(MessageId.idf, null, false);
+			sendWriter.SendMessage(MessageId.Sequenced, null, false);
 		}
 		else chatLines[16] = string.Empty;
 
@@ -1654,7 +1654,7 @@ public partial class NetworkSession : NetworkServer {
 				WriterExtensions.Start(sendWriter, MessageKind.kiw, -1);
 				sendWriter.WriteByte(2);
 				sendWriter.WriteString(chatLines[0]);
-				sendWriter.SendMessage(MessageId.idf, null, false);
+				sendWriter.SendMessage(MessageId.Sequenced, null, false);
 			}
 			chatInput.SetString(chatLines[0]);
 		}
