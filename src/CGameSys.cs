@@ -1995,7 +1995,7 @@ public class CGameSys : MonoBehaviour
                 MenuManager.ProcessMenus();
                 // Inside a menu action (Restart) ProcessMenus returns at once; the main menu opens here as it would there.
                 if (MenuManager.CurrentMenu == null)
-                    MenuManager.SetActiveMenu(MenuManager.FindMenu(MenuManager.MainMenuName), (MenuManager.OpenFlags)6);
+                    MenuManager.SetActiveMenu(MenuManager.FindMenu(MenuManager.MainMenuName), MenuManager.OpenFlags.PlaySound | MenuManager.OpenFlags.Relink);
                 m_Active = true;
                 bool startOnDefaultProfile = GameUtils.Config.GetBool("Game", "ProfileStartUp", false);
 

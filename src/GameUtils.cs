@@ -2571,12 +2571,13 @@ static void CopyArrayProperty( object source , object target , BindingFlags flag
     int length = ( int )sourceArray.GetType().InvokeMember( "Length" , BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty , null , sourceArray , null );
     Array copy = Array.CreateInstance( targetProperty.PropertyType.GetElementType() , length );
     Array items = ( Array )sourceProperty.GetValue( source , null );
+    Type elementType = targetProperty.PropertyType.GetElementType();
 
     for( int index = 0 ; index < items.Length ; index++ )
     {
         object item = items.GetValue( index );
 
-        if( targetProperty.PropertyType.GetElementType().IsPrimitive || targetProperty.PropertyType.GetElementType() == typeof( string ) )
+        if( elementType.IsPrimitive || elementType == typeof( string ) )
         {
             copy.SetValue( item , index );
             continue;

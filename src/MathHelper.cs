@@ -790,7 +790,7 @@ public static partial class MathHelper
         FixedPoint x = FixedPoint.FromCenti(50);
 
         FixedPoint nz = FixedMath.Quarter;
-        FixedPoint ny = FixedPoint.FromCenti(50);
+        FixedPoint ny = FixedMath.Half;
 
         // Tries adding each bit from 1/4 down, keeping it while the square of the result stays at
         // or below the normalised value.
