@@ -1614,6 +1614,7 @@ namespace n
 			// Flags start over for each load; the script sets them again.
 			this.Flags = (MenuManager.IsReady ? MenuFlags.WideScreen : 0);
 			this.EnterParam = 5;
+			bool heldSlot = this.CurrentSlot != null && this.CurrentSlot.Owner == this;
 			this.AcquireSlot();
 			if ((options & MenuOptions.Reload) != 0)
 			{
@@ -1740,8 +1741,12 @@ namespace n
 				}
 				this.UpdateBackground3D(0, false);
 			}
-			// The slot is held only while parsing, so other menus can reuse it.
-			this.ReleaseSlot();
+			// A slot taken for the load is held only while parsing, so other menus can reuse it; one
+			// the menu already held keeps its values.
+			if (!heldSlot)
+			{
+				this.ReleaseSlot();
+			}
 		}
 
 		public void ReleaseContents()

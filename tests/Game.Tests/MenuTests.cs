@@ -286,6 +286,20 @@ Item Check
 	}
 
 	[Fact]
+	public void AReloadedMenuKeepsItsValuesAndBacksOutAfterItsTimeout()
+	{
+		if (InFreshProgram())
+			return;
+		WriteMenu("Timed", "Item Wait\n{\n\tText Waiting\n\tDefaultBack -1\n\tOnAction\n\t{\n\t\tMenuBack\n\t}\n}\n");
+		StartAtMainMenu();
+		MenuManager.OpenMenu("Timed", 1f);
+		MenuManager.OpenMenuAction(MenuManager.FindMenu("Timed"));
+		string log = CaptureLog(() => EngineHost.Frames(90));
+		Assert.DoesNotContain("Crashing", log);
+		Assert.Equal("Main", MenuManager.CurrentMenu.ToString());
+	}
+
+	[Fact]
 	public void AMenuActionCrashShowsTheCrashMenuAndTheMenusGoOn()
 	{
 		if (InFreshProgram())
