@@ -76,8 +76,8 @@ public class CCreateSeats : MonoBehaviour {
 
             vertices[0].x = vertices[3].x = -halfWidth;
             vertices[1].x = vertices[2].x = halfWidth;
-            // The U coordinate runs from 0 to seatWidthMm across the plane.
-            uv[1].x = uv[2].x = seatWidthMm;
+            // The U coordinate runs from 0 to seatCount across the plane: one texture repeat a seat.
+            uv[1].x = uv[2].x = seatCount;
             vertices[0].y = vertices[1].y = halfDepth;
             uv[0].y = uv[1].y = uvTop;
             vertices[2].y = vertices[3].y = -halfDepth;
