@@ -77,10 +77,10 @@ public class CRemoveBones : MonoBehaviour
 			return;
 		}
 
-		// Keeps existing entries (and their m_To settings) by copying them over before
-		// repopulating; entries beyond the new count are dropped.
+		// Keeps existing entries (and their m_To settings) for the bones they name: PopulateBones
+		// takes them back from the lookup; entries of bones no longer under the root are dropped.
+		BuildBoneLookup();
 		CRemapBone[] remap = ObjectPool.CreateArray<CRemapBone>(CountBones(m_RootBone), true);
-		Array.Copy(m_Remap, remap, Mathf.Min(m_Remap.Length, remap.Length));
 		m_Remap = remap;
 
 		PopulateBones(m_RootBone);
@@ -105,6 +105,9 @@ public class CRemoveBones : MonoBehaviour
 	/// </summary>
 	int PopulateBones(Transform trans, int i = 0)
 	{
+		CRemapBone kept;
+		if (m_BoneLookup.TryGetValue(trans, out kept))
+			m_Remap[i] = kept;
 		m_Remap[i++].m_From = trans;
 		for (int j = 0; j < trans.childCount; j++)
 			i = PopulateBones(trans.GetChild(j), i);

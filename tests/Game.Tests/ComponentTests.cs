@@ -329,6 +329,11 @@ public class ComponentTests : EngineTest
 		Assert.Equal((1, 1f, 0f), (weight.boneIndex0, weight.weight0, weight.weight1));
 		Assert.Equal(arm.worldToLocalMatrix * skin.transform.localToWorldMatrix, skin.sharedMesh.bindposes[1]);
 		Assert.Contains("Removed 1 bones in Remap : from 3 to 2", CaptureLog(() => EngineHost.InvokeContextMenu(tool, "Delete Unused Bones")));
+		// Populating again after the hierarchy changed keeps each entry's settings with its own bone.
+		tool.m_Remap[1].m_PropagateToChildren = false;
+		arm.SetParent(Bone("Spine", root, 0.5f), true);
+		EngineHost.InvokeContextMenu(tool, "Auto-Populate Bones");
+		Assert.False(System.Array.Find(tool.m_Remap, bone => bone.m_From == arm).m_PropagateToChildren);
 
 		// Setting a weight with the others normalised keeps each slot's own bone.
 		BoneWeight spread = new BoneWeight { boneIndex0 = 4, weight0 = 0.5f, boneIndex1 = 5, weight1 = 0.3f, boneIndex2 = 6, weight2 = 0.2f };
