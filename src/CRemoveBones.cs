@@ -258,6 +258,19 @@ public class CRemoveBones : MonoBehaviour
 	}
 
 
+	/// <summary>
+	/// The entry a bone finally folds into: its target, followed on while that one is folded too.
+	/// Null when the chain leaves the remap list or this skin's bones, or loops.
+	/// </summary>
+	CRemapBone _FinalTarget(CRemapBone bone, Transform[] skinBones)
+	{
+		for (int hop = 0; hop <= m_Remap.Length && bone != null && bone.m_ToAuto != null; hop++)
+			m_BoneLookup.TryGetValue(bone.m_ToAuto, out bone);
+
+		return (bone != null && bone.m_ToAuto == null && Array.IndexOf(skinBones, bone.m_From) >= 0) ? bone : null;
+	}
+
+
 	bool _AnyChildBoneUsed(Transform root)
 	{
 		for (int i = 0; i < root.childCount; i++)
@@ -463,7 +476,7 @@ public class CRemoveBones : MonoBehaviour
 						// assign the mapping index
 
 						CRemapBone destBone;
-						if (savedBone != null && savedBone.m_ToAuto != null && m_BoneLookup.TryGetValue(savedBone.m_ToAuto, out destBone))
+						if (savedBone != null && savedBone.m_ToAuto != null && (destBone = _FinalTarget(savedBone, srcBones)) != null)
 						{
 							savedBone.m_IndexFrom = iBone;
 							savedBone.m_IndexTo = destBone.m_IndexTo;
@@ -475,9 +488,9 @@ public class CRemoveBones : MonoBehaviour
 					}
 
 
-					// Bones with a target are left out of the new bone list; they are resolved in
-					// pass 2.
-					if (savedBone != null && savedBone.m_ToAuto != null)
+					// Bones with a target in this skin are left out of the new bone list; they are
+					// resolved in pass 2.
+					if (savedBone != null && savedBone.m_ToAuto != null && _FinalTarget(savedBone, srcBones) != null)
 						continue;
 
 					if (savedBone == null || !savedBone.m_Found)

@@ -344,6 +344,40 @@ public class ComponentTests : EngineTest
 		Assert.Equal(0.25f, spread.weight0, 5);
 	}
 
+	static SkinnedMeshRenderer Skin(string name, params Transform[] bones)
+	{
+		SkinnedMeshRenderer skin = new GameObject(name).AddComponent<SkinnedMeshRenderer>();
+		skin.bones = bones;
+		skin.sharedMesh = new Mesh
+		{
+			name = name,
+			vertices = new[] { Vector3.zero },
+			boneWeights = new[] { new BoneWeight { boneIndex0 = 0, weight0 = 1f } },
+			bindposes = System.Array.ConvertAll(bones, bone => bone.worldToLocalMatrix),
+		};
+		return skin;
+	}
+
+	[Fact]
+	public void RemoveBonesFollowsAFoldedTargetAndKeepsABoneWhoseTargetIsNotInTheSkin()
+	{
+		CRemoveBones tool = new GameObject("Tool").AddComponent<CRemoveBones>();
+		Transform root = Bone("Root", null, 0f), arm = Bone("Arm", root, 1f), hand = Bone("Hand", arm, 1f), leg = Bone("Leg", root, -1f);
+		SkinnedMeshRenderer body = Skin("Body", arm, hand, leg, root), glove = Skin("Glove", hand, leg);
+		tool.m_RootBone = root;
+		tool.m_Remap = new CRemoveBones.CRemapBone[0];
+		tool.m_Renderer = new[] { new CRemoveBones.CSkinMesh { m_Skin = body }, new CRemoveBones.CSkinMesh { m_Skin = glove } };
+		EngineHost.InvokeContextMenu(tool, "Auto-Populate Bones");
+		// The arm folds into the hand, listed after it, which folds into the root; the glove has no root.
+		tool.m_Remap[1].m_To = hand;
+		tool.m_Remap[2].m_To = root;
+		EngineHost.InvokeContextMenu(tool, "Remap Bones");
+		Assert.Equal(new[] { leg, root }, body.bones);
+		Assert.Equal(1, body.sharedMesh.boneWeights[0].boneIndex0);
+		Assert.Equal(new[] { hand, leg }, glove.bones);
+		Assert.Equal(0, glove.sharedMesh.boneWeights[0].boneIndex0);
+	}
+
 	[Fact]
 	public void TouchButtonIsPressedWhileAPointerIsDownAndIgnoresTheMouseOnHandhelds()
 	{
