@@ -159,11 +159,21 @@ public partial class Evaluator
                             {
                                 if (Evaluator.buildTree)
                                 {
-                                    // Arguments are split on every comma in the inner text.
-                                    string[] arguments = inner.Split(new char[]
+                                    // Arguments are split on the commas outside any nested call.
+                                    List<string> split = new List<string>();
+                                    for (int c = 0, nesting = 0, from = 0; c <= inner.Length; c++)
                                     {
-                                        ','
-                                    });
+                                        if (c == inner.Length || (inner[c] == ',' && nesting == 0))
+                                        {
+                                            split.Add(inner.Substring(from, c - from));
+                                            from = c + 1;
+                                        }
+                                        else if (inner[c] == '(' || inner[c] == ')')
+                                        {
+                                            nesting += (inner[c] == '(') ? 1 : -1;
+                                        }
+                                    }
+                                    string[] arguments = split.ToArray();
                                     Evaluator.FunctionNode function = null;
                                     string lowerName = name.ToLowerInvariant();
                                     if (lowerName != null)
@@ -492,13 +502,14 @@ public partial class Evaluator
     }
 
     /// <summary>
-    /// A leaf that starts with a digit, or any leaf while Variables is null, is parsed as a number.
+    /// A leaf that starts with a digit or a joined sign, or any leaf while Variables is null, is
+    /// parsed as a number.
     /// Any other leaf is looked up in Variables. A failure logs a warning and gives 0.
     /// </summary>
     public static double EvaluateLeaf(string text)
     {
         char first = text[0];
-        if ((first >= '0' && first <= '9') || Evaluator.Variables == null)
+        if ((first >= '0' && first <= '9') || first == '-' || Evaluator.Variables == null)
         {
             // Only a lowercase "0x" prefix is read as hexadecimal.
             if (text.Length > 1 && text[0] == '0' && text[1] == 'x')
@@ -619,12 +630,24 @@ public partial class Evaluator
             return new Evaluator.StringNode(expression);
         }
         Evaluator.separator[0] = Evaluator.operatorTokens[level];
-        return Evaluator.BuildOperatorNode(level, expression.Split(Evaluator.separator, StringSplitOptions.None), -1);
+        // A level that groups from the right splits at its first token only; the rest is built at
+        // this level again.
+        return Evaluator.BuildOperatorNode(level, expression.Split(Evaluator.separator, Evaluator.GroupsFromRight(level) ? 2 : int.MaxValue, StringSplitOptions.None), -1);
+    }
+
+    /// <summary>
+    /// Powers and comparisons group from the right, as EvaluateOperators folds them: 2^3^2 is
+    /// 2^9.
+    /// </summary>
+    private static bool GroupsFromRight(int level)
+    {
+        return level == (int)Operator.Power || (level >= (int)Operator.NotEqual && level <= (int)Operator.LessThan);
     }
 
     /// <summary>
     /// Builds a left-leaning chain from the parts at one level. Example: a-b-c becomes
-    /// Sub(Sub(a,b),c). The joining of a unary minus below mirrors EvaluateOperators.
+    /// Sub(Sub(a,b),c); a level that groups from the right has two parts, the second built at this
+    /// level again. The joining of a unary minus below mirrors EvaluateOperators.
     /// </summary>
     private static Evaluator.Node BuildOperatorNode(int level, string[] parts, int index = -1)
     {
@@ -717,7 +740,11 @@ public partial class Evaluator
                     node = new Evaluator.NotEqualNode();
                     break;
             }
-            if (level < Evaluator.operatorTokens.Length - 1)
+            if (Evaluator.GroupsFromRight(level))
+            {
+                node.Right = Evaluator.BuildNode(part, level);
+            }
+            else if (level < Evaluator.operatorTokens.Length - 1)
             {
                 node.Right = Evaluator.BuildNode(part, level + 1);
             }

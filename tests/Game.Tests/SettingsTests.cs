@@ -119,7 +119,10 @@ public class SettingsTests : GameTest
 		Assert.Equal("Player 4", Evaluator.Compile("\"Player \":{Test.A}", null).ToText());
 		Assert.Equal("", Evaluator.Compile("{}", null).ToText());
 		Assert.Equal(12.0, Evaluator.Evaluate("1:2", null));
-		Assert.Equal(6.0, Evaluator.EvaluateWithVariables("x*2", new System.Collections.Generic.Dictionary<string, double> { { "x", 3.0 } }));
+		Assert.Equal(-6.0, Evaluator.EvaluateWithVariables("x*-2", new System.Collections.Generic.Dictionary<string, double> { { "x", 3.0 } }));
+		// A call inside a call keeps its own arguments; powers and comparisons group from the right, compiled or not.
+		Assert.Equal(3.0, Evaluator.Compile("max(1,min(5,3))", null).Evaluate());
+		Assert.Equal((512.0, 1.0), (Evaluator.Compile("2^3^2", null).Evaluate(), Evaluator.Compile("3>2>1", null).Evaluate()));
 		Assert.Null(Evaluator.Variables);
 		// An entry has a value once it is parsed as a number; a text is not one.
 		GameUtils.Config.SetString("Test", "Word", "abc");
