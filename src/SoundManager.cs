@@ -737,11 +737,11 @@ public static partial class SoundManager
 			category = category.Substring(caretIndex + 1);
 		}
 		System.Collections.Generic.Dictionary<string, SoundManager.SoundGroup> groups;
-		string cacheKey = folder != null ? (folder + "/" + category) : category;
+		string cacheKey = (folder != null ? (folder + "/" + category) : category) + ((variant != null) ? "|" + variant : string.Empty);
 		if (!SoundManager.GroupCache.TryGetValue(cacheKey, out groups))
 		{
-			// Groups are cached per folder and category, including null results, so a missing
-			// sound is resolved and warned about only once.
+			// Groups are cached per folder, category and variant, including null results, so a
+			// missing sound is resolved and warned about only once.
 			SoundManager.GroupCache[cacheKey] = groups = new System.Collections.Generic.Dictionary<string, SoundManager.SoundGroup>();
 		}
 		SoundManager.SoundGroup group;

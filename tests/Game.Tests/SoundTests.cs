@@ -38,6 +38,10 @@ public class SoundTests : GameTest
 			return;
 		WriteUserFile("Specifics/Ini/Sound.ini", "[SoundFxAc]\r\nMenuMove = MenuMove\r\n[Test]\r\nBeep = MenuIn 0.5\r\nBoth = MenuIn, MenuOut\r\nPair = MenuIn . 0.001, MenuOut . 0.001\r\n[Other]\r\nRedir = Test\r\n");
 		StartGame();
+		// A sound missing from its category plays nothing, or the variant's when one is given.
+		SoundManager.PlaySound("Silent", "MenuMove");
+		SoundManager.PlaySound("Silent", "MenuMove", "SoundFxAc");
+		Assert.Contains(SoundManager.Channels, channel => channel.Source.isPlaying && channel.Source.clip.name == "MenuMove");
 		SoundManager.StopUnattached();
 		SoundManager.PlaySound("Other", "Beep");
 		Assert.Equal(0.5f, Channel("MenuIn").volume, 3);
