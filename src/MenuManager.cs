@@ -2627,6 +2627,10 @@ public partial class MenuManager {
             last = ButtonId.Right;
         }
         for (ButtonId button = first; (int) button <= (int) last; button = (ButtonId) ((int) button + 1)) {
+            // A button with no binding entry uses nothing.
+            if (device.bindings[(int) button] == null) {
+                continue;
+            }
             InputBinding binding = device.bindings[(int) button].binding;
             if ((int) key >= 0) {
                 if (binding.keyCodes != null) {
