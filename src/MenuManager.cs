@@ -1680,8 +1680,11 @@ public partial class MenuManager {
 
     public static void SaveResolution(string section) {
         int mode = GameUtils.Config.GetInt("VideoMode", "CurrentMode", 0, true);
-        // Resolutions has entries only after BuildResolutionList has run, and CurrentMode is used
-        // as an index into it without a range check.
+        // Resolutions has entries only after BuildResolutionList has run. A mode saved for another
+        // display may lie past its end; the mode closest to the screen is taken then.
+        if ((uint) mode >= (uint) Resolutions.Length) {
+            mode = ResolutionIndex;
+        }
         GameUtils.Config.SetDouble(section, "Width", (double) Resolutions[mode].width);
         GameUtils.Config.SetDouble(section, "Height", (double) Resolutions[mode].height);
         GameUtils.Config.SetULong(section, "Bits", 32uL);

@@ -203,10 +203,15 @@ public class ActionTests : GameTest
 	{
 		if (InFreshProgram())
 			return;
+		// The mode saved last was the sixth of another display's list.
+		WriteUserFile("MyGame.ini", "[VideoMode]\r\nCurrentMode = 5\r\n");
 		StartWith(Item("Video", "SetCfg /Display/Width 800", "SetCfg /Display/Height 600", "UpdateVideo") + Item("Music", "SetCfg /Sound/MusicOn 0", "RestartSound")
-			+ Item("Mouse", "UpdateMouse 3 0") + Item("Mode", "FindBestMode Display") + Item("Device", "EmitVideoDevice /Test/Device VideoCard"));
+			+ Item("Mouse", "UpdateMouse 3 0") + Item("Mode", "FindBestMode Display") + Item("Device", "EmitVideoDevice /Test/Device VideoCard") + Item("Emit", "EmitVideoMode Display"));
 		Run("Video");
 		Assert.Equal(new[] { 800, 600 }, new[] { UnityEngine.Screen.width, UnityEngine.Screen.height });
+		// A saved mode past this display's list gives the mode closest to the screen at the start.
+		Run("Emit");
+		Assert.Equal("1280", Ini("Display", "Width"));
 		Run("Music");
 		Assert.False(CGameSys.m_MusicOn);
 		Run("Mouse");
